@@ -1,0 +1,55 @@
+#pragma warning disable 1591
+#nullable disable
+
+namespace CalraVo.Client.App.Views {
+    using System;
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Data;
+    using Avalonia.Media;
+    
+    
+    /// <summary>
+    /// HostsScreen
+    /// </summary>
+    internal sealed partial class HostsScreen : global::Avalonia.Controls.UserControl {
+        
+        private partial class XamlClosure_5 {
+            
+            public static object Build_13(global::System.IServiceProvider param) {
+                var panel = new WrapPanel();
+                return panel;
+            }
+            
+            public static object Build_14(global::System.IServiceProvider param) {
+                var text = new TextBlock {
+                    FontSize = 11.0,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                };
+                // Read once from Value; later changes to Value on the same item do not refresh the
+                // chip.
+                text.Bind(TextBlock.TextProperty, new Binding("Value") {
+                    Mode = BindingMode.OneTime,
+                });
+                // Resolved from resources as an observable, so the faint brush follows later
+                // resource changes such as a theme switch.
+                text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("TextFaint"));
+                
+                // Height 21 minus 2+2 vertical padding leaves 17 for the 11-size text. The right
+                // and bottom margins space chips along a row and between wrapped rows.
+                var chip = new Border {
+                    Height = 21.0,
+                    CornerRadius = new CornerRadius(5.0, 5.0, 5.0, 5.0),
+                    Padding = new Thickness(6.0, 2.0, 6.0, 2.0),
+                    Margin = new Thickness(0.0, 0.0, 4.0, 4.0),
+                    Child = text,
+                };
+                chip.Classes.Add("chip");
+                
+                return chip;
+            }
+        }
+    }
+}
+
+#pragma warning restore 1591

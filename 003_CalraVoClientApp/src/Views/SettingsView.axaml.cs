@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using CalraVo.Client.App.Resources.Controls.Settings;
+using CalraVo.Client.App.Resources.Controls.Settings.Pages;
+
+namespace CalraVo.Client.App.Views;
+
+internal sealed partial class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        // Loads the XAML; child pages and their bindings exist only afterwards.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalraVo.Client.Domain;
+
+public enum ConnectionKind
+{
+    Terminal,
+    Sftp,
+}

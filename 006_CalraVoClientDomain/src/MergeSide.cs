@@ -1,0 +1,10 @@
+namespace CalraVo.Client.Domain;
+
+/// <summary>
+/// Which copy a merge conflict discarded.
+/// </summary>
+public enum MergeSide
+{
+    Local,
+    Remote,
+}

@@ -1,0 +1,8 @@
+namespace CalraVo.Client.Domain;
+
+public enum ResolvedBindingKind
+{
+    TypedPassword,
+    SshKey,
+    Credential,
+}

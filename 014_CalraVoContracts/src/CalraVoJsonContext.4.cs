@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace CalraVo.Contracts;
+
+public sealed partial class CalraVoJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,4 @@
+namespace CalraVo.Contracts;
+
+/// <summary>Renames a vault.</summary>
+public sealed record UpdateVaultRequest(string Name);
