@@ -69,7 +69,7 @@ public sealed class AccountProvisioner
         }
 
         var enrollment = new ClientEnrollment(api, keyBinding, clock, passphraseProfile);
-        var outcome = await enrollment.EnrollAsync(me, passphrase, deviceName, vaultName, republish: false, cancellationToken).ConfigureAwait(false);
+        var outcome = await enrollment.EnrollAsync(me, passphrase, deviceName, vaultName, bindThisDevice: false, cancellationToken).ConfigureAwait(false);
         // The bundle and the vault key are released in the finally block whether the reload or the
         // caching succeeds or throws.
         try

@@ -24,7 +24,8 @@ public interface IUpdateChannel
     /// Asks the provisioner whether a newer release exists for this channel and platform.
     /// </summary>
     /// <param name="cancellationToken">A token observed while waiting.</param>
-    Task<AvailableUpdate> CheckAsync(CancellationToken cancellationToken);
+    /// <returns>The newer release, or <c>null</c> when this build is current.</returns>
+    Task<AvailableUpdate?> CheckAsync(CancellationToken cancellationToken);
 
     /// <summary>
     /// Downloads the update media and verifies its digest before anything is handed over.
@@ -54,3 +55,6 @@ public interface IUpdateChannel
     /// </remarks>
     void ApplyAndRestart(AvailableUpdate update);
 }
+
+/// <summary>A newer release a check found, named by its version.</summary>
+public sealed record AvailableUpdate(string Version);

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace CalraVo.Client.Session;
 
 public sealed record ClientSettings(
-    int TerminalFontSize = DefaultTerminalFontSize,
+    int TerminalFontSize = ClientSettings.DefaultTerminalFontSize,
     bool AutomaticUpdateChecks = true,
     bool SessionSidebarOpen = true,
     TerminalKeyboardSettings? TerminalKeyboard = null)
@@ -59,3 +59,8 @@ public sealed class ClientSettingsStore(ClientPaths paths)
         }
     }
 }
+
+// The settings file's JSON: the property names as written, indented so a person can read it.
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(ClientSettings))]
+internal sealed partial class ClientSettingsJsonContext : JsonSerializerContext;

@@ -115,11 +115,14 @@ public sealed class VaultSession : IAsyncDisposable
     public SpelunkSignInStore SpelunkSignIns { get; }
 
     /// <summary>Remember the refresh token on this device so the next session can re-establish
-    /// itself without a password prompt.</summary>
+    /// itself without a password prompt. A sign-in that issued no refresh token cannot be
+    /// remembered, so any token kept from an earlier one is forgotten instead.</summary>
     public Task RememberSignInAsync(string? refreshToken, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
-        return SignIn.SaveAsync(refreshToken, cancellationToken);
+        return string.IsNullOrWhiteSpace(refreshToken)
+            ? SignIn.ForgetAsync(cancellationToken)
+            : SignIn.SaveAsync(refreshToken, cancellationToken);
     }
 
     public Task<string?> ReadRememberedSignInAsync(CancellationToken cancellationToken)
@@ -287,7 +290,7 @@ public sealed class VaultSession : IAsyncDisposable
         ObjectDisposedException.ThrowIf(disposed, this);
 
         // Only conflicts in the active vault are listed.
-        var stored = await Conflicts.ListAsync(ActiveVaultId, cancellationToken: cancellationToken)
+        var stored = await Conflicts.ListAsync(ActiveVaultId, includeAcknowledged: false, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         var notices = new List<ConflictNotice>();
         notices.AddRange(stored.Select(Describe));
@@ -312,8 +315,8 @@ public sealed class VaultSession : IAsyncDisposable
         var pending = await Outbox.ListAllAsync(ActiveVaultId, cancellationToken).ConfigureAwait(false);
         // Only the active vault's outbox is counted, and log entries are excluded because the
         // person made no change for them.
-        return pending.Count(operation => operation.EntityType is not (SyncEntityType.ActivityLog
-            or SyncEntityType.ConnectionLog));
+        return pending.Count(operation => operation.EntityType is not (SyncEntityType.ActivityLogEntry
+            or SyncEntityType.ConnectionLogEntry));
     }
 
     public async ValueTask DisposeAsync()
@@ -536,7 +539,7 @@ public sealed class VaultSession : IAsyncDisposable
         var reseal = await ResealVaultAsync(sync, vaultId, cancellationToken).ConfigureAwait(false);
 
         return new VaultRekeyReport(
-            vaultId, vaultName, summary.KeyGeneration, shared, unshared, Error: null, reseal);
+            vaultId, vaultName, summary.KeyGeneration, shared, unshared, Failure: null, reseal);
     }
 
     /// <summary>
@@ -562,7 +565,7 @@ public sealed class VaultSession : IAsyncDisposable
         // The signed statement covers the recipient's fingerprint and the key log head they were
         // verified against, tying the grant to that verification.
         var statement = GrantStatementCodec.Encode(
-            vaultId, keyGeneration, GrantPurpose.Owner,
+            vaultId, keyGeneration, GrantPurpose.Member,
             entry.UserId, recipient.Fingerprint, sealedToThem,
             Profile.UserId, signerFingerprint,
             recipient.KeyLogHead,
@@ -587,7 +590,7 @@ public sealed class VaultSession : IAsyncDisposable
 
         var signer = DshCrypto.ComputeFingerprint(bundle.EncryptionPublicKey, bundle.SigningPublicKey);
         var statement = GrantStatementCodec.Encode(
-            vaultId, 1, GrantPurpose.Owner,
+            vaultId, 1, GrantPurpose.Member,
             Profile.UserId, signer, sealed_, Profile.UserId, signer, default, now);
 
         return new CreateTeamVaultRequest(vaultId, name, sealed_, GrantStatementCodec.Sign(bundle.SigningKey, statement), now);
@@ -616,7 +619,7 @@ public sealed class VaultSession : IAsyncDisposable
             var wrapped = VaultKeys.WrapTo(newKey, bundle.EncryptionPublicKey, vaultId, newGeneration);
             var signer = DshCrypto.ComputeFingerprint(bundle.EncryptionPublicKey, bundle.SigningPublicKey);
             var statement = GrantStatementCodec.Encode(
-                vaultId, newGeneration, GrantPurpose.Owner,
+                vaultId, newGeneration, GrantPurpose.Member,
                 Profile.UserId, signer, wrapped, Profile.UserId, signer, default, now);
 
             var summary = await grants.RekeyVaultAsync(vaultId,
@@ -675,7 +678,7 @@ public sealed class VaultSession : IAsyncDisposable
     /// <summary>
     /// Rekey every team vault this device reads, one at a time, collecting a per-vault failure
     /// rather than aborting at the first one; a failure is reported via
-    /// <see cref="VaultRekeyReport.Error"/>.
+    /// <see cref="VaultRekeyReport.Failure"/>.
     /// </summary>
     public async Task<IReadOnlyList<VaultRekeyReport>> RekeyTeamVaultsAsync(
         IVaultGrantApi grants,
