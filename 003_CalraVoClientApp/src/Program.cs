@@ -156,7 +156,7 @@ internal sealed partial class CalraVoApp : global::Avalonia.Application
         var browser = new SystemBrowserLauncher();
         // The prompt finds its owner window when a PIN is asked for, not now while the splash is
         // still the main window.
-        var deviceKeys = DesktopDeviceKeyStores.ForThisMachine(paths, prompt: PinPrompt(desktop));
+        var deviceKeys = DesktopDeviceKeyStores.ForThisMachine(paths, askForPin: PinPrompt(desktop));
         var updateChannel = UpdateChannels.ForThisMachine();
 
         var shell = BuildShell(
@@ -175,8 +175,8 @@ internal sealed partial class CalraVoApp : global::Avalonia.Application
 
         var ourCopy = SingleInstance.Listen(
             paths,
-            whenAnotherOneComesUp: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => BringToFront(desktop.MainWindow)),
-            whenLinkArrives: link => Avalonia.Threading.Dispatcher.UIThread.Post(() => Receive(link)));
+            comeForward: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => BringToFront(desktop.MainWindow)),
+            openLink: link => Avalonia.Threading.Dispatcher.UIThread.Post(() => Receive(link)));
 
         // Set before the waiting link is drained. Since both happen on the UI thread, any link
         // posted after this goes straight to the shell and none is lost in between.
@@ -309,7 +309,7 @@ internal static class Program
         var link = LinkFrom(args);
 
         // Another instance already running is handed the link, and this one leaves.
-        if (SingleInstance.Claim(paths, launchedWith: link) is not { } handHeld)
+        if (SingleInstance.Claim(paths, link: link) is not { } handHeld)
         {
             return;
         }
