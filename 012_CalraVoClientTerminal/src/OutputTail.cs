@@ -23,6 +23,37 @@ public sealed class OutputTail
 	private int count;
 	private bool alternateScreen;
 
+	/// <summary>
+	/// Keep the newest bytes, and follow screen switches, including one split across two appends.
+	/// </summary>
+	public void Append(ReadOnlySpan<byte> data)
+	{
+		if (data.IsEmpty)
+		{
+			return;
+		}
+
+		using (this.gate.EnterScope())
+		{
+			byte[] window = new byte[Math.Min(this.count, Overlap) + data.Length];
+			this.CopyLast(window.AsSpan(0, window.Length - data.Length));
+			data.CopyTo(window.AsSpan(window.Length - data.Length));
+			this.alternateScreen = ScanForScreenSwitch(window, this.alternateScreen);
+
+			ReadOnlySpan<byte> kept = data.Length > Capacity ? data[^Capacity..] : data;
+			int end = this.start + this.count;
+			for (int i = 0; i < kept.Length; i++)
+			{
+				this.ring[(end + i) % Capacity] = kept[i];
+			}
+
+			// Once full, the oldest bytes are overwritten and start moves past them.
+			int overflow = Math.Max(0, this.count + kept.Length - Capacity);
+			this.start = (this.start + overflow) % Capacity;
+			this.count = Math.Min(Capacity, this.count + kept.Length);
+		}
+	}
+
 	/// <summary>Copy the ring out under the lock.</summary>
 	public RecentOutput Snapshot()
 	{

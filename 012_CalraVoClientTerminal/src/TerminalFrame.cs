@@ -21,7 +21,7 @@ public static class TerminalFrame {
         return length;
     }
 
-    public static byte[] Create(byte opcode, uint sessionId, ReadOnlySpan<byte> payload) {
+    public static byte[] Create(byte opcode, uint sessionId, ReadOnlySpan<byte> payload = default) {
         var result = new byte[HeaderLength + payload.Length];
         Write(result, opcode, sessionId, payload);
         return result;

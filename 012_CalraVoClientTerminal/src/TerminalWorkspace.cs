@@ -24,7 +24,7 @@ public sealed class TerminalWorkspace : IAsyncDisposable
     /// serves all.
     /// </summary>
     private static readonly TerminalSessionOutcome ClosedByThisClient =
-        new(SshSessionEnd.LocalClosed, "The session was closed.");
+        new(SshSessionEnd.ClosedLocally, "The session was closed.");
 
     private readonly TerminalDataPlane dataPlane;
     private readonly ISshConnectionFactory connections;
@@ -477,8 +477,8 @@ public sealed class TerminalWorkspace : IAsyncDisposable
         lock (sessionGate)
         {
             // The session may already have been removed by CloseSessionAsync, which then owns the
-            // release.
-            if (!sessions.TryGetValue(sessionId, out session!))
+            // release. Removing it here keeps a later close from announcing it a second time.
+            if (!sessions.Remove(sessionId, out session!))
             {
                 return;
             }
