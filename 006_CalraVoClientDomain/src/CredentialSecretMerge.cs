@@ -77,10 +77,10 @@ public static class CredentialSecretMerge
             // Otherwise a null value shows as "(none)".
             conflicts.Add(new HostFieldConflict(
                 name,
-                MergeSide.Remote,
-                LocalDescription: redact ? "(kept the server's value)" : result.Value ?? "(none)",
-                RemoteDescription: redact ? "(a different value was discarded)" : result.Discarded ?? "(none)",
-                TakenLocal: false));
+                MergeSide.Local,
+                redact ? "(kept the server's value)" : result.Value ?? "(none)",
+                redact ? "(a different value was discarded)" : result.Discarded ?? "(none)",
+                DiscardedWasRemoval: false));
         }
 
         // Returned whether or not the field conflicted; a null result stays null in the merged

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace CalraVo.Client.Domain;
 
 /// <summary>The outcome of merging a group field by field against its ancestor.</summary>
-/// <param name="Merged">The merged group - every conflicted field held at local's value. Check <see cref="HasConflicts"/>
+/// <param name="Merged">The merged group - every conflicted field held at the server's value. Check <see cref="HasConflicts"/>
 /// before saving it</param>
 /// <param name="Conflicts">Which fields the two sides changed differently, each with both sides' values</param>
 public sealed record HostGroupMergeResult(
@@ -67,16 +67,16 @@ public static class HostGroupSecretMerge
         };
     }
 
-    /// <returns>The agreed value where one was reachable; otherwise local's</returns>
+    /// <returns>The agreed value where one was reachable; otherwise the server's</returns>
     private static T Field<T>(string name, T ancestor, T local, T remote, List<HostFieldConflict> conflicts, Func<T, string> format, IEqualityComparer<T>? comparer = null)
     {
         FieldMerge<T> field = ThreeWayMerge.Scalar(ancestor, local, remote, comparer);
 
         if (field.IsConflicted)
         {
-            // The merged value stays local's. The conflict holds both sides as text so a person
-            // can choose, and it is marked not coalescible.
-            conflicts.Add(new(name, MergeSide.Local, format(field.Value), format(field.Discarded!), AreCoalescible: false));
+            // The merged value is the server's. The conflict holds both sides as text so a person
+            // can choose.
+            conflicts.Add(new(name, MergeSide.Local, format(field.Value), format(field.Discarded!), DiscardedWasRemoval: false));
         }
 
         return field.Value;

@@ -83,13 +83,13 @@ public sealed record HostSecret : IVaultSecret
 	/// <summary>
 	/// Not checked by TryValidate; an empty or missing username is accepted.
 	/// </summary>
-	public string Username { get; init; }
+	public string? Username { get; init; }
 
 	/// <summary>
 	/// Free text, kept in the vault because any "why does this host exist" line is a
 	/// tell: which system, which client, which outage (spec/04-privacy-and-transparency.md).
 	/// </summary>
-	public string Notes { get; init; }
+	public string? Notes { get; init; }
 
 	/// <summary>The hosts a connection is routed through, outermost first. Empty means direct.</summary>
 	public JumpChain JumpHostIds { get; init; } = JumpChain.Empty;

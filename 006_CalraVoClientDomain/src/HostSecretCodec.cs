@@ -57,7 +57,7 @@ namespace CalraVo.Client.Domain
             // Encode refuses an invalid host with an ArgumentException carrying the rejection
             // text, so only hosts that validate are sealed.
             ArgumentNullException.ThrowIfNull(host);
-            if (!host.TryValidate(out string rejection))
+            if (!host.TryValidate(out string? rejection))
             {
                 throw new ArgumentException(rejection, nameof(host));
             }
@@ -283,6 +283,7 @@ namespace CalraVo.Client.Domain
                     ApiBase = parsed.Api ?? string.Empty,
                     ServerId = parsed.ServerId ?? Guid.Empty,
                     SignInThroughSpelunk = parsed.SignIn is true,
+                    SignedInDeviceId = parsed.SignedInDeviceId,
                 };
         }
     }

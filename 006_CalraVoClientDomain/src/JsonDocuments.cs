@@ -8,6 +8,7 @@ internal sealed class SpelunkPayloadDocument
     public string? Api { get; set; }
     public Guid? ServerId { get; set; }
     public bool? SignIn { get; set; }
+    public Guid? SignedInDeviceId { get; set; }
 
     /// <summary>
     /// SignIn stays null unless the route signs in through spelunk, so a stored false never
@@ -18,6 +19,7 @@ internal sealed class SpelunkPayloadDocument
         Api     = route.ApiBase,
         ServerId = route.ServerId,
         SignIn  = route.SignInThroughSpelunk ? true : null,
+        SignedInDeviceId = route.SignedInDeviceId,
     };
 }
 

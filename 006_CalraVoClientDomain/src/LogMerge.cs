@@ -7,6 +7,11 @@ public sealed record ActivityLogMergeResult(ActivityLogSecret Merged, IReadOnlyL
     public bool HasConflicts => Conflicts.Count > 0;
 }
 
+public sealed record ConnectionLogMergeResult(ConnectionLogSecret Merged, IReadOnlyList<HostFieldConflict> Conflicts)
+{
+    public bool HasConflicts => Conflicts.Count > 0;
+}
+
 public static class ConnectionLogSecretMerge
 {
     /// <summary>
@@ -27,7 +32,7 @@ public static class ConnectionLogSecretMerge
 
         return new ConnectionLogMergeResult(
             remote,
-            [new HostFieldConflict("Entry", MergeSide.Local, remote.Label, local.Label, AutoResolved: false)]);
+            [new HostFieldConflict("Entry", MergeSide.Local, remote.Label, local.Label, DiscardedWasRemoval: false)]);
     }
 }
 
@@ -50,6 +55,6 @@ public static class ActivityLogSecretMerge
 
         return new ActivityLogMergeResult(
             remote,
-            [new HostFieldConflict("Entry", MergeSide.Local, remote.Label, local.Label, AutoResolved: false)]);
+            [new HostFieldConflict("Entry", MergeSide.Local, remote.Label, local.Label, DiscardedWasRemoval: false)]);
     }
 }

@@ -15,7 +15,7 @@ public sealed record ObjectStoreMergeResult(ObjectStoreSecret Merged, IReadOnlyL
 /// <summary>Three-way merges for an object-store secret.</summary>
 /// <remarks>
 /// <para>Every field is a flat string or scalar: each field merges independently against its <b>own</b> ancestor,
-/// and a string conflict resolves deterministically — the <i>local</i> side wins, named, never a silent pick.</para>
+/// and a string conflict resolves deterministically — the <i>remote</i> side wins, named, never a silent pick.</para>
 /// <para>A conflict over the secret access key is recorded without either value.</para>
 /// </remarks>
 public static class ObjectStoreSecretMerge
@@ -72,7 +72,7 @@ public static class ObjectStoreSecretMerge
                 MergeSide.Local,
                 redact ? "(kept the server's value)" : merged.Value ?? "(none)",
                 redact ? "(a different value was discarded)" : merged.Discarded ?? "(none)",
-                AffectsConnection: false));
+                DiscardedWasRemoval: false));
         }
 
         // Returned whether or not the field conflicted; on a conflict this is the kept value.
