@@ -33,6 +33,17 @@ public static class CryptoSpec
     /// <summary>Argon2id salt size.</summary>
     public const int SaltSize = 16;
 
+    /// <summary>The sizes above under the names the codecs and key classes use.</summary>
+    public static class Sizes
+    {
+        public const int KeyLogHashLength = DigestSize;
+        public const int DataKeyLength = SymmetricKeySize;
+        public const int PublicKeyLength = PublicKeySize;
+        public const int SignatureLength = SignatureSize;
+        public const int MasterKeyLength = MasterKeySize;
+        public const int SaltMinLength = SaltSize;
+    }
+
     // ---- Envelope ----------------------------------------------------------
 
     /// <summary>“DSH1”, the magic value that opens every envelope.</summary>
@@ -98,6 +109,8 @@ public static class CryptoSpec
         ConnectionLogEntry = 14,
         ActivityLogEntry = 15,
         ObjectStore = 16,
+        RememberedSignIn = 17,
+        BridgeGrant = 18,
     }
 
     /// <summary>

@@ -75,6 +75,80 @@ public static class DshCrypto
         return plaintext;
     }
 
+    /// <summary>
+    /// Encrypts <paramref name="plaintext"/> to an X25519 public key (SealTo v1): a fresh ephemeral
+    /// key agrees with the recipient's, <see cref="DeriveSealKey"/> makes the AEAD key, and the
+    /// envelope carries the ephemeral public key.
+    /// </summary>
+    public static byte[] SealTo(
+        ReadOnlySpan<byte> recipientPublicKey, ReadOnlySpan<byte> plaintext, in AadDescriptor descriptor)
+    {
+        RequirePublicKey(recipientPublicKey);
+
+        Span<byte> aad = stackalloc byte[CryptoSpec.DigestSize];
+        descriptor.ComputeAad(aad);
+
+        var recipient = PublicKey.Import(Agreement, recipientPublicKey, KeyBlobFormat.RawPublicKey);
+        using var ephemeral = Key.Create(Agreement);
+        var ephemeralPublicKey = ephemeral.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+        using var shared = Agreement.Agree(ephemeral, recipient)
+            ?? throw new ArgumentException("The recipient public key is not usable.", nameof(recipientPublicKey));
+
+        Span<byte> sealKey = stackalloc byte[CryptoSpec.SymmetricKeySize];
+        Span<byte> nonce = stackalloc byte[DshEnvelope.XChaChaNonceSize];
+        System.Security.Cryptography.RandomNumberGenerator.Fill(nonce);
+        try
+        {
+            DeriveSealKey(shared, ephemeralPublicKey, recipientPublicKey, aad, sealKey);
+            using var importedKey = Key.Import(Aead, sealKey, KeyBlobFormat.RawSymmetricKey);
+            var ciphertext = Aead.Encrypt(importedKey, nonce, aad, plaintext);
+            return DshEnvelope.Write(CryptoSpec.AlgorithmId.SealToX25519, nonce, ciphertext, ephemeralPublicKey);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(sealKey);
+        }
+    }
+
+    /// <summary>
+    /// Opens a SealTo envelope with the recipient's X25519 key. Returns null when the envelope does
+    /// not parse, is not SealTo, or does not verify.
+    /// </summary>
+    public static byte[]? OpenSealed(
+        Key recipientKey, ReadOnlySpan<byte> envelope, in AadDescriptor descriptor)
+    {
+        ArgumentNullException.ThrowIfNull(recipientKey);
+
+        if (!DshEnvelope.TryRead(envelope, out var view)
+            || view.Algorithm is not CryptoSpec.AlgorithmId.SealToX25519
+            || !PublicKey.TryImport(Agreement, view.EphemeralPublicKey, KeyBlobFormat.RawPublicKey, out var ephemeral))
+        {
+            return null;
+        }
+
+        using var shared = Agreement.Agree(recipientKey, ephemeral!);
+        if (shared is null)
+        {
+            return null;
+        }
+
+        Span<byte> aad = stackalloc byte[CryptoSpec.DigestSize];
+        descriptor.ComputeAad(aad);
+
+        var recipientPublicKey = recipientKey.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+        Span<byte> sealKey = stackalloc byte[CryptoSpec.SymmetricKeySize];
+        try
+        {
+            DeriveSealKey(shared, view.EphemeralPublicKey, recipientPublicKey, aad, sealKey);
+            using var importedKey = Key.Import(Aead, sealKey, KeyBlobFormat.RawSymmetricKey);
+            return Aead.Decrypt(importedKey, view.Nonce, aad, view.Ciphertext);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(sealKey);
+        }
+    }
+
     /// <summary>SHA-256(“dsh1/fp/v1” ‖ pubKey_X25519 ‖ pubKey_Ed25519). Both
     /// keys are always input so one fingerprint identifies a whole identity.</summary>
     public static byte[] ComputeFingerprint(
