@@ -71,6 +71,11 @@ internal sealed class SshNetPortForward : ISshPortForward
     /// </summary>
     internal static async Task<ISshPortForward> StartAsync(SshClient client, SshPortForwardSpec spec, CancellationToken cancellationToken)
     {
+        if (!spec.TryValidate(out var reason))
+        {
+            throw new SshPortForwardException(reason);
+        }
+
         var forwardedPort = await CreateAsync(spec, cancellationToken).ConfigureAwait(false);
         var wrapped = new SshNetPortForward(client, forwardedPort, spec);
 
