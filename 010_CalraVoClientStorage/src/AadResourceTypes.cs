@@ -15,19 +15,19 @@ internal static class AadResourceTypes
     /// </summary>
     internal static CryptoSpec.AadResourceType For(SyncEntityType entityType) => entityType switch
     {
-        SyncEntityType.AuthProfile => CryptoSpec.AadResourceType.ClientCacheAuthProfile,
-        SyncEntityType.Connection => CryptoSpec.AadResourceType.ClientCacheConnection,
-        SyncEntityType.SshKey => CryptoSpec.AadResourceType.ClientCacheSshKey,
-        SyncEntityType.Session => CryptoSpec.AadResourceType.ClientCacheSession,
-        SyncEntityType.KnownHost => CryptoSpec.AadResourceType.ClientCacheKnownHost,
-        SyncEntityType.BackendCert => CryptoSpec.AadResourceType.ClientCacheBackendCert,
-        SyncEntityType.ClientCert => CryptoSpec.AadResourceType.ClientCacheClientCert,
-        SyncEntityType.AccessRule => CryptoSpec.AadResourceType.ClientCacheAccessRule,
-        SyncEntityType.AccessRoute => CryptoSpec.AadResourceType.ClientCacheAccessRoute,
-        SyncEntityType.AccessEndpoint => CryptoSpec.AadResourceType.ClientCacheAccessEndpoint,
-        SyncEntityType.ClientEnrollment => CryptoSpec.AadResourceType.ClientCacheClientEnrollment,
-        SyncEntityType.BackendNode => CryptoSpec.AadResourceType.ClientCacheBackendNode,
-        SyncEntityType.ClientDevice => CryptoSpec.AadResourceType.ClientCacheClientDevice,
+        SyncEntityType.Host => CryptoSpec.AadResourceType.Host,
+        SyncEntityType.Credential => CryptoSpec.AadResourceType.Credential,
+        SyncEntityType.SshKey => CryptoSpec.AadResourceType.SshKey,
+        SyncEntityType.HostGroup => CryptoSpec.AadResourceType.HostGroup,
+        SyncEntityType.Tag => CryptoSpec.AadResourceType.Tag,
+        SyncEntityType.HostTag => CryptoSpec.AadResourceType.HostTag,
+        SyncEntityType.HostCredential => CryptoSpec.AadResourceType.HostCredential,
+        SyncEntityType.Snippet => CryptoSpec.AadResourceType.Snippet,
+        SyncEntityType.PortForward => CryptoSpec.AadResourceType.PortForward,
+        SyncEntityType.KnownHostKey => CryptoSpec.AadResourceType.KnownHostKey,
+        SyncEntityType.ConnectionLogEntry => CryptoSpec.AadResourceType.ConnectionLogEntry,
+        SyncEntityType.ActivityLogEntry => CryptoSpec.AadResourceType.ActivityLogEntry,
+        SyncEntityType.ObjectStore => CryptoSpec.AadResourceType.ObjectStore,
         _ => throw new ArgumentOutOfRangeException(nameof(entityType), entityType, "No AAD resource type is defined for this entity type."),
     };
 }

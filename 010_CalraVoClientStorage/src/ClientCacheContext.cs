@@ -48,6 +48,8 @@ public sealed class ClientCacheContext(DbContextOptions<ClientCacheContext> opti
             entity.Property(row => row.ServerUrl).IsRequired();
             entity.Property(row => row.Issuer).IsRequired();
             entity.Property(row => row.Subject).IsRequired();
+            entity.Property(row => row.Email).IsRequired(false);
+            entity.Property(row => row.DisplayName).IsRequired(false);
             entity.Property(row => row.WrappedPrivateKey).IsRequired();
             entity.Property(row => row.KdfAlgorithm).IsRequired();
             entity.Property(row => row.KdfSalt).IsRequired();

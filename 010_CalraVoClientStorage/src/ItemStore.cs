@@ -174,6 +174,23 @@ public sealed class ItemStore
             .ConfigureAwait(false);
     }
 
+    // Ends a backfill sweep: deletes the vault's rows of the swept types that the sweep did not
+    // stamp with its mark. Rows past the sweep's high-water sequence were written after it began
+    // and stay.
+    public async Task<int> SweepAsync(
+        Guid vaultId, IReadOnlyList<CacheEntityType> types, long mark, long seenUpTo,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(types);
+        List<CacheEntityType> swept = [.. types];
+        await using ClientCacheContext context = contexts.CreateDbContext();
+        return await context.Set<CachedItemRow>()
+            .Where(r => r.VaultId == vaultId && swept.Contains(r.EntityType)
+                && (r.SweepMark == null || r.SweepMark != mark) && r.ChangeSequence <= seenUpTo)
+            .ExecuteDeleteAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
+
     private void Apply(CachedItemRow row, StoredItem item)
     {
         row.Version = item.Version;

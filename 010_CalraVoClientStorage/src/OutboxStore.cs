@@ -246,7 +246,7 @@ public sealed class OutboxStore
             throw new ArgumentException("An upsert requires a payload.", nameof(change));
         }
 
-        if (change.Operation == SyncOperation.Unknown)
+        if (change.Operation == SyncOperation.Unspecified)
         {
             throw new ArgumentException("An operation is required.", nameof(change));
         }
