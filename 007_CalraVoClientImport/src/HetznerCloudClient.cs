@@ -51,10 +51,17 @@ public sealed class HetznerCloudClient
     /// server that keeps answering with another next page.</summary>
     private const int MaxPages = 100;
 
+    /// <summary>The setting that points the client at another Cloud API root, such as a stand-in; it must end in <c>/v1/</c>.</summary>
+    public const string ApiSetting = "CALRAVO_HETZNER_API";
+
     private readonly HttpClient http;
 
+    /// <summary><see cref="CloudApi"/>, or the address the <see cref="ApiSetting"/> setting names.</summary>
+    public static Uri ConfiguredApi =>
+        Environment.GetEnvironmentVariable(ApiSetting) is { Length: > 0 } configured ? new Uri(configured, UriKind.Absolute) : CloudApi;
+
     /// <summary>Talks to the Cloud API with a client of its own.</summary>
-    public HetznerCloudClient() : this(new HttpClient { BaseAddress = CloudApi }) { }
+    public HetznerCloudClient() : this(new HttpClient { BaseAddress = ConfiguredApi }) { }
 
     /// <summary>
     /// Asks an already-configured <see cref="HttpClient"/>. Nothing is disposed here — that is the
@@ -63,11 +70,11 @@ public sealed class HetznerCloudClient
     public HetznerCloudClient(HttpClient http)
     {
         ArgumentNullException.ThrowIfNull(http);
-        // A caller's client with no BaseAddress is pointed at CloudApi, because requests use the
+        // A caller's client with no BaseAddress is pointed at the configured API, because requests use the
         // relative path "servers?...". An address already set is left alone.
         if (http.BaseAddress is null)
         {
-            http.BaseAddress = CloudApi;
+            http.BaseAddress = ConfiguredApi;
         }
 
         this.http = http;
@@ -334,13 +341,3 @@ public sealed class HetznerCloudClient
     /// </summary>
     private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 }
-
-/// <summary>One page of <c>GET /servers</c> — only the fields we read.</summary>
-internal sealed record HetznerServersPage(
-    [property: JsonPropertyName("servers")] IReadOnlyList<HetznerServerDto>? Servers,
-    [property: JsonPropertyName("meta")] HetznerMetaDto? Meta);
-
-internal sealed record HetznerMetaDto([property: JsonPropertyName("pagination")] HetznerPaginationDto? Pagination);
-
-/// <summary><c>next_page</c> is <c>null</c> on the last page, and that null is the whole end-of-list signal.</summary>
-internal sealed record HetznerPaginationDto([property: JsonPropertyName("next_page")] int? NextPage);

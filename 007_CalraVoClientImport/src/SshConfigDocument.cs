@@ -64,7 +64,7 @@ public sealed class SshConfigLocator
         {
             // A relative pattern is resolved against the configuration's directory, not the
             // process's working directory.
-            string wanted = Path.IsPathRooted(pattern) ? pattern : Path.Combine(this.sshDirectory, pattern);
+            string wanted = SshPaths.Resolve(pattern, this.sshDirectory);
             string? directory = Path.GetDirectoryName(wanted);
             string? mask = Path.GetFileName(wanted);
             // A pattern ending in a separator, such as "conf.d/", has no file name to match and
@@ -287,7 +287,8 @@ public static class SshConfigParser
             rest = rest.Substring(1).TrimStart(' ', '\t');
         }
 
-        return (keyword, Unquote(rest));
+        // A Host operand keeps its quotes, so SplitPatterns can keep a quoted pattern whole.
+        return (keyword, Is(keyword, "Host") ? rest.Trim() : Unquote(rest));
     }
 
     /// <summary>
