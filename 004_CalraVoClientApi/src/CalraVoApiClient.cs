@@ -40,7 +40,7 @@ public sealed class CalraVoApiClient(HttpClient http, IAccessTokenProvider token
         GetAnonymousAsync(ConfigurationPath, CalraVoJsonContext.Default.CalraVoConfiguration, cancellationToken);
 
     /// <summary>
-    /// ProxyDeviceId is always sent as null, so a ticket is only ever requested for the host
+    /// PortForwardId is always sent as null, so a ticket is only ever requested for the host
     /// itself.
     /// </summary>
     public Task<RelayTicketResponse> IssueRelayTicketAsync(Guid hostId, CancellationToken cancellationToken) =>
@@ -48,7 +48,7 @@ public sealed class CalraVoApiClient(HttpClient http, IAccessTokenProvider token
             HttpMethod.Post,
             "/api/v1/relay/tickets",
             JsonContent.Create(
-                new RelayTicketRequest(hostId, ProxyDeviceId: null),
+                new RelayTicketRequest(hostId, PortForwardId: null),
                 CalraVoJsonContext.Default.RelayTicketRequest),
             CalraVoJsonContext.Default.RelayTicketResponse,
             cancellationToken);

@@ -182,18 +182,18 @@ public sealed class ClientEnrollment
 
         var fingerprint = DshCrypto.ComputeFingerprint(
             bundle.EncryptionPublicKey, bundle.SigningPublicKey);
-        // This is a self-grant, so grantee and sharer are the same user and fingerprint. The grant
-        // signature field is empty in the bytes that get signed.
+        // This is a self-grant, so grantee and granter are the same user and fingerprint. The
+        // key-log head is empty in the bytes that get signed.
         var statementBytes = GrantStatementCodec.Encode(
             vaultId,
-            vaultKeyGeneration: 1,
-            GrantPurpose.Shared,
+            keyGeneration: 1,
+            GrantPurpose.Member,
             granteeUserId: me.UserId,
-            granteeFingerprint: fingerprint,
-            wrappedVaultKey: wrappedVaultKey,
-            sharerUserId: me.UserId,
-            sharerFingerprint: fingerprint,
-            grantSignature: [],
+            granteeKeyFingerprint: fingerprint,
+            wrappedKey: wrappedVaultKey,
+            granterUserId: me.UserId,
+            granterKeyFingerprint: fingerprint,
+            keyLogHead: [],
             now);
 
         return new PersonalVaultRequest(
