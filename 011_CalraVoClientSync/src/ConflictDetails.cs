@@ -54,3 +54,7 @@ public static class ConflictDetails
         catch (JsonException) { return null; }
     }
 }
+
+/// <summary>The source-generated contract both halves of <see cref="ConflictDetails"/> use.</summary>
+[JsonSerializable(typeof(ConflictDetail))]
+internal sealed partial class ConflictJsonContext : JsonSerializerContext;

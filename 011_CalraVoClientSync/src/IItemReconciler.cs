@@ -24,7 +24,7 @@ internal interface IItemReconciler
     /// Returns a string produced by the implementation; what it holds is not fixed by this
     /// contract.
     /// </summary>
-    Task<string> ReofferAsCreateAsync(
+    Task<string?> ReofferAsCreateAsync(
         Guid vaultId,
         PendingOperation pending,
         CancellationToken cancellationToken);

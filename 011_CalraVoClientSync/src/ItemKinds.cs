@@ -99,7 +99,7 @@ internal static class ItemKinds
         (SyncEntityType.Host, (outbox, conflicts, keyring) => new ItemReconciler<HostSecret>(HostKind.Instance, outbox, conflicts, keyring)),
         (SyncEntityType.SshKey, (outbox, conflicts, keyring) => new ItemReconciler<SshKeySecret>(SshKeyKind.Instance, outbox, conflicts, keyring)),
         (SyncEntityType.Credential, (outbox, conflicts, keyring) => new ItemReconciler<CredentialSecret>(CredentialKind.Instance, outbox, conflicts, keyring)),
-        (SyncEntityType.KnownHost, (outbox, conflicts, keyring) => new ItemReconciler<KnownHostSecret>(KnownHostKeyKind.Instance, outbox, conflicts, keyring)),
+        (SyncEntityType.KnownHostKey, (outbox, conflicts, keyring) => new ItemReconciler<KnownHostSecret>(KnownHostKeyKind.Instance, outbox, conflicts, keyring)),
         (SyncEntityType.HostGroup, (outbox, conflicts, keyring) => new ItemReconciler<HostGroupSecret>(HostGroupKind.Instance, outbox, conflicts, keyring)),
         (SyncEntityType.Tag, (outbox, conflicts, keyring) => new ItemReconciler<TagSecret>(TagKind.Instance, outbox, conflicts, keyring)),
         (SyncEntityType.Snippet, (outbox, conflicts, keyring) => new ItemReconciler<SnippetSecret>(SnippetKind.Instance, outbox, conflicts, keyring)),
@@ -328,7 +328,7 @@ internal sealed class KnownHostKeyKind : IItemKind<KnownHostSecret>
 {
     internal static KnownHostKeyKind Instance { get; } = new();
 
-    public SyncEntityType EntityType => SyncEntityType.KnownHost;
+    public SyncEntityType EntityType => SyncEntityType.KnownHostKey;
 
     public string Noun => "known host key";
 

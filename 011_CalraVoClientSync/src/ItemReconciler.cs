@@ -92,7 +92,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 pending,
                 SyncOperation.Upsert,
                 null,
-                kind.Seal(document.Secret, vaultKey.Span, pending.EntityId, keyGeneration, version: 1),
+                kind.Seal(document.Secret, vaultKey.Span, pending.EntityId, keyGeneration, itemVersion: 1),
                 kind.Fields(document.Secret),
                 null,
                 cancellationToken)
@@ -143,7 +143,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 vaultId,
                 kind.EntityType,
                 remote.EntityId,
-                ConflictKind.ValueConflict,
+                ConflictKind.FieldOverridden,
                 ConflictDetails.Encode(
                     $"An item with this id already existed on the server at version {remote.Version}. " +
                     "The version from this machine was kept; the server's values are recorded here."),
@@ -216,7 +216,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                     vaultId,
                     kind.EntityType,
                     remote.EntityId,
-                    ConflictKind.ValueConflict,
+                    ConflictKind.FieldOverridden,
                     ConflictDetails.Encode(
                         $"'{merged.Merged.Label}' was edited in two places at once. " +
                         $"{merged.Conflicts.Count} field(s) could not be reconciled automatically.",
@@ -283,7 +283,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 replacementId,
                 SyncOperation.Upsert,
                 null,
-                kind.Seal(restored, vaultKey.Span, replacementId, keyGeneration, version: 1),
+                kind.Seal(restored, vaultKey.Span, replacementId, keyGeneration, itemVersion: 1),
                 kind.Fields(restored),
                 null),
             cancellationToken).ConfigureAwait(false);
@@ -295,7 +295,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 vaultId,
                 kind.EntityType,
                 remote.EntityId,
-                ConflictKind.ResurrectionConflict,
+                ConflictKind.RemoteDeleteResurrected,
                 ConflictDetails.Encode(
                     $"'{local.Secret.Label}' was deleted elsewhere while this machine had unsaved changes. " +
                     $"The deletion stands and the local version was kept as '{restored.Label}'."),
@@ -322,7 +322,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 vaultId,
                 kind.EntityType,
                 remote.EntityId,
-                ConflictKind.DeleteConflict,
+                ConflictKind.LocalDeleteOverridden,
                 ConflictDetails.Encode(
                     $"This {kind.Noun} was edited elsewhere after it was deleted here, so the deletion was " +
                     "not applied. Delete it again if that is still what you want."),
@@ -410,7 +410,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
     }
 
     /// <summary>
-    /// Parks the change and records a TooNew conflict; counted as parked but not as unreadable.
+    /// Parks the change and records a TooNewToEdit conflict; counted as parked but not as unreadable.
     /// </summary>
     private async Task ParkAsTooNewAsync(
         Guid vaultId,
@@ -428,7 +428,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 vaultId,
                 kind.EntityType,
                 entityId,
-                ConflictKind.TooNew,
+                ConflictKind.TooNewToEdit,
                 ConflictDetails.Encode(
                     $"This {kind.Noun} was written by a newer version of CalraVo. It can be read but not " +
                     "merged here, because saving it would discard fields this version does not know about."),
@@ -456,7 +456,7 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 vaultId,
                 kind.EntityType,
                 entityId,
-                ConflictKind.KeyGenerationConflict,
+                ConflictKind.Undecryptable,
                 ConflictDetails.Encode(
                     $"This {kind.Noun} could not be decrypted, so the change made here could not be merged. " +
                     "The vault key may have been rotated, or the stored payload may not belong to this item."),

@@ -246,10 +246,10 @@ public sealed partial class SyncEngine
         List<SyncPushOperation> operations = new(pending.Count);
         Dictionary<Guid, PendingOperation> byOperationId = new(pending.Count);
 
-        foreach (PendingOperation operation in pending)
+        foreach (PendingOperation queued in pending)
         {
-            EncryptedPayload? payload = await CurrentAsync(vaultId, operation, cancellationToken).ConfigureAwait(false);
-            operations.Add(new SyncPushOperation(operation.OperationId, operation.EntityType, operation.EntityId, operation.Operation, operation.ExpectedVersion, payload, operation.Fields));
+            PendingOperation operation = await CurrentAsync(vaultId, queued, cancellationToken).ConfigureAwait(false);
+            operations.Add(new SyncPushOperation(operation.OperationId, operation.EntityType, operation.EntityId, operation.Operation, operation.ExpectedVersion, operation.Payload, operation.Fields));
             byOperationId[operation.OperationId] = operation;
             // Each row is marked dispatched before the push goes out, one by one; if SyncPushAsync
             // throws, the rows already marked stay marked.
@@ -281,9 +281,10 @@ public sealed partial class SyncEngine
     }
 
     // A queued change may have been sealed under a key generation this machine has since
-    // replaced. It is re-sealed with the current key and the outbox row is revised; if re-sealing
-    // is refused, the payload is pushed as it was queued.
-    private async Task<EncryptedPayload?> CurrentAsync(Guid vaultId, PendingOperation operation, CancellationToken cancellationToken)
+    // replaced. It is re-sealed with the current key and the outbox row is revised, and the revised
+    // row (its new operation id and payload) is what is pushed; if re-sealing is refused, the
+    // operation is pushed as it was queued.
+    private async Task<PendingOperation> CurrentAsync(Guid vaultId, PendingOperation operation, CancellationToken cancellationToken)
     {
         EncryptedPayload? payload = operation.Payload;
 
@@ -293,21 +294,21 @@ public sealed partial class SyncEngine
             || !keyring.TryGet(vaultId, out _, out uint keyGeneration)
             || payload.KeyGeneration >= keyGeneration)
         {
-            return operation.Payload;
+            return operation;
         }
 
         // Both versions are set to the one this push will produce.
         int version = SyncVersions.NextVersion(operation.ExpectedVersion);
-        EncryptedPayload? resealed = PayloadReseal.TryReseal(keyring, vaultId, operation.EntityType, operation.EntityId, payload, createVersion: version, currentVersion: version);
+        EncryptedPayload? resealed = PayloadReseal.TryReseal(keyring, vaultId, operation.EntityType, operation.EntityId, payload, openAtVersion: version, sealAtVersion: version);
         if (resealed is null)
         {
-            return payload;
+            return operation;
         }
 
         // Revising the row means a later drain does not re-seal the same payload again.
-        await outbox.ReviseAsync(operation, operation.Operation, operation.ExpectedVersion, resealed, operation.Fields, operation.Ancestor, cancellationToken).ConfigureAwait(false);
+        PendingOperation? revised = await outbox.ReviseAsync(operation, operation.Operation, operation.ExpectedVersion, resealed, operation.Fields, operation.Ancestor, cancellationToken).ConfigureAwait(false);
 
-        return resealed;
+        return revised ?? operation;
     }
 
     private static bool DeletesSomethingNeverCreated(PendingOperation operation)
@@ -324,7 +325,7 @@ public sealed partial class SyncEngine
         {
             // A duplicate means the server already applied this operation id, so it completes like
             // an accepted one.
-            case SyncOperationStatus.Accepted:
+            case SyncOperationStatus.Applied:
             case SyncOperationStatus.Duplicate:
                 await AcceptAsync(vaultId, operation, result, cancellationToken).ConfigureAwait(false);
                 report.Pushed++;
@@ -342,7 +343,7 @@ public sealed partial class SyncEngine
                 await RejectAsync(vaultId, operation, "You no longer have permission to change this item.", report, cancellationToken).ConfigureAwait(false);
                 return false;
 
-            case SyncOperationStatus.Rejected:
+            case SyncOperationStatus.Invalid:
             {
                 // A *delete* that the server refuses because it never knew the item is not a conflict to
                 // surface: there is nothing to delete, which is exactly the outcome the user asked for.
@@ -388,7 +389,7 @@ public sealed partial class SyncEngine
                 Payload: isDelete ? null : operation.Payload,
                 Fields: isDelete ? null : operation.Fields,
                 IsDeleted: isDelete,
-                CachedAt: clock.GetUtcNow()), cancellationToken).ConfigureAwait(false);
+                UpdatedAt: clock.GetUtcNow()), cancellationToken).ConfigureAwait(false);
         }
 
         // False means the outbox row changed while this push was in flight, and the rebase below
@@ -424,7 +425,7 @@ public sealed partial class SyncEngine
         EncryptedPayload? queuedSelect = queued.Payload;
         if (queuedSelect is not null)
         {
-            // createVersion keeps the version the queued row was first sealed for; currentVersion
+            // openAtVersion keeps the version the queued row was first sealed for; sealAtVersion
             // is the one past the version just accepted, which is what the queued push would
             // produce now.
             resealedSelect = PayloadReseal.TryReseal(
@@ -433,8 +434,8 @@ public sealed partial class SyncEngine
                 queued.EntityType,
                 queued.EntityId,
                 queuedSelect,
-                createVersion: SyncVersions.NextVersion(queued.ExpectedVersion),
-                currentVersion: SyncVersions.NextVersion(version));
+                openAtVersion: SyncVersions.NextVersion(queued.ExpectedVersion),
+                sealAtVersion: SyncVersions.NextVersion(version));
 
             if (resealedSelect is null)
             {
@@ -446,8 +447,8 @@ public sealed partial class SyncEngine
 
         // A queued row with no payload is revised with a null payload.
         await outbox.ReviseAsync(
-            operation: queued,
-            operationKind: queued.Operation,
+            revising: queued,
+            operation: queued.Operation,
             expectedVersion: version,
             payload: resealedSelect,
             fields: queued.Fields,
@@ -511,7 +512,7 @@ public sealed partial class SyncEngine
             // offered again is not a recreation.
             if (operation.ExpectedVersion is not null)
             {
-                await conflicts.RecordAsync(vaultId, operation.EntityType, operation.EntityId, ConflictKind.Recreated, ConflictDetails.Encode("This was deleted elsewhere while this machine had unsaved changes to it, long enough ago that the server no longer remembered the deletion. The changes were kept and the item was put back."), cancellationToken).ConfigureAwait(false);
+                await conflicts.RecordAsync(vaultId, operation.EntityType, operation.EntityId, ConflictKind.RecreatedAfterCollection, ConflictDetails.Encode("This was deleted elsewhere while this machine had unsaved changes to it, long enough ago that the server no longer remembered the deletion. The changes were kept and the item was put back."), cancellationToken).ConfigureAwait(false);
                 report.Recreated++;
             }
 
@@ -547,7 +548,7 @@ public sealed partial class SyncEngine
 
     private static bool IsLog(SyncEntityType type)
     {
-        return type is SyncEntityType.CredentialTransfer or SyncEntityType.KeyEvent;
+        return type is SyncEntityType.ConnectionLogEntry or SyncEntityType.ActivityLogEntry;
     }
 
     // A stored cursor taken with a different set of pulled types starts over from the beginning;

@@ -98,12 +98,12 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
         Validate(secret);
         var (vaultKey, generation) = Key(vaultId);
         var entityId = Guid.CreateVersion7();
-        // A create is queued as an Update with no expected version, the shape
+        // A create is queued as an Upsert with no expected version, the shape
         // NeverReachedTheServer looks for. It is sealed at version 1, and it is later opened at
         // SyncVersions.NextVersion(null), so those two must agree.
         await outbox.QueueAsync(
             new QueuedChange(
-                vaultId, kind.EntityType, entityId, SyncOperation.Update,
+                vaultId, kind.EntityType, entityId, SyncOperation.Upsert,
                 ExpectedVersion: null,
                 Payload: kind.Seal(secret, vaultKey.Span, entityId, generation, 1),
                 Fields: kind.Fields(secret),
@@ -117,7 +117,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
             // Runs only once the change is queued, so a failed queue is never logged.
             activity!.Record(
                 vaultId, kind.EntityType, entityId, secret.Label,
-                ActivityOperation.Created);
+                ActivityOperation.Created, []);
         }
 
         return entityId;
@@ -151,7 +151,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
         // that same NextVersion.
         await outbox.QueueAsync(
             new QueuedChange(
-                vaultId, kind.EntityType, entityId, SyncOperation.Update,
+                vaultId, kind.EntityType, entityId, SyncOperation.Upsert,
                 expectedVersion,
                 Payload: kind.Seal(secret, vaultKey.Span, entityId, generation, SyncVersions.NextVersion(expectedVersion)),
                 Fields: kind.Fields(secret),
@@ -237,7 +237,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
             activity!.Record(
                 vaultId, kind.EntityType, entityId,
                 label ?? "(an item that could not be read)",
-                ActivityOperation.Deleted);
+                ActivityOperation.Deleted, []);
         }
     }
 
@@ -261,7 +261,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
     /// </summary>
     TSecret? Open(Guid vaultId, Guid entityId, PendingOperation? pending, StoredAncestor? ancestor)
     {
-        if (pending is { Operation: SyncOperation.Update, Payload: { } payload })
+        if (pending is { Operation: SyncOperation.Upsert, Payload: { } payload })
         {
             // The key is looked up by the payload's own generation, not the newest one, so a
             // change sealed before a key rotation still opens.
@@ -283,7 +283,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
     /// "update where create is unresolved" -- both inherit the create behaviour).
     /// </summary>
     static bool NeverReachedTheServer(PendingOperation? pending) =>
-        pending is { Operation: SyncOperation.Update, ExpectedVersion: null }
+        pending is { Operation: SyncOperation.Upsert, ExpectedVersion: null }
             && (pending.Attempts == 0 || pending.IsParked);
 
     static void Validate(TSecret secret)

@@ -68,7 +68,7 @@ public sealed class VaultResealer
         var batch = new List<Pending>(options.MaxOperationsPerPush);
         foreach (var kind in ItemKinds.SyncedTypes)
         {
-            var all = await items.ListAsync(vaultId, kind, includeTombstones: false, cancellationToken).ConfigureAwait(false);
+            var all = await items.ListAsync(vaultId, kind, includeDeleted: false, cancellationToken).ConfigureAwait(false);
             // Items without a payload never match, which is what keeps the null-forgiving Payload
             // access in Move sound.
             foreach (var item in all.Where(item => Behind(item, generation)))
@@ -138,7 +138,7 @@ public sealed class VaultResealer
                 pending.OperationId,
                 pending.Item.EntityType,
                 pending.Item.EntityId,
-                SyncOperation.Update,
+                SyncOperation.Upsert,
                 pending.Item.Version,
                 pending.Payload,
                 pending.Item.Fields)).ToList()),
@@ -156,9 +156,9 @@ public sealed class VaultResealer
                 continue;
             }
 
-            // Idempotent counts as applied, so a repeated push of the same operation still adopts
+            // Duplicate counts as applied, so a repeated push of the same operation still adopts
             // the new envelope.
-            if (result.Status is not (SyncOperationStatus.Applied or SyncOperationStatus.Idempotent))
+            if (result.Status is not (SyncOperationStatus.Applied or SyncOperationStatus.Duplicate))
             {
                 // Contested or rejected — counted; the item keeps its current generation.
                 contested++;
