@@ -9,7 +9,7 @@ public enum TerminalClientOpcode : byte
     Resize = 3,
 
     /// <summary>The guest changed its logical font size (Ctrl + =/-/0).
-    /// Payload: int32 little-endian; +1 or -1 steps, 0 restores the preset.</summary>
+    /// Payload: one signed byte; +1 or -1 steps, 0 restores the preset.</summary>
     FontSizeStep = 4,
 
     /// <summary>Copy the named session's visible text to the host UI clipboard.</summary>

@@ -6,6 +6,8 @@ public enum TerminalServerOpcode : byte
     Unspecified = 0,
     Output = 1,
     SessionOpened = 2,
+
+    /// <summary>The session ended. Payload: why, as UTF-8 text.</summary>
     SessionClosed = 3,
     SessionActivated = 4,
     SessionRemoved = 5,
@@ -15,12 +17,13 @@ public enum TerminalServerOpcode : byte
     /// — followed by the UTF-8 text.</summary>
     Paste = 6,
 
-    /// <summary>The host's font size changed. Payload: int32 little-endian.</summary>
+    /// <summary>The host's font size changed. Payload: one unsigned byte of pixels.</summary>
     FontSize = 7,
 
     /// <summary>Clipboard text for the named session. Payload: UTF-8 text.</summary>
     Clipboard = 8,
 
-    /// <summary>Output for the named session was dropped.</summary>
+    /// <summary>Output for the named session was dropped. Payload: the dropped byte count,
+    /// uint64 big-endian.</summary>
     OutputDropped = 9,
 }
