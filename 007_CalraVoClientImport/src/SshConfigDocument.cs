@@ -255,7 +255,8 @@ public static class SshConfigParser
     }
 
     /// <summary>
-    /// Separates a line into its keyword and its operand; a quoted operand is unquoted whole, its spaces interior.
+    /// Separates a line into its keyword and its operand; a quoted operand is unquoted whole, its spaces interior,
+    /// except a <c>Host</c> operand, whose quotes <see cref="SplitPatterns"/> reads.
     /// A blank line or a comment line returns a <see langword="null" /> keyword; a keyword with no operand returns an
     /// empty value.
     /// </summary>
