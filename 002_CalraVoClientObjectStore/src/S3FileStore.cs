@@ -91,7 +91,8 @@ internal sealed class S3FileStore : IRemoteFileStore, IAsyncDisposable
         {
             entries.Add(new SftpEntry(
                 ObjectKeys.NameOf(common),
-                ObjectKeys.ToPath(common),
+                // Without its trailing slash, as every other path names a folder, so Stat and Delete see a prefix.
+                ObjectKeys.ToPath(common.TrimEnd('/')),
                 SftpEntryKind.Directory,
                 Size: 0,
                 LastWriteTimeUtc: default,

@@ -353,7 +353,8 @@ public sealed class FileTransferQueue : IAsyncDisposable
                 await UploadAsync(entry, session, token).ConfigureAwait(false);
             }
 
-            Stop(entry, TransferState.Completed, failure: null);
+            // A note left by the apply steps (the bytes arrived, the attributes did not) stays on the row.
+            Stop(entry, TransferState.Completed, entry.Failure);
         }
         catch (OperationCanceledException)
         {
@@ -567,7 +568,7 @@ public sealed class FileTransferQueue : IAsyncDisposable
     {
         if (part is not null)
         {
-            return ResumableLength(entry, part.Length);
+            return ResumableLength(entry, part.Size);
         }
 
         return 0;
