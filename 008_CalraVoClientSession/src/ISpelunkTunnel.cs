@@ -24,6 +24,6 @@ public interface ISpelunkTunnel
         Guid serverId,
         string token,
         int port,
-        SpelunkSignIn signIn,
+        SpelunkSignIn? signIn,
         CancellationToken cancellationToken);
 }

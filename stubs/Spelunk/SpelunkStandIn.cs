@@ -3,7 +3,8 @@
 // browser back to the app's loopback callback, the code exchange, the sign-out), its tunnel-ticket
 // endpoint, and the tunnel WebSocket, which here pipes to a port on this machine in place of the
 // agent on the server. A sign-in ticket appends the offered public key to the local sshd's
-// AuthorizedKeysFile, as the agent would ask the server's own sshd to let the key in.
+// AuthorizedKeysFile (or hands it to the admit callback a test passes), as the agent would ask the
+// server's own sshd to let the key in.
 //
 // Settings (command line or environment): SshPort (the sshd a sign-in reaches, default 22),
 // AuthorizedKeysFile, SignInUser (default root), Servers (comma-separated server ids the test
@@ -28,8 +29,9 @@ public static class SpelunkStandIn
     private sealed record Ticket(int Port, DateTimeOffset Expires);
 
     /// <summary>Builds and starts the stand-in; pass <c>--urls http://127.0.0.1:0</c> for a free port,
-    /// then read the bound address from <c>app.Urls</c>.</summary>
-    public static async Task<WebApplication> StartAsync(string[] args)
+    /// then read the bound address from <c>app.Urls</c>. <paramref name="admit"/> lets a sign-in key
+    /// into the sshd in place of appending it to AuthorizedKeysFile.</summary>
+    public static async Task<WebApplication> StartAsync(string[] args, Action<string>? admit = null)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -105,9 +107,13 @@ public static class SpelunkStandIn
                     {
                         ["signIn.publicKey"] = ["The public key must be one ssh-ed25519 line."]
                     });
-                if (keysFile is null)
+                if (admit is null && keysFile is null)
                     return Results.Problem("This Spelunk has no sshd to admit keys to.", statusCode: 503);
-                lock (keysGate) File.AppendAllText(keysFile, publicKey + "\n");
+                lock (keysGate)
+                {
+                    if (admit is not null) admit(publicKey);
+                    else File.AppendAllText(keysFile!, publicKey + "\n");
+                }
             }
 
             var ticket = Random();
