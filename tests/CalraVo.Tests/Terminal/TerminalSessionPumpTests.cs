@@ -17,12 +17,11 @@ public sealed class TerminalSessionPumpTests
         // 5 MiB against a 256 KiB window and a 4 MiB backlog: 768 KiB must be reported dropped.
         const int Chunk = 32 * 1024, Chunks = 160;
         var shell = new FakeShell();
-        for (var i = 0; i < Chunks; i++)
+        for (var i = 0; i < CreditWindow.DefaultWindowBytes / Chunk; i++)
         {
             shell.Output.Writer.TryWrite(new byte[Chunk]);
         }
 
-        shell.Output.Writer.TryComplete();
         var page = new FrameSink();
         await using var pump = new TerminalSessionPump(7, shell, page, TimeProvider.System);
         var run = pump.RunAsync(TestContext.Current.CancellationToken);
@@ -36,6 +35,13 @@ public sealed class TerminalSessionPumpTests
             sent += frame.Payload.Length;
         }
 
+        // The window is spent: the rest piles up in the backlog while the page acknowledges nothing.
+        for (var i = CreditWindow.DefaultWindowBytes / Chunk; i < Chunks; i++)
+        {
+            shell.Output.Writer.TryWrite(new byte[Chunk]);
+        }
+
+        shell.Output.Writer.TryComplete();
         await shell.ReadToEnd.Task.WaitAsync(Patience, TestContext.Current.CancellationToken);
         await Task.Delay(100, TestContext.Current.CancellationToken);
         Assert.Equal(CreditWindow.DefaultWindowBytes, sent);

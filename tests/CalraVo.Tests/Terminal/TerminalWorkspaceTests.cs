@@ -44,7 +44,7 @@ public sealed class TerminalWorkspaceTests(SshdFixture sshd)
         var ct = TestContext.Current.CancellationToken;
         await using var workspace = await StartWorkspaceAsync();
         var ended = new List<TerminalSessionEndedEventArgs>();
-        var first = new TaskCompletionSource();
+        var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         workspace.SessionEnded += (_, e) =>
         {
             lock (ended)
