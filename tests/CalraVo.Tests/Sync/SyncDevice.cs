@@ -62,11 +62,25 @@ internal sealed class InTestSyncServer : ISyncApi
 
     public uint KeyGeneration { get; set; } = 1;
 
+    /// <summary>Drops every record and the history, as a server restored from an empty backup.</summary>
+    public void Reset()
+    {
+        lock (records)
+        {
+            records.Clear();
+            sequence = 0;
+        }
+    }
+
     public Task<SyncPullResponse> SyncPullAsync(Guid vaultId, SyncPullRequest request, CancellationToken cancellationToken)
     {
         lock (records)
         {
             long after = long.TryParse(request.Cursor, out long cursor) ? cursor : 0;
+            if (after > sequence)
+            {
+                throw new CalraVoApiException(System.Net.HttpStatusCode.BadRequest, "invalid-cursor", "The cursor is past this vault's history.");
+            }
             List<SyncChange> changes = [.. records.Values.Where(change => change.ChangeSequence > after).OrderBy(change => change.ChangeSequence)];
             return Task.FromResult(new SyncPullResponse(changes, sequence.ToString(), false, DateTimeOffset.UtcNow, KeyGeneration));
         }

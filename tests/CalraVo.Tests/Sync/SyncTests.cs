@@ -112,5 +112,19 @@ public sealed class SyncTests
         Assert.Equal((2u, 1), (item?.Payload.KeyGeneration, item?.Version));
     }
 
+    [Fact]
+    public async Task ARefusedCursorResyncsFromTheStartAndPrunesWhatTheServerNoLongerHolds()
+    {
+        using SyncDevice a = await SyncDevice.StartAsync(server, VaultId, vaultKey);
+        await a.Hosts.CreateAsync(VaultId, Host("web"), Ct);
+        await a.Engine.SyncAsync(VaultId, Ct);
+
+        server.Reset();
+        SyncReport report = await a.Engine.SyncAsync(VaultId, Ct);
+
+        Assert.Equal((true, 1), (report.ResyncedFromStart, report.Pruned));
+        Assert.Empty((await a.Hosts.ListAsync(VaultId, Ct)).Items);
+    }
+
     private static HostSecret Host(string label) => new() { Label = label, Hostname = "example.test" };
 }
