@@ -14,17 +14,23 @@ public sealed class FileTransferQueueTests(S3rverFixture s3, SshdFixture sshd) :
 
     public ValueTask DisposeAsync() => ((IAsyncDisposable)bucket).DisposeAsync();
 
-    [Fact]
-    public async Task Uploads_and_resumes_a_download_over_SFTP()
+    private async Task<(ISftpSession Sftp, string Folder)> OpenSftpAsync()
     {
         var known = new InMemoryKnownHostStore();
         await known.TrustAsync(new HostKeyPresentation(SshdFixture.Host, sshd.Port, SshdFixture.HostKeyAlgorithm, sshd.HostKeyFingerprint), Ct);
         var request = new SshConnectionRequest(SshdFixture.Host, sshd.Port, SshdFixture.User, new SshPasswordCredential(SshdFixture.Password));
-        await using var sftp = await new SshNetConnectionFactory(known).OpenSftpAsync(request, Ct);
+        var sftp = await new SshNetConnectionFactory(known).OpenSftpAsync(request, Ct);
         string folder = $"{sftp.HomeDirectory}/transfer-{Guid.NewGuid():N}";
         await sftp.CreateDirectoryAsync(folder, Ct);
+        return (sftp, folder);
+    }
 
-        await UploadThenResumeDownload(sftp, folder);
+    [Fact]
+    public async Task Uploads_and_resumes_a_download_over_SFTP()
+    {
+        var (sftp, folder) = await OpenSftpAsync();
+        await using (sftp)
+            await UploadThenResumeDownload(sftp, folder);
     }
 
     [Fact]
@@ -84,12 +90,7 @@ public sealed class FileTransferQueueTests(S3rverFixture s3, SshdFixture sshd) :
 
         string target = Path.Combine(local, "down.bin");
         bool retried = false;
-        queue.Changed += (_, e) =>
-        {
-            if (e.Transfer is { Direction: TransferDirection.Download, State: TransferState.Running, Transferred: > 0 } t
-                && t.Transferred < t.Length && !retried)
-                queue.Cancel(t.Id);
-        };
+        CancelAfterFirstChunk(queue, () => !retried);
         Guid down = queue.Enqueue(TransferDirection.Download, target, remote, bytes.Length);
         Assert.Equal(TransferState.Cancelled, (await Finished(queue, down)).State);
 
@@ -105,6 +106,43 @@ public sealed class FileTransferQueueTests(S3rverFixture s3, SshdFixture sshd) :
         Assert.Equal(new byte[kept], result[..kept]);
         Assert.Equal(bytes[kept..], result[kept..]);
     }
+
+    [Fact]
+    public async Task An_upload_over_SFTP_resumes_from_the_part_the_host_kept()
+    {
+        var (sftp, folder) = await OpenSftpAsync();
+        await using var _ = sftp;
+        byte[] bytes = new byte[2 * 1024 * 1024];
+        Random.Shared.NextBytes(bytes);
+        string source = Path.Combine(Directory.CreateTempSubdirectory("transfer-").FullName, "up.bin");
+        File.WriteAllBytes(source, bytes);
+        await using var queue = new FileTransferQueue(_ => Task.FromResult<IRemoteFileStore>(sftp), new SteppingClock());
+        bool retried = false;
+        CancelAfterFirstChunk(queue, () => !retried);
+
+        Guid up = queue.Enqueue(TransferDirection.Upload, source, folder + "/up.bin", bytes.Length);
+        Assert.Equal(TransferState.Cancelled, (await Finished(queue, up)).State);
+        string part = folder + "/up.bin.calravo-part";
+        int kept = (int)(await sftp.StatAsync(part, Ct))!.Size;
+        Assert.InRange(kept, 1, bytes.Length - 1);
+        await using (var zeros = await sftp.OpenWriteAsync(part, 0, Ct))
+            await zeros.WriteAsync(new byte[kept], Ct);
+        retried = true;
+        queue.Retry(up);
+
+        Assert.Equal(TransferState.Completed, (await Finished(queue, up)).State);
+        using var result = new MemoryStream();
+        await using (var read = await sftp.OpenReadAsync(folder + "/up.bin", 0, Ct))
+            await read.CopyToAsync(result, Ct);
+        Assert.Equal([.. new byte[kept], .. bytes[kept..]], result.ToArray());
+    }
+
+    /// <summary>Cancels a running transfer once its first chunk has moved, while <paramref name="active"/> says so.</summary>
+    private static void CancelAfterFirstChunk(FileTransferQueue queue, Func<bool> active) => queue.Changed += (_, e) =>
+    {
+        if (e.Transfer is { State: TransferState.Running, Transferred: > 0 } t && t.Transferred < t.Length && active())
+            queue.Cancel(t.Id);
+    };
 
     private static async Task<TransferSnapshot> Finished(FileTransferQueue queue, Guid id)
     {
