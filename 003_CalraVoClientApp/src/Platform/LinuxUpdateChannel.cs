@@ -10,7 +10,8 @@ namespace CalraVo.Client.App.Platform;
 /// <summary>
 /// Updating an RPM install under /opt: the forge's latest release carries a manifest per channel
 /// (<c>linux-{channel}.json</c>: the RPM's version, its file name and SHA-256) beside the RPM itself.
-/// The release feed is the forge's API, or the address the <c>CALRAVO_UPDATE_FEED</c> setting names.
+/// The release feed is the forge's API, or the address the <c>CALRAVO_UPDATE_FEED</c> setting names; asset
+/// addresses may be relative to the feed.
 /// </summary>
 [SupportedOSPlatform("linux")]
 internal sealed class LinuxUpdateChannel : IUpdateChannel
@@ -52,7 +53,7 @@ internal sealed class LinuxUpdateChannel : IUpdateChannel
             return null;
         }
 
-        var manifest = await http.GetFromJsonAsync<LinuxChannelManifest>(manifestAsset.DownloadUrl, cancellationToken).ConfigureAwait(false);
+        var manifest = await http.GetFromJsonAsync<LinuxChannelManifest>(new Uri(feed, manifestAsset.DownloadUrl), cancellationToken).ConfigureAwait(false);
         if (manifest is null || RpmVersion.Compare(manifest.RpmVersion, CurrentVersion) <= 0)
         {
             found = null;
@@ -72,7 +73,7 @@ internal sealed class LinuxUpdateChannel : IUpdateChannel
             ?? throw new InvalidOperationException("The release does not carry " + offer.Manifest.Rpm + ".");
 
         var path = Path.Combine(Path.GetTempPath(), Path.GetFileName(offer.Manifest.Rpm));
-        using (var response = await http.GetAsync(rpm.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+        using (var response = await http.GetAsync(new Uri(feed, rpm.DownloadUrl), HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
         {
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength;
