@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using CalraVo.Client.Api;
 using CalraVo.Client.Auth;
+using CalraVo.Client.Session;
 using CalraVo.Contracts;
 using CalraVo.Crypto;
 using CalraVo.Tests.Support;
@@ -126,6 +127,19 @@ public sealed class ServerTests(CalraVoServerFixture server)
 
         var notice = await events.ReadAsync(timeout.Token);
         Assert.Equal((VaultEventKinds.VaultChanged, account.PersonalVaultId), (notice.Type, notice.VaultId));
+    }
+
+    [Fact]
+    public async Task NoRelayTicketIsIssuedForAHostWithTheRelayOff()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        var account = await Accounts.EnrollAsync(server.Url, ct);
+        var hostId = Guid.NewGuid();
+        await account.Api.SyncPushAsync(account.PersonalVaultId, Push(hostId), ct);
+
+        var refused = await Assert.ThrowsAsync<ServerRelayException>(() => new ServerRelay(account.Api).OpenAsync(hostId, ct));
+
+        Assert.Equal(ProblemCodes.RelayTargetRejected, Assert.IsType<CalraVoApiException>(refused.InnerException).Code);
     }
 
     [Fact]
