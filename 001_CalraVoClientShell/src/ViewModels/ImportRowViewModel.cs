@@ -10,7 +10,7 @@ namespace CalraVo.Client.Shell.ViewModels;
 /// key file's contents. It rides next to the <see cref="ImportRowViewModel"/> rather than on it —
 /// <see cref="ImportedHost"/> is a description without secrets.
 /// </summary>
-internal sealed record ImportedHostRequest(HostSecret? Host, SshKeySecret? Key, string? KeyPath);
+internal sealed record ImportedHostRequest(HostSecret? Host, SshKeySecret? Key, string? KeyPath = null);
 
 /// <summary>
 /// What a confirmed import produced.

@@ -1,6 +1,7 @@
 using System;
 
 using CalraVo.Client.Domain;
+using ConnectionStep = CalraVo.Client.Ssh.SshConnectionPhase;
 
 namespace CalraVo.Client.Shell.ViewModels;
 

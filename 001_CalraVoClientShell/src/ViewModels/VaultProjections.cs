@@ -120,7 +120,7 @@ internal sealed record VaultGrantRowViewModel(VaultGrantSummary Grant, uint Vaul
     internal string State => Grant.State switch
     {
         VaultGrantState.Revoked => "withdrawn — blocks future reads only",
-        VaultGrantState.RewrapRequired => "needs wrapping again — their key changed",
+        VaultGrantState.AwaitingRewrap => "needs wrapping again — their key changed",
         _ when Grant.KeyGeneration < VaultGeneration => "stale — wrapped to an older key, opens nothing",
         _ => "holds a key",
     };
@@ -130,7 +130,7 @@ internal sealed record VaultGrantRowViewModel(VaultGrantSummary Grant, uint Vaul
     /// in a vault at generation 4 is not live.
     /// </summary>
     internal bool IsLive =>
-        Grant.State == VaultGrantState.Wrapped && Grant.KeyGeneration >= VaultGeneration;
+        Grant.State == VaultGrantState.Active && Grant.KeyGeneration >= VaultGeneration;
 }
 
 // An action on a named member, with the question and its consequence to confirm before dispatch.

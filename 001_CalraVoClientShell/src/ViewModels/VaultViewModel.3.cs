@@ -86,7 +86,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         ConfirmChosenHostsTransferAsyncInternal(cancellationToken);
     [RelayCommand]
     private void RegroupChosenHosts() => RegroupChosenHostsInternal();
-    [RelayCommand] private void CancelRegroupChosenHosts() => CancelRegrouppingChosenHostsInternal();
+    [RelayCommand] private void CancelRegroupChosenHosts() => CancelRegroupChosenHostsInternal();
     [RelayCommand]
     private Task ConfirmRegroupChosenHostsAsync(CancellationToken cancellationToken) =>
         ConfirmRegroupChosenHostsAsyncInternal(cancellationToken);

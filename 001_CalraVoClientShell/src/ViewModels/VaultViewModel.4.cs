@@ -13,12 +13,12 @@ namespace CalraVo.Client.Shell.ViewModels;
 internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposable
 {
     /// <summary>Stores the tag being edited, as a rename when it already exists or as a new tag.</summary>
-    private async Task SaveTagAsync(Guid? renaming, TagSecret tag, CancellationToken cancellationToken)
+    private async Task StoreTagAsync(TagSecret tag, Guid? renaming, CancellationToken cancellationToken)
     {
         if (renaming is { } tagId)
-            await _secrets.Tags.UpdateAsync(editingTagVaultId, tagId, tag, cancellationToken).ConfigureAwait(true);
+            await session.Tags.UpdateAsync(editingTagVaultId, tagId, tag, cancellationToken).ConfigureAwait(true);
         else
-            await _secrets.Tags.CreateAsync(editingTagVaultId, tag, cancellationToken).ConfigureAwait(true);
+            await session.Tags.CreateAsync(editingTagVaultId, tag, cancellationToken).ConfigureAwait(true);
 
         // The editor is closed before reloading so the reload does not show rows while the edit is
         // still open.
@@ -30,12 +30,12 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     }
 
     /// <summary>Stores the credential being edited and selects it once the rows are reloaded.</summary>
-    private async Task SaveCredentialAsync(CredentialSecret credential, CancellationToken cancellationToken)
+    private async Task WriteCredentialAsync(CredentialSecret credential, CancellationToken cancellationToken)
     {
         if (editingCredentialId is { } credentialId)
-            await _secrets.Credentials.UpdateAsync(editingCredentialVaultId, credentialId, credential, cancellationToken).ConfigureAwait(true);
+            await session.Credentials.UpdateAsync(editingCredentialVaultId, credentialId, credential, cancellationToken).ConfigureAwait(true);
         else
-            editingCredentialId = await _secrets.Credentials.CreateAsync(editingCredentialVaultId, credential, cancellationToken).ConfigureAwait(true);
+            editingCredentialId = await session.Credentials.CreateAsync(editingCredentialVaultId, credential, cancellationToken).ConfigureAwait(true);
 
         IsEditingCredential = false;
         ClearCredentialEditor();
@@ -46,7 +46,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         // Cleared only after selection; clearing earlier would leave nothing to match and the new
         // row would not be selected.
         editingCredentialId = null;
-        Status = _currentSession() is null
+        Status = vaultServerFactory() is null
             ? $"Saved '{credential.Label}'. It will sync when you are online."
             : $"Saved '{credential.Label}'.";
     }
@@ -138,7 +138,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         if (!key.TryValidate(out _))
             return (null, false);
 
-        var created = await _secrets.SshKeys.CreateAsync(vaultId, key, cancellationToken).ConfigureAwait(true);
+        var created = await session.SshKeys.CreateAsync(vaultId, key, cancellationToken).ConfigureAwait(true);
         bound[keyPath] = created;
         return (created, true);
     }
@@ -153,14 +153,14 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         var (hosts, groups) = PointingAt(bring.Kind, bring.EntityId);
         // The pointing hosts and groups are gathered before the move, because afterwards the
         // binding has a new id and they could no longer be found by the old one.
-        if (await MoveTheBindingAsync(bring, vaultId, cancellationToken).ConfigureAwait(true) is not { } movedId)
+        if (await MoveBindingAsync(bring, vaultId, cancellationToken).ConfigureAwait(true) is not { } movedId)
             return (moved, string.Empty);
 
-        var followed = await ReAimAtAsync(
-            bring.Kind,
-            movedId,
+        var followed = await ReAimAsync(
             hosts.Where(row => row.EntityId != movingHostId),
             groups,
+            bring.Kind,
+            movedId,
             cancellationToken).ConfigureAwait(true);
 
         var carried = bring.Kind == ResolvedBindingKind.SshKey

@@ -43,7 +43,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             HostSecret host = keyId is { } key
                 ? request.Host with { SshKeyId = key }
                 : request.Host;
-            await _repositories.Hosts.CreateAsync(into, host, token).ConfigureAwait(true);
+            await session.Hosts.CreateAsync(into, host, token).ConfigureAwait(true);
             tally.Hosts++;
         }
     }
@@ -65,14 +65,14 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             // nothing to move, so null is returned instead of throwing.
             return keyRow is null
                 ? null
-                : await _repositories.SshKeys.MoveAsync(
+                : await session.SshKeys.MoveAsync(
                     binding.VaultId, vaultId, binding.EntityId, keyRow.Key, cancellationToken).ConfigureAwait(true);
         }
         CredentialRowViewModel? credentialRow = Credentials.FirstOrDefault(
             row => row.VaultId == binding.VaultId && row.EntityId == binding.EntityId);
         return credentialRow is null
             ? null
-            : await _repositories.Credentials.MoveAsync(
+            : await session.Credentials.MoveAsync(
                 binding.VaultId, vaultId, binding.EntityId, credentialRow.Credential, cancellationToken).ConfigureAwait(true);
     }
 
@@ -102,7 +102,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             HostSecret updated = kind == ResolvedBindingKind.SshKey
                 ? host.Host with { SshKeyId = landedId }
                 : host.Host with { CredentialId = landedId };
-            await _repositories.Hosts.UpdateAsync(host.VaultId, host.EntityId, updated, cancellationToken)
+            await session.Hosts.UpdateAsync(host.VaultId, host.EntityId, updated, cancellationToken)
                 .ConfigureAwait(true);
             hostsReAimed++;
         }
@@ -116,7 +116,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             HostGroupSecret updated = kind == ResolvedBindingKind.SshKey
                 ? group.Group with { DefaultSshKeyId = landedId }
                 : group.Group with { DefaultCredentialId = landedId };
-            await _repositories.HostGroups.UpdateAsync(group.VaultId, group.EntityId, updated, cancellationToken)
+            await session.HostGroups.UpdateAsync(group.VaultId, group.EntityId, updated, cancellationToken)
                 .ConfigureAwait(true);
             groupsReAimed++;
         }
@@ -146,7 +146,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             Guid? parentId = group.EntityId == rootId
                 ? null
                 : newIds[group.Group.ParentId!.Value];
-            newIds[group.EntityId] = await _repositories.HostGroups.MoveAsync(
+            newIds[group.EntityId] = await session.HostGroups.MoveAsync(
                     group.VaultId, vaultId, group.EntityId, group.Group with { ParentId = parentId }, cancellationToken)
                 .ConfigureAwait(true);
         }
@@ -157,7 +157,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
                 GroupId = newIds[host.Host.GroupId!.Value],
                 TagIds = TagSet.Empty,
             };
-            await _repositories.Hosts.MoveAsync(host.VaultId, vaultId, host.EntityId, moved, cancellationToken)
+            await session.Hosts.MoveAsync(host.VaultId, vaultId, host.EntityId, moved, cancellationToken)
                 .ConfigureAwait(true);
         }
         return newIds[rootId];
@@ -179,7 +179,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     }
 
     /// <summary>Validates the group editor, saves it, then syncs.</summary>
-    private async Task SaveGroupAsync(CancellationToken cancellationToken)
+    private async Task SaveGroupAsyncInternal(CancellationToken cancellationToken)
     {
         var group = new HostGroupSecret
         {
@@ -204,7 +204,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     }
 
     /// <summary>Validates the host editor, saves it, then syncs.</summary>
-    private async Task SaveHostAsync(CancellationToken cancellationToken)
+    private async Task SaveHostAsyncInternal(CancellationToken cancellationToken)
     {
         HostSecret host = BuildHost();
         if (!host.TryValidate(out string? reason))

@@ -7,6 +7,9 @@ namespace CalraVo.Client.Shell.ViewModels;
 
 internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposable
 {
+#if HOST_NOTE_VERSION
+    // Another version's SaveHostAsync: HostNote and WireVaultCodec exist nowhere, so it stays out of the build;
+    // the host editor saves through SaveHostAsyncInternal (VaultViewModel.5.cs).
     private async Task SaveHostAsync(CancellationToken cancellationToken)
     {
         // Validation happens before RunAsync, so an invalid host only sets Status and never starts
@@ -44,6 +47,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         }).ConfigureAwait(true);
         await AutoSyncAsync(cancellationToken).ConfigureAwait(true);
     }
+#endif
 
     private async Task SaveObjectStoreAsync(CancellationToken cancellationToken)
     {
@@ -95,7 +99,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     /// </summary>
     private async Task<bool> WaitForAutoSyncAsync(AutoSyncWaits waits, PeriodicTimer timer, CancellationToken cancellationToken)
     {
-        var events = liveSession()?.Events;
+        var events = vaultServerFactory()?.Events;
         // A new or lost session drops the pending notice read, since it belongs to the old event
         // channel.
         if (events != waits.Watching)

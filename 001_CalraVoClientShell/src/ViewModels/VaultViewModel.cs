@@ -16,7 +16,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private VaultSession session;
     private TerminalWorkspace workspace;
     private VaultKnownHostStore knownHostStore;
-    private Func<IVaultServer> vaultServerFactory;
+    private Func<IVaultServer?> vaultServerFactory;
     private ServerReconnectHandler reconnectHandler;
     private Func<string, Task> presentProblem;
     private ConnectionRecorder connectionRecorder;
