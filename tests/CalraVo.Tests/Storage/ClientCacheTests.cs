@@ -23,6 +23,7 @@ public sealed class ClientCacheTests
                 await using (ClientCacheContext context = caches.CreateDbContext())
                 {
                     Assert.Empty(await context.Database.GetPendingMigrationsAsync(ct));
+                    Assert.Equal(8, (await context.Database.GetAppliedMigrationsAsync(ct)).Count());
                 }
 
                 UnlockStore unlock = new(caches, TimeProvider.System);
