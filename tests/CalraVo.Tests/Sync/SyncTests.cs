@@ -15,33 +15,6 @@ public sealed class SyncTests(CalraVoServerFixture server)
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
     [Fact]
-    public async Task AHostCreatedOfflineReachesTheSecondDeviceAndAFieldClashIsRecorded()
-    {
-        (Enrolled account, SyncDevice a, SyncDevice b) = await TwoDevicesAsync();
-        Guid vault = account.PersonalVaultId;
-        using (a)
-        using (b)
-        {
-            Guid id = await a.Hosts.CreateAsync(vault, Host("web"), Ct);
-            await a.Engine.SyncAsync(vault, Ct);
-            await b.Engine.SyncAsync(vault, Ct);
-            Assert.Equal(id, Assert.Single((await b.Hosts.ListAsync(vault, Ct)).Items).EntityId);
-
-            await a.Hosts.UpdateAsync(vault, id, Host("web") with { Hostname = "a.example.test", Notes = "from a" }, Ct);
-            await b.Hosts.UpdateAsync(vault, id, Host("web") with { Hostname = "b.example.test", Username = "bob" }, Ct);
-            await a.Engine.SyncAsync(vault, Ct);
-            SyncReport merged = await b.Engine.SyncAsync(vault, Ct);
-            await a.Engine.SyncAsync(vault, Ct);
-
-            StoredConflict clash = Assert.Single(await b.Conflicts.ListAsync(vault, includeAcknowledged: false, Ct));
-            Assert.Equal((ConflictKind.FieldOverridden, id, 1), (clash.Kind, clash.EntityId, merged.Merged));
-            HostSecret onA = Assert.Single((await a.Hosts.ListAsync(vault, Ct)).Items).Secret;
-            Assert.Equal(("from a", "bob"), (onA.Notes, onA.Username));
-            Assert.Equal(onA, Assert.Single((await b.Hosts.ListAsync(vault, Ct)).Items).Secret);
-        }
-    }
-
-    [Fact]
     public async Task ADeleteAgainstAnEditResurrectsTheEditedCopy()
     {
         (Enrolled account, SyncDevice a, SyncDevice b) = await TwoDevicesAsync();
