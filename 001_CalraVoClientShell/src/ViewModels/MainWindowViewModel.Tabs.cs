@@ -218,10 +218,13 @@ internal sealed partial class MainWindowViewModel
         RetryCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>A connection attempt has started: a tab shows it (the failed tab of the same host is reused).</summary>
+    /// <summary>
+    /// A connection attempt has started: a tab shows it. The failed tab of the same host and address is
+    /// reused, so an attempt made again after a host-key or password question stays in its tab.
+    /// </summary>
     private TerminalTabViewModel BeginTab(Guid attemptId, string title, string address, Guid? hostId, Action? retry)
     {
-        var tab = hostId is null ? null : SessionTabs.FirstOrDefault(each => each.HostId == hostId && each.IsFailed);
+        var tab = SessionTabs.FirstOrDefault(each => each.IsFailed && each.HostId == hostId && each.Subtitle == address);
         if (tab is null)
         {
             tab = new TerminalTabViewModel(attemptId, title, address, hostId);

@@ -226,14 +226,19 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
     {
         try
         {
-            var request = await RequestForAsync(host, cancellationToken);
-            var opened = await sftp.OpenSftpAsync(request, cancellationToken);
-            await AttachAsync(opened, opened, host.Label, path ?? opened.HomeDirectory, cancellationToken);
+            await BrowseAsync(await RequestForAsync(host, cancellationToken), host.Label, path, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             Status = "The host's files could not be opened: " + exception.Message;
         }
+    }
+
+    /// <summary>Opens an SFTP session with <paramref name="request"/> as the remote side.</summary>
+    internal async Task BrowseAsync(SshConnectionRequest request, string label, string? path, CancellationToken cancellationToken)
+    {
+        var opened = await sftp.OpenSftpAsync(request, cancellationToken);
+        await AttachAsync(opened, opened, label, path ?? opened.HomeDirectory, cancellationToken);
     }
 
     /// <summary>Opens the first bucket of the vaults, as the S3 side.</summary>
