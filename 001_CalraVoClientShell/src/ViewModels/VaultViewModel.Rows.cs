@@ -193,8 +193,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     partial void OnEditorSelectedVaultChanged(VaultChoiceViewModel? value) => OnPropertyChanged(nameof(GroupChoices));
 
-    /// <summary>Reads every shown vault again and rebuilds the rows.</summary>
-    private async Task ReloadAsync(CancellationToken cancellationToken)
+    /// <summary>Reads every shown vault again and rebuilds the rows (after a vault is added, shown or hidden).</summary>
+    internal async Task ReloadAsync(CancellationToken cancellationToken)
     {
         var vaults = session.ReadableVaults.Where(vault => visibility.IsShown(vault.VaultId)).ToList();
         var many = vaults.Count > 1;
