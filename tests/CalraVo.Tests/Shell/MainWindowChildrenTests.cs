@@ -1,0 +1,137 @@
+using CalraVo.Client.Import;
+using CalraVo.Client.ObjectStore;
+using CalraVo.Client.Shell.ViewModels;
+using CalraVo.Client.Ssh;
+using CalraVo.Tests.Import;
+using CalraVo.Tests.Session;
+using CalraVo.Tests.Support;
+using Xunit;
+
+namespace CalraVo.Tests.Shell;
+
+/// <summary>The view models the window holds beside the vault: files, Hetzner import, vault administration, updates.</summary>
+public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd)
+    : IClassFixture<HetznerStandInFixture>
+{
+    private static async Task Until(Func<bool> done, CancellationToken ct)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < 15_000, "timed out");
+            await Task.Delay(50, ct);
+        }
+    }
+
+    [Fact]
+    public async Task AFileIsUploadedAndDownloadedOverSftp()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        var knownHosts = new InMemoryKnownHostStore();
+        var factory = new SshNetConnectionFactory(knownHosts);
+        var request = new SshConnectionRequest(SshdFixture.Host, sshd.Port, SshdFixture.User, new SshPasswordCredential(SshdFixture.Password));
+        var unknown = await Assert.ThrowsAsync<SshHostKeyUnknownException>(() => factory.OpenSftpAsync(request, ct));
+        await knownHosts.TrustAsync(unknown.Presentation, ct);
+        var local = Directory.CreateTempSubdirectory("transfers-").FullName;
+        var name = "upload-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        await File.WriteAllTextAsync(Path.Combine(local, name), "over sftp and back", ct);
+        await using var transfers = new TransfersViewModel(device.Session, factory, new S3ObjectStoreFactory(), TimeProvider.System);
+
+        await transfers.BrowseAsync(request, "sshd", path: null, ct);
+        Assert.True(transfers.IsConnected, transfers.Status);
+        transfers.ShowLocal(local);
+        transfers.SetLocalChecked(transfers.LocalItems.Single(row => row.Name == name), true);
+        transfers.UploadCommand.Execute(null);
+        await Until(() => transfers.RemoteItems.Any(row => row.Name == name), ct);
+
+        File.Delete(Path.Combine(local, name));
+        transfers.ShowLocal(local);
+        transfers.SelectedRemoteEntry = transfers.RemoteItems.Single(row => row.Name == name);
+        transfers.DownloadCommand.Execute(null);
+        await Until(() => transfers.LocalItems.Any(row => row.Name == name), ct);
+
+        Assert.Equal("over sftp and back", await File.ReadAllTextAsync(Path.Combine(local, name), ct));
+        Assert.All(transfers.Jobs, job => Assert.True(job.IsDone, job.StatusText));
+        Directory.Delete(local, recursive: true);
+    }
+
+    [Fact]
+    public async Task ServersAreListedFromHetznerAndTwoAreImported()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        var import = new HetznerImportViewModel(device.Session, new HetznerCloudClient(), () => [], _ => Task.CompletedTask, () => { })
+        {
+            Token = HetznerStandInFixture.Token,
+        };
+
+        await import.ReadProjectCommand.ExecuteAsync(null);
+        Assert.True(import.IsShowingList, import.Summary);
+        Assert.Equal(["web", "db", "cache"], import.Rows.Select(row => row.Name));
+        foreach (var row in import.Rows)
+        {
+            row.IsSelected = row.Name is "web" or "cache";
+        }
+
+        Assert.Equal("IMPORT 2 HOSTS", import.ImportLabel);
+        await import.ImportCommand.ExecuteAsync(null);
+
+        Assert.True(import.IsDone);
+        var hosts = await device.Session.Hosts.ListAsync(device.Session.ActiveVaultId, ct);
+        Assert.Equal(["203.0.113.5", "203.0.113.7"], hosts.Items.Select(item => item.Secret.Hostname).Order());
+        Assert.All(hosts.Items, item => Assert.Equal("root", item.Secret.Username));
+    }
+
+    [Fact]
+    public async Task AVaultIsCreatedRenamedSharedAndDeleted()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var owner = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        await using var colleague = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        var changes = 0;
+        var vaults = new VaultAdministrationViewModel(owner.Session, () => owner.Server, _ => Task.FromResult(++changes));
+        await vaults.ReloadAsync(ct);
+
+        vaults.AddVaultCommand.Execute(null);
+        vaults.NewVaultName = "Team";
+        await vaults.ConfirmCreateVaultCommand.ExecuteAsync(null);
+        var team = Assert.Single(vaults.Vaults, row => row.Name == "Team");
+
+        vaults.RenameVaultCommand.Execute(team);
+        vaults.RenameVaultName = "Ops";
+        await vaults.ConfirmRenameVaultCommand.ExecuteAsync(null);
+        var ops = Assert.Single(vaults.Vaults, row => row.VaultId == team.VaultId);
+        Assert.Equal("Ops", ops.Name);
+
+        await vaults.ShareVaultCommand.ExecuteAsync(ops);
+        vaults.NewMemberName = colleague.Session.Profile.Email;
+        await vaults.AddMemberCommand.ExecuteAsync(null);
+        Assert.Contains(vaults.Grants, grant => grant.UserId == colleague.Session.Profile.UserId && grant.IsLive);
+        await colleague.Session.RefreshVaultsAsync(colleague.Server.Account, ct);
+        Assert.Contains(colleague.Session.ReadableVaults, vault => vault.VaultId == ops.VaultId);
+
+        vaults.CloseMembersCommand.Execute(null);
+        vaults.DeleteVaultCommand.Execute(ops);
+        await vaults.ConfirmDeleteVaultCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(vaults.Vaults, row => row.VaultId == ops.VaultId);
+        Assert.DoesNotContain(owner.Session.Vaults, vault => vault.VaultId == ops.VaultId);
+        Assert.Equal(3, changes);
+    }
+
+    [Fact]
+    public async Task TheUpdatesViewModelReportsWhatItsChannelFinds()
+    {
+        var current = new UpdatesViewModel(new FoundUpdate(null), checkAutomatically: true, _ => { });
+        await current.CheckNowCommand.ExecuteAsync(null);
+        Assert.False(current.IsUpdateAvailable);
+        Assert.Equal("CalraVo is up to date.", current.StatusText);
+
+        var channel = new FoundUpdate("2.0.0");
+        var updates = new UpdatesViewModel(channel, checkAutomatically: true, _ => { });
+        await updates.CheckNowCommand.ExecuteAsync(null);
+        Assert.True(updates.IsUpdateAvailable);
+        Assert.Contains("2.0.0", updates.ReadyTitle);
+        updates.RestartCommand.Execute(null);
+        Assert.Equal("2.0.0", channel.Applied?.Version);
+    }
+}
