@@ -46,13 +46,26 @@ public static class HostGroupSecretMerge
 
         // WithDefaults copies merged through a with-expression, so the Label and ParentId settled
         // above carry over unchanged.
-        return new(WithDefaults(merged, ancestor, local, remote, conflicts), conflicts);
+        merged = WithDefaults(merged, ancestor, local, remote, conflicts);
+        // The two defaults exclude each other, so when one side set a default key and the other a
+        // default credential, the server's pair is kept whole.
+        if (merged.DefaultSshKeyId is not null && merged.DefaultCredentialId is not null)
+        {
+            conflicts.Add(new("Default authentication", MergeSide.Local, Binding(remote), Binding(local), DiscardedWasRemoval: false));
+            merged = merged with { DefaultSshKeyId = remote.DefaultSshKeyId, DefaultCredentialId = remote.DefaultCredentialId };
+        }
+
+        return new(merged, conflicts);
+
+        static string Binding(HostGroupSecret group) =>
+            group.DefaultSshKeyId is { } key ? $"key {key}"
+            : group.DefaultCredentialId is { } credential ? $"credential {credential}" : "no default key or credential";
     }
 
     private static HostGroupSecret WithDefaults(HostGroupSecret merged, HostGroupSecret ancestor, HostGroupSecret local, HostGroupSecret remote, List<HostFieldConflict> conflicts)
     {
-        // Each default merges on its own, so DefaultSshKeyId and DefaultCredentialId can end up
-        // taken from different sides.
+        // Each default merges on its own; Merge settles a key and a credential taken from
+        // different sides.
         return merged with
         {
             DefaultPort      = Field(nameof(HostGroupSecret.DefaultPort), ancestor.DefaultPort, local.DefaultPort, remote.DefaultPort, conflicts,

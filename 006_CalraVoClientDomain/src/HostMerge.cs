@@ -66,8 +66,26 @@ public static class HostSecretMerge
 
 		// References merge after the body, so their conflicts follow the body's in the shared
 		// list, in field order.
-		return new HostMergeResult(WithReferences(merged, ancestor, local, remote, conflicts), conflicts);
+		return new HostMergeResult(OneBinding(WithReferences(merged, ancestor, local, remote, conflicts), local, remote, conflicts), conflicts);
 	}
+
+	/// <summary>
+	/// A key, a credential and a typed password exclude each other but merge one by one, so one device binding a key while
+	/// the other bound a credential would give a host that cannot be sealed. The server's binding is then kept whole.
+	/// </summary>
+	private static HostSecret OneBinding(HostSecret merged, HostSecret local, HostSecret remote, List<HostFieldConflict> conflicts)
+	{
+		if ((merged.SshKeyId is null ? 0 : 1) + (merged.CredentialId is null ? 0 : 1) + (merged.AsksForPassword == true ? 1 : 0) <= 1)
+			return merged;
+
+		conflicts.Add(new HostFieldConflict("Authentication", MergeSide.Local, DescribeBinding(remote), DescribeBinding(local), false));
+		return merged with { SshKeyId = remote.SshKeyId, CredentialId = remote.CredentialId, AsksForPassword = remote.AsksForPassword };
+	}
+
+	private static string DescribeBinding(HostSecret host)
+		=> host.SshKeyId is { } key ? $"key {key}"
+			: host.CredentialId is { } credential ? $"credential {credential}"
+			: host.AsksForPassword == true ? "a typed password" : "the group's binding";
 
 	/// <summary>
 	/// The host's key, its credential, its group, whether it asks for a password, and its Spelunk route. Each is one

@@ -98,6 +98,13 @@ public sealed class SecretCodecTests
         Assert.Equal((2201, "root"), (hosts.Merged.Port, hosts.Merged.Username));
         Assert.Equal(("2201", "2200"), (hosts.Conflicts[0].Kept, hosts.Conflicts[0].Discarded));
 
+        // A key bound on one device and a credential on the other: the server's binding is kept whole, so the host still seals.
+        var credentialId = Guid.CreateVersion7();
+        var bindings = HostSecretMerge.Merge(Host with { SshKeyId = null }, Host, Host with { SshKeyId = null, CredentialId = credentialId });
+        Assert.Equal((null, credentialId, "Authentication"), (bindings.Merged.SshKeyId, bindings.Merged.CredentialId, bindings.Conflicts[0].Field));
+        var groupBindings = HostGroupSecretMerge.Merge(new HostGroupSecret { Label = "g" }, new HostGroupSecret { Label = "g", DefaultSshKeyId = KeyId }, new HostGroupSecret { Label = "g", DefaultCredentialId = credentialId });
+        Assert.True(groupBindings.Merged.TryValidate(out _) && groupBindings.HasConflicts);
+
         var entry = new ActivityLogSecret { ItemKind = "Host", ItemLabel = "web", DeviceName = "a" };
         var entries = ActivityLogSecretMerge.Merge(entry, entry with { DeviceName = "b" }, entry);
         Assert.Equal((entry, true), (entries.Merged, entries.HasConflicts));
