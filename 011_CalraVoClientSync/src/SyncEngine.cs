@@ -90,8 +90,8 @@ public sealed partial class SyncEngine
                 break;
             }
 
-            // With MaxPushRounds at 3, at most three drains run. RoundsExhausted is set only when
-            // the third still wanted another round.
+            // At most MaxPushRounds drains run (8 by default). RoundsExhausted is set only when
+            // the last still wanted another round.
             if (round >= options.MaxPushRounds)
             {
                 report.RoundsExhausted = true;
