@@ -13,7 +13,7 @@ namespace CalraVo.Crypto;
 public static class KeyLogChain
 {
     /// <summary>
-    /// Totals 192 bytes (14+32+16+4+32+32+64+8); the hash below covers exactly this buffer.
+    /// Totals 202 bytes (14+32+16+4+32+32+64+8); the hash below covers exactly this buffer.
     /// </summary>
     private const int InputLength =
         14      // "dsh1/keylog/v1"

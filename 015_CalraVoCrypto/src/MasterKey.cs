@@ -63,9 +63,9 @@ public sealed class MasterKey : IDisposable
     /// <summary>
     /// Wraps <paramref name="bundle"/> under a key derived from this master key.
     ///
-    /// <paramref name="descriptor"/> must be the <see cref="DshAad.UserSecrets"/> for the *stored
-    /// profile*, so that a bundle cannot be replayed under a different user's row or a cheaper
-    /// KDF profile — both of which the AAD commits to.
+    /// <paramref name="descriptor"/> must be the <see cref="DshAad.UserSecretBundle"/> for the *stored
+    /// profile*, so that a bundle cannot be replayed under a different user's row, which the AAD
+    /// commits to; under another KDF profile the derived key differs and the bundle does not open.
     /// </summary>
     public byte[] WrapBundle(UserSecretBundle bundle, in AadDescriptor descriptor)
     {
