@@ -32,8 +32,8 @@ public static class SshKeyGenerator
         };
         using var key = Key.Create(Algorithm.Ed25519, parameters);
 
-        // libsodium's expanded export = seed || public, the same 64 bytes
-        // OpenSSH keeps on disk.
+        // NSec's raw export of an Ed25519 key is its 32-byte seed; the writer appends the public
+        // half to make the 64 bytes OpenSSH keeps on disk.
         var expanded = key.Export(KeyBlobFormat.RawPrivateKey);
         // The exported private bytes are wiped in the finally, even if writing one of the formats
         // throws.
