@@ -56,7 +56,7 @@ public sealed class AccountProvisioner
         CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(serverUrl);
-        // Only emptiness is rejected, so a passphrase made only of spaces is accepted as given.
+        // Only emptiness is rejected here; ClientEnrollment refuses a passphrase made only of spaces.
         ArgumentException.ThrowIfNullOrEmpty(passphrase);
 
         var me = await api.GetMeAsync(cancellationToken).ConfigureAwait(false);
