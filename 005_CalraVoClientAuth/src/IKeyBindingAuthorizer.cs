@@ -1,10 +1,11 @@
 namespace CalraVo.Client.Auth;
 
 /// <summary>
-/// Countersigns a key-binding request with the enrolled device key.
+/// Has the identity provider vouch for a key binding: a fresh sign-in whose id_token carries the
+/// binding nonce.
 /// </summary>
 public interface IKeyBindingAuthorizer
 {
-    /// <summary>Returns the signature over the binding nonce.</summary>
+    /// <summary>Returns the id_token whose <c>nonce</c> is the binding nonce.</summary>
     Task<string> AuthorizeKeyBindingAsync(string bindingNonce, CancellationToken cancellationToken);
 }
