@@ -14,7 +14,7 @@ namespace CalraVo.Contracts;
 /// <param name="Email">The recipient's locator email key (returned ONLY in an owner's grants listing, for identification).</param>
 /// <param name="DisplayName">The recipient's display name, or null.</param>
 /// <param name="KeyGeneration">The key generation the recipient is wrapped under.</param>
-/// <param name="State">active or awaiting_rewrap.</param>
+/// <param name="State">Active or AwaitingRewrap.</param>
 /// <param name="GranterUserId">Who granted access.</param>
 /// <param name="CreatedAt">Grant time (UTC).</param>
 /// <param name="RevokedAt">Always null here (only active grants are listed); carried for debugging.</param>
