@@ -160,6 +160,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         await RunAsync(copy ? "Copying…" : "Moving…", async () =>
         {
             var notes = string.Empty;
+            // A key or credential several chosen hosts share moves once; the later hosts take the moved copy.
+            var carried = new Dictionary<Guid, Guid>();
             foreach (var row in rows)
             {
                 // A group and tags belong to the vault the host leaves.
@@ -171,7 +173,18 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
                 }
 
                 if (BringsTheChosenBindingAlong && BindingOf(row) is { } bring)
-                    (landed, var note) = await BringBindingAlongAsync(landed, row.EntityId, bring, target.VaultId, cancellationToken).ConfigureAwait(true);
+                {
+                    if (!carried.TryGetValue(bring.EntityId, out var movedId))
+                    {
+                        (landed, var note) = await BringBindingAlongAsync(landed, row.EntityId, bring, target.VaultId, cancellationToken).ConfigureAwait(true);
+                        notes += note;
+                        movedId = (bring.Kind == ResolvedBindingKind.SshKey ? landed.SshKeyId : landed.CredentialId) ?? bring.EntityId;
+                        carried[bring.EntityId] = movedId;
+                    }
+
+                    landed = bring.Kind == ResolvedBindingKind.SshKey ? landed with { SshKeyId = movedId } : landed with { CredentialId = movedId };
+                }
+
                 await session.Hosts.MoveAsync(row.VaultId, target.VaultId, row.EntityId, landed, cancellationToken).ConfigureAwait(true);
             }
 
@@ -547,8 +560,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
                 case DeletionTarget.Tag when Tags.FirstOrDefault(tag => tag.EntityId == request.EntityId) is { } tag:
                     await session.Tags.DeleteAsync(tag.VaultId, tag.EntityId, cancellationToken).ConfigureAwait(true);
                     break;
-                case DeletionTarget.ObjectStore:
-                    await session.ObjectStores.DeleteAsync(session.ActiveVaultId, request.EntityId, cancellationToken).ConfigureAwait(true);
+                case DeletionTarget.ObjectStore when objectStoreVaults.TryGetValue(request.EntityId, out var storeVault):
+                    await session.ObjectStores.DeleteAsync(storeVault, request.EntityId, cancellationToken).ConfigureAwait(true);
                     break;
             }
 
@@ -625,6 +638,59 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         };
         PendingDeletion = new DeletionRequest(target, item.EntityId, $"Delete '{item.Name}'?",
             "It is removed from every device this vault syncs to.", item.UsedBySummary);
+    }
+
+    /// <summary>Asks where the selected key or credential should move; tags and object stores stay in their vault.</summary>
+    [RelayCommand]
+    private void MoveSelectedItem()
+    {
+        var vaultId = SelectedVaultItem switch
+        {
+            { Kind: VaultItemKind.Key } item => Keys.FirstOrDefault(key => key.EntityId == item.EntityId)?.VaultId,
+            { Kind: VaultItemKind.Credential } item => Credentials.FirstOrDefault(c => c.EntityId == item.EntityId)?.VaultId,
+            _ => null,
+        };
+        if (SelectedVaultItem is not { } moving || vaultId is not { } from)
+        {
+            Status = "Only keys and credentials move between vaults.";
+            return;
+        }
+
+        (movingItemId, movingItemKind, movingItemVaultId) = (moving.EntityId, moving.Kind, from);
+        MovingItemLabel = moving.Name;
+        MovingItemUsage = moving.UsedBySummary;
+        SelectedMoveItemVault = VaultChoices.FirstOrDefault(choice => choice.VaultId != from);
+        IsMovingItem = true;
+    }
+
+    [RelayCommand]
+    private void CancelMoveItem()
+    {
+        IsMovingItem = false;
+        movingItemId = null;
+    }
+
+    /// <summary>Moves the key or credential and points the hosts and groups that used it at the moved copy.</summary>
+    [RelayCommand(AllowConcurrentExecutions = false)]
+    private async Task ConfirmMoveItemAsync(CancellationToken cancellationToken)
+    {
+        if (movingItemId is not { } itemId || SelectedMoveItemVault is not { } target)
+            return;
+        var kind = movingItemKind == VaultItemKind.Key ? ResolvedBindingKind.SshKey : ResolvedBindingKind.Credential;
+        var binding = new MovableBinding(kind, itemId, movingItemVaultId, MovingItemLabel ?? string.Empty);
+        await RunAsync("Moving…", async () =>
+        {
+            var (hosts, groups) = PointingAt(kind, itemId);
+            if (await MoveBindingAsync(binding, target.VaultId, cancellationToken).ConfigureAwait(true) is { } movedId)
+            {
+                var followed = await ReAimAsync(hosts, groups, kind, movedId, cancellationToken).ConfigureAwait(true);
+                Status = $"Moved '{binding.Label}' to '{target.Name}'.{WhatFollowedIt(followed)}";
+            }
+
+            CancelMoveItem();
+            await ReloadAsync(cancellationToken).ConfigureAwait(true);
+        }).ConfigureAwait(true);
+        await AutoSyncAsync(cancellationToken).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -786,7 +852,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private async Task ApplyObjectStoreAsync(ObjectStoreSecret store, CancellationToken cancellationToken)
     {
         if (editingObjectStoreId is { } id)
-            await session.ObjectStores.UpdateAsync(session.ActiveVaultId, id, store, cancellationToken).ConfigureAwait(true);
+            await session.ObjectStores.UpdateAsync(objectStoreVaults.GetValueOrDefault(id, session.ActiveVaultId), id, store, cancellationToken).ConfigureAwait(true);
         else
             await session.ObjectStores.CreateAsync(session.ActiveVaultId, store, cancellationToken).ConfigureAwait(true);
         IsEditingObjectStore = false;

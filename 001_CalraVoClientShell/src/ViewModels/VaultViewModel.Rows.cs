@@ -14,6 +14,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private static readonly TimeSpan AutoSyncInterval = TimeSpan.FromMinutes(5);
     private const int ImportBatchSize = 50;
 
+    /// <summary>The vault each listed object store is kept in; its row does not carry it.</summary>
+    private readonly Dictionary<Guid, Guid> objectStoreVaults = [];
+
     internal VaultViewModel(
         VaultSession session,
         TerminalWorkspace workspace,
@@ -221,6 +224,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             credentials.AddRange(credentialListing.Items.Select(item => new CredentialRowViewModel(item, vault.VaultId, vault.Name) { VaultBadge = badge }));
             var storeListing = await session.ObjectStores.ListAsync(vault.VaultId, cancellationToken).ConfigureAwait(true);
             stores.AddRange(storeListing.Items.Select(item => new ObjectStoreRowViewModel(item)));
+            foreach (var item in storeListing.Items)
+                objectStoreVaults[item.EntityId] = vault.VaultId;
             var pinListing = await session.KnownHosts.ListAsync(vault.VaultId, cancellationToken).ConfigureAwait(true);
             pins.AddRange(pinListing.Items.Select(item => (vault.VaultId, vault.Name, item)));
             unreadable += groupListing.Unreadable + tagListing.Unreadable + hostListing.Unreadable + keyListing.Unreadable
