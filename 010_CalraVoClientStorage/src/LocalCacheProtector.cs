@@ -41,7 +41,7 @@ public sealed class LocalCacheProtector : IDisposable
         // under the wiped key.
         ObjectDisposedException.ThrowIf(disposed, this);
         var aad = DshAad.LocalCache(resourceType, recordId);
-        return DshCrypto.Seal(key, plaintext, ref aad);
+        return DshCrypto.Seal(key, plaintext, in aad);
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed class LocalCacheProtector : IDisposable
         // open anything.
         ObjectDisposedException.ThrowIf(disposed, this);
         var aad = DshAad.LocalCache(resourceType, recordId);
-        return DshCrypto.Open(key, envelope, ref aad);
+        return DshCrypto.Open(key, envelope, in aad);
     }
 
     /// <inheritdoc />
