@@ -44,7 +44,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         this.spelunkAccounts = spelunkAccounts;
         this.openInBrowser = openInBrowser;
         editorTagIds = TagSet.Empty;
-        workspace.ConnectionLog ??= connectionRecorder;
+        workspace.ConnectionLog = connectionRecorder;
         workspace.SessionEnded += OnSessionEnded;
     }
 
