@@ -20,6 +20,6 @@ public enum SyncOperationStatus
     /// <summary>The op payload is not a valid encrypted envelope for the type, or — for an <see cref="SyncEntityType.ObjectStore"/> op — not the canonical object-store record authoring the server's digest map (validate-objects, known.md §3): re-push / re-author with a correct envelope rather than retrying the same bytes.</summary>
     Invalid = 4,
 
-    /// <summary>An assigned <c>(scopeRevision, pushKey)</c> was already applied with different canonical op bytes — the device must mint a new <c>pushKey</c>. The op was not applied again.</summary>
+    /// <summary>This operation id was already applied by an earlier push; the op was not applied again, and the client completes it like <see cref="Applied"/>.</summary>
     Duplicate = 5
 }
