@@ -10,10 +10,9 @@ namespace CalraVo.Contracts;
 /// the cursor to send next time, whether more are available without waiting,
 /// and the server's wall-clock for skew detection.
 /// <para>
-/// <see cref="CurrentKeyGeneration"/> is the user's
-/// <c>wrapped_keys.current_generation</c>. The client compares it with its
-/// cached value and treats an advance as a rotation signal (purge orphan locks,
-/// re-derive on next access).</para>
+/// <see cref="CurrentKeyGeneration"/> is the vault key's current generation.
+/// The client compares it with the generation its key ring holds for the vault
+/// and reports an advance as a rekey to pick up.</para>
 /// </summary>
 public sealed record SyncPullResponse(
     IReadOnlyList<SyncChange> Changes,
