@@ -18,7 +18,13 @@ namespace CalraVo.Client.App;
 
 internal sealed partial class CalraVoApp : global::Avalonia.Application
 {
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+        // The monogram converters the views look up by key.
+        Resources["MonogramBg"] = MonogramBrushConverter.Background;
+        Resources["MonogramFg"] = MonogramBrushConverter.Foreground;
+    }
 
     public override void OnFrameworkInitializationCompleted()
     {

@@ -10,6 +10,6 @@ internal sealed partial class ConfirmDeleteCard : UserControl
         // InitializeComponent assigns CancelButton, which the focus lambda below reads.
         InitializeComponent();
         // Cancel is the safe default.
-        SafeAnswerFocus.Follow(this, nameof(ViewModels.HostsViewModel.PendingDeletion), () => CancelButton);
+        SafeAnswerFocus.Follow(this, nameof(Shell.ViewModels.VaultViewModel.PendingDeletion), () => CancelButton);
     }
 }

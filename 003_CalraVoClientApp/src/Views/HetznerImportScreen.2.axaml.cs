@@ -92,10 +92,11 @@ internal sealed partial class HetznerImportScreen : UserControl
         // Enter runs the same command as the READ THE PROJECT button, but only while the token box
         // has focus. The button is also disabled through !IsReading, and this binding has no such
         // gate.
+        // A key binding has no data context of its own, so it reads the token box's.
         tokenBox.KeyBindings.Add(new KeyBinding
         {
             Gesture = KeyGesture.Parse("Enter"),
-            [!KeyBinding.CommandProperty] = new Binding("ReadProjectCommand"),
+            [!KeyBinding.CommandProperty] = new Binding("DataContext.ReadProjectCommand") { Source = tokenBox },
         });
 
         // The token, list and done steps share one Panel and stack on top of each other. Each step
@@ -210,9 +211,9 @@ internal sealed partial class HetznerImportScreen : UserControl
                                 VerticalAlignment = VerticalAlignment.Center,
                                 Children =
                                 {
-                                    AddressChip("PUBLIC IPv4", "IsIpv4", HetznerAddressKind.Ipv4),
-                                    AddressChip("PUBLIC IPv6", "IsIpv6", HetznerAddressKind.Ipv6),
-                                    AddressChip("PRIVATE NETWORK", "IsPrivateNetwork", HetznerAddressKind.PrivateNetwork),
+                                    AddressChip("PUBLIC IPv4", "IsIpv4", HetznerAddressKind.PublicIPv4),
+                                    AddressChip("PUBLIC IPv6", "IsIpv6", HetznerAddressKind.PublicIPv6),
+                                    AddressChip("PRIVATE NETWORK", "IsPrivateNetwork", HetznerAddressKind.Private),
                                 },
                             },
                             new TextBlock
@@ -281,7 +282,7 @@ internal sealed partial class HetznerImportScreen : UserControl
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Vaults"),
                                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedVault"),
                                         [ToolTip.TipProperty] = "Which vault the imported hosts are written into. A shared one is readable by everybody who holds its key.",
-                                        ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => BuildVaultChoiceItem()),
+                                        ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => CreateBoundText("Display")),
                                     },
                                 },
                             },
@@ -309,7 +310,7 @@ internal sealed partial class HetznerImportScreen : UserControl
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Keys"),
                                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedKey"),
                                         [ToolTip.TipProperty] = "A key already in your keychain, which every imported host is pointed at. Nothing is copied — the host stores the key's id, exactly as one bound by hand does.",
-                                        ItemTemplate = new FuncDataTemplate<HetznerKeyChoice>((_, _) => BuildKeyChoiceItem()),
+                                        ItemTemplate = new FuncDataTemplate<HetznerKeyChoice>((_, _) => CreateBoundText("Label")),
                                     },
                                 },
                             },
@@ -350,7 +351,7 @@ internal sealed partial class HetznerImportScreen : UserControl
             Child = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Warnings"),
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildWarningLine()),
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => CreateWarningText()),
             },
         };
 
@@ -484,9 +485,9 @@ internal sealed partial class HetznerImportScreen : UserControl
                     {
                         [Grid.RowProperty] = 1,
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
-                        Template = new FuncControlTemplate<ItemsControl>((_, _) => BuildRowsChrome()),
-                        ItemsPanel = new FuncTemplate<Panel?>(() => BuildRowsPanel()),
-                        ItemTemplate = new FuncDataTemplate<HetznerRowViewModel>((_, _) => BuildServerRow()),
+                        Template = CreateItemsTemplate(),
+                        ItemsPanel = CreateItemsPanel(),
+                        ItemTemplate = new FuncDataTemplate<HetznerRowViewModel>((_, _) => BuildImportRow()),
                     },
                 },
             },

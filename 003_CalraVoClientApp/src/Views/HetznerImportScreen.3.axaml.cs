@@ -8,8 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using CalraVo.Client.App.Services;
-using CalraVo.Client.App.ViewModels;
 using CalraVo.Contracts;
 
 namespace CalraVo.Client.App.Views;

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -48,7 +49,7 @@ internal sealed partial class HetznerImportScreen : UserControl
         Grid.SetColumn(selectBox, 0);
         selectBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
         // A row that is not selectable still shows its IsSelected state but cannot be toggled.
-        selectBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelectable"));
+        selectBox.Bind(InputElement.IsEnabledProperty, new Binding("CanImport"));
         grid.Children.Add(selectBox);
 
         var nameText = new TextBlock
@@ -88,7 +89,7 @@ internal sealed partial class HetznerImportScreen : UserControl
         };
         Grid.SetColumn(locationText, 3);
         locationText.Classes.Add("mono");
-        locationText.Bind(TextBlock.TextProperty, new Binding("Location"));
+        locationText.Bind(TextBlock.TextProperty, new Binding("Server.Location"));
         grid.Children.Add(locationText);
 
         var typeText = new TextBlock
@@ -101,7 +102,7 @@ internal sealed partial class HetznerImportScreen : UserControl
         };
         Grid.SetColumn(typeText, 4);
         typeText.Classes.Add("mono");
-        typeText.Bind(TextBlock.TextProperty, new Binding("ServerType"));
+        typeText.Bind(TextBlock.TextProperty, new Binding("Server.ServerType"));
         grid.Children.Add(typeText);
 
         var meaningChip = new Border
@@ -115,8 +116,8 @@ internal sealed partial class HetznerImportScreen : UserControl
         meaningChip.Classes.Add("meaningchip");
         // The three classes are toggled independently, so more than one can be on at once if the
         // item allows it.
-        meaningChip.BindClass("new", new Binding("IsNew"), null);
-        meaningChip.BindClass("exists", new Binding("AlreadyExists"), null);
+        meaningChip.BindClass("new", new Binding("IsMeaningNew"), null);
+        meaningChip.BindClass("exists", new Binding("IsMeaningExisting"), null);
         meaningChip.BindClass("warn", new Binding("HasWarning"), null);
         // The tooltip carries the full Meaning text, because the text inside the chip is trimmed
         // at 230px.

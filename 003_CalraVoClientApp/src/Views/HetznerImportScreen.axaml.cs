@@ -9,7 +9,7 @@ internal sealed partial class HetznerImportScreen : UserControl
     /// </summary>
     public HetznerImportScreen()
     {
-        // Loads the AXAML layout; named controls are unavailable before this.
-        InitializeComponent();
+        // Builds the layout in code (BuildLayout); named controls are unavailable before this.
+        BuildLayout();
     }
 }

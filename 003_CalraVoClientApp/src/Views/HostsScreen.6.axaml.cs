@@ -19,9 +19,9 @@ internal sealed partial class HostsScreen : UserControl
             tile.Classes.Add("tile");
             // With a null converter, the "chosen" class is present exactly while IsSelected is
             // true.
-            tile.BindClass("chosen", new Binding("IsSelected"), null);
+            tile.BindClass("chosen", new Binding("IsChosen"), null);
             tile.MinHeight = 104;
-            tile.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+            tile.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
             var layers = new Panel();
             tile.Child = layers;
@@ -43,9 +43,9 @@ internal sealed partial class HostsScreen : UserControl
             };
             Grid.SetColumn(monogram, 0);
             header.Children.Add(monogram);
-            // Both the background and the text foreground come from MonogramColor. They use
+            // Both the background and the text foreground come from MonogramHue. They use
             // different converters, so one colour yields both shades.
-            monogram.Bind(Border.BackgroundProperty, new Binding("MonogramColor")
+            monogram.Bind(Border.BackgroundProperty, new Binding("MonogramHue")
             {
                 Converter = (IValueConverter)StaticResource(serviceProvider, "MonogramBg")
             });
@@ -58,7 +58,7 @@ internal sealed partial class HostsScreen : UserControl
             monogramText.FontSize = 12.5;
             monogramText.HorizontalAlignment = HorizontalAlignment.Center;
             monogramText.VerticalAlignment = VerticalAlignment.Center;
-            monogramText.Bind(TextBlock.ForegroundProperty, new Binding("MonogramColor")
+            monogramText.Bind(TextBlock.ForegroundProperty, new Binding("MonogramHue")
             {
                 Converter = (IValueConverter)StaticResource(serviceProvider, "MonogramFg")
             });
@@ -80,7 +80,7 @@ internal sealed partial class HostsScreen : UserControl
             var title = new TextBlock();
             Grid.SetColumn(title, 0);
             titleRow.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Name"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             title.FontSize = 17;
             title.FontWeight = FontWeight.Bold;
             title.SetValue(TextBlock.ForegroundProperty, StaticResource(serviceProvider, "Text"));
@@ -98,7 +98,7 @@ internal sealed partial class HostsScreen : UserControl
 
             var tick = new TextBlock { Text = "✓", FontSize = 11 };
             marks.Children.Add(tick);
-            tick.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+            tick.Bind(Visual.IsVisibleProperty, new Binding("IsChosen"));
             tick.SetValue(TextBlock.ForegroundProperty, StaticResource(serviceProvider, "AccentText"));
 
             var dot = new Ellipse();
@@ -128,26 +128,26 @@ internal sealed partial class HostsScreen : UserControl
             warning.Padding = new Thickness(4, 0, 4, 0);
             warning.Margin = new Thickness(6, 0, 0, 0);
             warning.VerticalAlignment = VerticalAlignment.Center;
-            // The chip hides when Warning is null or empty, so an empty string shows no blank
+            // The chip hides when Badge is null or empty, so an empty string shows no blank
             // chip.
-            warning.Bind(Visual.IsVisibleProperty, new Binding("Warning")
+            warning.Bind(Visual.IsVisibleProperty, new Binding("Badge")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });
 
             var warningText = new TextBlock();
             warning.Child = warningText;
-            warningText.Bind(TextBlock.TextProperty, new Binding("Warning"));
+            warningText.Bind(TextBlock.TextProperty, new Binding("Badge"));
             warningText.FontSize = 9.5;
 
             var detail = new TextBlock();
             info.Children.Add(detail);
             detail.Classes.Add("mono");
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Summary"));
             detail.FontSize = 10;
             detail.SetValue(TextBlock.ForegroundProperty, StaticResource(serviceProvider, "TextFaint"));
             detail.TextTrimming = TextTrimming.CharacterEllipsis;
-            detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+            detail.Bind(Visual.IsVisibleProperty, new Binding("Summary") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             Grid.SetRow(footer, 2);
@@ -184,13 +184,13 @@ internal sealed partial class HostsScreen : UserControl
             var groupName = new TextBlock();
             groupContent.Children.Add(groupName);
             groupName.Classes.Add("mono");
-            groupName.Bind(TextBlock.TextProperty, new Binding("GroupName"));
+            groupName.Bind(TextBlock.TextProperty, new Binding("GroupLabel"));
             groupName.FontSize = 10.5;
             groupName.SetValue(TextBlock.ForegroundProperty, StaticResource(serviceProvider, "TextFaint"));
 
             var tags = new ItemsControl();
             chips.Children.Add(tags);
-            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagLabels"));
             tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
             // Each tags control gets its panel from Build_13, and each tag item gets a control
             // from Build_14, built with the same service provider.
@@ -200,13 +200,13 @@ internal sealed partial class HostsScreen : UserControl
             var lastUsed = new TextBlock();
             Grid.SetColumn(lastUsed, 1);
             footer.Children.Add(lastUsed);
-            lastUsed.Bind(TextBlock.TextProperty, new Binding("LastUsed"));
+            lastUsed.Bind(TextBlock.TextProperty, new Binding("LastConnectedText"));
             lastUsed.FontSize = 12;
             lastUsed.SetValue(TextBlock.ForegroundProperty, StaticResource(serviceProvider, "TextGhost"));
             lastUsed.VerticalAlignment = VerticalAlignment.Bottom;
             // The same null-or-empty test hides the last-used note, so it takes no space in the
             // footer's Auto column.
-            lastUsed.Bind(Visual.IsVisibleProperty, new Binding("LastUsed")
+            lastUsed.Bind(Visual.IsVisibleProperty, new Binding("LastConnectedText")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });
@@ -221,13 +221,11 @@ internal sealed partial class HostsScreen : UserControl
             edit.HorizontalAlignment = HorizontalAlignment.Right;
             edit.VerticalAlignment = VerticalAlignment.Bottom;
             // The button's own DataContext is the host item, but the edit command lives on the
-            // DataContext of the element named "Board". The binding therefore reaches across by
-            // element name.
-            var command = new Binding("DataContext.EditHostCommand") { ElementName = "Board" };
-            // Element-name lookup needs a name scope. If the service provider offers none, the
-            // binding keeps its default scope.
-            if (serviceProvider.GetService(typeof(INameScope)) is INameScope nameScope)
-                command.NameScope = new WeakReference<INameScope>(nameScope);
+            // DataContext of the screen, so the binding reaches up to it.
+            var command = new Binding("DataContext.EditHostCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HostsScreen) }
+            };
             edit.Bind(Button.CommandProperty, command);
             // An empty path binds the item's DataContext itself, so the command receives the host
             // this tile shows.
@@ -238,12 +236,12 @@ internal sealed partial class HostsScreen : UserControl
         }
 
         /// <summary>
-        /// Each resource is resolved once, when the tile is built. A later change to that resource
-        /// does not reach controls set with it.
+        /// Each resource is resolved once, when the tile is built, from the application's
+        /// resources. A later change to that resource does not reach controls set with it.
         /// </summary>
         private static object StaticResource(IServiceProvider serviceProvider, string key)
         {
-            return new StaticResourceExtension(key).ProvideValue(serviceProvider);
+            return Application.Current?.FindResource(key) ?? AvaloniaProperty.UnsetValue;
         }
     }
 }

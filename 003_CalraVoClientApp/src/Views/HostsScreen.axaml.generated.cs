@@ -6,9 +6,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using CalraVo.Client.Shell.Controls;
 using CalraVo.Client.Shell.ViewModels;
 
 namespace CalraVo.Client.App.Views
@@ -52,13 +52,13 @@ namespace CalraVo.Client.App.Views
                 }
             });
 
-            // The filter text binds one way from the view model. Typing does not write Filter back
+            // The filter text binds one way from the view model. Typing does not write HostFilter back
             // through this binding, so anything that updates Filter from keystrokes has to reach
             // this box by its registered name.
             var hostFilter = new TextBox
             {
                 Name = "HostFilter",
-                [!TextBox.TextProperty] = new Binding("Filter") { Mode = BindingMode.OneWay },
+                [!TextBox.TextProperty] = new Binding("HostFilter") { Mode = BindingMode.OneWay },
                 Height = 40,
                 CornerRadius = new CornerRadius(10, 10, 10, 10),
                 FontFamily = FindToken<FontFamily>(screen, "MonoFont") ?? FontFamily.Default,
@@ -73,7 +73,7 @@ namespace CalraVo.Client.App.Views
                 Focusable = true,
                 [!ItemsControl.ItemsSourceProperty] = new Binding("VisibleSections"),
                 ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel()),
-                ItemTemplate = new FuncDataTemplate<HostSectionViewModel>((_, _) => new HostSection())
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => new HostSection())
             };
 
             // The scroll viewer and the band share row 3, so the band is drawn over the board.
@@ -98,7 +98,7 @@ namespace CalraVo.Client.App.Views
                             MaxWidth = 480,
                             HorizontalAlignment = HorizontalAlignment.Left,
                             Margin = new Thickness(0, 4, 0, 0),
-                            [!Visual.IsVisibleProperty] = new Binding("!BoardIsEmpty"),
+                            [!Visual.IsVisibleProperty] = new Binding("BoardIsEmpty"),
                             [!TextBlock.TextProperty] = new Binding("EmptyMessage")
                         }
                     }
@@ -221,7 +221,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All groups",
                                                         [!Visual.IsVisibleProperty] = new Binding("NoGroupFilterSelected"),
-                                                        [!Button.CommandProperty] = new Binding("ClearGroupFilter")
+                                                        [!Button.CommandProperty] = new Binding("ResetGroupFilterCommand")
                                                     },
                                                     new Border
                                                     {
@@ -234,7 +234,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "New group…",
-                                                        [!Button.CommandProperty] = new Binding("NewGroup"),
+                                                        [!Button.CommandProperty] = new Binding("NewGroupCommand"),
                                                         [ToolTip.TipProperty] = "A heading for the board, and the port, username and key the hosts under it inherit."
                                                     }
                                                 }
@@ -277,7 +277,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All tags",
                                                         [!Visual.IsVisibleProperty] = new Binding("NoTagFilterSelected"),
-                                                        [!Button.CommandProperty] = new Binding("ClearTagFilter")
+                                                        [!Button.CommandProperty] = new Binding("ResetTagFilterCommand")
                                                     }
                                                 }
                                             }
@@ -290,7 +290,7 @@ namespace CalraVo.Client.App.Views
                                         Height = 40,
                                         FontSize = 13.5,
                                         Content = "+ New host",
-                                        [!Button.CommandProperty] = new Binding("NewHost")
+                                        [!Button.CommandProperty] = new Binding("NewHostCommand")
                                     }
                                 }
                             },
@@ -370,7 +370,7 @@ namespace CalraVo.Client.App.Views
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         BorderBrush = FindToken<IBrush>(screen, "Border"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
-                                        [!Visual.IsVisibleProperty] = new Binding("GroupVaultMoveOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsMovingGroup"),
                                         Child = new StackPanel
                                         {
                                             Spacing = 8,
@@ -379,7 +379,7 @@ namespace CalraVo.Client.App.Views
                                                 new TextBlock
                                                 {
                                                     // This ComboBox binds its selection to
-                                                    // GroupVaultTarget, and its items render through the
+                                                    // SelectedMoveGroupVault, and its items render through the
                                                     // choice's ToString. A null choice gives an empty
                                                     // row.
                                                     Classes = { "label" },
@@ -389,7 +389,7 @@ namespace CalraVo.Client.App.Views
                                                 {
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("VaultChoices"),
-                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("GroupVaultTarget"),
+                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMoveGroupVault"),
                                                     ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.ToString() })
                                                 },
                                                 new TextBlock
@@ -412,14 +412,14 @@ namespace CalraVo.Client.App.Views
                                                             // enabled throughout.
                                                             Classes = { "accent" },
                                                             Content = "MOVE",
-                                                            [!Button.CommandProperty] = new Binding("MoveGroupToVault"),
+                                                            [!Button.CommandProperty] = new Binding("ConfirmMoveGroupCommand"),
                                                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                                                         },
                                                         new Button
                                                         {
                                                             Classes = { "ghost" },
                                                             Content = "CANCEL",
-                                                            [!Button.CommandProperty] = new Binding("CancelGroupVaultMove")
+                                                            [!Button.CommandProperty] = new Binding("CancelMoveGroupCommand")
                                                         }
                                                     }
                                                 }
@@ -455,7 +455,7 @@ namespace CalraVo.Client.App.Views
                                                 Padding = new Thickness(5, 1, 5, 1),
                                                 FontSize = 9.5,
                                                 Content = "CLEAR",
-                                                [!Button.CommandProperty] = new Binding("ClearSelection"),
+                                                [!Button.CommandProperty] = new Binding("ClearHostChoiceCommand"),
                                                 [ToolTip.TipProperty] = "Takes the ticks off every card  ·  Esc, or a click on the space around them"
                                             },
                                             new TextBlock
@@ -477,7 +477,7 @@ namespace CalraVo.Client.App.Views
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         BorderBrush = FindToken<IBrush>(screen, "Border"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
-                                        [!Visual.IsVisibleProperty] = new Binding("SelectionVaultOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsSendingChosenHostsToAVault"),
                                         Child = new StackPanel
                                         {
                                             Spacing = 8,
@@ -515,7 +515,7 @@ namespace CalraVo.Client.App.Views
                                                 {
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("SelectionVaultChoices"),
-                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectionVaultTarget"),
+                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChosenHostVault"),
                                                     ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.ToString() })
                                                 },
                                                 new TextBlock
@@ -557,14 +557,14 @@ namespace CalraVo.Client.App.Views
                                                             // it is blocked while IsBusy.
                                                             Classes = { "accent" },
                                                             [!ContentControl.ContentProperty] = new Binding("SelectionVaultActionLabel"),
-                                                            [!Button.CommandProperty] = new Binding("ApplySelectionVault"),
+                                                            [!Button.CommandProperty] = new Binding("ConfirmSendChosenHostsToAVaultCommand"),
                                                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                                                         },
                                                         new Button
                                                         {
                                                             Classes = { "ghost" },
                                                             Content = "CANCEL",
-                                                            [!Button.CommandProperty] = new Binding("CancelSelectionVault")
+                                                            [!Button.CommandProperty] = new Binding("CancelSendChosenHostsToAVaultCommand")
                                                         }
                                                     }
                                                 }
@@ -578,7 +578,7 @@ namespace CalraVo.Client.App.Views
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         BorderBrush = FindToken<IBrush>(screen, "Border"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
-                                        [!Visual.IsVisibleProperty] = new Binding("FilingOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsRegroupingChosenHosts"),
                                         Child = new StackPanel
                                         {
                                             Spacing = 8,
@@ -587,7 +587,7 @@ namespace CalraVo.Client.App.Views
                                                 new Grid
                                                 {
                                                     // The filing panel acts on the current selection and
-                                                    // binds its target to MovingToGroup. Its rows are
+                                                    // binds its target to SelectedChosenHostGroup. Its rows are
                                                     // drawn by GroupProposalRow.
                                                     ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                                                     Children =
@@ -614,7 +614,7 @@ namespace CalraVo.Client.App.Views
                                                 {
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("AllGroups"),
-                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("MovingToGroup"),
+                                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChosenHostGroup"),
                                                     ItemTemplate = new FuncDataTemplate<GroupChoice>((_, _) => new GroupProposalRow())
                                                 },
                                                 new TextBlock
@@ -636,14 +636,14 @@ namespace CalraVo.Client.App.Views
                                                             // so the panel can be closed during a run.
                                                             Classes = { "accent" },
                                                             Content = "FILE",
-                                                            [!Button.CommandProperty] = new Binding("FileUnderGroup"),
+                                                            [!Button.CommandProperty] = new Binding("ConfirmRegroupChosenHostsCommand"),
                                                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                                                         },
                                                         new Button
                                                         {
                                                             Classes = { "ghost" },
                                                             Content = "CANCEL",
-                                                            [!Button.CommandProperty] = new Binding("CancelFiling")
+                                                            [!Button.CommandProperty] = new Binding("CancelRegroupChosenHostsCommand")
                                                         }
                                                     }
                                                 }
@@ -667,7 +667,7 @@ namespace CalraVo.Client.App.Views
                     new Panel
                     {
                         [Grid.ColumnProperty] = 1,
-                        [!Visual.IsVisibleProperty] = new Binding("DrawerOpen"),
+                        [!Visual.IsVisibleProperty] = new Binding("IsDrawerOpen"),
                         Children =
                         {
                             drawer
@@ -689,6 +689,28 @@ namespace CalraVo.Client.App.Views
             NameScope.SetNameScope(screen, names);
             names.Complete();
         }
+
+        private ItemsControl Board = null!;
+        private TextBox HostFilter = null!;
+        private ScrollViewer Scroll = null!;
+        private Border Band = null!;
+
+        /// <summary>
+        /// Builds the screen with PopulateLayout and picks up the parts the code-behind drives
+        /// from the names it registered.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            PopulateLayout(new System.ComponentModel.Design.ServiceContainer(), this);
+            var names = NameScope.GetNameScope(this)!;
+            Board = (ItemsControl)names.Find("Board")!;
+            HostFilter = (TextBox)names.Find("HostFilter")!;
+            Scroll = (ScrollViewer)names.Find("Scroll")!;
+            Band = (Border)names.Find("Band")!;
+        }
+
+        /// <summary>A host card of the board (the tile builder), for a section's card list.</summary>
+        internal static Control BuildTile() => (Control)XamlClosure_5.Build_12(new System.ComponentModel.Design.ServiceContainer());
 
         /// <summary>
         /// Looks a resource key up first through the screen's own lookup, then through the

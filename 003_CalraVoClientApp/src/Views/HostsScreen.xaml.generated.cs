@@ -26,9 +26,8 @@ namespace CalraVo.Client.App.Views {
                     FontSize = 11.0,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
-                // Read once from Value; later changes to Value on the same item do not refresh the
-                // chip.
-                text.Bind(TextBlock.TextProperty, new Binding("Value") {
+                // Read once from the tag label itself; the item is the string.
+                text.Bind(TextBlock.TextProperty, new Binding(".") {
                     Mode = BindingMode.OneTime,
                 });
                 // Resolved from resources as an observable, so the faint brush follows later

@@ -180,7 +180,7 @@ internal sealed partial class MainWindow : Window
         CommunityToolkit.Mvvm.Input.IRelayCommand? close = viewModel switch
         {
             // Who has, above what has.
-            { IsSettingsMode: true, Vaults.IsMembersPanelOpen: true } => viewModel.Vaults.CloseMembersPanelCommand,
+            { IsSettingsMode: true, Settings.IsManagingMembers: true } => viewModel.Settings!.CloseMembersCommand,
             { IsSettingsMode: true } => viewModel.LeaveSettingsCommand,
             { IsUnlocked: true, IsTerminalShowing: false, Screen: ShellScreen.Hosts, Vault.IsDrawerOpen: true } => viewModel.Vault!.CloseDrawerCommand,
             _ => null,

@@ -61,7 +61,7 @@ internal sealed partial class NavRail : UserControl
         ClosePopover();
         if (DataContext is MainWindowViewModel vm)
         {
-            vm.SignOutFromPopoverCommand.Execute(null);
+            vm.BeginSignOutCommand.Execute(null);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace CalraVo.Client.App.Views;
 internal sealed partial class SettingsVaultsPage : UserControl
 {
     /// <summary>
-    /// Builds one card whose bindings all resolve against a VaultMemberRow DataContext. Using
+    /// Builds one card whose bindings all resolve against a VaultRowViewModel DataContext. Using
     /// nameof keeps those property paths in step with renames of the row's members.
     /// </summary>
     private Control BuildVaultCard()
@@ -48,7 +48,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        avatarText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultMemberRow.Title)));
+        avatarText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.Initial)));
         avatar.Child = avatarText;
 
         // Name, role, details and note
@@ -76,7 +76,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
             Foreground = this.FindResource("Text") as IBrush,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultMemberRow.DisplayName)));
+        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.Name)));
         header.Children.Add(nameText);
 
         var roleChip = new Border();
@@ -84,7 +84,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
         header.Children.Add(roleChip);
 
         var roleText = new TextBlock();
-        roleText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultMemberRow.RoleLabel)));
+        roleText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.RoleLabel)));
         roleChip.Child = roleText;
 
         var detailText = new TextBlock
@@ -94,7 +94,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         detailText.Classes.Add("mono");
-        detailText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultMemberRow.DetailLine)));
+        detailText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.Detail)));
         info.Children.Add(detailText);
 
         var noteText = new TextBlock
@@ -104,10 +104,10 @@ internal sealed partial class SettingsVaultsPage : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         noteText.Classes.Add("mono");
-        noteText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultMemberRow.NoteText)));
+        noteText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.State)));
         // Visibility follows HasNoteText rather than checking the text itself, so the row must
         // keep the two in step.
-        noteText.Bind(Visual.IsVisibleProperty, new Binding(nameof(VaultMemberRow.HasNoteText)));
+        noteText.Bind(Visual.IsVisibleProperty, new Binding(nameof(VaultRowViewModel.HasState)));
         info.Children.Add(noteText);
 
         // Actions
@@ -120,26 +120,26 @@ internal sealed partial class SettingsVaultsPage : UserControl
         Grid.SetColumn(actions, 2);
         grid.Children.Add(actions);
 
-        // This button is visible only while IsInvitePending is true, not for every vault.
+        // This button is visible only while the vault can be administered, not for every vault.
         actions.Children.Add(CreateActionButton(
             "ShareVaultCommand",
-            nameof(VaultMemberRow.IsInvitePending),
+            nameof(VaultRowViewModel.CanAdminister),
             "See and manage who is in this vault.",
             "\uE7EF",
             false));
 
         actions.Children.Add(CreateActionButton(
             "RenameVaultCommand",
-            nameof(VaultMemberRow.CanRename),
+            nameof(VaultRowViewModel.CanAdminister),
             "Changes what this vault is called. The name is plaintext on the server, as it always was; nothing inside is re-encrypted.",
             "\uE3C9",
             false));
 
-        // The "!" prefix negates the path, so delete is hidden whenever IsSelf is true and shown
+        // The "!" prefix negates the path, so delete is hidden whenever IsPersonal is true and shown
         // otherwise.
         actions.Children.Add(CreateActionButton(
             "RevokeVaultCommand",
-            "!" + nameof(VaultMemberRow.IsSelf),
+            "!" + nameof(VaultRowViewModel.IsPersonal),
             "Deletes this vault and withdraws everybody's key to it. It cannot reach a machine that has already synced it.",
             "\uE872",
             true));

@@ -97,7 +97,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
 
             var status = new TextBlock { FontSize = 10 };
             status.Classes.Add("settingsrowcaption");
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            status.Bind(TextBlock.TextProperty, new Binding("KeyState"));
             details.Children.Add(status);
             grid.Children.Add(details);
 

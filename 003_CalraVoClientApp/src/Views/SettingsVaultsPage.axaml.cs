@@ -12,6 +12,45 @@ internal sealed partial class SettingsVaultsPage : UserControl
         InitializeComponent();
     }
 
+    private Border MembersBackdrop = null!;
+
+    /// <summary>
+    /// Builds the page with BuildLayout (the page itself is offered to the row builders) and
+    /// picks up the backdrop it names.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        var services = new System.ComponentModel.Design.ServiceContainer();
+        services.AddService(typeof(SettingsVaultsPage), this);
+        BuildLayout(services, this);
+        MembersBackdrop = NameScope.GetNameScope(this)!.Find<Border>("MembersBackdrop")!;
+    }
+
+    /// <summary>
+    /// The item builders BuildLayout names: the vaults panel, a vault card, a member row and a
+    /// key-holder row.
+    /// </summary>
+    private static class XamlClosure_23
+    {
+        public static object Build_1(IServiceProvider serviceProvider) => BuildVaultsPanel();
+
+        public static object Build_2(IServiceProvider serviceProvider) =>
+            ((SettingsVaultsPage)serviceProvider.GetService(typeof(SettingsVaultsPage))!).BuildVaultCard();
+
+        public static object Build_3(IServiceProvider serviceProvider) => RowTemplates.BuildMemberRow();
+
+        public static object Build_4(IServiceProvider serviceProvider)
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Avalonia.Thickness(0, 4) };
+            var name = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Name") };
+            var state = new TextBlock { Classes = { "mono", "hint" }, [!TextBlock.TextProperty] = new Avalonia.Data.Binding("State") };
+            Grid.SetColumn(state, 1);
+            row.Children.Add(name);
+            row.Children.Add(state);
+            return row;
+        }
+    }
+
     /// <summary>
     /// Null when the DataContext is not the main window view model.
     /// </summary>
@@ -23,7 +62,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
         // own controls must not close it.
         if (e.Source == MembersBackdrop && Shell is { } m)
         {
-            m.Vaults.CloseMembersPanelCommand.Execute(null);
+            m.Settings?.CloseMembersCommand.Execute(null);
             e.Handled = true;
         }
     }

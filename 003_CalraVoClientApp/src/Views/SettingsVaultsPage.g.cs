@@ -294,7 +294,7 @@ namespace CalraVo.Client.App.Views
                                 new TextBlock
                                 {
                                     Classes = { "mono" },
-                                    [!TextBlock.TextProperty] = new Binding("NewMemberFingerprint"),
+                                    [!TextBlock.TextProperty] = new Binding("Settings.NewMemberFingerprint"),
                                     FontSize = 13d,
                                     FontWeight = FontWeight.Bold,
                                     LetterSpacing = 0.5d,
@@ -753,7 +753,7 @@ namespace CalraVo.Client.App.Views
                 Margin = new Thickness(0, 7, 0, 0),
                 VerticalAlignment = VerticalAlignment.Top,
             };
-            dot.BindClass("live", new Binding("MemberConnected"), null!);
+            dot.BindClass("live", new Binding("Settings.MemberConnected"), null!);
             return dot;
         }
 

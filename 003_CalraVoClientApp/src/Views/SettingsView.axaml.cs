@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using CalraVo.Client.App.Resources.Controls.Settings;
-using CalraVo.Client.App.Resources.Controls.Settings.Pages;
 
 namespace CalraVo.Client.App.Views;
 

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using CalraVo.Client.Shell.ViewModels;
 
 namespace CalraVo.Client.App.Views;
 
@@ -12,6 +13,6 @@ internal sealed partial class SignOutCard : UserControl
     {
         InitializeComponent();
         // Runs after InitializeComponent, which assigns CancelButton for the focus callback.
-        SafeAnswerFocus.Follow(this, nameof(AppViewModel.IsConfirmingSignOut), () => CancelButton);
+        SafeAnswerFocus.Follow(this, nameof(MainWindowViewModel.IsConfirmingSignOut), () => CancelButton);
     }
 }

@@ -10,6 +10,14 @@ namespace CalraVo.Client.App.Views
 {
     internal sealed partial class SnippetsScreen : UserControl
     {
+        // The row builders BuildLayout's templates name: a snippet row, and a vault choice in the
+        // editor's and the move panel's lists.
+        private static Control BuildSnippetRow(Shell.ViewModels.SnippetRowViewModel row, INameScope scope) => (Control)XamlClosure_25.Build_1(null!);
+
+        private static Control BuildVaultChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)XamlClosure_25.Build_2(null!);
+
+        private static Control BuildMoveTargetChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)XamlClosure_25.Build_3(null!);
+
         private class XamlClosure_25
         {
             /// <summary>

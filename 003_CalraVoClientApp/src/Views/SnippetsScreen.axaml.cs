@@ -12,9 +12,12 @@ internal sealed partial class SnippetsScreen : UserControl
 {
     public SnippetsScreen()
     {
-        // Must run first, since it creates the SnippetFilter field that KeyboardTarget returns.
-        InitializeComponent();
+        // Must run first, since it builds and names the SnippetFilter box that KeyboardTarget returns.
+        BuildLayout();
+        SnippetFilter = NameScope.GetNameScope(this)!.Find<TextBox>("SnippetFilter")!;
     }
+
+    private readonly TextBox SnippetFilter;
 
     /// <summary>
     /// Returns the filter box rather than the list, so focusing this screen lets the user type a

@@ -9,11 +9,6 @@ namespace CalraVo.Client.App.Views;
 
 internal sealed partial class TransfersScreen : UserControl
 {
-    public TransfersScreen()
-    {
-        InitializeComponent();
-    }
-
     internal static readonly FuncTemplate<Panel?> QuickPathsPanelTemplate = new(() => new StackPanel
     {
         Orientation = Orientation.Horizontal,

@@ -18,7 +18,6 @@ namespace CalraVo.Client.App.Views;
 /// </summary>
 internal sealed partial class TransfersScreen : UserControl
 {
-    public TransfersScreen() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>Template for one transfer row inside the transfers list.</summary>
     internal static readonly FuncDataTemplate<object> TransferRowTemplate = new((_, _) => BuildTransferRow());

@@ -74,9 +74,6 @@ internal sealed partial class TransfersScreen : UserControl
     private void OnRemoteRowChecked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         Transfers?.RemoteChecksChanged();
 
-    private void OnLocalRowChecked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        Transfers?.LocalChecksChanged();
-
     // ---- Double-click navigation. ----------------------------------------------------
     private void OnLocalActivated(object? sender, TappedEventArgs e) =>
         Transfers?.OpenLocalCommand.Execute(null);

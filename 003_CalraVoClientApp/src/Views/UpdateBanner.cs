@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using CalraVo.Client.App.Services;
 
 namespace CalraVo.Client.App.Views;
 
