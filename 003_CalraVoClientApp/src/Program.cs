@@ -151,9 +151,12 @@ internal sealed partial class CalraVoApp : global::Avalonia.Application
         return workspace;
     }
 
-    private static void Compose(IClassicDesktopStyleApplicationLifetime desktop)
+    private static void Compose(IClassicDesktopStyleApplicationLifetime desktop) =>
+        Compose(desktop, ClientPaths.ForChannel(DesktopChannel.Name));
+
+    /// <summary>Composes the window over the data folder <paramref name="paths"/> names.</summary>
+    internal static void Compose(IClassicDesktopStyleApplicationLifetime desktop, ClientPaths paths)
     {
-        var paths = ClientPaths.ForChannel(DesktopChannel.Name);
         var caches = ClientCacheFactory.ForFile(paths.CacheFile);
         var knownHosts = new VaultKnownHostStore();
         var connections = new Client.Ssh.SshNetConnectionFactory(knownHosts);
