@@ -295,6 +295,13 @@ internal sealed partial class MainWindowViewModel
                 await request(cancellationToken), new TerminalSize(120, 32), progress, cancellationToken);
             OpenTab(tab, sessionId, forwards);
         }
+        catch (SshHostKeyUnknownException unknown) when (Vault is { } open)
+        {
+            // The host-key card asks; once the key is trusted, the tab's retry connects.
+            open.HostKeyMismatch = null;
+            open.PendingHostKey = unknown.Presentation;
+            tab.Fail("The host presented a key this vault has not seen. Trust it, then try again.");
+        }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             tab.Fail(exception.Message);

@@ -198,6 +198,7 @@ internal sealed partial class SnippetsViewModel : ObservableObject
         }
 
         IsEditing = false;
+        Status = null;
         await ReloadAsync(cancellationToken);
         SelectedSnippet = Rows.FirstOrDefault(row => row.EntityId == savedId);
     }
@@ -233,9 +234,8 @@ internal sealed partial class SnippetsViewModel : ObservableObject
     /// <summary>Types the snippet into one session, and submits it when <paramref name="run"/>.</summary>
     internal async Task InsertIntoAsync(uint sessionId, SnippetSecret snippet, bool run, CancellationToken cancellationToken)
     {
-        if (!await workspace.PasteAsync(sessionId, snippet.Command, run, cancellationToken))
-        {
-            Status = "That session has ended.";
-        }
+        Status = await workspace.PasteAsync(sessionId, snippet.Command, run, cancellationToken)
+            ? null
+            : "That session has ended.";
     }
 }

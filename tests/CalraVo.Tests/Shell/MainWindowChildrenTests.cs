@@ -3,6 +3,7 @@ using CalraVo.Client.ObjectStore;
 using CalraVo.Client.Shell.ViewModels;
 using CalraVo.Client.Ssh;
 using CalraVo.Tests.Import;
+using CalraVo.Tests.ObjectStore;
 using CalraVo.Tests.Session;
 using CalraVo.Tests.Support;
 using Xunit;
@@ -10,8 +11,8 @@ using Xunit;
 namespace CalraVo.Tests.Shell;
 
 /// <summary>The view models the window holds beside the vault: files, Hetzner import, vault administration, updates.</summary>
-public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd)
-    : IClassFixture<HetznerStandInFixture>
+public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd, S3rverFixture s3)
+    : IClassFixture<HetznerStandInFixture>, IClassFixture<S3rverFixture>
 {
     private static async Task Until(Func<bool> done, CancellationToken ct)
     {
@@ -23,22 +24,44 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
     }
 
     [Fact]
-    public async Task AFileIsUploadedAndDownloadedOverSftp()
+    public Task AFileIsUploadedAndDownloadedOverSftp() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
         var knownHosts = new InMemoryKnownHostStore();
         var factory = new SshNetConnectionFactory(knownHosts);
         var request = new SshConnectionRequest(SshdFixture.Host, sshd.Port, SshdFixture.User, new SshPasswordCredential(SshdFixture.Password));
         var unknown = await Assert.ThrowsAsync<SshHostKeyUnknownException>(() => factory.OpenSftpAsync(request, ct));
         await knownHosts.TrustAsync(unknown.Presentation, ct);
-        var local = Directory.CreateTempSubdirectory("transfers-").FullName;
-        var name = "upload-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
-        await File.WriteAllTextAsync(Path.Combine(local, name), "over sftp and back", ct);
         await using var transfers = new TransfersViewModel(device.Session, factory, new S3ObjectStoreFactory(), TimeProvider.System);
 
         await transfers.BrowseAsync(request, "sshd", path: null, ct);
+        await RoundTripAsync(transfers, ct);
+    });
+
+    [Fact]
+    public Task AFileIsUploadedAndDownloadedOverAnS3Bucket() => UiThread.RunAsync(async ct =>
+    {
+        S3rverQuirks.Ensure();
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        await device.Session.ObjectStores.CreateAsync(device.Session.ActiveVaultId, new Client.Domain.ObjectStoreSecret
+        {
+            Label = "s3rver", Bucket = S3rverFixture.Bucket, AccessKeyId = S3rverFixture.AccessKeyId,
+            SecretAccessKey = S3rverFixture.SecretAccessKey, Endpoint = s3.Endpoint, UsePathStyle = true,
+        }, ct);
+        await using var transfers = new TransfersViewModel(device.Session, new SshNetConnectionFactory(new InMemoryKnownHostStore()),
+            new S3ObjectStoreFactory(), TimeProvider.System);
+
+        await transfers.ShowBucketsAsync(ct);
+        await RoundTripAsync(transfers, ct);
+    });
+
+    /// <summary>A local file goes up into the remote folder and, deleted here, comes back down.</summary>
+    private static async Task RoundTripAsync(TransfersViewModel transfers, CancellationToken ct)
+    {
         Assert.True(transfers.IsConnected, transfers.Status);
+        var local = Directory.CreateTempSubdirectory("transfers-").FullName;
+        var name = "upload-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        await File.WriteAllTextAsync(Path.Combine(local, name), "up and back", ct);
         transfers.ShowLocal(local);
         transfers.SetLocalChecked(transfers.LocalItems.Single(row => row.Name == name), true);
         transfers.UploadCommand.Execute(null);
@@ -50,7 +73,7 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         transfers.DownloadCommand.Execute(null);
         await Until(() => transfers.LocalItems.Any(row => row.Name == name), ct);
 
-        Assert.Equal("over sftp and back", await File.ReadAllTextAsync(Path.Combine(local, name), ct));
+        Assert.Equal("up and back", await File.ReadAllTextAsync(Path.Combine(local, name), ct));
         Assert.All(transfers.Jobs, job => Assert.True(job.IsDone, job.StatusText));
         Directory.Delete(local, recursive: true);
     }

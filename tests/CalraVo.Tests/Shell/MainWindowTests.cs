@@ -33,11 +33,21 @@ internal sealed class MainWindow : IAsyncDisposable
             Paths, Caches, Workspace, knownHosts, new UnavailableDeviceKeyStore(), connections,
             new FollowingBrowser(account ?? Device.NewAccount()), new FoundUpdate(null), new SpelunkTunnel(),
             new SshReachabilityProbe(), text => { Clipboard = text; return Task.CompletedTask; },
-            () => Task.FromResult(Clipboard), action => action(), () => { })
+            () => Task.FromResult(Clipboard), Post, () => { })
         {
             PassphraseProfile = Argon2Profile.PassphraseReduced,
         });
         ServerUrl = serverUrl;
+    }
+
+    private readonly SynchronizationContext? ui = SynchronizationContext.Current;
+
+    private void Post(Action action)
+    {
+        if (ui is null)
+            action();
+        else
+            ui.Post(_ => action(), null);
     }
 
     public Uri ServerUrl { get; }
@@ -60,12 +70,81 @@ internal sealed class MainWindow : IAsyncDisposable
         return this;
     }
 
+    /// <summary>Connects a tab to sshd by a typed user@host:port, trusting its key when asked.</summary>
+    public async Task<TerminalTabViewModel> ConnectAsync(SshdFixture sshd)
+    {
+        var vault = Shell.Vault!;
+        vault.HostFilter = $"{SshdFixture.User}@{SshdFixture.Host}:{sshd.Port}";
+        vault.FilterAddressPassword = SshdFixture.Password;
+        await vault.ConnectCommand.ExecuteAsync(null);
+        await vault.TrustHostKeyCommand.ExecuteAsync(null);
+        return Shell.SelectedTab!;
+    }
+
+    public static async Task Until(Func<bool> done, CancellationToken ct)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < 20_000, "timed out");
+            await Task.Delay(50, ct);
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         await Shell.DisposeAsync();
         await Workspace.DisposeAsync();
         Caches.Dispose();
         Directory.Delete(folder, recursive: true);
+    }
+}
+
+/// <summary>
+/// The program's UI thread, as the tests' stand-in for Avalonia's: one thread that runs what is posted to it, so the
+/// view models' continuations and background loops take turns as they do in the window.
+/// </summary>
+internal sealed class UiThread : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue = [];
+
+    private UiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in queue.GetConsumingEnumerable())
+                callback(state);
+        }) { IsBackground = true };
+        thread.Start();
+    }
+
+    public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
+
+    public static async Task RunAsync(Func<CancellationToken, Task> test)
+    {
+        var ct = TestContext.Current.CancellationToken;
+        var ui = new UiThread();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        ui.Post(async _ =>
+        {
+            try
+            {
+                await test(ct);
+                done.SetResult();
+            }
+            catch (Exception exception)
+            {
+                done.SetException(exception);
+            }
+        }, null);
+        try
+        {
+            await done.Task;
+        }
+        finally
+        {
+            ui.queue.CompleteAdding();
+        }
     }
 }
 
@@ -92,9 +171,8 @@ internal sealed class FoundUpdate(string? version) : IUpdateChannel
 public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture sshd)
 {
     [Fact]
-    public async Task ANewMachineSignsInChoosesAPassphraseSeesTheRecoveryCodeAndOpensTheKeychain()
+    public Task ANewMachineSignsInChoosesAPassphraseSeesTheRecoveryCodeAndOpensTheKeychain() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var window = new MainWindow(server.Url);
         var shell = window.Shell;
 
@@ -124,12 +202,11 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.NotNull(shell.Vault);
         Assert.Null(shell.RecoveryCode);
         Assert.Contains(shell.VaultToggles, toggle => toggle.IsPersonal);
-    }
+    });
 
     [Fact]
-    public async Task LockingClosesTheKeychainAndOnlyTheRightPassphraseOpensItAgain()
+    public Task LockingClosesTheKeychainAndOnlyTheRightPassphraseOpensItAgain() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
         var shell = window.Shell;
 
@@ -146,12 +223,11 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         await shell.UnlockCommand.ExecuteAsync(null);
         Assert.True(shell.IsUnlocked, shell.UnlockStatus);
         Assert.True(shell.IsSignedIn, shell.SyncLabel);
-    }
+    });
 
     [Fact]
-    public async Task SigningOutForgetsThisMachineAndStartsOverAtSetup()
+    public Task SigningOutForgetsThisMachineAndStartsOverAtSetup() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
         var shell = window.Shell;
 
@@ -163,12 +239,11 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.False(shell.IsConfirmingSignOut);
         Assert.Null(shell.Vault);
         Assert.Null(await new SessionOpener(window.Caches, TimeProvider.System).ReadProfileAsync(ct));
-    }
+    });
 
     [Fact]
-    public async Task ATerminalTabConnectsToAHostAndCloses()
+    public Task ATerminalTabConnectsToAHostAndCloses() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
         var shell = window.Shell;
         var vault = shell.Vault!;
@@ -177,6 +252,7 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         vault.FilterAddressPassword = SshdFixture.Password;
         await vault.ConnectCommand.ExecuteAsync(null);
         Assert.True(shell.IsHostKeyDecisionShowing);
+        Assert.True(shell.SelectedTab?.IsFailed);
         await vault.TrustHostKeyCommand.ExecuteAsync(null);
 
         var tab = Assert.Single(shell.SessionTabs);
@@ -193,10 +269,10 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.Empty(shell.SessionTabs);
         Assert.False(window.Workspace.IsSessionLive(sessionId));
         Assert.True(shell.IsScreenShowing);
-    }
+    });
 
     [Fact]
-    public async Task TheTerminalFontSizeChangesAndIsKeptInTheSettingsFile()
+    public Task TheTerminalFontSizeChangesAndIsKeptInTheSettingsFile() => UiThread.RunAsync(async ct =>
     {
         await using var window = new MainWindow(server.Url);
         var shell = window.Shell;
@@ -217,5 +293,84 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
 
         Assert.Equal(ClientSettings.MinimumTerminalFontSize, shell.TerminalFontSize);
         Assert.False(shell.CanShrinkTerminalFont);
-    }
+    });
+
+    [Fact]
+    public Task ASavedSnippetIsInsertedIntoTheTab() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
+        var shell = window.Shell;
+        var tab = await window.ConnectAsync(sshd);
+        var snippets = shell.Snippets!;
+
+        shell.AddSnipCommand.Execute(null);
+        Assert.True(shell.IsSnippetsShowing);
+        snippets.EditName = "who";
+        await snippets.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("A snippet needs something to insert.", snippets.Status);
+        snippets.EditText = "whoami";
+        await snippets.SaveCommand.ExecuteAsync(null);
+        var row = Assert.Single(snippets.Rows);
+
+        await shell.RunSnipCommand.ExecuteAsync(row);
+        Assert.Null(snippets.Status);
+
+        await shell.CloseTabCommand.ExecuteAsync(tab);
+        await snippets.InsertIntoAsync(tab.SessionId!.Value, row.Snippet, run: false, ct);
+        Assert.Equal("That session has ended.", snippets.Status);
+    });
+
+    [Fact]
+    public Task ALocalForwardIsStartedFromTheTab() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
+        await window.ConnectAsync(sshd);
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var bindPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var forwards = Client.Domain.PortForwardList.Create([new Client.Domain.PortForwardRule
+        {
+            Id = Guid.NewGuid(), Kind = Client.Domain.PortForwardKind.Local, BindPort = bindPort,
+            TargetHost = SshdFixture.Host, TargetPort = sshd.Port,
+        }]);
+
+        var tab = await window.Shell.OpenTerminalAsync("sshd", "forwarding", null, _ => Task.FromResult(
+            new SshConnectionRequest(SshdFixture.Host, sshd.Port, SshdFixture.User, new SshPasswordCredential(SshdFixture.Password))),
+            forwards, ct);
+        var forward = Assert.Single(tab.Forwards);
+        await forward.ToggleCommand.ExecuteAsync(null);
+
+        Assert.True(forward.IsListening, forward.Detail);
+        using var client = new System.Net.Sockets.TcpClient();
+        await client.ConnectAsync(SshdFixture.Host, bindPort, ct);
+        var banner = new byte[7];
+        await client.GetStream().ReadExactlyAsync(banner, ct);
+        Assert.Equal("SSH-2.0", Encoding.ASCII.GetString(banner));
+    });
+
+    [Fact]
+    public Task ASpelunkLinkOpensASessionThroughTheSpelunkStandIn() => UiThread.RunAsync(async ct =>
+    {
+        var serverId = Guid.NewGuid();
+        await using var spelunk = await Spelunk.StandIn.SpelunkStandIn.StartAsync(
+            ["--urls=http://127.0.0.1:0", $"--SshPort={sshd.Port}", $"--SignInUser={SshdFixture.User}", $"--Servers={serverId}"],
+            sshd.Authorize);
+        Assert.True(SpelunkLink.TryParse(
+            $"calravo://spelunk/connect?api={Uri.EscapeDataString(spelunk.Urls.First())}&server={serverId}&name=box", out var link));
+        await using var window = new MainWindow(server.Url);
+        var shell = window.Shell;
+
+        shell.OpenLink(link);
+        Assert.Empty(shell.SessionTabs);
+        await window.SetUpAsync(ct);
+        await MainWindow.Until(() => shell.IsHostKeyDecisionShowing, ct);
+        await shell.Vault!.TrustHostKeyCommand.ExecuteAsync(null);
+        shell.RetryCommand.Execute(shell.SelectedTab);
+
+        var tab = Assert.Single(shell.SessionTabs);
+        await MainWindow.Until(() => !tab.IsConnecting, ct);
+        Assert.True(tab.IsConnected, tab.FailureMessage);
+        Assert.Equal("box", tab.Title);
+    });
 }
