@@ -143,8 +143,9 @@ internal sealed class AutoSyncWaits
 /// <summary>A host group together with the vault it is kept in.</summary>
 internal sealed record VaultGroupItem(Guid VaultId, string VaultName, VaultItem<HostGroupSecret> Item);
 
-/// <summary>Where one connection goes.</summary>
-internal sealed record ConnectionTarget(string Label, string Host, int Port, string Username, Guid? HostId, bool RelayEnabled, PortForwardList Forwards)
+/// <summary>Where one connection goes, and the Spelunk route it is reached through, if any.</summary>
+internal sealed record ConnectionTarget(string Label, string Host, int Port, string Username, Guid? HostId, bool RelayEnabled, PortForwardList Forwards,
+    SpelunkRoute? Spelunk = null)
 {
     internal string Address => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{Username}@{Host}:{Port}");
 }

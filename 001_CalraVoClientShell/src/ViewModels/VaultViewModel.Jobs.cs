@@ -315,8 +315,51 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         EditorNewTag = string.Empty;
         EditorNewCredentialLabel = string.Empty;
         IsAddingEditorCredential = false;
+        EditorPins.ReplaceAll(host?.PinnedPaths ?? PinnedPathList.Empty);
+        EditorForwards.ReplaceAll(host?.PortForwards ?? PortForwardList.Empty);
+        (EditorNewPin, EditorNewForwardKind, EditorNewForwardBindPort, EditorNewForwardTarget) = (string.Empty, 0, null, null);
+        FillSpelunkEditor(host?.Spelunk);
         BuildTagChoices();
     }
+
+    [RelayCommand]
+    private void AddEditorPin()
+    {
+        if (EditorNewPin?.Trim() is { Length: > 0 } path && !EditorPins.Contains(path))
+            EditorPins.Add(path);
+        EditorNewPin = string.Empty;
+    }
+
+    [RelayCommand]
+    private void UnpinPath(string path) => EditorPins.Remove(path);
+
+    /// <summary>Adds the forward the editor describes: a listening port and, but for a dynamic one, a <c>host:port</c> target.</summary>
+    [RelayCommand]
+    private void AddEditorForward()
+    {
+        var kind = (PortForwardKind)EditorNewForwardKind;
+        var target = kind == PortForwardKind.Dynamic ? string.Empty : EditorNewForwardTarget?.Trim() ?? string.Empty;
+        var colon = target.LastIndexOf(':');
+        var rule = new PortForwardRule
+        {
+            Id = Guid.NewGuid(),
+            Kind = kind,
+            BindPort = int.TryParse(EditorNewForwardBindPort, System.Globalization.CultureInfo.InvariantCulture, out var bind) ? bind : 0,
+            TargetHost = kind == PortForwardKind.Dynamic ? null : colon < 0 ? target : target[..colon],
+            TargetPort = colon >= 0 && int.TryParse(target[(colon + 1)..], System.Globalization.CultureInfo.InvariantCulture, out var port) ? port : null,
+        };
+        if (!rule.TryValidate(out var reason))
+        {
+            Status = reason;
+            return;
+        }
+
+        EditorForwards.Add(rule);
+        (EditorNewForwardBindPort, EditorNewForwardTarget) = (null, null);
+    }
+
+    [RelayCommand]
+    private void RemoveForward(PortForwardRule rule) => EditorForwards.Remove(rule);
 
     [RelayCommand]
     private void ToggleTag(TagFilterChoice choice)
@@ -354,6 +397,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             RelayEnabled = EditorRelayEnabled,
             GroupId = EditorSelectedGroup?.EntityId,
             TagIds = editorTagIds,
+            PinnedPaths = PinnedPathList.Create(EditorPins),
+            PortForwards = PortForwardList.Create(EditorForwards),
+            Spelunk = BuildSpelunkRoute(existing?.Spelunk),
             SshKeyId = authentication?.Kind == AuthenticationKind.SshKey ? authentication.EntityId : null,
             CredentialId = authentication?.Kind == AuthenticationKind.Credential ? authentication.EntityId : null,
             AsksForPassword = authentication?.Kind == AuthenticationKind.Typed ? true : null,

@@ -83,6 +83,11 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     /// <summary>The host editor's tags, checked when the edited host carries them.</summary>
     internal ReplaceableCollection<TagFilterChoice> TagChoices { get; } = [];
 
+    /// <summary>The host editor's pinned paths and port forwards, saved with the host.</summary>
+    internal ReplaceableCollection<string> EditorPins { get; } = [];
+
+    internal ReplaceableCollection<PortForwardRule> EditorForwards { get; } = [];
+
     internal ReplaceableCollection<ConflictRowViewModel> ConflictRows { get; } = [];
 
     /// <summary>The groups a host in the editor's vault can be filed under, "no group" first.</summary>
@@ -128,6 +133,20 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     internal string DrawerSubtitle => IsEditingGroup
         ? EditingGroupId is null ? "Hosts filed under it inherit its port, user and sign-in." : GroupEditorLabel ?? string.Empty
         : IsEditing ? editingEntityId is null ? "Where to connect, and how to sign in." : EditorLabel ?? string.Empty : SelectedHost?.Address ?? string.Empty;
+
+    /// <summary>The host pane's header: the host's name, its notes, and how it is reached.</summary>
+    internal string HostAlias => SelectedHost?.Label ?? string.Empty;
+
+    internal string? HostDescription => SelectedHost?.Host.Notes;
+
+    internal string DetailsLine => SelectedHost is not { } row ? string.Empty : string.Join(" · ", new[]
+    {
+        row.Address,
+        row.Host.SignsInThroughSpelunk ? SpelunkSignInIdentity : row.Authentication,
+        row.Host.Spelunk is not null ? "through Spelunk" : row.Host.RelayEnabled ? "through the relay" : null,
+        row.HasPins ? $"{row.PinCount} pinned path(s)" : null,
+        row.HasForwards ? $"{row.Host.PortForwards.Count} forward(s)" : null,
+    }.OfType<string>());
 
     internal bool ShowsItemActions => !IsMovingItem;
 

@@ -63,6 +63,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private VaultChoiceViewModel? selectedTargetVault;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HostAlias))]
+    [NotifyPropertyChangedFor(nameof(HostDescription))]
+    [NotifyPropertyChangedFor(nameof(DetailsLine))]
     private HostRowViewModel? selectedHost;
 
     [ObservableProperty]

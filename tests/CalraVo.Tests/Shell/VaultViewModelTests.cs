@@ -2,6 +2,7 @@ using CalraVo.Client.Domain;
 using CalraVo.Client.Import;
 using CalraVo.Client.Shell.ViewModels;
 using CalraVo.Tests.Support;
+using Spelunk.StandIn;
 using Xunit;
 
 namespace CalraVo.Tests.Shell;
@@ -238,6 +239,89 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await vault.ConnectCommand.ExecuteAsync(null);
         Assert.NotNull(vault.PendingHostKey);
         Assert.Equal(2, opened.Count);
+    }
+
+    [Fact]
+    public async Task A_host_keeps_the_pinned_paths_and_forwards_added_in_the_editor_less_those_removed()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
+        var vault = shell.Vault;
+        vault.NewHostCommand.Execute(null);
+        (vault.EditorLabel, vault.EditorHostname) = ("web", "web.internal");
+        foreach (var path in new[] { "/var/log", "/etc" })
+        {
+            vault.EditorNewPin = path;
+            vault.AddEditorPinCommand.Execute(null);
+        }
+
+        vault.UnpinPathCommand.Execute("/etc");
+        (vault.EditorNewForwardBindPort, vault.EditorNewForwardTarget) = ("8080", "localhost:80");
+        vault.AddEditorForwardCommand.Execute(null);
+        (vault.EditorNewForwardKind, vault.EditorNewForwardBindPort) = ((int)PortForwardKind.Dynamic, "1080");
+        vault.AddEditorForwardCommand.Execute(null);
+        vault.RemoveForwardCommand.Execute(vault.EditorForwards.Last());
+
+        // A forward without a target port is refused with a message.
+        (vault.EditorNewForwardKind, vault.EditorNewForwardBindPort, vault.EditorNewForwardTarget) = ((int)PortForwardKind.Local, "9000", "db");
+        vault.AddEditorForwardCommand.Execute(null);
+        Assert.Contains("port to forward to", vault.Status);
+
+        await vault.SaveHostCommand.ExecuteAsync(null);
+        Assert.Equal(["/var/log"], shell.Host("web").Host.PinnedPaths);
+        Assert.Equal(["-L 8080:localhost:80"], shell.Host("web").Host.PortForwards.Select(rule => rule.Notation));
+    }
+
+    [Fact]
+    public async Task A_host_routed_through_Spelunk_is_signed_in_there_and_connects_through_its_tunnel()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        var serverId = Guid.NewGuid();
+        await using var spelunk = await SpelunkStandIn.StartAsync(
+            ["--urls=http://127.0.0.1:0", $"--SshPort={sshd.Port}", $"--SignInUser={SshdFixture.User}", $"--Servers={serverId}"],
+            sshd.Authorize);
+        await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
+        var vault = shell.Vault;
+        var opened = new List<TerminalSessionEventArgs>();
+        vault.SessionOpened += (_, e) => opened.Add(e);
+
+        vault.NewHostCommand.Execute(null);
+        (vault.EditorLabel, vault.EditorHostname, vault.EditorPort) = ("box", SshdFixture.Host, sshd.Port);
+        (vault.EditorThroughSpelunk, vault.EditorSpelunkApi, vault.EditorSpelunkServerId, vault.EditorSpelunkSignIn) =
+            (true, spelunk.Urls.First(), serverId.ToString(), true);
+        await vault.SignInToSpelunkCommand.ExecuteAsync(null);
+        Assert.False(vault.EditorSpelunkNeedsSignIn);
+        await vault.SaveHostCommand.ExecuteAsync(null);
+
+        vault.SelectedHost = shell.Host("box");
+        await vault.ConnectCommand.ExecuteAsync(null);
+        Assert.False(vault.IsAskingForConnectPassword);
+        await vault.TrustHostKeyCommand.ExecuteAsync(null);
+        Assert.True(shell.Workspace.IsSessionLive(Assert.Single(opened).SessionId));
+    }
+
+    [Fact]
+    public async Task A_password_kept_at_the_connect_prompt_signs_the_host_in_on_the_next_connection()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
+        var vault = shell.Vault;
+        var opened = new List<TerminalSessionEventArgs>();
+        vault.SessionOpened += (_, e) => opened.Add(e);
+        await shell.AddHostAsync("pw", SshdFixture.Host, sshd.Port, SshdFixture.User);
+
+        vault.SelectedHost = shell.Host("pw");
+        await vault.ConnectCommand.ExecuteAsync(null);
+        Assert.True(vault.IsAskingForConnectPassword);
+        (vault.ConnectPassword, vault.RemembersConnectPassword) = (SshdFixture.Password, true);
+        await vault.SubmitConnectPasswordCommand.ExecuteAsync(null);
+        await vault.TrustHostKeyCommand.ExecuteAsync(null);
+        Assert.Single(opened);
+
+        await vault.ConnectCommand.ExecuteAsync(null);
+        Assert.False(vault.IsAskingForConnectPassword);
+        Assert.Equal(2, opened.Count);
+        Assert.NotNull(shell.Host("pw").Host.CredentialId);
     }
 
     [Fact]
