@@ -69,13 +69,15 @@ internal sealed partial class SnippetsViewModel : ObservableObject
     private string filter = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelection), nameof(CanInsert))]
+    [NotifyPropertyChangedFor(nameof(HasSelection), nameof(CanInsert), nameof(CanMove), nameof(SelectedVaultName), nameof(ShowVault),
+        nameof(SelectedRunsOnInsert), nameof(ShowInsertActions), nameof(DeleteTitle))]
     [NotifyCanExecuteChangedFor(nameof(InsertCommand), nameof(InsertAndRunCommand), nameof(EditSnippetCommand), nameof(DeleteCommand))]
     private SnippetRowViewModel? selectedSnippet;
 
     internal bool HasSelection => SelectedSnippet is not null;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowInsertActions))]
     private bool isEditing;
 
     [ObservableProperty]
@@ -100,6 +102,61 @@ internal sealed partial class SnippetsViewModel : ObservableObject
     private bool isConfirmingDelete;
 
     internal string DeleteTitle => SelectedSnippet is { } row ? $"Delete “{row.Name}”?" : string.Empty;
+
+    internal string DeleteWarning => "It goes from every device that syncs this vault.";
+
+    internal string SelectedVaultName => SelectedSnippet?.ScopeLabel ?? string.Empty;
+
+    internal bool ShowVault => VaultChoices.Count > 1 && SelectedSnippet is not null;
+
+    internal bool SelectedRunsOnInsert => SelectedSnippet?.RunImmediately == true;
+
+    internal bool ShowInsertActions => SelectedSnippet is not null && !IsEditing && !IsMoving;
+
+    internal string RunLabel => "INSERT AND RUN";
+
+    /// <summary>A snippet can move to another vault this account can write.</summary>
+    internal bool CanMove => SelectedSnippet is { IsReadOnly: false } && VaultChoices.Count > 1;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowInsertActions))]
+    private bool isMoving;
+
+    [ObservableProperty]
+    private IReadOnlyList<VaultChoiceViewModel> moveTargets = [];
+
+    [ObservableProperty]
+    private VaultChoiceViewModel? moveTarget;
+
+    [RelayCommand]
+    private void BeginMove()
+    {
+        if (SelectedSnippet is not { } row || !CanMove)
+        {
+            return;
+        }
+
+        MoveTargets = [.. VaultChoices.Where(choice => choice.VaultId != row.VaultId)];
+        MoveTarget = MoveTargets.FirstOrDefault();
+        IsMoving = true;
+    }
+
+    [RelayCommand]
+    private void CancelMove() => IsMoving = false;
+
+    [RelayCommand]
+    private async Task ConfirmMoveAsync(CancellationToken cancellationToken)
+    {
+        IsMoving = false;
+        if (SelectedSnippet is not { } row || MoveTarget is not { } target)
+        {
+            return;
+        }
+
+        var movedId = await session.Snippets.MoveAsync(row.VaultId, target.VaultId, row.EntityId, row.Snippet, cancellationToken);
+        await ReloadAsync(cancellationToken);
+        SelectedSnippet = Rows.FirstOrDefault(each => each.EntityId == movedId);
+    }
 
     internal bool CanInsert => SelectedSnippet is not null && chosenTab()?.SessionId is not null;
 

@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
+using Avalonia.Data.Converters;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CalraVo.Client.Domain;
@@ -142,12 +144,61 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         ShowLocal(LocalDirectory.Home);
     }
 
-    internal static IReadOnlyList<TransferColumnVm> Columns { get; } =
-        [new("NAME", "▲", 280), new("SIZE", string.Empty, 90), new("MODIFIED", string.Empty, 150)];
+    private static readonly (string Label, double Width)[] Columns = [("NAME", 280), ("SIZE", 90), ("MODIFIED", 150)];
 
-    internal IReadOnlyList<TransferColumnVm> LocalColumns => Columns;
+    private (string Column, bool Ascending) localSort = ("NAME", true);
+    private (string Column, bool Ascending) remoteSort = ("NAME", true);
 
-    internal IReadOnlyList<TransferColumnVm> RemoteColumns => Columns;
+    internal IReadOnlyList<TransferColumnVm> LocalColumns => ColumnsFor(localSort);
+
+    internal IReadOnlyList<TransferColumnVm> RemoteColumns => ColumnsFor(remoteSort);
+
+    private static IReadOnlyList<TransferColumnVm> ColumnsFor((string Column, bool Ascending) sort) =>
+        [.. Columns.Select(column => new TransferColumnVm(column.Label,
+            column.Label == sort.Column ? sort.Ascending ? "▲" : "▼" : string.Empty, column.Width))];
+
+    /// <summary>Sorts by the column; the same column again turns the order round. Folders stay first.</summary>
+    [RelayCommand]
+    private void ToggleLocalSort(TransferColumnVm? column)
+    {
+        localSort = Turn(localSort, column);
+        OnPropertyChanged(nameof(LocalColumns));
+        ShowLocal(LocalPath);
+    }
+
+    [RelayCommand]
+    private Task ToggleRemoteSortAsync(TransferColumnVm? column, CancellationToken cancellationToken)
+    {
+        remoteSort = Turn(remoteSort, column);
+        OnPropertyChanged(nameof(RemoteColumns));
+        return ShowRemoteAsync(RemotePath, cancellationToken);
+    }
+
+    private static (string, bool) Turn((string Column, bool Ascending) sort, TransferColumnVm? column) =>
+        column is null ? sort : (column.Label, column.Label != sort.Column || !sort.Ascending);
+
+    private static IEnumerable<T> Sorted<T>(IEnumerable<T> rows, (string Column, bool Ascending) sort,
+        Func<T, bool> isDirectory, Func<T, string> name, Func<T, long> size, Func<T, DateTimeOffset> modified)
+    {
+        var folders = rows.OrderByDescending(isDirectory);
+        var ordered = sort.Column switch
+        {
+            "SIZE" => sort.Ascending ? folders.ThenBy(size) : folders.ThenByDescending(size),
+            "MODIFIED" => sort.Ascending ? folders.ThenBy(modified) : folders.ThenByDescending(modified),
+            _ => sort.Ascending ? folders.ThenBy(name, StringComparer.OrdinalIgnoreCase) : folders.ThenByDescending(name, StringComparer.OrdinalIgnoreCase),
+        };
+        return ordered;
+    }
+
+    /// <summary>A byte count as the file lists show it.</summary>
+    internal static IValueConverter SizeConverter { get; } = new FuncValueConverter<long, string>(bytes =>
+        bytes < 1024 ? $"{bytes} B"
+        : bytes < 1024 * 1024 ? $"{bytes / 1024.0:0.#} KB"
+        : bytes < 1024L * 1024 * 1024 ? $"{bytes / (1024.0 * 1024):0.#} MB"
+        : $"{bytes / (1024.0 * 1024 * 1024):0.#} GB");
+
+    internal static IValueConverter LocalDateConverter { get; } =
+        new FuncValueConverter<DateTimeOffset, string>(when => when.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.CurrentCulture));
 
     internal ObservableCollection<LocalEntryRowViewModel> LocalItems { get; } = [];
 
@@ -347,7 +398,8 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         {
             var entries = LocalDirectory.List(path);
             LocalItems.Clear();
-            foreach (var entry in entries)
+            foreach (var entry in Sorted(entries, localSort, each => each.IsDirectory, each => each.Name, each => each.Length,
+                         each => each.LastWriteTimeUtc))
             {
                 LocalItems.Add(new LocalEntryRowViewModel(entry));
             }
@@ -371,7 +423,8 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         {
             var entries = await store.ListAsync(path, cancellationToken);
             RemoteItems.Clear();
-            foreach (var entry in entries.OrderBy(entry => entry.Kind != SftpEntryKind.Directory).ThenBy(entry => entry.Name, StringComparer.Ordinal))
+            foreach (var entry in Sorted(entries, remoteSort, each => each.Kind == SftpEntryKind.Directory, each => each.Name,
+                         each => each.Size, each => each.LastWriteTimeUtc))
             {
                 RemoteItems.Add(new RemoteEntryRowViewModel(entry));
             }
