@@ -141,6 +141,9 @@ internal sealed partial class MainWindowViewModel
             case nameof(VaultViewModel.IsAskingForConnectPassword):
                 OnPropertyChanged(nameof(IsPromptShowing));
                 break;
+            case nameof(VaultViewModel.LastSyncFailed):
+                SyncProblem = Vault is { LastSyncFailed: true } ? "the last sync did not go through" : null;
+                break;
         }
     }
 
