@@ -80,6 +80,14 @@ internal sealed partial class VaultAdministrationViewModel(
     [ObservableProperty]
     private string newMemberName = string.Empty;
 
+    /// <summary>The fingerprint of the member just invited, to check with them out of band.</summary>
+    [ObservableProperty]
+    private string? newMemberFingerprint;
+
+    /// <summary>The invited member's key was verified against the key log and the vault shared with it.</summary>
+    [ObservableProperty]
+    private bool memberConnected;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(InviteAsMember))]
     private bool inviteAsViewer;
@@ -255,6 +263,11 @@ internal sealed partial class VaultAdministrationViewModel(
             cancellationToken);
         var shared = await session.ShareVaultAsync(Server.Grants, Server.Directory, vault.VaultId, entry.UserId, cancellationToken);
         MemberMessage = shared.Message;
+        // Read out to the new member and compared with theirs: what the key log vouched for.
+        NewMemberFingerprint = shared.Verification.Recipient is { } recipient
+            ? string.Join(' ', Convert.ToHexString(recipient.Fingerprint).Chunk(4).Select(group => new string(group)))
+            : null;
+        MemberConnected = shared.Shared;
         NewMemberName = string.Empty;
     });
 

@@ -129,6 +129,8 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         await vaults.ShareVaultCommand.ExecuteAsync(ops);
         vaults.NewMemberName = colleague.Session.Profile.Email;
         await vaults.AddMemberCommand.ExecuteAsync(null);
+        Assert.True(vaults.MemberConnected, vaults.MemberMessage);
+        Assert.NotNull(vaults.NewMemberFingerprint);
         Assert.Contains(vaults.Grants, grant => grant.UserId == colleague.Session.Profile.UserId && grant.IsLive);
         await colleague.Session.RefreshVaultsAsync(colleague.Server.Account, ct);
         Assert.Contains(colleague.Session.ReadableVaults, vault => vault.VaultId == ops.VaultId);
