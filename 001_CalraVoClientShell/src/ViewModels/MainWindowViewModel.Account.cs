@@ -139,6 +139,16 @@ internal sealed partial class MainWindowViewModel
                 OnPropertyChanged(nameof(IsHostKeyDecisionShowing));
                 break;
             case nameof(VaultViewModel.IsAskingForConnectPassword):
+                // The password question stands where the terminal goes; with no tab open it leaves again.
+                if (IsPromptShowing)
+                {
+                    Surface = ShellSurface.Terminal;
+                }
+                else if (SessionTabs.Count == 0)
+                {
+                    Surface = ShellSurface.Screen;
+                }
+
                 OnPropertyChanged(nameof(IsPromptShowing));
                 break;
             case nameof(VaultViewModel.LastSyncFailed):
