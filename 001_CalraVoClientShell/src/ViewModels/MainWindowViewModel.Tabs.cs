@@ -28,7 +28,8 @@ internal sealed partial class MainWindowViewModel
         nameof(StatusDetail), nameof(HostLabel), nameof(ProtocolLabel), nameof(LatencyLabel))]
     private TerminalTabViewModel? selectedTab;
 
-    internal bool CanRetry => SelectedTab is { IsFailed: true };
+    /// <summary>A tab that failed to connect, or whose session dropped, can connect again.</summary>
+    internal bool CanRetry => SelectedTab is { IsFailed: true } or { IsDropped: true };
 
     /// <summary>The connecting card: the chosen tab is still connecting, or stopped at a step.</summary>
     internal bool IsConnecting => SelectedTab is { IsConnecting: true } or { IsFailed: true };
@@ -78,7 +79,8 @@ internal sealed partial class MainWindowViewModel
 
     internal bool IsDropped => SelectedTab is { IsDropped: true };
 
-    internal bool IsDisconnected => SelectedTab is { IsFailed: true } or { IsClosed: true };
+    /// <summary>The chosen tab's session has ended (the ended bar); a failed attempt shows on the connecting card instead.</summary>
+    internal bool IsDisconnected => SelectedTab is { IsDropped: true } or { IsClosed: true };
 
     internal string? StatusDetail => SelectedTab?.FailureMessage;
 
@@ -171,7 +173,7 @@ internal sealed partial class MainWindowViewModel
     [RelayCommand]
     private void Retry(TerminalTabViewModel? tab)
     {
-        if ((tab ?? SelectedTab) is { IsFailed: true } failed && retries.TryGetValue(failed, out var again))
+        if ((tab ?? SelectedTab) is { } ended && (ended.IsFailed || ended.IsDropped) && retries.TryGetValue(ended, out var again))
         {
             again();
         }
@@ -219,12 +221,12 @@ internal sealed partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// A connection attempt has started: a tab shows it. The failed tab of the same host and address is
-    /// reused, so an attempt made again after a host-key or password question stays in its tab.
+    /// A connection attempt has started: a tab shows it. The failed or dropped tab of the same host and
+    /// address is reused, so an attempt made again (after a host-key question, or a retry) stays in its tab.
     /// </summary>
     private TerminalTabViewModel BeginTab(Guid attemptId, string title, string address, Guid? hostId, Action? retry)
     {
-        var tab = SessionTabs.FirstOrDefault(each => each.IsFailed && each.HostId == hostId && each.Subtitle == address);
+        var tab = SessionTabs.FirstOrDefault(each => (each.IsFailed || each.IsDropped) && each.HostId == hostId && each.Subtitle == address);
         if (tab is null)
         {
             tab = new TerminalTabViewModel(attemptId, title, address, hostId);

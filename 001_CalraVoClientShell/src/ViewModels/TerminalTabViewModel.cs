@@ -69,10 +69,11 @@ internal sealed partial class TerminalTabViewModel : ObservableObject
 
     internal bool IsClosed => State == TabState.Closed;
 
-    /// <summary>A new attempt for the same tab, after a failure: the steps start over.</summary>
+    /// <summary>A new attempt for the same tab, after a failure or a drop: the steps start over.</summary>
     internal void Restart(Guid attemptId)
     {
         AttemptId = attemptId;
+        SessionId = null;
         foreach (var step in Steps)
         {
             step.IsDone = step.IsRunning = step.IsStopped = false;

@@ -272,6 +272,22 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
     });
 
     [Fact]
+    public Task ASessionEndedFromTheFarSideLeavesItsTabDropped() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
+        var shell = window.Shell;
+        var tab = await window.ConnectAsync(sshd);
+
+        await window.Workspace.SendInputAsync(tab.SessionId!.Value, Encoding.ASCII.GetBytes("exit\n"), ct);
+        await MainWindow.Until(() => !tab.IsConnected, ct);
+
+        Assert.True(tab.IsDropped);
+        Assert.True(shell.IsDisconnected);
+        Assert.False(shell.HasLiveSessions);
+        Assert.Same(tab, Assert.Single(shell.SessionTabs));
+    });
+
+    [Fact]
     public Task TheTerminalFontSizeChangesAndIsKeptInTheSettingsFile() => UiThread.RunAsync(async ct =>
     {
         await using var window = new MainWindow(server.Url);
