@@ -98,7 +98,7 @@ namespace CalraVo.Client.App.Views
                             MaxWidth = 480,
                             HorizontalAlignment = HorizontalAlignment.Left,
                             Margin = new Thickness(0, 4, 0, 0),
-                            [!Visual.IsVisibleProperty] = new Binding("BoardIsEmpty"),
+                            [!Visual.IsVisibleProperty] = new Binding("BoardIsEmpty") { FallbackValue = false },
                             [!TextBlock.TextProperty] = new Binding("EmptyMessage")
                         }
                     }
@@ -220,7 +220,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All groups",
-                                                        [!Visual.IsVisibleProperty] = new Binding("NoGroupFilterSelected"),
+                                                        [!Visual.IsVisibleProperty] = new Binding("NoGroupFilterSelected") { FallbackValue = false },
                                                         [!Button.CommandProperty] = new Binding("ResetGroupFilterCommand")
                                                     },
                                                     new Border
@@ -276,7 +276,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All tags",
-                                                        [!Visual.IsVisibleProperty] = new Binding("NoTagFilterSelected"),
+                                                        [!Visual.IsVisibleProperty] = new Binding("NoTagFilterSelected") { FallbackValue = false },
                                                         [!Button.CommandProperty] = new Binding("ResetTagFilterCommand")
                                                     }
                                                 }
@@ -320,7 +320,7 @@ namespace CalraVo.Client.App.Views
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         BorderBrush = FindToken<IBrush>(screen, "Border"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
-                                        [!Visual.IsVisibleProperty] = new Binding("RemoteProposalOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("RemoteProposalOpen") { FallbackValue = false },
                                         Child = new StackPanel
                                         {
                                             Spacing = 6,
@@ -360,7 +360,7 @@ namespace CalraVo.Client.App.Views
                                         Padding = new Thickness(10, 10, 10, 10),
                                         Background = FindToken<IBrush>(screen, "DangerWash"),
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
-                                        [!Visual.IsVisibleProperty] = new Binding("DeleteConfirmationOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsConfirmingDeletion"),
                                         Child = new ConfirmDeleteCard()
                                     },
                                     new Border
@@ -429,7 +429,7 @@ namespace CalraVo.Client.App.Views
                                     new Grid
                                     {
                                         ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"),
-                                        [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsChoosingHosts"),
                                         Children =
                                         {
                                             new Border
@@ -443,7 +443,7 @@ namespace CalraVo.Client.App.Views
                                                 VerticalAlignment = VerticalAlignment.Center,
                                                 Child = new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("SelectionLabel"),
+                                                    [!TextBlock.TextProperty] = new Binding("ChosenHostCount"),
                                                     FontSize = 9.5
                                                 }
                                             },
@@ -497,7 +497,7 @@ namespace CalraVo.Client.App.Views
                                                         {
                                                             [Grid.ColumnProperty] = 0,
                                                             Classes = { "label" },
-                                                            [!TextBlock.TextProperty] = new Binding("SelectionVaultTitle")
+                                                            [!TextBlock.TextProperty] = new Binding("ChosenHostVaultPanelTitle")
                                                         },
                                                         new TextBlock
                                                         {
@@ -507,14 +507,14 @@ namespace CalraVo.Client.App.Views
                                                             FontSize = 11,
                                                             Foreground = FindToken<IBrush>(screen, "TextFaint"),
                                                             VerticalAlignment = VerticalAlignment.Center,
-                                                            [!TextBlock.TextProperty] = new Binding("SelectionLabel")
+                                                            [!TextBlock.TextProperty] = new Binding("ChosenHostCount")
                                                         }
                                                     }
                                                 },
                                                 new ComboBox
                                                 {
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("SelectionVaultChoices"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("VaultChoices"),
                                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChosenHostVault"),
                                                     ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.ToString() })
                                                 },
@@ -523,12 +523,12 @@ namespace CalraVo.Client.App.Views
                                                     Classes = { "hint" },
                                                     FontSize = 10.5,
                                                     TextWrapping = TextWrapping.Wrap,
-                                                    [!TextBlock.TextProperty] = new Binding("SelectionVaultHint")
+                                                    [!TextBlock.TextProperty] = new Binding("ChosenHostVaultPanelNote")
                                                 },
                                                 new CheckBox
                                                 {
-                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption"),
-                                                    [!ToggleButton.IsCheckedProperty] = new Binding("SelectionVaultOption"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption") { FallbackValue = false },
+                                                    [!ToggleButton.IsCheckedProperty] = new Binding("BringsTheChosenBindingAlong"),
                                                     Content = new TextBlock
                                                     {
                                                         FontSize = 11.5,
@@ -541,7 +541,7 @@ namespace CalraVo.Client.App.Views
                                                     Classes = { "hint" },
                                                     FontSize = 10.5,
                                                     TextWrapping = TextWrapping.Wrap,
-                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption") { FallbackValue = false },
                                                     [!TextBlock.TextProperty] = new Binding("SelectionVaultOptionHint")
                                                 },
                                                 new StackPanel
@@ -556,7 +556,7 @@ namespace CalraVo.Client.App.Views
                                                             // the chosen action. Like the other apply buttons,
                                                             // it is blocked while IsBusy.
                                                             Classes = { "accent" },
-                                                            [!ContentControl.ContentProperty] = new Binding("SelectionVaultActionLabel"),
+                                                            [!ContentControl.ContentProperty] = new Binding("ChosenHostVaultPanelVerb"),
                                                             [!Button.CommandProperty] = new Binding("ConfirmSendChosenHostsToAVaultCommand"),
                                                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                                                         },
@@ -606,14 +606,14 @@ namespace CalraVo.Client.App.Views
                                                             FontSize = 11,
                                                             Foreground = FindToken<IBrush>(screen, "TextFaint"),
                                                             VerticalAlignment = VerticalAlignment.Center,
-                                                            [!TextBlock.TextProperty] = new Binding("SelectionLabel")
+                                                            [!TextBlock.TextProperty] = new Binding("ChosenHostCount")
                                                         }
                                                     }
                                                 },
                                                 new ComboBox
                                                 {
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("AllGroups"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("AllGroupChoices"),
                                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChosenHostGroup"),
                                                     ItemTemplate = new FuncDataTemplate<GroupChoice>((_, _) => new GroupProposalRow())
                                                 },
@@ -655,7 +655,7 @@ namespace CalraVo.Client.App.Views
                                         Padding = new Thickness(10, 10, 10, 10),
                                         Background = FindToken<IBrush>(screen, "DangerWash"),
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
-                                        [!Visual.IsVisibleProperty] = new Binding("SelectionDeleteConfirmationOpen"),
+                                        [!Visual.IsVisibleProperty] = new Binding("SelectionDeleteConfirmationOpen") { FallbackValue = false },
                                         Child = new ConfirmDeleteCard()
                                     }
                                 }

@@ -160,12 +160,12 @@ internal sealed partial class SettingsVaultsPage : UserControl
         if (isDanger)
             button.Classes.Add("danger");
 
-        // The card's DataContext is the row, so the command is resolved through the element named
-        // "Root" to reach the page's Settings object. The command name is a plain string, so
+        // The card's DataContext is the row, so the command is resolved through the page
+        // ("Root") to reach its Settings object. The command name is a plain string, so
         // renaming a command in Settings will not be caught at compile time.
         button.Bind(Button.CommandProperty, new Binding("DataContext.Settings." + commandName)
         {
-            ElementName = "Root"
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SettingsVaultsPage) }
         });
         // An empty binding passes the card's own row as the command parameter, so one shared
         // command acts on whichever vault was clicked.
