@@ -1,7 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
-using CalraVo.Client.Shell.ViewModels;
 
 namespace CalraVo.Client.App.Views;
 
@@ -21,14 +19,5 @@ internal sealed partial class ConnectPrompt : UserControl
                 Dispatcher.UIThread.Post(() => PasswordBox.Focus(), DispatcherPriority.Loaded);
             }
         };
-    }
-
-    private void OnCancel(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel { Vault: { } vault })
-        {
-            vault.ConnectPassword = null;
-            vault.IsAskingForConnectPassword = false;
-        }
     }
 }
