@@ -18,7 +18,7 @@ internal sealed class MainWindow : IAsyncDisposable
 
     private readonly string folder = Directory.CreateTempSubdirectory("shell-").FullName;
 
-    public MainWindow(Uri serverUrl, string? account = null)
+    public MainWindow(Uri serverUrl, string? account = null, IDeviceKeyStore? deviceKeys = null)
     {
         Paths = new ClientPaths(folder);
         Caches = ClientCacheFactory.ForMemory("shell-" + Guid.NewGuid().ToString("N"));
@@ -29,14 +29,15 @@ internal sealed class MainWindow : IAsyncDisposable
             [TerminalDataPlane.PagePath] = new("text/plain", Encoding.UTF8.GetBytes(TerminalDataPlane.TokenPlaceholder)),
         }), connections, TimeProvider.System);
         Workspace.Start();
-        Shell = new MainWindowViewModel(new ShellServices(
-            Paths, Caches, Workspace, knownHosts, new UnavailableDeviceKeyStore(), connections,
+        Services = new ShellServices(
+            Paths, Caches, Workspace, knownHosts, deviceKeys ?? new UnavailableDeviceKeyStore(), connections,
             new FollowingBrowser(account ?? Device.NewAccount()), new FoundUpdate(null), new SpelunkTunnel(),
             new SshReachabilityProbe(), text => { Clipboard = text; return Task.CompletedTask; },
             () => Task.FromResult(Clipboard), Post, () => { })
         {
             PassphraseProfile = Argon2Profile.PassphraseReduced,
-        });
+        };
+        Shell = new MainWindowViewModel(Services);
         ServerUrl = serverUrl;
     }
 
@@ -51,6 +52,7 @@ internal sealed class MainWindow : IAsyncDisposable
     }
 
     public Uri ServerUrl { get; }
+    public ShellServices Services { get; }
     public ClientPaths Paths { get; }
     public ClientCacheFactory Caches { get; }
     public TerminalWorkspace Workspace { get; }
@@ -148,6 +150,28 @@ internal sealed class UiThread : SynchronizationContext
     }
 }
 
+/// <summary>A device key store that keeps the key in memory, as a machine with a keystore does.</summary>
+internal sealed class MemoryDeviceKeys : IDeviceKeyStore
+{
+    private byte[]? key;
+
+    public ValueTask<bool> IsAvailableAsync(CancellationToken cancellationToken) => ValueTask.FromResult(true);
+
+    public ValueTask SaveAsync(ReadOnlyMemory<byte> devicePrivateKey, CancellationToken cancellationToken)
+    {
+        key = devicePrivateKey.ToArray();
+        return ValueTask.CompletedTask;
+    }
+
+    public ValueTask<byte[]?> TryLoadAsync(CancellationToken cancellationToken) => ValueTask.FromResult(key?.ToArray());
+
+    public ValueTask ForgetAsync(CancellationToken cancellationToken)
+    {
+        key = null;
+        return ValueTask.CompletedTask;
+    }
+}
+
 /// <summary>An update channel that finds the version it is given (none when null) and downloads at once.</summary>
 internal sealed class FoundUpdate(string? version) : IUpdateChannel
 {
@@ -223,6 +247,22 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         await shell.UnlockCommand.ExecuteAsync(null);
         Assert.True(shell.IsUnlocked, shell.UnlockStatus);
         Assert.True(shell.IsSignedIn, shell.SyncLabel);
+    });
+
+    [Fact]
+    public Task ARegisteredDeviceOpensTheKeychainAtStartWithoutThePassphrase() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url, deviceKeys: new MemoryDeviceKeys()).SetUpAsync(ct);
+        Assert.True(window.Shell.CanRegisterDevice);
+        await window.Shell.RegisterDeviceCommand.ExecuteAsync(null);
+        Assert.True(window.Shell.IsDeviceRegistered, window.Shell.StatusMessage);
+        await window.Shell.LockCommand.ExecuteAsync(null);
+
+        await using var restarted = new MainWindowViewModel(window.Services);
+        await restarted.StartAsync(ct);
+
+        Assert.True(restarted.IsUnlocked, restarted.UnlockStatus);
+        Assert.True(restarted.IsSignedIn, restarted.SyncLabel);
     });
 
     [Fact]
