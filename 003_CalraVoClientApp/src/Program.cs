@@ -113,8 +113,9 @@ internal sealed partial class CalraVoApp : global::Avalonia.Application
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             splash.CouldNotStart(exception.Message);
-            // The splash stays as the main window, so the app stays open with the message until it
-            // is closed.
+            // The splash stays as the main window (Compose may have set its window already), so the
+            // app stays open with the message until it is closed.
+            desktop.MainWindow = splash;
             return;
         }
 
