@@ -266,6 +266,28 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
     });
 
     [Fact]
+    public Task AVaultIsHiddenAndShownFromItsToggle() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
+        var shell = window.Shell;
+        shell.ShowNewVaultCommand.Execute(null);
+        Assert.True(shell.IsVaultsPage);
+        shell.Settings!.NewVaultName = "Team";
+        await shell.Settings.ConfirmCreateVaultCommand.ExecuteAsync(null);
+        Assert.True(shell.HasVaultToggles);
+        var team = Assert.Single(shell.VaultToggles, toggle => toggle.Name == "Team");
+
+        await shell.ToggleVaultCommand.ExecuteAsync(team);
+        Assert.False(shell.VaultToggles.Single(toggle => toggle.VaultId == team.VaultId).IsShown);
+        Assert.False(shell.Vault!.IsVaultShown(team.VaultId));
+
+        await shell.ToggleVaultCommand.ExecuteAsync(shell.VaultToggles.Single(toggle => toggle.VaultId == team.VaultId));
+        Assert.True(shell.Vault.IsVaultShown(team.VaultId));
+        await shell.ToggleVaultCommand.ExecuteAsync(shell.VaultToggles.Single(toggle => toggle.IsPersonal));
+        Assert.True(shell.VaultToggles.Single(toggle => toggle.IsPersonal).IsShown);
+    });
+
+    [Fact]
     public Task SigningOutForgetsThisMachineAndStartsOverAtSetup() => UiThread.RunAsync(async ct =>
     {
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
