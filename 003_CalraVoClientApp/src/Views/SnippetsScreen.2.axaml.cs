@@ -91,7 +91,7 @@ sealed partial class SnippetsScreen : UserControl {
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Bound to the collection's Count, so the chip shows how many snippets the list holds.
-        countText.Bind(TextBlock.TextProperty, new Binding("Snippets.Count"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Rows.Count"));
         var countChip = new Border {
             Margin = new Thickness(12, 0, 0, 0),
             MinWidth = 34,
@@ -150,7 +150,7 @@ sealed partial class SnippetsScreen : UserControl {
             Margin = new Thickness(10, 10, 10, 4),
             ItemTemplate = new FuncDataTemplate<SnippetRowViewModel>(BuildSnippetRow),
         };
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snippets"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         // Selection is two-way, so the view model can clear or change the selected snippet and the
         // list follows.
         list.Bind(ListBox.SelectedItemProperty, new Binding("SelectedSnippet"));
