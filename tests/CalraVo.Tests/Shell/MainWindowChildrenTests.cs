@@ -144,6 +144,29 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
     }
 
     [Fact]
+    public async Task ASpelunkSignInIsMadeListedAndSignedOut()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        await using var spelunk = await Spelunk.StandIn.SpelunkStandIn.StartAsync(
+            ["--urls=http://127.0.0.1:0", $"--SshPort={sshd.Port}", $"--SignInUser={SshdFixture.User}", $"--Servers={Guid.NewGuid()}"],
+            sshd.Authorize);
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        var signIns = new SpelunkSignInsViewModel(device.Session,
+            new Client.Session.SpelunkAccounts(device.Session.SpelunkSignIns, new FollowingBrowser(), TimeProvider.System), () => [])
+        {
+            ApiAddress = spelunk.Urls.First(),
+        };
+
+        await signIns.SignInCommand.ExecuteAsync(null);
+        var row = Assert.Single(signIns.SignIns);
+        Assert.StartsWith(row.ApiBase.TrimEnd('/'), spelunk.Urls.First().TrimEnd('/'));
+
+        await signIns.SignOutCommand.ExecuteAsync(row);
+        Assert.Empty(signIns.SignIns);
+        Assert.Empty(await device.Session.SpelunkSignIns.ListAsync(ct));
+    }
+
+    [Fact]
     public async Task TheUpdatesViewModelReportsWhatItsChannelFinds()
     {
         var current = new UpdatesViewModel(new FoundUpdate(null), checkAutomatically: true, _ => { });
