@@ -105,7 +105,7 @@ namespace CalraVo.Client.App.Views
 
             /// <summary>
             /// Builds one port-forward row, laid out like the pinned-path row but showing the
-            /// item's Summary.
+            /// item's Notation.
             /// </summary>
             public static object Build_13(IServiceProvider serviceProvider)
             {
@@ -130,8 +130,8 @@ namespace CalraVo.Client.App.Views
                 summary.Classes.Add("mono");
                 // The tooltip repeats the summary so text cut off by the ellipsis can still be
                 // read in full.
-                summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
-                summary.Bind(ToolTip.TipProperty, new Binding("Summary"));
+                summary.Bind(TextBlock.TextProperty, new Binding("Notation"));
+                summary.Bind(ToolTip.TipProperty, new Binding("Notation"));
 
                 var remove = new Button
                 {
@@ -195,9 +195,10 @@ namespace CalraVo.Client.App.Views
 
             private static void SetStaticResource(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
             {
-                // The resource is resolved once when the row is built, so a later change to the
-                // resource dictionary does not update rows already created.
-                target.SetValue(property, new StaticResourceExtension(key).ProvideValue(serviceProvider));
+                // The resource is resolved once, from the application's resources, when the row is
+                // built, so a later change to the resource dictionary does not update rows already
+                // created.
+                target.SetValue(property, Application.Current?.FindResource(key));
             }
         }
     }

@@ -14,5 +14,20 @@ internal sealed partial class HostDrawer : global::Avalonia.Controls.UserControl
             () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_1(null!));
         DetailTags.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<string>(
             (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_2(null!));
+        DetailHeader.Content = BuildHostHeader();
+        DetailLine.Content = BuildDetailsLine();
+        // The editor's tag toggles, pinned folders and forwards.
+        EditorTagList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
+            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_7(null!));
+        EditorTagList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
+            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_8(null!));
+        EditorPinList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
+            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_12(null!));
+        EditorPinList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<string>(
+            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_11(null!));
+        EditorForwardList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
+            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_12(null!));
+        EditorForwardList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
+            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_13(null!));
     }
 }

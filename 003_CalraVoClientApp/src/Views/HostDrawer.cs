@@ -89,9 +89,9 @@ namespace CalraVo.Client.App.Views
             {
                 var button = new Button();
                 button.Classes.Add("chiptoggle");
-                // The "worn" class is present only while the item's IsSelected is true, which lets
+                // The "worn" class is present only while the item's IsChecked is true, which lets
                 // styles mark the selected tags.
-                button.BindClass("worn", Bind("IsSelected"), null);
+                button.BindClass("worn", Bind("IsChecked"), null);
                 button.Margin = new Thickness(0, 0, 4, 4);
 
                 // The button's own data context is the tag item, so the command is looked up on
