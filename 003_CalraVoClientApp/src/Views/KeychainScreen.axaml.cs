@@ -19,4 +19,16 @@ internal sealed partial class KeychainScreen : UserControl
     /// focus.
     /// </summary>
     internal Avalonia.Input.IInputElement KeyboardTarget => ItemList;
+
+    /// <summary>Leaves the key, password or bucket editor without saving.</summary>
+    private void OnCancelEditor(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (DataContext is Shell.ViewModels.VaultViewModel vault)
+        {
+            vault.IsEditingKey = false;
+            vault.IsGeneratingKey = false;
+            vault.IsEditingCredential = false;
+            vault.IsEditingObjectStore = false;
+        }
+    }
 }
