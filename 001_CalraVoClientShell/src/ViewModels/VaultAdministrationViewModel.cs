@@ -141,7 +141,7 @@ internal sealed partial class VaultAdministrationViewModel(
         }
 
         var team = teams.FirstOrDefault(each => each.Role is TeamMemberRole.Owner or TeamMemberRole.Admin)
-            ?? await Server.Teams.CreateTeamAsync(new CreateTeamRequest(Guid.CreateVersion7(), name, Slug(name), null), cancellationToken);
+            ?? await CreateTeamAsync(name, cancellationToken);
         await session.CreateTeamVaultAsync(Server.Teams, team.TeamId, name, cancellationToken);
         IsCreatingVault = false;
         VaultMessage = $"“{name}” was created.";
@@ -359,8 +359,12 @@ internal sealed partial class VaultAdministrationViewModel(
         }
     }
 
-    private static string Slug(string name) =>
-        string.Concat(name.ToLowerInvariant().Select(character => char.IsAsciiLetterOrDigit(character) ? character : '-')).Trim('-') is { Length: > 0 } slug
-            ? slug
-            : "team";
+    /// <summary>A team for this account's vaults; its slug carries part of its id, since slugs are the server's to keep unique.</summary>
+    private Task<TeamSummary> CreateTeamAsync(string name, CancellationToken cancellationToken)
+    {
+        var teamId = Guid.CreateVersion7();
+        var words = string.Concat(name.ToLowerInvariant().Select(character => char.IsAsciiLetterOrDigit(character) ? character : '-')).Trim('-');
+        var slug = (words.Length > 0 ? words + "-" : "team-") + teamId.ToString("N")[^8..];
+        return Server.Teams.CreateTeamAsync(new CreateTeamRequest(teamId, name, slug, null), cancellationToken);
+    }
 }

@@ -2,7 +2,6 @@ using CalraVo.Client.Import;
 using CalraVo.Client.ObjectStore;
 using CalraVo.Client.Shell.ViewModels;
 using CalraVo.Client.Ssh;
-using CalraVo.Tests.Import;
 using CalraVo.Tests.ObjectStore;
 using CalraVo.Tests.Session;
 using CalraVo.Tests.Support;
@@ -12,7 +11,7 @@ namespace CalraVo.Tests.Shell;
 
 /// <summary>The view models the window holds beside the vault: files, Hetzner import, vault administration, updates.</summary>
 public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd, S3rverFixture s3)
-    : IClassFixture<HetznerStandInFixture>, IClassFixture<S3rverFixture>
+    : IClassFixture<S3rverFixture>
 {
     private static async Task Until(Func<bool> done, CancellationToken ct)
     {
@@ -82,10 +81,20 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
     public async Task ServersAreListedFromHetznerAndTwoAreImported()
     {
         var ct = TestContext.Current.CancellationToken;
+        // Its own Hetzner stand-in, reached by address rather than through the process-wide setting.
+        var servers = Path.GetTempFileName();
+        await File.WriteAllTextAsync(servers, """
+            [{"id":1,"name":"web","status":"running","public_net":{"ipv4":{"ip":"203.0.113.5"},"ipv6":null},"private_net":[]},
+             {"id":2,"name":"db","status":"running","public_net":{"ipv4":null,"ipv6":{"ip":"2001:db8:2::/64"}},"private_net":[]},
+             {"id":3,"name":"cache","status":"running","public_net":{"ipv4":{"ip":"203.0.113.7"},"ipv6":null},"private_net":[]}]
+            """, ct);
+        await using var hetzner = await HetznerCloud.StandIn.HetznerCloudStandIn.StartAsync(
+            ["--urls", "http://127.0.0.1:0", "--Token", "token-0123456789", "--ServersFile", servers, "--MaxPerPage", "2"]);
         await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
-        var import = new HetznerImportViewModel(device.Session, new HetznerCloudClient(), () => [], _ => Task.CompletedTask, () => { })
+        var client = new HetznerCloudClient(new HttpClient { BaseAddress = new Uri(hetzner.Urls.First() + "/v1/") });
+        var import = new HetznerImportViewModel(device.Session, client, () => [], _ => Task.CompletedTask, () => { })
         {
-            Token = HetznerStandInFixture.Token,
+            Token = "token-0123456789",
         };
 
         await import.ReadProjectCommand.ExecuteAsync(null);
@@ -103,6 +112,7 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         var hosts = await device.Session.Hosts.ListAsync(device.Session.ActiveVaultId, ct);
         Assert.Equal(["203.0.113.5", "203.0.113.7"], hosts.Items.Select(item => item.Secret.Hostname).Order());
         Assert.All(hosts.Items, item => Assert.Equal("root", item.Secret.Username));
+        File.Delete(servers);
     }
 
     [Fact]
@@ -118,6 +128,7 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         vaults.AddVaultCommand.Execute(null);
         vaults.NewVaultName = "Team";
         await vaults.ConfirmCreateVaultCommand.ExecuteAsync(null);
+        Assert.Equal("“Team” was created.", vaults.VaultMessage);
         var team = Assert.Single(vaults.Vaults, row => row.Name == "Team");
 
         vaults.RenameVaultCommand.Execute(team);

@@ -274,7 +274,7 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.True(shell.IsVaultsPage);
         shell.Settings!.NewVaultName = "Team";
         await shell.Settings.ConfirmCreateVaultCommand.ExecuteAsync(null);
-        Assert.True(shell.HasVaultToggles);
+        Assert.True(shell.HasVaultToggles, shell.Settings.VaultMessage);
         var team = Assert.Single(shell.VaultToggles, toggle => toggle.Name == "Team");
 
         await shell.ToggleVaultCommand.ExecuteAsync(team);
