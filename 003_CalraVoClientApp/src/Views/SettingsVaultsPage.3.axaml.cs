@@ -138,7 +138,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
         // The "!" prefix negates the path, so delete is hidden whenever IsPersonal is true and shown
         // otherwise.
         actions.Children.Add(CreateActionButton(
-            "RevokeVaultCommand",
+            "DeleteVaultCommand",
             "!" + nameof(VaultRowViewModel.IsPersonal),
             "Deletes this vault and withdraws everybody's key to it. It cannot reach a machine that has already synced it.",
             "\uE872",
