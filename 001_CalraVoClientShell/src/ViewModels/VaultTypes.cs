@@ -13,9 +13,22 @@ internal interface ISidebarRow
 /// <summary>One group a host or group can be filed under; a null id is "no group".</summary>
 internal sealed record GroupChoice(Guid? EntityId, Guid VaultId, string Label);
 
-/// <summary>A group's heading in the sidebar, with the hosts filed under it.</summary>
-internal sealed record SidebarGroupHeader(Guid? GroupId, Guid VaultId, string Name, int HostCount, bool IsCollapsed, HostGroupRowViewModel? Model)
-    : ISidebarRow;
+/// <summary>A group's heading in the sidebar and on the Hosts board, with the hosts filed under it.</summary>
+internal sealed record SidebarGroupHeader(Guid? GroupId, Guid VaultId, string Name, string Path, int HostCount, int SubgroupCount, bool IsCollapsed,
+    HostGroupRowViewModel? Model)
+    : ISidebarRow
+{
+    /// <summary>The path of the group it is nested under, empty at the top level.</summary>
+    internal string ParentPath => Path.EndsWith(" / " + Name, StringComparison.Ordinal) ? Path[..^(Name.Length + 3)] : string.Empty;
+
+    internal bool HasParentPath => ParentPath.Length > 0;
+
+    internal bool HasHosts => HostCount > 0;
+
+    internal string HostCountText => HostCount == 1 ? "1 host" : $"{HostCount} hosts";
+
+    internal string SubgroupCountText => SubgroupCount == 1 ? "1 subgroup" : $"{SubgroupCount} subgroups";
+}
 
 /// <summary>A group chip of the host filter.</summary>
 internal sealed record GroupFilterChoice(Guid EntityId, string Label, bool IsChecked);
@@ -36,6 +49,8 @@ internal sealed partial class HostGroupRowViewModel(VaultItem<HostGroupSecret> g
     internal HostGroupSecret Group => group.Secret;
 
     internal string Label => group.Secret.Label;
+
+    internal string Initials => (Label.Length >= 2 ? Label[..2] : Label).ToUpperInvariant();
 
     /// <summary>The group's labels from the top of its chain down, "Parent / Child".</summary>
     internal string Path => path;

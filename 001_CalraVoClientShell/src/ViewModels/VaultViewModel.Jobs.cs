@@ -36,6 +36,35 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         RebuildHostRows();
     }
 
+    /// <summary>Narrows the board to the group of a section's bar (and its subgroups).</summary>
+    [RelayCommand]
+    private void OpenGroup(SidebarGroupHeader header)
+    {
+        checkedGroupFilterIds.Clear();
+        if (header.GroupId is { } groupId)
+            checkedGroupFilterIds.Add(groupId);
+        GroupFilter = null;
+        RebuildHostRows();
+    }
+
+    /// <summary>Connects every host of a board section's group that the filter lets through.</summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
+    private async Task ConnectAllAsync(SidebarGroupHeader header)
+    {
+        foreach (var row in HostBoardOrder.Where(row => row.Host.GroupId == header.GroupId).ToList())
+            await ConnectHostAsync(row).ConfigureAwait(true);
+    }
+
+    /// <summary>Acknowledges every sync conflict shown, which clears them from this device's list.</summary>
+    [RelayCommand]
+    private async Task DismissConflictsAsync(CancellationToken cancellationToken)
+    {
+        foreach (var row in ConflictRows.ToList())
+            await session.AcknowledgeConflictAsync(row.Id, cancellationToken).ConfigureAwait(true);
+        ConflictRows.ReplaceAll([]);
+        OnPropertyChanged(nameof(RemoteProposalOpen));
+    }
+
     private void ToggleGroupInternal(SidebarGroupHeader header)
     {
         if (header.GroupId is { } groupId && !collapsedGroups.Remove(groupId))
@@ -116,6 +145,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     }
 
     private List<HostRowViewModel> ChosenHosts() => [.. Hosts.Where(row => chosenHostIds.Contains(row.EntityId))];
+
+    /// <summary>The keys and credentials of their own that the chosen hosts use, each once.</summary>
+    private List<MovableBinding> ChosenBindings() => [.. ChosenHosts().Select(BindingOf).OfType<MovableBinding>().Distinct()];
 
     private void OpenHostActionSheetInternal() => IsHostActionSheetOpen = true;
 
@@ -851,6 +883,21 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     [RelayCommand(AllowConcurrentExecutions = false)]
     private Task SaveTag(CancellationToken cancellationToken) => SaveTagAsync(cancellationToken);
+
+    /// <summary>Opens the tag editor on one tag of Settings › Tags.</summary>
+    [RelayCommand]
+    private void RenameTag(TagRowViewModel tag)
+    {
+        editingTagId = tag.EntityId;
+        editingTagVaultId = tag.VaultId;
+        TagEditorLabel = tag.Label;
+        IsEditingTag = true;
+    }
+
+    [RelayCommand]
+    private void DeleteTag(TagRowViewModel tag) =>
+        PendingDeletion = new DeletionRequest(DeletionTarget.Tag, tag.EntityId, $"Delete the tag '{tag.Label}'?",
+            "Hosts that carry it simply stop showing it.", tag.Usage > 0 ? $"used by {tag.UsageText}" : string.Empty);
 
     [RelayCommand]
     private void CancelTagEdit()

@@ -90,6 +90,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     internal ReplaceableCollection<ConflictRowViewModel> ConflictRows { get; } = [];
 
+    /// <summary>The Hosts board: the ungrouped hosts the filter lets through, then a section per group.</summary>
+    internal ReplaceableCollection<HostSectionViewModel> VisibleSections { get; } = [];
+
     /// <summary>The groups a host in the editor's vault can be filed under, "no group" first.</summary>
     internal IReadOnlyList<GroupChoice> GroupChoices =>
         groupsByVault.GetValueOrDefault(EditorSelectedVault?.VaultId ?? session.ActiveVaultId) ?? [];
@@ -109,6 +112,49 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     internal int ChosenHostCount => chosenHostIds.Count;
 
     internal bool IsConfirmingDeletion => PendingDeletion is not null;
+
+    /// <summary>A deletion the board asks about above its panels; deleting the chosen hosts is asked below them.</summary>
+    internal bool DeleteConfirmationOpen => PendingDeletion is { Target: not DeletionTarget.ChosenHosts };
+
+    internal bool SelectionDeleteConfirmationOpen => PendingDeletion is { Target: DeletionTarget.ChosenHosts };
+
+    // ---- The Hosts board ----
+    internal bool BoardIsEmpty => HostBoardOrder.Count == 0;
+
+    internal string EmptyMessage =>
+        FilterAddressRefusal is { Length: > 0 } refusal ? refusal
+        : Hosts.Count == 0 ? "No hosts yet. Add one with + New host, or type user@host:port above to connect to an address."
+        : "No host matches the filter.";
+
+    /// <summary>The groups the board is narrowed to, or how many hosts it shows.</summary>
+    internal string AppliedPathLabel => NoGroupFilterSelected
+        ? HostBoardOrder.Count.ToString(System.Globalization.CultureInfo.CurrentCulture)
+        : string.Join(", ", HostGroups.Where(group => checkedGroupFilterIds.Contains(group.EntityId) || group == GroupFilter).Select(group => group.Path));
+
+    internal bool NoGroupFilterSelected => checkedGroupFilterIds.Count == 0 && GroupFilter is null;
+
+    internal bool NoTagFilterSelected => checkedTagFilterIds.Count == 0;
+
+    /// <summary>Sync conflicts are waiting to be acknowledged.</summary>
+    internal bool RemoteProposalOpen => ConflictRows.Count > 0;
+
+    internal string ConnectAllLabel => "Connect all";
+
+    /// <summary>The chosen hosts being moved use a key or credential of their own that can come along.</summary>
+    internal bool SelectionVaultHasOption => !ChosenHostsAreBeingCopied && ChosenBindings().Count > 0;
+
+    internal string SelectionVaultOptionLabel => ChosenBindings() is [var only]
+        ? $"Bring the {only.Noun} '{only.Label}' along"
+        : "Bring their keys and credentials along";
+
+    internal string SelectionVaultOptionHint =>
+        "It moves to the other vault too, and the other hosts and groups that use it are pointed at the moved copy.";
+
+    internal bool HasTags => Tags.Count > 0;
+
+    internal int UngroupedHostCount => Hosts.Count(row => row.Host.GroupId is not { } id || !groupsById.ContainsKey(id));
+
+    internal string SaveGroupLabel => EditingGroupId is null ? "CREATE" : "SAVE";
 
     internal bool IsAskingAboutHostKey => PendingHostKey is not null;
 
@@ -209,7 +255,12 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     partial void OnItemFilterChanged(string? value) => RebuildVaultItems();
 
-    partial void OnPendingDeletionChanged(DeletionRequest? value) => OnPropertyChanged(nameof(IsConfirmingDeletion));
+    partial void OnPendingDeletionChanged(DeletionRequest? value)
+    {
+        OnPropertyChanged(nameof(IsConfirmingDeletion));
+        OnPropertyChanged(nameof(DeleteConfirmationOpen));
+        OnPropertyChanged(nameof(SelectionDeleteConfirmationOpen));
+    }
 
     partial void OnPendingHostKeyChanged(HostKeyPresentation? value) => OnPropertyChanged(nameof(IsAskingAboutHostKey));
 
@@ -331,17 +382,31 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
             .ToList();
         HostBoardOrder.ReplaceAll(shown);
 
-        var rows = new List<ISidebarRow>(shown.Where(row => row.Host.GroupId is not { } id || !groupsById.ContainsKey(id)));
+        var ungrouped = shown.Where(row => row.Host.GroupId is not { } id || !groupsById.ContainsKey(id)).ToList();
+        var rows = new List<ISidebarRow>(ungrouped);
+        var sections = new List<HostSectionViewModel>();
+        // Unfiltered, every group has its section, empty ones too; filtered, only those with a host let through.
+        var filtered = text.Length > 0 || !NoGroupFilterSelected || !NoTagFilterSelected;
         foreach (var group in HostGroups)
         {
             var filed = shown.Where(row => row.Host.GroupId == group.EntityId).ToList();
             var collapsed = collapsedGroups.Contains(group.EntityId);
-            rows.Add(new SidebarGroupHeader(group.EntityId, group.VaultId, group.Path, filed.Count, collapsed, group));
+            var header = new SidebarGroupHeader(group.EntityId, group.VaultId, group.Label, group.Path, filed.Count,
+                HostGroups.Count(child => child.Group.ParentId == group.EntityId), collapsed, group);
+            rows.Add(header);
             if (!collapsed)
                 rows.AddRange(filed);
+            if (filed.Count > 0 || !filtered)
+                sections.Add(new HostSectionViewModel(group.Path, false, header, filed));
         }
 
+        if (ungrouped.Count > 0)
+            sections.Insert(0, new HostSectionViewModel("No group", sections.Count > 0, null, ungrouped));
         SidebarRows.ReplaceAll(rows);
+        // Choosing hosts rebuilds the rows too: the sections are swapped only when they change, so the board keeps its cards.
+        if (sections.Count != VisibleSections.Count || sections.Zip(VisibleSections).Any(pair =>
+                pair.First with { Hosts = pair.Second.Hosts } != pair.Second || !pair.First.Hosts.SequenceEqual(pair.Second.Hosts)))
+            VisibleSections.ReplaceAll(sections);
         GroupFilterChoices.ReplaceAll(HostGroups.Select(group => new GroupFilterChoice(group.EntityId, group.Path, checkedGroupFilterIds.Contains(group.EntityId))));
         TagFilterChoices.ReplaceAll(Tags.Select(tag => new TagFilterChoice(tag.EntityId, tag.Label, checkedTagFilterIds.Contains(tag.EntityId))));
         foreach (var row in Hosts)
@@ -349,6 +414,9 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         OnPropertyChanged(nameof(HasHostBoardEntries));
         OnPropertyChanged(nameof(IsChoosingHosts));
         OnPropertyChanged(nameof(ChosenHostCount));
+        foreach (var name in (string[])[nameof(BoardIsEmpty), nameof(EmptyMessage), nameof(AppliedPathLabel), nameof(NoGroupFilterSelected),
+                     nameof(NoTagFilterSelected), nameof(RemoteProposalOpen), nameof(HasTags), nameof(UngroupedHostCount)])
+            OnPropertyChanged(name);
     }
 
     private static bool Matches(HostRowViewModel row, string text) =>

@@ -98,6 +98,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowsGroupEditorVaultChoice))]
+    [NotifyPropertyChangedFor(nameof(SaveGroupLabel))]
     private Guid? editingGroupId;
 
     /// <summary>
@@ -292,6 +293,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [NotifyPropertyChangedFor(nameof(ChosenHostVaultPanelTitle))]
     [NotifyPropertyChangedFor(nameof(ChosenHostVaultPanelNote))]
     [NotifyPropertyChangedFor(nameof(ChosenHostVaultPanelVerb))]
+    [NotifyPropertyChangedFor(nameof(SelectionVaultHasOption))]
+    [NotifyPropertyChangedFor(nameof(SelectionVaultOptionLabel))]
     private bool isSendingChosenHostsToAVault;
 
     [ObservableProperty]

@@ -137,15 +137,10 @@ internal sealed partial class HostsScreen : UserControl
 
         // Right-clicking outside the multi-selection acts on that one row and clears
         // the selection (classic file-manager behavior); inside it, the selection
-        // stays.
-        if (vault.IsChoosingHosts && !row.IsChosen)
+        // stays. The menu's commands act on the chosen hosts, so that row is chosen.
+        if (!row.IsChosen)
         {
-            vault.ClearHostChoiceCommand.Execute(null);
-        }
-
-        if (!vault.IsChoosingHosts)
-        {
-            vault.SelectedHost = row;
+            vault.ChooseHostCommand.Execute(row);
         }
     }
 

@@ -73,7 +73,7 @@ namespace CalraVo.Client.App.Views
                 Focusable = true,
                 [!ItemsControl.ItemsSourceProperty] = new Binding("VisibleSections"),
                 ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel()),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => new HostSection())
+                ItemTemplate = new FuncDataTemplate<HostSectionViewModel>((_, _) => new HostSection())
             };
 
             // The scroll viewer and the band share row 3, so the band is drawn over the board.
@@ -98,7 +98,7 @@ namespace CalraVo.Client.App.Views
                             MaxWidth = 480,
                             HorizontalAlignment = HorizontalAlignment.Left,
                             Margin = new Thickness(0, 4, 0, 0),
-                            [!Visual.IsVisibleProperty] = new Binding("BoardIsEmpty") { FallbackValue = false },
+                            [!Visual.IsVisibleProperty] = new Binding("BoardIsEmpty"),
                             [!TextBlock.TextProperty] = new Binding("EmptyMessage")
                         }
                     }
@@ -220,7 +220,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All groups",
-                                                        [!Visual.IsVisibleProperty] = new Binding("NoGroupFilterSelected") { FallbackValue = false },
+                                                        [!Visual.IsVisibleProperty] = new Binding("NoGroupFilterSelected"),
                                                         [!Button.CommandProperty] = new Binding("ResetGroupFilterCommand")
                                                     },
                                                     new Border
@@ -276,7 +276,7 @@ namespace CalraVo.Client.App.Views
                                                         HorizontalAlignment = HorizontalAlignment.Stretch,
                                                         HorizontalContentAlignment = HorizontalAlignment.Left,
                                                         Content = "All tags",
-                                                        [!Visual.IsVisibleProperty] = new Binding("NoTagFilterSelected") { FallbackValue = false },
+                                                        [!Visual.IsVisibleProperty] = new Binding("NoTagFilterSelected"),
                                                         [!Button.CommandProperty] = new Binding("ResetTagFilterCommand")
                                                     }
                                                 }
@@ -320,7 +320,7 @@ namespace CalraVo.Client.App.Views
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         BorderBrush = FindToken<IBrush>(screen, "Border"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
-                                        [!Visual.IsVisibleProperty] = new Binding("RemoteProposalOpen") { FallbackValue = false },
+                                        [!Visual.IsVisibleProperty] = new Binding("RemoteProposalOpen"),
                                         Child = new StackPanel
                                         {
                                             Spacing = 6,
@@ -350,7 +350,7 @@ namespace CalraVo.Client.App.Views
                                                     Classes = { "ghost" },
                                                     Content = "DISMISS ALL",
                                                     HorizontalAlignment = HorizontalAlignment.Left,
-                                                    [!Button.CommandProperty] = new Binding("DismissConflicts")
+                                                    [!Button.CommandProperty] = new Binding("DismissConflictsCommand")
                                                 }
                                             }
                                         }
@@ -360,7 +360,7 @@ namespace CalraVo.Client.App.Views
                                         Padding = new Thickness(10, 10, 10, 10),
                                         Background = FindToken<IBrush>(screen, "DangerWash"),
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
-                                        [!Visual.IsVisibleProperty] = new Binding("IsConfirmingDeletion"),
+                                        [!Visual.IsVisibleProperty] = new Binding("DeleteConfirmationOpen"),
                                         Child = new ConfirmDeleteCard()
                                     },
                                     new Border
@@ -527,7 +527,7 @@ namespace CalraVo.Client.App.Views
                                                 },
                                                 new CheckBox
                                                 {
-                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption") { FallbackValue = false },
+                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption"),
                                                     [!ToggleButton.IsCheckedProperty] = new Binding("BringsTheChosenBindingAlong"),
                                                     Content = new TextBlock
                                                     {
@@ -541,7 +541,7 @@ namespace CalraVo.Client.App.Views
                                                     Classes = { "hint" },
                                                     FontSize = 10.5,
                                                     TextWrapping = TextWrapping.Wrap,
-                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption") { FallbackValue = false },
+                                                    [!Visual.IsVisibleProperty] = new Binding("SelectionVaultHasOption"),
                                                     [!TextBlock.TextProperty] = new Binding("SelectionVaultOptionHint")
                                                 },
                                                 new StackPanel
@@ -655,7 +655,7 @@ namespace CalraVo.Client.App.Views
                                         Padding = new Thickness(10, 10, 10, 10),
                                         Background = FindToken<IBrush>(screen, "DangerWash"),
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
-                                        [!Visual.IsVisibleProperty] = new Binding("SelectionDeleteConfirmationOpen") { FallbackValue = false },
+                                        [!Visual.IsVisibleProperty] = new Binding("SelectionDeleteConfirmationOpen"),
                                         Child = new ConfirmDeleteCard()
                                     }
                                 }

@@ -34,7 +34,8 @@ internal static class CheckmarkRows
             [!ContentControl.ContentProperty] = new Binding("Label"),
             [!Button.CommandProperty] = new Binding("DataContext." + toggleCommand)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HostsScreen) },
+                // The list of choices, not the screen: the flyout it sits in is a popup outside the screen's tree.
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
             },
             [!Button.CommandParameterProperty] = new Binding(),
         };

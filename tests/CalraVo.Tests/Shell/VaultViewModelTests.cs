@@ -44,12 +44,16 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await vault.SaveHostCommand.ExecuteAsync(null);
         Assert.Equal(["critical"], shell.Host("db").TagLabels);
 
+        // The board: the ungrouped hosts first, then a section per group; the filter narrows the sections too.
+        Assert.Equal([("No group", "db"), ("prod", "web")], vault.VisibleSections.SelectMany(section => section.Hosts.Select(row => (section.Title, row.Label))));
+
         // Filter by text, group and tag.
         vault.HostFilter = "DB.int";
         Assert.Equal(["db"], vault.HostBoardOrder.Select(row => row.Label));
         vault.HostFilter = null;
         vault.ToggleGroupFilterCommand.Execute(vault.GroupFilterChoices.Single());
         Assert.Equal(["web"], vault.HostBoardOrder.Select(row => row.Label));
+        Assert.Equal(["prod"], vault.VisibleSections.Select(section => section.Title));
         vault.ResetGroupFilterCommand.Execute(null);
         vault.ToggleTagFilterCommand.Execute(vault.TagFilterChoices.Single());
         Assert.Equal(["db"], vault.HostBoardOrder.Select(row => row.Label));
