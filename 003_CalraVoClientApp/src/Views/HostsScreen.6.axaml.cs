@@ -222,7 +222,7 @@ internal sealed partial class HostsScreen : UserControl
             edit.VerticalAlignment = VerticalAlignment.Bottom;
             // The button's own DataContext is the host item, but the edit command lives on the
             // DataContext of the screen, so the binding reaches up to it.
-            var command = new Binding("DataContext.EditHostCommand")
+            var command = new Binding("DataContext.OpenHostPaneCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(HostsScreen) }
             };
