@@ -49,6 +49,20 @@ internal sealed partial class HostsScreen : UserControl
         WireTheBand();
 
         HostFilter.TextChanged += OnFilterTyped;
+        HostFilter.KeyDown += OnFilterEnter;
+    }
+
+    /// <summary>Enter in the filter connects at once: the selected host, else a typed user@host:port.</summary>
+    private void OnFilterEnter(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || this.Vault is not { } vault)
+        {
+            return;
+        }
+
+        vault.HostFilter = HostFilter.Text ?? string.Empty;
+        _ = vault.ConnectCommand.ExecuteAsync(null);
+        e.Handled = true;
     }
 
     /// <summary>The short idle that precedes passing our filter text to the search so a fast typist does not query per keystroke. Tests substitute it.</summary>
