@@ -10,9 +10,8 @@ namespace CalraVo.Tests.Shell;
 public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture sshd)
 {
     [Fact]
-    public async Task Hosts_list_with_what_their_group_lends_filter_and_are_added_edited_tagged_and_deleted()
+    public Task Hosts_list_with_what_their_group_lends_filter_and_are_added_edited_tagged_and_deleted() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
 
@@ -79,12 +78,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
             await logs.ReloadAsync(ct);
             return logs.Activity.Any(row => row.ItemLabel == "web" && row.Operation == "changed");
         }, ct);
-    }
+    });
 
     [Fact]
-    public async Task Chosen_hosts_are_regrouped_duplicated_copied_moved_and_deleted_and_a_group_moves_with_its_hosts()
+    public Task Chosen_hosts_are_regrouped_duplicated_copied_moved_and_deleted_and_a_group_moves_with_its_hosts() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
         var device = shell.Device;
@@ -135,12 +133,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.Equal(teamVault, moved.VaultId);
         Assert.All(vault.Hosts, row => Assert.Equal((teamVault, moved.EntityId, 2022), (row.VaultId, row.Host.GroupId, row.Resolved.Port.Value)));
         Assert.Empty((await device.Session.Hosts.ListAsync(personal, ct)).Items);
-    }
+    });
 
     [Fact]
-    public async Task The_keychain_takes_an_imported_and_a_generated_key_a_credential_an_object_store_and_a_tag()
+    public Task The_keychain_takes_an_imported_and_a_generated_key_a_credential_an_object_store_and_a_tag() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
 
@@ -179,12 +176,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.Equal(["generated", "imported"], vault.VaultItems.Select(item => item.Name));
         vault.ShowSectionCommand.Execute(VaultSection.All);
         Assert.Equal(5, vault.VaultItems.Count);
-    }
+    });
 
     [Fact]
-    public async Task An_unknown_host_key_is_asked_about_rejecting_it_connects_nothing_and_trusting_it_connects_to_sshd()
+    public Task An_unknown_host_key_is_asked_about_rejecting_it_connects_nothing_and_trusting_it_connects_to_sshd() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
         var opened = new List<TerminalSessionEventArgs>();
@@ -243,12 +239,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await vault.ConnectCommand.ExecuteAsync(null);
         Assert.NotNull(vault.PendingHostKey);
         Assert.Equal(2, opened.Count);
-    }
+    });
 
     [Fact]
-    public async Task A_host_keeps_the_pinned_paths_and_forwards_added_in_the_editor_less_those_removed()
+    public Task A_host_keeps_the_pinned_paths_and_forwards_added_in_the_editor_less_those_removed() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
         vault.NewHostCommand.Execute(null);
@@ -274,12 +269,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await vault.SaveHostCommand.ExecuteAsync(null);
         Assert.Equal(["/var/log"], shell.Host("web").Host.PinnedPaths);
         Assert.Equal(["-L 8080:localhost:80"], shell.Host("web").Host.PortForwards.Select(rule => rule.Notation));
-    }
+    });
 
     [Fact]
-    public async Task A_host_routed_through_Spelunk_is_signed_in_there_and_connects_through_its_tunnel()
+    public Task A_host_routed_through_Spelunk_is_signed_in_there_and_connects_through_its_tunnel() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         var serverId = Guid.NewGuid();
         await using var spelunk = await SpelunkStandIn.StartAsync(
             ["--urls=http://127.0.0.1:0", $"--SshPort={sshd.Port}", $"--SignInUser={SshdFixture.User}", $"--Servers={serverId}"],
@@ -302,12 +296,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.False(vault.IsAskingForConnectPassword);
         await vault.TrustHostKeyCommand.ExecuteAsync(null);
         Assert.True(shell.Workspace.IsSessionLive(Assert.Single(opened).SessionId));
-    }
+    });
 
     [Fact]
-    public async Task A_password_kept_at_the_connect_prompt_signs_the_host_in_on_the_next_connection()
+    public Task A_password_kept_at_the_connect_prompt_signs_the_host_in_on_the_next_connection() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var vault = shell.Vault;
         var opened = new List<TerminalSessionEventArgs>();
@@ -326,12 +319,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.False(vault.IsAskingForConnectPassword);
         Assert.Equal(2, opened.Count);
         Assert.NotNull(shell.Host("pw").Host.CredentialId);
-    }
+    });
 
     [Fact]
-    public async Task Sync_runs_on_demand_and_after_a_server_notice()
+    public Task Sync_runs_on_demand_and_after_a_server_notice() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         var account = CalraVo.Tests.Session.Device.NewAccount();
         await using var shell = await ShellVault.StartAsync(server.Url, online: true, ct, account);
         await using var other = await CalraVo.Tests.Session.Device.SignInAsync(server.Url, account, ct);
@@ -346,12 +338,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await other.Session.Hosts.CreateAsync(vaultId, new HostSecret { Label = "second", Hostname = "second.internal" }, ct);
         await other.Session.SyncAllAsync(other.Server.Sync, ct);
         await ShellVault.EventuallyAsync(() => Task.FromResult(shell.Vault.Hosts.Any(row => row.Label == "second")), ct);
-    }
+    });
 
     [Fact]
-    public async Task Hosts_of_a_made_up_ssh_config_are_imported()
+    public Task Hosts_of_a_made_up_ssh_config_are_imported() => UiThread.RunAsync(async ct =>
     {
-        var ct = TestContext.Current.CancellationToken;
         await using var shell = await ShellVault.StartAsync(server.Url, online: false, ct);
         var directory = Directory.CreateTempSubdirectory("ssh-config-");
         try
@@ -380,5 +371,5 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         {
             directory.Delete(recursive: true);
         }
-    }
+    });
 }
