@@ -217,7 +217,12 @@
     let session = sessions.get(sessionId);
     if (opcode === Host.SessionOpened) {
       session = session || createSession(sessionId);
-      fit(session);
+      // A session just opened is the chosen tab; a replay (marked payload) keeps the active one.
+      if (payload.length === 0) {
+        activate(session);
+      } else {
+        fit(session);
+      }
       return;
     }
     if (!session) {
