@@ -57,6 +57,7 @@ public sealed class TerminalDataPlane : ITerminalTransport, IAsyncDisposable {
     public event EventHandler<TerminalFontSizeStepEventArgs>? FontSizeStepRequested;
     public event EventHandler<TerminalClipboardCopyEventArgs>? ClipboardCopyRequested;
     public event EventHandler<TerminalClipboardPasteEventArgs>? ClipboardPasteRequested;
+    public event EventHandler<TerminalSessionResizedEventArgs>? SessionResized;
     public event EventHandler? SocketAttached;
 
     public void Register(uint sessionId, TerminalSessionPump pump) {
@@ -268,7 +269,10 @@ public sealed class TerminalDataPlane : ITerminalTransport, IAsyncDisposable {
                 if (TerminalFrame.TryReadAcknowledgement(payload, out var rendered)) pump.Acknowledge(rendered);
                 break;
             case TerminalClientOpcode.Resize:
-                if (TerminalFrame.TryReadResize(payload, out var size)) pump.Resize(size);
+                if (TerminalFrame.TryReadResize(payload, out var size)) {
+                    pump.Resize(size);
+                    SessionResized?.Invoke(this, new TerminalSessionResizedEventArgs(sessionId, size));
+                }
                 break;
         }
     }

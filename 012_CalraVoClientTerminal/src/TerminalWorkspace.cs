@@ -48,6 +48,7 @@ public sealed class TerminalWorkspace : IAsyncDisposable
         this.options = options ?? new TerminalWorkspaceOptions();
         dataPlane = new TerminalDataPlane(assets);
         dataPlane.FontSizeStepRequested += (_, e) => FontSizeStepRequested?.Invoke(this, e);
+        dataPlane.SessionResized += (_, e) => SessionResized?.Invoke(this, e);
         dataPlane.ClipboardCopyRequested += (_, e) => ClipboardCopyRequested?.Invoke(this, e);
         dataPlane.ClipboardPasteRequested += (_, e) => ClipboardPasteRequested?.Invoke(this, e);
         // Discarded task: ReplayAfterAttachAsync swallows its own failures, so nothing unobserved
@@ -130,6 +131,9 @@ public sealed class TerminalWorkspace : IAsyncDisposable
     /// <summary>Raised once per session, with why it ended. It may be raised off
     /// the UI thread — hop to the UI thread before touching it.</summary>
     public event EventHandler<TerminalSessionEndedEventArgs>? SessionEnded;
+
+    /// <summary>The page gave a session's grid a new size. It may be raised off the UI thread.</summary>
+    public event EventHandler<TerminalSessionResizedEventArgs>? SessionResized;
 
     /// <summary>The renderer asked the UI to change its font size.</summary>
     public event EventHandler<TerminalFontSizeStepEventArgs>? FontSizeStepRequested;

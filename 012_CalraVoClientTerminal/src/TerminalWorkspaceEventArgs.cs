@@ -25,3 +25,11 @@ public sealed class TerminalClipboardPasteEventArgs(uint sessionId) : EventArgs
 {
     public uint SessionId { get; } = sessionId;
 }
+
+/// <summary>The page gave a session's grid a new size.</summary>
+public sealed class TerminalSessionResizedEventArgs(uint sessionId, CalraVo.Client.Ssh.TerminalSize size) : EventArgs
+{
+    public uint SessionId { get; } = sessionId;
+
+    public CalraVo.Client.Ssh.TerminalSize Size { get; } = size;
+}

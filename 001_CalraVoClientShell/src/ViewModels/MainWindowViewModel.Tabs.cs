@@ -25,8 +25,11 @@ internal sealed partial class MainWindowViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRetry), nameof(IsConnecting), nameof(IsSessionShowing), nameof(QuickAccessPaths))]
     [NotifyPropertyChangedFor(nameof(ConnectionLabel), nameof(IsConnected), nameof(IsDropped), nameof(IsDisconnected),
-        nameof(StatusDetail), nameof(HostLabel), nameof(ProtocolLabel), nameof(LatencyLabel))]
+        nameof(StatusDetail), nameof(HostLabel), nameof(ProtocolLabel), nameof(LatencyLabel), nameof(Terminal))]
     private TerminalTabViewModel? selectedTab;
+
+    /// <summary>The terminal the status bar describes: the selected tab.</summary>
+    internal TerminalTabViewModel? Terminal => SelectedTab;
 
     /// <summary>A tab that failed to connect, or whose session dropped, can connect again.</summary>
     internal bool CanRetry => SelectedTab is { IsFailed: true } or { IsDropped: true };
@@ -436,6 +439,11 @@ internal sealed partial class MainWindowViewModel
     {
         var workspace = services.Workspace;
         workspace.SessionEnded += OnSessionEnded;
+        workspace.SessionResized += (_, e) => services.Post(() =>
+        {
+            if (SessionTabs.FirstOrDefault(tab => tab.SessionId == e.SessionId) is { } tab)
+                tab.SizeText = $"{e.Size.Columns}×{e.Size.Rows}";
+        });
         workspace.FontSizeStepRequested += (_, e) => services.Post(() =>
             SetTerminalFontSize(e.Step == 0 ? ClientSettings.DefaultTerminalFontSize : TerminalFontSize + Math.Sign(e.Step)));
         workspace.RendererReattached += (_, _) => _ = workspace.SetFontSizeAsync(TerminalFontSize, lifetime.Token).AsTask();

@@ -58,6 +58,10 @@ internal sealed partial class TerminalTabViewModel : ObservableObject
     [ObservableProperty]
     private string? failureMessage;
 
+    /// <summary>The session's grid as the page last sized it, columns × rows.</summary>
+    [ObservableProperty]
+    private string? sizeText;
+
     internal bool IsConnecting => State == TabState.Connecting;
 
     internal bool IsConnected => State == TabState.Connected;

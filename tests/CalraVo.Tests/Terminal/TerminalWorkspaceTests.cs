@@ -17,6 +17,8 @@ public sealed class TerminalWorkspaceTests(SshdFixture sshd)
         var ct = TestContext.Current.CancellationToken;
         await using var workspace = await StartWorkspaceAsync();
         using var page = await AttachPageAsync(workspace, ct);
+        TerminalSessionResizedEventArgs? resized = null;
+        workspace.SessionResized += (_, e) => resized = e;
 
         var id = await workspace.OpenSessionAsync(Request(), new TerminalSize(80, 24), null, ct);
         var (opcode, session, _) = await ReceiveAsync(page, ct);
@@ -35,6 +37,7 @@ public sealed class TerminalWorkspaceTests(SshdFixture sshd)
         }
 
         Assert.Contains("33 101", output.ToString(), StringComparison.Ordinal);
+        Assert.Equal((id, new TerminalSize(101, 33)), (resized!.SessionId, resized.Size));
         Assert.True(output.ToString().Count(c => c == 'y') >= 400000);
     }
 
