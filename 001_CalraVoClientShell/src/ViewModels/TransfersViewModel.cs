@@ -438,7 +438,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
     }
 
     [RelayCommand]
-    private Task GoUpAsync(CancellationToken cancellationToken)
+    private Task GoUpRemoteAsync(CancellationToken cancellationToken)
     {
         var trimmed = RemotePath.TrimEnd('/');
         var parent = trimmed.LastIndexOf('/') is > 0 and var cut ? trimmed[..cut] : "/";
@@ -446,7 +446,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
     }
 
     [RelayCommand]
-    private void GoUpLocal()
+    private void GoUp()
     {
         if (LocalDirectory.Parent(LocalPath) is { } parent)
         {
