@@ -82,8 +82,8 @@ internal sealed partial class TransferJobViewModel(FileTransferQueue queue, Tran
 
     internal string PercentText => Percent + "%";
 
-    /// <summary>The bar's width out of 100.</summary>
-    internal double ProgressWidth => Snapshot.Fraction * 100;
+    /// <summary>The bar's width in the queue row's 218-pixel track.</summary>
+    internal double ProgressWidth => Snapshot.Fraction * 218;
 
     internal string ProgressTip => $"{Snapshot.Transferred:N0} of {Snapshot.Length:N0} bytes";
 
@@ -354,6 +354,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         store = null;
         Jobs.Clear();
         RemoteItems.Clear();
+        OnPropertyChanged(nameof(QueueSummaryText));
     }
 
     /// <summary>How a host is signed in to for its files: its key or saved credential.</summary>
