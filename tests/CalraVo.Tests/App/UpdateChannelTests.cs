@@ -1,8 +1,8 @@
 using System.Net;
-using System.Net.Sockets;
 using CalraVo.Client.App.Platform;
 using CalraVo.Client.Session;
 using CalraVo.Tests.Server;
+using CalraVo.Tests.Support;
 using Xunit;
 
 namespace CalraVo.Tests.App;
@@ -13,7 +13,7 @@ public sealed class UpdateChannelTests
     public async Task TheLinuxChannelFindsANewerVersionOnTheFeedAndDownloadsItsVerifiedPackage()
     {
         var feedFolder = Path.Combine(Path.GetDirectoryName(Accounts.BrowserFolder)!, "UpdateFeed");
-        var port = FreePort();
+        var port = ServerProcessFixture.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -37,14 +37,5 @@ public sealed class UpdateChannelTests
         await channel.DownloadAsync(update!, null, TestContext.Current.CancellationToken);
         Assert.Null(await new LinuxUpdateChannel(new Uri($"http://127.0.0.1:{port}/latest.json"), "nightly", new HttpClient())
             .CheckAsync(TestContext.Current.CancellationToken));
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

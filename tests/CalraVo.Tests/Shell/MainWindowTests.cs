@@ -403,10 +403,7 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
     {
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
         await window.ConnectAsync(sshd);
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var bindPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var bindPort = ServerProcessFixture.FreePort();
         var forwards = Client.Domain.PortForwardList.Create([new Client.Domain.PortForwardRule
         {
             Id = Guid.NewGuid(), Kind = Client.Domain.PortForwardKind.Local, BindPort = bindPort,

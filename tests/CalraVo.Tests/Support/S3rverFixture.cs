@@ -1,7 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using Xunit;
 
 namespace CalraVo.Tests.Support;
 
@@ -9,24 +6,19 @@ namespace CalraVo.Tests.Support;
 /// The npm package s3rver (3.7.1) on 127.0.0.1 and a free port, with one bucket configured at start, its data in a
 /// temporary folder. Stopped and the folder removed when the tests that share it are done.
 /// </summary>
-public sealed class S3rverFixture : IAsyncLifetime
+public sealed class S3rverFixture() : ServerProcessFixture("s3rver")
 {
     /// <summary>s3rver accepts only its own fixed key pair.</summary>
     public const string AccessKeyId = "S3RVER";
     public const string SecretAccessKey = "S3RVER";
     public const string Bucket = "calravo-test";
 
-    private readonly string directory = Directory.CreateTempSubdirectory("s3rver-").FullName;
-    private Process? process;
 
     public string Endpoint { get; private set; } = "";
 
-    public async ValueTask InitializeAsync()
+    public override async ValueTask InitializeAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
 
         Endpoint = $"http://127.0.0.1:{port}";
         var start = new ProcessStartInfo("s3rver")
@@ -63,25 +55,5 @@ public sealed class S3rverFixture : IAsyncLifetime
         }
 
         throw new TimeoutException("s3rver did not answer within 30 seconds.");
-    }
-
-    public ValueTask DisposeAsync()
-    {
-        if (process is { HasExited: false })
-        {
-            process.Kill(entireProcessTree: true);
-            process.WaitForExit(5000);
-        }
-
-        process?.Dispose();
-        try
-        {
-            Directory.Delete(directory, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-
-        return ValueTask.CompletedTask;
     }
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -13,15 +12,13 @@ namespace CalraVo.Tests.Support;
 /// sftp subsystem. One for the whole run; stopped and the folder removed at the end. Needs root, to start sshd and to
 /// create the test user (with a known password) when the machine lacks it.
 /// </summary>
-public sealed class SshdFixture : IAsyncLifetime
+public sealed class SshdFixture() : ServerProcessFixture("sshd")
 {
     public const string Host = "127.0.0.1";
     public const string User = "calravo-test";
     public const string Password = "calravo-test-password";
     public const string HostKeyAlgorithm = "ssh-ed25519";
 
-    private readonly string directory = Directory.CreateTempSubdirectory("sshd-").FullName;
-    private Process? process;
 
     public int Port { get; private set; }
 
@@ -42,7 +39,7 @@ public sealed class SshdFixture : IAsyncLifetime
             File.AppendAllText(AuthorizedKeys, publicKeyLine.Trim() + "\n");
     }
 
-    public async ValueTask InitializeAsync()
+    public override async ValueTask InitializeAsync()
     {
         if (await RunAsync("/usr/bin/id", "-u", User) != 0)
             await RunAsync("/usr/sbin/useradd", "-m", "-s", "/bin/bash", User);
@@ -61,10 +58,7 @@ public sealed class SshdFixture : IAsyncLifetime
         await RunAsync("/bin/chmod", "644", AuthorizedKeys);
         Directory.CreateDirectory("/run/sshd");
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = FreePort();
 
         string config = Path.Combine(directory, "sshd_config"), log = Path.Combine(directory, "sshd.log");
         File.WriteAllText(config, $"""
@@ -106,26 +100,6 @@ public sealed class SshdFixture : IAsyncLifetime
         }
 
         throw new TimeoutException("sshd did not answer within 20 seconds.");
-    }
-
-    public ValueTask DisposeAsync()
-    {
-        if (process is { HasExited: false })
-        {
-            process.Kill(entireProcessTree: true);
-            process.WaitForExit(5000);
-        }
-
-        process?.Dispose();
-        try
-        {
-            Directory.Delete(directory, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-
-        return ValueTask.CompletedTask;
     }
 
     private static async Task<int> RunAsync(string file, params string[] arguments) => (await ExecAsync(file, null, arguments)).ExitCode;
