@@ -9,13 +9,13 @@ internal sealed partial class MainWindowViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsHostsShowing), nameof(IsKeychainShowing), nameof(IsKnownHostsShowing),
         nameof(IsSnippetsShowing), nameof(IsLogsShowing), nameof(IsSftpShowing), nameof(IsTransfersShowing),
-        nameof(IsSshMode), nameof(IsSftpMode), nameof(IsS3Mode), nameof(IsOnSideScreen))]
+        nameof(IsSshMode), nameof(IsOnSideScreen))]
     private ShellScreen screen = ShellScreen.Hosts;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsScreenShowing), nameof(IsTerminalShowing), nameof(IsHostsShowing),
         nameof(IsKeychainShowing), nameof(IsKnownHostsShowing), nameof(IsSnippetsShowing), nameof(IsLogsShowing),
-        nameof(IsSftpShowing), nameof(IsTransfersShowing), nameof(IsSshMode), nameof(IsSftpMode), nameof(IsS3Mode),
+        nameof(IsSftpShowing), nameof(IsTransfersShowing), nameof(IsSshMode),
         nameof(WorkspaceLabel), nameof(WorkspaceIcon))]
     private ShellSurface surface = ShellSurface.Screen;
 
@@ -37,12 +37,8 @@ internal sealed partial class MainWindowViewModel
 
     internal bool IsTransfersShowing => Showing(ShellScreen.Transfers);
 
-    /// <summary>The nav rail's mode switch: SSH (hosts and terminals), SFTP, or S3.</summary>
-    internal bool IsSshMode => !IsSftpMode && !IsS3Mode;
-
-    internal bool IsSftpMode => Showing(ShellScreen.Sftp);
-
-    internal bool IsS3Mode => Showing(ShellScreen.Transfers);
+    /// <summary>The nav rail's mode switch: SSH (hosts and terminals), SFTP (IsSftpShowing), or S3 (IsTransfersShowing).</summary>
+    internal bool IsSshMode => !IsSftpShowing && !IsTransfersShowing;
 
     /// <summary>A screen reached from another (host keys from the keychain) rather than from the rail.</summary>
     internal bool IsOnSideScreen => Screen == ShellScreen.KnownHosts;
@@ -134,7 +130,7 @@ internal sealed partial class MainWindowViewModel
 
     /// <summary>The import opened over the settings, if one is.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsImportPage), nameof(IsHetznerImportPage), nameof(IsImportOpen), nameof(IsSubPageOpen),
+    [NotifyPropertyChangedFor(nameof(IsImportPage), nameof(IsHetznerImportPage), nameof(IsImportOpen),
         nameof(IsGeneralPage), nameof(IsVaultsPage), nameof(IsAccountPage), nameof(IsSecurityPage),
         nameof(IsPreferencesPage), nameof(IsGroupsPage), nameof(IsTagsPage))]
     private ShellScreen? openImport;
@@ -158,8 +154,6 @@ internal sealed partial class MainWindowViewModel
     internal bool IsHetznerImportPage => OpenImport == ShellScreen.ImportHetznerCloud;
 
     internal bool IsImportOpen => OpenImport is not null;
-
-    internal bool IsSubPageOpen => OpenImport is not null;
 
     private bool Page(SettingsPage page) => IsSettingsMode && OpenImport is null && SettingsPage == page;
 
