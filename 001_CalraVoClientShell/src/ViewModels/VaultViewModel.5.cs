@@ -207,6 +207,11 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private async Task SaveHostAsyncInternal(CancellationToken cancellationToken)
     {
         HostSecret host = BuildHost();
+        if (editorPortRefusal is not null)
+        {
+            Status = editorPortRefusal;
+            return;
+        }
         if (!host.TryValidate(out string? reason))
         {
             Status = reason;

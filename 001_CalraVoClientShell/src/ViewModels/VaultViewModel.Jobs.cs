@@ -331,7 +331,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     {
         EditorLabel = host?.Label;
         EditorHostname = host?.Hostname;
-        EditorPort = host?.Port;
+        (EditorPort, EditorPortText) = (host?.Port, host?.Port?.ToString(System.Globalization.CultureInfo.InvariantCulture));
         EditorUsername = host?.Username;
         EditorNotes = host?.Notes;
         EditorRelayEnabled = host?.RelayEnabled ?? false;

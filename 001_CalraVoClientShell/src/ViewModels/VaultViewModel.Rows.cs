@@ -266,6 +266,17 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     partial void OnEditorSelectedVaultChanged(VaultChoiceViewModel? value) => OnPropertyChanged(nameof(GroupChoices));
 
+    partial void OnEditorPortTextChanged(string? value)
+    {
+        editorPortRefusal = null;
+        if (string.IsNullOrWhiteSpace(value))
+            EditorPort = null;
+        else if (int.TryParse(value.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var port))
+            EditorPort = port;
+        else
+            editorPortRefusal = "The port must be a number between 1 and 65535.";
+    }
+
     /// <summary>Reads every shown vault again and rebuilds the rows (after a vault is added, shown or hidden).</summary>
     internal async Task ReloadAsync(CancellationToken cancellationToken)
     {

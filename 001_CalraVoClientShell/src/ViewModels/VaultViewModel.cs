@@ -331,6 +331,12 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [NotifyPropertyChangedFor(nameof(EditorPortPlaceholder))]
     private int? editorPort;
 
+    /// <summary>The port box as typed: empty inherits the group's port; what is no number leaves <see cref="editorPortRefusal"/> for the save.</summary>
+    [ObservableProperty]
+    private string? editorPortText;
+
+    private string? editorPortRefusal;
+
     [ObservableProperty]
     private string? editorUsername;
 

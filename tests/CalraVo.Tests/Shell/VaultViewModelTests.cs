@@ -28,12 +28,21 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.Equal(2, vault.Hosts.Count);
         vault.CancelEditCommand.Execute(null);
 
-        // Edit: the host's own port wins over its group's.
+        // Edit: the host's own port wins over its group's; letters in the port box are refused, and an emptied box inherits.
         vault.SelectedHost = shell.Host("web");
         vault.EditSelectedHostCommand.Execute(null);
-        vault.EditorPort = 2200;
+        vault.EditorPortText = "2200";
         await vault.SaveHostCommand.ExecuteAsync(null);
         Assert.Equal("deploy@web.internal:2200", shell.Host("web").Address);
+        vault.SelectedHost = shell.Host("web");
+        vault.EditSelectedHostCommand.Execute(null);
+        vault.EditorPortText = "qq";
+        await vault.SaveHostCommand.ExecuteAsync(null);
+        Assert.Equal("The port must be a number between 1 and 65535.", vault.Status);
+        Assert.True(vault.IsEditing);
+        vault.EditorPortText = "";
+        await vault.SaveHostCommand.ExecuteAsync(null);
+        Assert.Equal("deploy@web.internal:2222", shell.Host("web").Address);
 
         // Tag a host with a new tag, typed in the editor.
         vault.SelectedHost = shell.Host("db");
@@ -69,7 +78,7 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         await vault.ConfirmDeleteCommand.ExecuteAsync(null);
         Assert.Empty(vault.HostGroups);
         Assert.Null(shell.Host("web").Host.GroupId);
-        Assert.Equal("—@web.internal:2200", shell.Host("web").Address);
+        Assert.Equal("—@web.internal:22", shell.Host("web").Address);
 
         // The edits are in the activity log.
         var logs = new LogsViewModel(shell.Device.Session, () => shell.Recorder.Live);
