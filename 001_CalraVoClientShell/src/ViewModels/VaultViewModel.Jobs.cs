@@ -106,7 +106,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         RebuildHostRows();
     }
 
-    private void ExtendHostChoiceInternal(HostRowViewModel row) => ChooseHostRun(SelectedHost, row, replace: false);
+    private void ExtendHostChoiceInternal(HostRowViewModel row) => ChooseHosts([row], replace: false);
 
     private void ClearHostChoiceInternal()
     {

@@ -113,6 +113,11 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.Equal(2022, shell.Host("a").Resolved.Port.Value);
         Assert.Equal(2022, shell.Host("b").Resolved.Port.Value);
 
+        // Ctrl+click adds the one host, not the run from the selected one.
+        vault.ChooseHostCommand.Execute(shell.Host("a"));
+        vault.ExtendHostChoiceCommand.Execute(shell.Host("c"));
+        Assert.Equal(["a", "c"], vault.Hosts.Where(row => row.IsChosen).Select(row => row.Label));
+
         vault.ChooseHostCommand.Execute(shell.Host("c"));
         await vault.DuplicateChosenHostsCommand.ExecuteAsync(null);
         Assert.Equal("c.internal", shell.Host("c (copy)").Host.Hostname);
