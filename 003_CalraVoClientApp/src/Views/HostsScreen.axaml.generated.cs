@@ -379,8 +379,8 @@ namespace CalraVo.Client.App.Views
                                                 new TextBlock
                                                 {
                                                     // This ComboBox binds its selection to
-                                                    // SelectedMoveGroupVault, and its items render through the
-                                                    // choice's ToString. A null choice gives an empty
+                                                    // SelectedMoveGroupVault, and its items show the
+                                                    // choice's Display name. A null choice gives an empty
                                                     // row.
                                                     Classes = { "label" },
                                                     Text = "MOVE GROUP TO VAULT"
@@ -390,7 +390,7 @@ namespace CalraVo.Client.App.Views
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("VaultChoices"),
                                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMoveGroupVault"),
-                                                    ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.ToString() })
+                                                    ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.Display })
                                                 },
                                                 new TextBlock
                                                 {
@@ -516,7 +516,7 @@ namespace CalraVo.Client.App.Views
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("VaultChoices"),
                                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChosenHostVault"),
-                                                    ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.ToString() })
+                                                    ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((choice, _) => new TextBlock { Text = choice?.Display })
                                                 },
                                                 new TextBlock
                                                 {
