@@ -806,7 +806,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [RelayCommand]
     private void OpenKeyGenerator()
     {
-        GenerateComment = string.Empty;
+        (GenerateComment, KeyEditorLabel, KeyEditorPublicKey, KeyEditorNotes) = (string.Empty, null, null, null);
         IsKeychainAddSheetOpen = false;
         IsGeneratingKey = true;
     }
@@ -817,7 +817,13 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     {
         var comment = string.IsNullOrWhiteSpace(GenerateComment) ? $"calravo-{Environment.MachineName}" : GenerateComment.Trim();
         var generated = SshKeyGenerator.Generate(GenerateAlgorithm, comment);
-        var key = new SshKeySecret { Label = comment, PrivateKeyPem = generated.PrivateKeyArmour, PublicKey = generated.PublicKeyLine };
+        var key = new SshKeySecret
+        {
+            Label = string.IsNullOrWhiteSpace(KeyEditorLabel) ? comment : KeyEditorLabel.Trim(),
+            PrivateKeyPem = generated.PrivateKeyArmour,
+            PublicKey = generated.PublicKeyLine,
+            Notes = string.IsNullOrWhiteSpace(KeyEditorNotes) ? null : KeyEditorNotes,
+        };
         await RunAsync("Saving…", () => WriteKeyAsync(null, session.ActiveVaultId, key, cancellationToken)).ConfigureAwait(true);
         await AutoSyncAsync(cancellationToken).ConfigureAwait(true);
     }

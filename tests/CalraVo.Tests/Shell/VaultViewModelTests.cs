@@ -160,10 +160,12 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         vault.KeyEditorPrivateKey = sshd.ClientPrivateKey;
         await vault.SaveKeyCommand.ExecuteAsync(null);
         vault.OpenKeyGeneratorCommand.Execute(null);
-        vault.GenerateComment = "generated";
+        (vault.KeyEditorLabel, vault.KeyEditorNotes, vault.GenerateComment) = ("generated", "for ci", "ci@box");
         await vault.GenerateKeyCommand.ExecuteAsync(null);
         Assert.Equal(["generated", "imported"], vault.Keys.Select(key => key.Label));
+        Assert.Equal("for ci", vault.Keys[0].Key.Notes);
         Assert.StartsWith("ssh-ed25519 ", vault.Keys[0].Key.PublicKey);
+        Assert.EndsWith(" ci@box", vault.Keys[0].Key.PublicKey);
 
         vault.NewCredentialCommand.Execute(null);
         vault.CredentialEditorLabel = "ops login";
