@@ -138,6 +138,13 @@ internal sealed partial class HetznerImportScreen : UserControl
                                 [!TextBlock.TextProperty] = new Binding("TokenHint"),
                             },
                             tokenBox,
+                            new TextBlock
+                            {
+                                Classes = { "hint" },
+                                FontSize = 11.5,
+                                TextWrapping = TextWrapping.Wrap,
+                                [!TextBlock.TextProperty] = new Binding("Summary"),
+                            },
                             new StackPanel
                             {
                                 Orientation = Orientation.Horizontal,
