@@ -251,6 +251,7 @@ internal sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(IsSignedIn));
         OnPropertyChanged(nameof(IsSyncLive));
         OnPropertyChanged(nameof(SyncLabel));
+        OnPropertyChanged(nameof(CanRegisterDevice));
         Sync.OnServerChanged(server is not null);
     }
 

@@ -1,4 +1,5 @@
 using System.Text;
+using CalraVo.Client.App.Platform;
 using CalraVo.Client.Session;
 using CalraVo.Client.Shell.ViewModels;
 using CalraVo.Client.Ssh;
@@ -252,8 +253,12 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
     [Fact]
     public Task ARegisteredDeviceOpensTheKeychainAtStartWithoutThePassphrase() => UiThread.RunAsync(async ct =>
     {
-        await using var window = await new MainWindow(server.Url, deviceKeys: new MemoryDeviceKeys()).SetUpAsync(ct);
-        Assert.True(window.Shell.CanRegisterDevice);
+        await using var window = new MainWindow(server.Url, deviceKeys: new MemoryDeviceKeys());
+        bool? offered = null;
+        window.Shell.PropertyChanged += (_, e) =>
+            offered = e.PropertyName == nameof(MainWindowViewModel.CanRegisterDevice) ? window.Shell.CanRegisterDevice : offered;
+        await window.SetUpAsync(ct);
+        Assert.True(offered);
         await window.Shell.RegisterDeviceCommand.ExecuteAsync(null);
         Assert.True(window.Shell.IsDeviceRegistered, window.Shell.StatusMessage);
         await window.Shell.LockCommand.ExecuteAsync(null);
@@ -263,6 +268,19 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
 
         Assert.True(restarted.IsUnlocked, restarted.UnlockStatus);
         Assert.True(restarted.IsSignedIn, restarted.SyncLabel);
+    });
+
+    [Fact]
+    public Task RegisteringOnThisMachineWithoutATpmSaysDeviceUnlockIsUnavailable() => UiThread.RunAsync(async ct =>
+    {
+        var deviceKeys = DesktopDeviceKeyStores.ForThisMachine(new ClientPaths(Path.GetTempPath()), (_, _) => ValueTask.FromResult("1234"));
+        await using var window = await new MainWindow(server.Url, deviceKeys: deviceKeys).SetUpAsync(ct);
+
+        await window.Shell.RegisterDeviceCommand.ExecuteAsync(null);
+
+        Assert.True(window.Shell.IsDeviceUnlockUnavailable, window.Shell.StatusMessage);
+        Assert.False(window.Shell.IsDeviceRegistered);
+        Assert.False(window.Shell.CanRegisterDevice);
     });
 
     [Fact]
