@@ -313,6 +313,7 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
 
         shell.BeginSignOutCommand.Execute(null);
         Assert.True(shell.IsConfirmingSignOut);
+        Assert.True(shell.IsAccountPage);
         await shell.ConfirmSignOutCommand.ExecuteAsync(null);
 
         Assert.True(shell.IsSetup);
