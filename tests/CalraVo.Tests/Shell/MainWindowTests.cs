@@ -323,6 +323,20 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
     });
 
     [Fact]
+    public Task ResettingFromTheUnlockCardStartsOverAtSetupWithAnEmptyPassphraseBox() => UiThread.RunAsync(async ct =>
+    {
+        await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
+        var shell = window.Shell;
+        await shell.LockCommand.ExecuteAsync(null);
+
+        shell.UnlockPassphraseText = "typed before resetting";
+        await shell.ResetMachineCommand.ExecuteAsync(null);
+
+        Assert.True(shell.IsSetup);
+        Assert.Empty(shell.UnlockPassphraseText);
+    });
+
+    [Fact]
     public Task ATerminalTabConnectsToAHostAndCloses() => UiThread.RunAsync(async ct =>
     {
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
