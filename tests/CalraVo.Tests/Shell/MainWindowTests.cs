@@ -1,10 +1,12 @@
 using System.Text;
 using CalraVo.Client.App.Platform;
+using CalraVo.Client.Domain;
 using CalraVo.Client.Session;
 using CalraVo.Client.Shell.ViewModels;
 using CalraVo.Client.Ssh;
 using CalraVo.Client.Storage;
 using CalraVo.Client.Terminal;
+using CalraVo.Contracts;
 using CalraVo.Crypto;
 using CalraVo.Tests.Session;
 using CalraVo.Tests.Support;
@@ -281,6 +283,29 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.True(window.Shell.IsDeviceUnlockUnavailable, window.Shell.StatusMessage);
         Assert.False(window.Shell.IsDeviceRegistered);
         Assert.False(window.Shell.CanRegisterDevice);
+    });
+
+    [Fact]
+    public Task SyncNowBringsAnotherDevicesEditAndAVaultSharedSince() => UiThread.RunAsync(async ct =>
+    {
+        var account = Device.NewAccount();
+        await using var window = await new MainWindow(server.Url, account).SetUpAsync(ct);
+        await using var other = await Device.SignInAsync(server.Url, account, ct);
+        await using var colleague = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        var team = await colleague.Server.Teams.CreateTeamAsync(
+            new CreateTeamRequest(Guid.NewGuid(), "Ops", "ops-" + Guid.NewGuid().ToString("N")[..8], null), ct);
+        var ops = await colleague.Session.CreateTeamVaultAsync(colleague.Server.Teams, team.TeamId, "Ops", ct);
+        await colleague.Session.Hosts.CreateAsync(ops.VaultId, new HostSecret { Label = "db", Hostname = "db.internal" }, ct);
+        await colleague.Session.SyncAsync(colleague.Server.Sync, ops.VaultId, ct);
+        await colleague.Session.ShareVaultAsync(colleague.Server.Grants, colleague.Server.Directory, ops.VaultId, other.Session.Profile.UserId, ct);
+        await other.Session.Hosts.CreateAsync(other.Session.ActiveVaultId, new HostSecret { Label = "web", Hostname = "web.internal" }, ct);
+        await other.Session.SyncAllAsync(other.Server.Sync, ct);
+
+        await window.Shell.Sync.RefreshVaultsCommand.ExecuteAsync(null);
+
+        Assert.Equal("1 more vault(s) can be read now.", window.Shell.Sync.StatusText);
+        Assert.Equal(["db", "web"], window.Shell.Vault!.Hosts.Select(row => row.Label).Order());
+        Assert.Contains(window.Shell.VaultToggles, toggle => toggle.Name == "Ops");
     });
 
     [Fact]
