@@ -230,7 +230,7 @@ internal sealed partial class VaultAdministrationViewModel(
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            MemberMessage = exception.Message;
+            VaultMessage = exception.Message;
         }
         finally
         {
@@ -254,7 +254,7 @@ internal sealed partial class VaultAdministrationViewModel(
         var found = await Server.Directory.LookupByEmailAsync(NewMemberName.Trim(), cancellationToken);
         if (found.FirstOrDefault() is not { } entry)
         {
-            MemberMessage = "Nobody with that email has a CalraVo account on this server.";
+            VaultMessage = "Nobody with that email has a CalraVo account on this server.";
             return;
         }
 
@@ -262,7 +262,7 @@ internal sealed partial class VaultAdministrationViewModel(
             new AddTeamMemberRequest(entry.UserId, InviteAsViewer ? TeamMemberRole.Viewer : TeamMemberRole.Member, entry.Email),
             cancellationToken);
         var shared = await session.ShareVaultAsync(Server.Grants, Server.Directory, vault.VaultId, entry.UserId, cancellationToken);
-        MemberMessage = shared.Message;
+        VaultMessage = shared.Message;
         // Read out to the new member and compared with theirs: what the key log vouched for.
         NewMemberFingerprint = shared.Verification.Recipient is { } recipient
             ? string.Join(' ', Convert.ToHexString(recipient.Fingerprint).Chunk(4).Select(group => new string(group)))
@@ -276,7 +276,7 @@ internal sealed partial class VaultAdministrationViewModel(
     {
         if (ManagedVault is { } vault && SelectedMember is { } member)
         {
-            MemberMessage = (await session.ShareVaultAsync(Server.Grants, Server.Directory, vault.VaultId, member.UserId, cancellationToken)).Message;
+            VaultMessage = (await session.ShareVaultAsync(Server.Grants, Server.Directory, vault.VaultId, member.UserId, cancellationToken)).Message;
         }
     });
 
@@ -293,7 +293,7 @@ internal sealed partial class VaultAdministrationViewModel(
         var keep = Grants.Where(grant => grant.UserId != member.UserId && grant.Grant.State != VaultGrantState.Revoked)
             .Select(grant => grant.UserId).ToList();
         var rekey = await session.RekeyVaultAsync(Server.Grants, Server.Directory, Server.Sync, vault.VaultId, keep, cancellationToken);
-        MemberMessage = $"{member.Name}'s key was withdrawn and the vault rekeyed to generation {rekey.KeyGeneration}.";
+        VaultMessage = $"{member.Name}'s key was withdrawn and the vault rekeyed to generation {rekey.KeyGeneration}.";
     });
 
     [RelayCommand]
@@ -325,7 +325,7 @@ internal sealed partial class VaultAdministrationViewModel(
 
     private Task MemberAsync(Func<Task> work) => RunAsync(async () =>
     {
-        MemberMessage = null;
+        VaultMessage = null;
         try
         {
             await work();
@@ -334,7 +334,7 @@ internal sealed partial class VaultAdministrationViewModel(
         {
             await LoadMembersAsync(CancellationToken.None);
         }
-    }, message => MemberMessage = message);
+    });
 
     private async Task ChangedAsync(CancellationToken cancellationToken)
     {
@@ -342,7 +342,7 @@ internal sealed partial class VaultAdministrationViewModel(
         await ReloadAsync(cancellationToken);
     }
 
-    private async Task RunAsync(Func<Task> work, Action<string>? report = null)
+    private async Task RunAsync(Func<Task> work)
     {
         IsBusy = true;
         try
@@ -351,7 +351,7 @@ internal sealed partial class VaultAdministrationViewModel(
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            (report ?? (message => VaultMessage = message))(exception.Message);
+            VaultMessage = exception.Message;
         }
         finally
         {

@@ -138,13 +138,19 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         Assert.Equal("Ops", ops.Name);
 
         await vaults.ShareVaultCommand.ExecuteAsync(ops);
+        vaults.NewMemberName = "nobody-" + colleague.Session.Profile.Email;
+        await vaults.AddMemberCommand.ExecuteAsync(null);
+        Assert.Equal("Nobody with that email has a CalraVo account on this server.", vaults.VaultMessage);
         vaults.NewMemberName = colleague.Session.Profile.Email;
         await vaults.AddMemberCommand.ExecuteAsync(null);
-        Assert.True(vaults.MemberConnected, vaults.MemberMessage);
+        Assert.True(vaults.MemberConnected, vaults.VaultMessage);
         Assert.NotNull(vaults.NewMemberFingerprint);
         Assert.Contains(vaults.Grants, grant => grant.UserId == colleague.Session.Profile.UserId && grant.IsLive);
         await colleague.Session.RefreshVaultsAsync(colleague.Server.Account, ct);
         Assert.Contains(colleague.Session.ReadableVaults, vault => vault.VaultId == ops.VaultId);
+        vaults.SelectedMember = vaults.Members.Single(member => member.UserId == colleague.Session.Profile.UserId);
+        await vaults.RevokeManagedVaultKeyCommand.ExecuteAsync(null);
+        Assert.EndsWith("key was withdrawn and the vault rekeyed to generation 2.", vaults.VaultMessage);
 
         vaults.CloseMembersCommand.Execute(null);
         vaults.DeleteVaultCommand.Execute(ops);
