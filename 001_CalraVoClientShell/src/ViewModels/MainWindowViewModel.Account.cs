@@ -150,6 +150,7 @@ internal sealed partial class MainWindowViewModel
                 }
 
                 OnPropertyChanged(nameof(IsPromptShowing));
+                OnPropertyChanged(nameof(IsSessionShowing));
                 break;
             case nameof(VaultViewModel.LastSyncFailed):
                 SyncProblem = Vault is { LastSyncFailed: true } ? "the last sync did not go through" : null;

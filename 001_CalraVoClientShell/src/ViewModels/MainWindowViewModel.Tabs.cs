@@ -40,7 +40,8 @@ internal sealed partial class MainWindowViewModel
     /// <summary>The connect-password question stands in front of the terminal.</summary>
     internal bool IsPromptShowing => Vault is { IsAskingForConnectPassword: true };
 
-    internal bool IsSessionShowing => SelectedTab is { IsConnected: true } or { IsDropped: true } or { IsClosed: true };
+    /// <summary>The terminal view: a session is on the chosen tab, and no password question stands where it goes.</summary>
+    internal bool IsSessionShowing => !IsPromptShowing && SelectedTab is { IsConnected: true } or { IsDropped: true } or { IsClosed: true };
 
     internal bool IsHostKeyDecisionShowing => Vault?.PendingHostKey is not null;
 
