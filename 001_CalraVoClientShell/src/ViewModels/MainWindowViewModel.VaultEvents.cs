@@ -26,7 +26,7 @@ internal sealed partial class MainWindowViewModel
 
     private void OnConnectionAttemptStarted(object? sender, ConnectionAttemptEventArgs e) => services.Post(() =>
         BeginTab(e.AttemptId, e.Label, e.Address, e.HostId,
-            e.HostId is { } hostId ? () => RetryHost(hostId) : null));
+            e.HostId is { } hostId ? () => RetryHost(hostId) : () => RetryAddress(e.Address)));
 
     private void OnConnectionProgressed(object? sender, ConnectionProgressEventArgs e) => services.Post(() =>
         TabOf(e.AttemptId)?.Advance(e.Step));
@@ -60,6 +60,15 @@ internal sealed partial class MainWindowViewModel
         {
             open.SelectedHost = row;
             open.ConnectCommand.Execute(null);
+        }
+    }
+
+    /// <summary>A failed or ended address tab connects to the same address again, asking for the password as the first connect did.</summary>
+    private void RetryAddress(string address)
+    {
+        if (Vault is { } open && ManualEndpoint.TryParse(address, out var endpoint, out _))
+        {
+            _ = open.ConnectAddressAsync(endpoint!, password: null);
         }
     }
 }

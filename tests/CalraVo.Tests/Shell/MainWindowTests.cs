@@ -405,6 +405,15 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.True(shell.IsDisconnected);
         Assert.False(shell.HasLiveSessions);
         Assert.Same(tab, Assert.Single(shell.SessionTabs));
+
+        shell.RetryCommand.Execute(null);
+        Assert.True(shell.IsPromptShowing);
+        Assert.False(shell.IsSessionShowing);
+        shell.Vault!.ConnectPassword = SshdFixture.Password;
+        await shell.Vault.SubmitConnectPasswordCommand.ExecuteAsync(null);
+        Assert.Same(tab, Assert.Single(shell.SessionTabs));
+        Assert.True(tab.IsConnected, tab.FailureMessage);
+        Assert.True(shell.IsSessionShowing);
     });
 
     [Fact]
