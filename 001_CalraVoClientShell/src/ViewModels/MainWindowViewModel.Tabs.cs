@@ -304,9 +304,8 @@ internal sealed partial class MainWindowViewModel
         catch (SshHostKeyUnknownException unknown) when (Vault is { } open)
         {
             // The host-key card asks; once the key is trusted, the tab's retry connects.
-            open.HostKeyMismatch = null;
-            open.PendingHostKey = unknown.Presentation;
-            tab.Fail("The host presented a key this vault has not seen. Trust it, then try again.");
+            open.AskAboutHostKey(unknown.Presentation, () => Retry(tab));
+            tab.Fail("The host presented a key this vault has not seen.");
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

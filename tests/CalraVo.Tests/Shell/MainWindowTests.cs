@@ -508,7 +508,6 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         await window.SetUpAsync(ct);
         await MainWindow.Until(() => shell.IsHostKeyDecisionShowing, ct);
         await shell.Vault!.TrustHostKeyCommand.ExecuteAsync(null);
-        shell.RetryCommand.Execute(shell.SelectedTab);
 
         var tab = Assert.Single(shell.SessionTabs);
         await MainWindow.Until(() => !tab.IsConnecting, ct);
