@@ -172,6 +172,10 @@ internal sealed partial class MainWindowViewModel
         }
 
         await Vault.StartAsync(cancellationToken);
+        if (Snippets is { } snippets)
+        {
+            await snippets.ReloadAsync(cancellationToken);
+        }
     }
 
     private void RebuildVaultToggles(VaultVisibility visibility)

@@ -50,14 +50,13 @@ internal sealed partial class SnippetsViewModel : ObservableObject
         this.session = session;
         this.workspace = workspace;
         this.chosenTab = chosenTab;
-        VaultChoices = [.. session.ReadableVaults.Select(vault => new VaultChoiceViewModel(vault.VaultId, vault.Name, vault.IsPersonal))];
-        editVault = VaultChoices.FirstOrDefault(choice => choice.VaultId == session.ActiveVaultId) ?? VaultChoices.FirstOrDefault();
     }
 
     /// <summary>The snippets the filter lets through; the sidebar lists them too.</summary>
     internal ObservableCollection<SnippetRowViewModel> Rows { get; } = [];
 
-    internal IReadOnlyList<VaultChoiceViewModel> VaultChoices { get; }
+    /// <summary>The vaults this account reads, rebuilt on every reload (a vault created or shared in since).</summary>
+    internal IReadOnlyList<VaultChoiceViewModel> VaultChoices { get; private set; } = [];
 
     internal bool ShowVaultChoice => VaultChoices.Count > 1 && editingId is null;
 
@@ -166,6 +165,11 @@ internal sealed partial class SnippetsViewModel : ObservableObject
 
     internal async Task ReloadAsync(CancellationToken cancellationToken)
     {
+        var chosen = EditVault?.VaultId ?? session.ActiveVaultId;
+        VaultChoices = [.. session.ReadableVaults.Select(vault => new VaultChoiceViewModel(vault.VaultId, vault.Name, vault.IsPersonal))];
+        OnPropertyChanged(nameof(VaultChoices));
+        OnPropertyChanged(nameof(ShowVaultChoice));
+        EditVault = VaultChoices.FirstOrDefault(choice => choice.VaultId == chosen) ?? VaultChoices.FirstOrDefault();
         all.Clear();
         foreach (var vault in session.ReadableVaults)
         {

@@ -499,6 +499,12 @@ sealed partial class SnippetsScreen : UserControl {
         cancelDeleteButton.Bind(Button.CommandProperty, new Binding("CancelDeleteCommand"));
         deleteActions.Children.Add(cancelDeleteButton);
 
+        // Why the last save or insert did nothing (an empty name or command, a session that has ended).
+        var status = new TextBlock { Foreground = Resource("WarnText") as IBrush, FontSize = 12, TextWrapping = TextWrapping.Wrap };
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("Status") { Converter = StringConverters.IsNotNullOrEmpty });
+        sideContent.Children.Add(status);
+
         // The name scope is attached and then completed after all controls are registered;
         // registering another name after Complete is not allowed.
         NameScope.SetNameScope(this, names);

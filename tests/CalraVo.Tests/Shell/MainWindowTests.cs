@@ -463,6 +463,13 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         await shell.CloseTabCommand.ExecuteAsync(tab);
         await snippets.InsertIntoAsync(tab.SessionId!.Value, row.Snippet, run: false, ct);
         Assert.Equal("That session has ended.", snippets.Status);
+
+        shell.Settings!.NewVaultName = "Team";
+        await shell.Settings.ConfirmCreateVaultCommand.ExecuteAsync(null);
+        Assert.True(snippets.CanMove);
+        snippets.BeginMoveCommand.Execute(null);
+        await snippets.ConfirmMoveCommand.ExecuteAsync(null);
+        Assert.Equal("Team", snippets.SelectedSnippet?.ScopeLabel);
     });
 
     [Fact]
