@@ -6,21 +6,20 @@ using Xunit;
 
 namespace CalraVo.Tests.ObjectStore;
 
-public sealed class S3FileStoreTests(S3rverFixture s3) : IClassFixture<S3rverFixture>, IAsyncDisposable
+public sealed class S3FileStoreTests(MotoFixture s3) : IClassFixture<MotoFixture>, IAsyncDisposable
 {
     private readonly IRemoteFileStore store = Open(s3);
 
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
-    internal static IRemoteFileStore Open(S3rverFixture s3)
+    internal static IRemoteFileStore Open(MotoFixture s3)
     {
-        S3rverQuirks.Ensure();
         return new S3ObjectStoreFactory().Open(new ObjectStoreSecret
         {
-            Label = "s3rver",
-            Bucket = S3rverFixture.Bucket,
-            AccessKeyId = S3rverFixture.AccessKeyId,
-            SecretAccessKey = S3rverFixture.SecretAccessKey,
+            Label = "moto",
+            Bucket = MotoFixture.Bucket,
+            AccessKeyId = MotoFixture.AccessKeyId,
+            SecretAccessKey = MotoFixture.SecretAccessKey,
             Endpoint = s3.Endpoint,
             UsePathStyle = true,
         });

@@ -10,8 +10,8 @@ using Xunit;
 namespace CalraVo.Tests.Shell;
 
 /// <summary>The view models the window holds beside the vault: files, Hetzner import, vault administration, updates.</summary>
-public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd, S3rverFixture s3)
-    : IClassFixture<S3rverFixture>
+public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFixture sshd, MotoFixture s3)
+    : IClassFixture<MotoFixture>
 {
     private static async Task Until(Func<bool> done, CancellationToken ct)
     {
@@ -40,12 +40,11 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
     [Fact]
     public Task AFileIsUploadedAndDownloadedOverAnS3Bucket() => UiThread.RunAsync(async ct =>
     {
-        S3rverQuirks.Ensure();
         await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
         await device.Session.ObjectStores.CreateAsync(device.Session.ActiveVaultId, new Client.Domain.ObjectStoreSecret
         {
-            Label = "s3rver", Bucket = S3rverFixture.Bucket, AccessKeyId = S3rverFixture.AccessKeyId,
-            SecretAccessKey = S3rverFixture.SecretAccessKey, Endpoint = s3.Endpoint, UsePathStyle = true,
+            Label = "moto", Bucket = MotoFixture.Bucket, AccessKeyId = MotoFixture.AccessKeyId,
+            SecretAccessKey = MotoFixture.SecretAccessKey, Endpoint = s3.Endpoint, UsePathStyle = true,
         }, ct);
         await using var transfers = new TransfersViewModel(device.Session, new SshNetConnectionFactory(new InMemoryKnownHostStore()),
             new S3ObjectStoreFactory(), TimeProvider.System);

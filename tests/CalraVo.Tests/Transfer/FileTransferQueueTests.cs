@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CalraVo.Tests.Transfer;
 
-public sealed class FileTransferQueueTests(S3rverFixture s3, SshdFixture sshd) : IClassFixture<S3rverFixture>, IAsyncDisposable
+public sealed class FileTransferQueueTests(MotoFixture s3, SshdFixture sshd) : IClassFixture<MotoFixture>, IAsyncDisposable
 {
     private readonly IRemoteFileStore bucket = S3FileStoreTests.Open(s3);
 
