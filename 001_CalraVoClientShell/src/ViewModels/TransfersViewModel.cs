@@ -1,6 +1,10 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Data.Converters;
+using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CalraVo.Client.Domain;
@@ -13,6 +17,9 @@ namespace CalraVo.Client.Shell.ViewModels;
 
 /// <summary>A column of a file list: its header, the sort mark, and its width.</summary>
 internal sealed record TransferColumnVm(string Label, string Indicator, double Width);
+
+/// <summary>A remote folder to go to: a crumb of the path showing, or a quick path.</summary>
+internal sealed record RemotePathCrumb(string Label, string Path);
 
 /// <summary>One file or folder on this machine, tickable for upload.</summary>
 internal sealed partial class LocalEntryRowViewModel(LocalEntry entry) : ObservableObject
@@ -68,7 +75,7 @@ internal sealed partial class TransferJobViewModel(FileTransferQueue queue, Tran
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Percent), nameof(PercentText), nameof(ProgressWidth), nameof(ProgressTip),
         nameof(IsRunning), nameof(IsDone), nameof(IsFailed), nameof(IsFinished), nameof(StatusText), nameof(CanStop),
-        nameof(CanRetry))]
+        nameof(CanRetry), nameof(RetryTip))]
     [NotifyCanExecuteChangedFor(nameof(StopCommand), nameof(RetryCommand))]
     private TransferSnapshot snapshot = snapshot;
 
@@ -215,12 +222,39 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
     private string localPath = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(RemotePathText))]
+    [NotifyPropertyChangedFor(nameof(RemotePathText), nameof(RemoteCrumbs))]
     private string remotePath = string.Empty;
 
     internal string LocalPathText => LocalPath;
 
     internal string RemotePathText => store is null ? "Not connected" : RemoteLabel + ":" + RemotePath;
+
+    /// <summary>The remote folder as crumbs: the side's name (its root), then each folder down to the one showing.</summary>
+    internal IReadOnlyList<RemotePathCrumb> RemoteCrumbs
+    {
+        get
+        {
+            if (store is null)
+            {
+                return [];
+            }
+
+            var crumbs = new List<RemotePathCrumb> { new(RemoteLabel + ":", "/") };
+            var path = string.Empty;
+            foreach (var name in RemotePath.Split('/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                path += "/" + name;
+                crumbs.Add(new RemotePathCrumb(name, path));
+            }
+
+            return crumbs;
+        }
+    }
+
+    /// <summary>The remote side's root and its home folder (a bucket's home is its root).</summary>
+    internal IReadOnlyList<RemotePathCrumb> RemoteQuickPaths => store is null
+        ? []
+        : [.. new RemotePathCrumb[] { new("/ root", "/"), new("~ home", store.HomeDirectory) }.DistinctBy(quick => quick.Path)];
 
     [ObservableProperty]
     private string localEditPath = string.Empty;
@@ -266,6 +300,19 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
             var running = Jobs.Count(job => job.IsRunning);
             var failed = Jobs.Count(job => job.IsFailed);
             return running > 0 ? $"{running} transferring" : failed > 0 ? $"{failed} failed" : Jobs.Count > 0 ? "all done" : "nothing queued";
+        }
+    }
+
+    /// <summary>The queue header's dot, as the summary reads: the theme's Live while transferring, Danger once one failed.</summary>
+    internal IBrush? QueueStatusDotBrush => Application.Current?.FindResource(
+        Jobs.Any(job => job.IsRunning) ? "Live" : Jobs.Any(job => job.IsFailed) ? "Danger" : "TextGhost") as IBrush;
+
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName == nameof(QueueSummaryText))
+        {
+            OnPropertyChanged(nameof(QueueStatusDotBrush));
         }
     }
 
@@ -326,11 +373,14 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         await DetachAsync();
         store = opened;
         ownedStore = owner;
+        Status = null;
         queue = new FileTransferQueue(_ => Task.FromResult(opened), clock);
         queue.Changed += OnTransferChanged;
         RemoteLabel = label;
         OnPropertyChanged(nameof(IsConnected));
         OnPropertyChanged(nameof(HasOpenSession));
+        OnPropertyChanged(nameof(RemoteQuickPaths));
+        OnPropertyChanged(nameof(RemoteCrumbs));
         await ShowRemoteAsync(path, cancellationToken);
         UploadCommand.NotifyCanExecuteChanged();
         DownloadCommand.NotifyCanExecuteChanged();
@@ -446,6 +496,11 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         return ShowRemoteAsync(parent, cancellationToken);
     }
 
+    /// <summary>Shows a remote folder: a crumb or a quick path.</summary>
+    [RelayCommand]
+    private Task NavigateAsync(string? path, CancellationToken cancellationToken) =>
+        path is null ? Task.CompletedTask : ShowRemoteAsync(path, cancellationToken);
+
     [RelayCommand]
     private void GoUp()
     {
@@ -457,6 +512,21 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
 
     [RelayCommand]
     private void BrowseLocal() => PathPrompt?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>Shows the local path box, holding the folder showing.</summary>
+    [RelayCommand]
+    private void EditLocalPath()
+    {
+        LocalEditPath = LocalPath;
+        IsLocalPathEditing = true;
+    }
+
+    [RelayCommand]
+    private void EditRemotePath()
+    {
+        RemoteEditPath = RemotePath;
+        IsRemotePathEditing = true;
+    }
 
     [RelayCommand]
     private void CommitLocalPath()
@@ -580,6 +650,35 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         }
 
         OnPropertyChanged(nameof(QueueSummaryText));
+    }
+
+    [RelayCommand]
+    private void Stop(TransferJobViewModel? job)
+    {
+        if (job is not null)
+        {
+            queue?.Cancel(job.Id);
+        }
+    }
+
+    [RelayCommand]
+    private void Retry(TransferJobViewModel? job)
+    {
+        if (job is not null)
+        {
+            queue?.Retry(job.Id);
+        }
+    }
+
+    /// <summary>Drops a finished transfer's row, and its part file.</summary>
+    [RelayCommand]
+    private async Task DismissAsync(TransferJobViewModel? job, CancellationToken cancellationToken)
+    {
+        if (job is not null && queue is not null && await queue.DiscardAsync(job.Id, cancellationToken))
+        {
+            Jobs.Remove(job);
+            OnPropertyChanged(nameof(QueueSummaryText));
+        }
     }
 
     private static string Join(string folder, string name) => folder.TrimEnd('/') + "/" + name;

@@ -30,10 +30,11 @@ internal sealed partial class TransfersScreen : UserControl
             {
                 new ColumnDefinition(new GridLength(320, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(64, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
                 new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
             },
-            Margin = new Thickness(0, 5, 0, 5),
+            // Clear of the queue's scroll bar on the right.
+            Margin = new Thickness(0, 5, 16, 5),
             ColumnSpacing = 14,
         };
 
@@ -55,6 +56,7 @@ internal sealed partial class TransfersScreen : UserControl
         // Progress.
         var progress = new ProgressBar
         {
+            MinWidth = 0,
             Minimum = 0,
             Maximum = 100,
             VerticalAlignment = VerticalAlignment.Center,
@@ -65,9 +67,12 @@ internal sealed partial class TransfersScreen : UserControl
         progress.Bind(ToolTip.TipProperty, new Binding("ProgressTip"));
         row.Children.Add(progress);
 
-        // Status, coloured by state classes.
+        // Status, coloured by state classes; a failure's reason is trimmed to the row and whole in its tip.
         var status = new TextBlock
         {
+            MinWidth = 64,
+            MaxWidth = 240,
+            TextTrimming = TextTrimming.CharacterEllipsis,
             FontSize = 12,
             FontWeight = FontWeight.Medium,
             TextAlignment = TextAlignment.Right,
@@ -82,6 +87,7 @@ internal sealed partial class TransfersScreen : UserControl
         status.BindClass("done", new Binding("IsDone"), null!);
         status.BindClass("failed", new Binding("IsFailed"), null!);
         status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(ToolTip.TipProperty, new Binding("StatusText"));
         row.Children.Add(status);
 
         // Row actions.

@@ -43,6 +43,24 @@ internal sealed partial class TransfersScreen : UserControl
         LocalList.DoubleTapped += OnLocalActivated;
         RemoteList.DoubleTapped += OnRemoteActivated;
 
+        // The queue lists the fuller rows (status, Stop, Retry, Dismiss) in a scroller; the remote crumbs and
+        // quick paths go to their folders.
+        QueueList.Template = CreateListScrollerTemplate();
+        QueueList.ItemsPanel = CreateListPanelTemplate();
+        QueueList.ItemTemplate = TransferRowTemplate;
+        RemoteCrumbList.ItemsPanel = BreadcrumbPanelTemplate;
+        RemoteCrumbList.ItemTemplate = BreadcrumbTemplate;
+        RemoteQuickPathList.ItemsPanel = QuickPathsPanelTemplate;
+        RemoteQuickPathList.ItemTemplate = QuickPathTemplate;
+        foreach (TextBox box in new[] { LocalPathInput, RemotePathInput })
+        {
+            box.PropertyChanged += (_, e) =>
+            {
+                if (e.Property == IsVisibleProperty && box.IsVisible)
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => box.Focus());
+            };
+        }
+
         LocalPane.AddHandler(DragDrop.DragOverEvent, OnLocalDragOver);
         LocalPane.AddHandler(DragDrop.DragLeaveEvent, OnLocalDragLeave);
         LocalPane.AddHandler(DragDrop.DropEvent, OnLocalDrop);

@@ -53,6 +53,63 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         await RoundTripAsync(transfers, ct);
     });
 
+    private async Task<TransfersViewModel> BrowseSshdAsync(Device device, CancellationToken ct)
+    {
+        var knownHosts = new InMemoryKnownHostStore();
+        await knownHosts.TrustAsync(new HostKeyPresentation(SshdFixture.Host, sshd.Port, SshdFixture.HostKeyAlgorithm, sshd.HostKeyFingerprint), ct);
+        var transfers = new TransfersViewModel(device.Session, new SshNetConnectionFactory(knownHosts), new S3ObjectStoreFactory(), TimeProvider.System);
+        var request = new SshConnectionRequest(SshdFixture.Host, sshd.Port, SshdFixture.User, new SshPasswordCredential(SshdFixture.Password));
+        await transfers.BrowseAsync(request, "sshd", path: null, ct);
+        return transfers;
+    }
+
+    [Fact]
+    public Task AFailedUploadShowsWhyAndIsDismissedOrRetried() => UiThread.RunAsync(async ct =>
+    {
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        await using var transfers = await BrowseSshdAsync(device, ct);
+        // Made by root, so the test user can't write in it until it is opened up.
+        var locked = Directory.CreateDirectory($"{sshd.HomeDirectory}/locked-{Guid.NewGuid():N}").FullName;
+        var local = Directory.CreateTempSubdirectory("transfers-").FullName;
+        string[] files = [Path.Combine(local, "a.txt"), Path.Combine(local, "b.txt")];
+        foreach (var file in files)
+            await File.WriteAllTextAsync(file, "up", ct);
+        await transfers.ShowRemoteAsync(locked, ct);
+
+        transfers.QueueUploads(files);
+        await Until(() => transfers.Jobs.Count == 2 && transfers.Jobs.All(job => job.IsFailed), ct);
+        Assert.All(transfers.Jobs, job => Assert.StartsWith("The server refused access", job.StatusText));
+        Assert.Equal("2 failed", transfers.QueueSummaryText);
+
+        await transfers.DismissCommand.ExecuteAsync(transfers.Jobs[0]);
+        var kept = Assert.Single(transfers.Jobs);
+        File.SetUnixFileMode(locked, (UnixFileMode)0x1FF);
+        transfers.RetryCommand.Execute(kept);
+        await Until(() => kept.IsDone, ct);
+        await Until(() => transfers.RemoteItems.Any(row => row.Name == "b.txt"), ct);
+        Assert.DoesNotContain(transfers.RemoteItems, row => row.Name == "a.txt");
+    });
+
+    [Fact]
+    public Task TheRemoteSideGoesToACrumbUpAndToATypedFolder() => UiThread.RunAsync(async ct =>
+    {
+        await using var device = await Device.SignInAsync(server.Url, Device.NewAccount(), ct);
+        await using var transfers = await BrowseSshdAsync(device, ct);
+        Assert.Equal(["sshd:", "home", SshdFixture.User], transfers.RemoteCrumbs.Select(crumb => crumb.Label));
+
+        await transfers.NavigateCommand.ExecuteAsync(transfers.RemoteCrumbs[1].Path);
+        Assert.Equal("/home", transfers.RemotePath);
+        await transfers.GoUpRemoteCommand.ExecuteAsync(null);
+        Assert.Equal("/", transfers.RemotePath);
+
+        transfers.EditRemotePathCommand.Execute(null);
+        Assert.True(transfers.IsRemotePathEditing);
+        transfers.RemoteEditPath = "/etc";
+        await transfers.CommitRemotePathCommand.ExecuteAsync(null);
+        Assert.False(transfers.IsRemotePathEditing);
+        Assert.Contains(transfers.RemoteItems, row => row.Name == "passwd");
+    });
+
     /// <summary>A local file goes up into the remote folder and, deleted here, comes back down.</summary>
     private static async Task RoundTripAsync(TransfersViewModel transfers, CancellationToken ct)
     {
