@@ -69,14 +69,13 @@ internal sealed partial class RemoteEntryRowViewModel(SftpEntry entry) : Observa
     private bool isChecked;
 }
 
-/// <summary>One transfer in the queue, with stop, retry and dismiss.</summary>
-internal sealed partial class TransferJobViewModel(FileTransferQueue queue, TransferSnapshot snapshot) : ObservableObject
+/// <summary>One transfer in the queue: its progress and state, for the queue row.</summary>
+internal sealed partial class TransferJobViewModel(TransferSnapshot snapshot) : ObservableObject
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Percent), nameof(PercentText), nameof(ProgressWidth), nameof(ProgressTip),
         nameof(IsRunning), nameof(IsDone), nameof(IsFailed), nameof(IsFinished), nameof(StatusText), nameof(CanStop),
         nameof(CanRetry), nameof(RetryTip))]
-    [NotifyCanExecuteChangedFor(nameof(StopCommand), nameof(RetryCommand))]
     private TransferSnapshot snapshot = snapshot;
 
     internal Guid Id => Snapshot.Id;
@@ -116,15 +115,6 @@ internal sealed partial class TransferJobViewModel(FileTransferQueue queue, Tran
     internal bool CanRetry => IsFailed;
 
     internal string RetryTip => Snapshot.CanResume ? "Carries on from where it stopped." : "Starts again from the beginning.";
-
-    [RelayCommand(CanExecute = nameof(CanStop))]
-    private void Stop() => queue.Cancel(Id);
-
-    [RelayCommand(CanExecute = nameof(CanRetry))]
-    private void Retry() => queue.Retry(Id);
-
-    [RelayCommand]
-    private Task DismissAsync() => queue.DiscardAsync(Id, CancellationToken.None);
 }
 
 /// <summary>
@@ -708,7 +698,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         }
         else
         {
-            Jobs.Add(new TransferJobViewModel(queue, snapshot));
+            Jobs.Add(new TransferJobViewModel(snapshot));
         }
 
         OnPropertyChanged(nameof(QueueSummaryText));
