@@ -306,6 +306,7 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         Assert.Equal("1 more vault(s) can be read now.", window.Shell.Sync.StatusText);
         Assert.Equal(["db", "web"], window.Shell.Vault!.Hosts.Select(row => row.Label).Order());
         Assert.Contains(window.Shell.VaultToggles, toggle => toggle.Name == "Ops");
+        Assert.Contains(window.Shell.Settings!.Vaults, row => row.Name == "Ops");
     });
 
     [Fact]
