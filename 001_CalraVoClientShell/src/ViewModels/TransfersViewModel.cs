@@ -471,6 +471,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
             }
 
             RemotePath = path;
+            Status = null;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

@@ -57,7 +57,7 @@ internal sealed partial class TransfersScreen : UserControl
             box.PropertyChanged += (_, e) =>
             {
                 if (e.Property == IsVisibleProperty && box.IsVisible)
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => box.Focus());
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => { box.Focus(); box.SelectAll(); });
             };
         }
 

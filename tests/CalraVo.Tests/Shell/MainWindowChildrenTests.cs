@@ -104,10 +104,14 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
 
         transfers.EditRemotePathCommand.Execute(null);
         Assert.True(transfers.IsRemotePathEditing);
+        transfers.RemoteEditPath = "/nowhere";
+        await transfers.CommitRemotePathCommand.ExecuteAsync(null);
+        Assert.StartsWith("That folder could not be listed", transfers.Status);
         transfers.RemoteEditPath = "/etc";
         await transfers.CommitRemotePathCommand.ExecuteAsync(null);
         Assert.False(transfers.IsRemotePathEditing);
         Assert.Contains(transfers.RemoteItems, row => row.Name == "passwd");
+        Assert.Null(transfers.Status);
     });
 
     /// <summary>A local file goes up into the remote folder and, deleted here, comes back down.</summary>
