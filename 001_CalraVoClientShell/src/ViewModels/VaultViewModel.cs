@@ -499,6 +499,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AnEditorIsOpen))]
     [NotifyPropertyChangedFor(nameof(ShowsAddButton))]
+    [NotifyPropertyChangedFor(nameof(ConnectPasswordFor))]
     private bool isAskingForConnectPassword;
 
     /// <summary>

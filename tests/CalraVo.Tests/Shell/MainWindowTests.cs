@@ -398,6 +398,13 @@ public sealed class MainWindowTests(CalraVoServerFixture server, SshdFixture ssh
         await using var window = await new MainWindow(server.Url).SetUpAsync(ct);
         var shell = window.Shell;
         var tab = await window.ConnectAsync(sshd);
+        shell.Vault!.HostFilter = $"root@{SshdFixture.Host}:{sshd.Port}";
+        shell.Vault.FilterAddressPassword = null;
+        await shell.Vault.ConnectCommand.ExecuteAsync(null);
+        Assert.True(shell.IsPromptShowing);
+        Assert.False(shell.IsSessionShowing);
+        Assert.Equal($"root@{SshdFixture.Host}:{sshd.Port}", shell.Vault.ConnectPasswordFor);
+        shell.Vault.CancelConnectPasswordCommand.Execute(null);
 
         await window.Workspace.SendInputAsync(tab.SessionId!.Value, Encoding.ASCII.GetBytes("exit\n"), ct);
         await MainWindow.Until(() => !tab.IsConnected, ct);
