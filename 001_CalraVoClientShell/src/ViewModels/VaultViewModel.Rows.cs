@@ -339,7 +339,6 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
         var selectedHostId = SelectedHost?.EntityId;
         Hosts.ReplaceAll(hostRows);
-        SelectedHost = hostRows.FirstOrDefault(row => row.EntityId == selectedHostId);
         chosenHostIds.IntersectWith(hostRows.Select(row => row.EntityId));
 
         HostGroups.ReplaceAll(groups
@@ -375,6 +374,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
         OnPropertyChanged(nameof(GroupChoices));
         OnPropertyChanged(nameof(AllGroupChoices));
         RebuildHostRows();
+        // After the board holds the new rows: the palette's list, bound both ways to SelectedHost, drops a row it does not hold.
+        SelectedHost = hostRows.FirstOrDefault(row => row.EntityId == selectedHostId);
         RebuildVaultItems();
         BuildTagChoices();
     }

@@ -66,6 +66,8 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [NotifyPropertyChangedFor(nameof(HostAlias))]
     [NotifyPropertyChangedFor(nameof(HostDescription))]
     [NotifyPropertyChangedFor(nameof(DetailsLine))]
+    [NotifyPropertyChangedFor(nameof(DrawerTitle))]
+    [NotifyPropertyChangedFor(nameof(DrawerSubtitle))]
     private HostRowViewModel? selectedHost;
 
     [ObservableProperty]

@@ -28,13 +28,24 @@ public sealed class VaultViewModelTests(CalraVoServerFixture server, SshdFixture
         Assert.Equal(2, vault.Hosts.Count);
         vault.CancelEditCommand.Execute(null);
 
+        // Edit from the host's pane: after the save the pane shows the saved row, its heading as announced included, and
+        // only a row the board holds (the palette's list, bound both ways, drops any other); its EDIT goes on from there.
+        var heading = string.Empty;
+        var unlisted = 0;
+        vault.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vault.DrawerSubtitle)) heading = vault.DrawerSubtitle;
+            if (e.PropertyName == nameof(vault.SelectedHost) && vault.SelectedHost is { } row && !vault.HostBoardOrder.Contains(row)) unlisted++;
+        };
         // Edit: the host's own port wins over its group's; letters in the port box are refused, and an emptied box inherits.
-        vault.SelectedHost = shell.Host("web");
+        vault.OpenHostPaneCommand.Execute(shell.Host("web"));
         vault.EditSelectedHostCommand.Execute(null);
         vault.EditorPortText = "2200";
         await vault.SaveHostCommand.ExecuteAsync(null);
         Assert.Equal("deploy@web.internal:2200", shell.Host("web").Address);
-        vault.SelectedHost = shell.Host("web");
+        Assert.Same(shell.Host("web"), vault.SelectedHost);
+        Assert.Equal("deploy@web.internal:2200", heading);
+        Assert.Equal(0, unlisted);
         vault.EditSelectedHostCommand.Execute(null);
         vault.EditorPortText = "qq";
         await vault.SaveHostCommand.ExecuteAsync(null);
