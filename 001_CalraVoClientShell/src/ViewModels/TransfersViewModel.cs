@@ -446,6 +446,7 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
             }
 
             LocalPath = path;
+            Status = null;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -121,7 +121,12 @@ public sealed class MainWindowChildrenTests(CalraVoServerFixture server, SshdFix
         var local = Directory.CreateTempSubdirectory("transfers-").FullName;
         var name = "upload-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
         await File.WriteAllTextAsync(Path.Combine(local, name), "up and back", ct);
-        transfers.ShowLocal(local);
+        transfers.LocalEditPath = local + "-missing";
+        transfers.CommitLocalPathCommand.Execute(null);
+        Assert.StartsWith("That folder could not be read", transfers.Status);
+        transfers.LocalEditPath = local;
+        transfers.CommitLocalPathCommand.Execute(null);
+        Assert.Null(transfers.Status);
         transfers.SetLocalChecked(transfers.LocalItems.Single(row => row.Name == name), true);
         transfers.UploadCommand.Execute(null);
         await Until(() => transfers.RemoteItems.Any(row => row.Name == name), ct);
