@@ -172,7 +172,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
             Array.Copy(arrow, 0, repeated, index * arrow.Length, arrow.Length);
         }
 
-        history.Observe(target.SessionId, target.Host, arrow, () => recent(target.SessionId));
+        history.Observe(target.SessionId, target.Host, repeated, () => recent(target.SessionId));
 
         // One send for the whole run, so the repeats arrive together.
         send(target.SessionId, repeated).AsTask();
