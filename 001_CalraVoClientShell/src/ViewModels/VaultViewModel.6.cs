@@ -33,7 +33,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
                 // An edit merges over the remote copy, and over the outbox copy only while local
                 // changes are still ahead of the remote.
                 changed = WireVaultCodec.MergeHostNote(
-                    currentNote,
+                    new HostNote { Id = key.Id, Host = key.Host, Port = key.Port, Username = key.Username, Policy = key.Policy },
                     remoteNote(key.Id),
                     aheadOfRemote ? outboxNoteAt(key.Id) : null);
             }
