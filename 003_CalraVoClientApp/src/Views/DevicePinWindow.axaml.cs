@@ -33,7 +33,7 @@ public sealed partial class DevicePinWindow : Window
             dialog.Prepare(purpose);
             // Closing on cancellation runs the Closed handler, which completes the answer with
             // null, so a cancelled token yields no PIN rather than a hang.
-            using var cancelled = cancellationToken.Register(dialog.Close);
+            using var cancelled = cancellationToken.Register(() => Dispatcher.UIThread.Post(dialog.Close));
             return await dialog.ShowFor(parent).ConfigureAwait(true);
         }));
     }
