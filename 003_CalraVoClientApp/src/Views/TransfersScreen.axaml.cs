@@ -175,10 +175,11 @@ internal sealed partial class TransfersScreen : UserControl
             return;
         }
 
-        using var data = new DataTransfer();
+        var data = new DataTransfer();
         data.Add(DataTransferItem.Create(RemoteEntries, new RemoteDragPayload([entry])));
 
-        _ = DragDrop.DoDragDropAsync(origin, data, DragDropEffects.Copy);
+        _ = DragDrop.DoDragDropAsync(origin, data, DragDropEffects.Copy)
+            .ContinueWith(task => ((IDisposable)data).Dispose(), TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     /// <summary>
