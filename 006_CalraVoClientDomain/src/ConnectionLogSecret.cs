@@ -37,10 +37,10 @@ public sealed record ConnectionLogSecret : IVaultSecret
     public Guid? HostId { get; init; }
 
     /// <summary>
-    /// How the connection was made. <see cref="ConnectionKind.Launch" /> is the default, and an
-    /// unrecognised stored value reads back as a launch too.
+    /// How the connection was made. The enum's zero value is the default, and an
+    /// unrecognised stored value reads back as that value too.
     /// </summary>
-    public ConnectionKind Kind { get; init; } = ConnectionKind.Launch;
+    public ConnectionKind Kind { get; init; } = default;
 
     /// <summary>
     /// The moment the connection was started.
@@ -178,7 +178,7 @@ public static class ConnectionLogSecretCodec
     /// <summary>
     /// Decodes a payload back into an entry plus its recorded schema version. False on
     /// malformed JSON, a missing or pre-baseline schema version, or a record that fails validation.
-    /// An unrecognised kind or outcome reads as launch / the default outcome.
+    /// An unrecognised kind or outcome reads as the enum's default value.
     /// </summary>
     public static bool TryDecode(
         ReadOnlySpan<byte> payload,
@@ -211,8 +211,8 @@ public static class ConnectionLogSecretCodec
         }
 
         // Missing strings become empty rather than null, so the validation below rejects them and
-        // does not meet a null. Unknown Kind numbers fall back to Launch, and unknown Outcome
-        // numbers fall back to the enum's zero value.
+        // does not meet a null. Unknown Kind and Outcome numbers fall back to each enum's zero
+        // value.
         var entry = new ConnectionLogSecret
         {
             HostLabel = wire.HostLabel ?? string.Empty,
@@ -220,7 +220,7 @@ public static class ConnectionLogSecretCodec
             HostId = wire.HostId,
             Kind = Enum.IsDefined((ConnectionKind)wire.Kind)
                 ? (ConnectionKind)wire.Kind
-                : ConnectionKind.Launch,
+                : default,
             StartedAt = wire.StartedAt,
             Duration = TimeSpan.FromMilliseconds(wire.DurationMs),
             Outcome = Enum.IsDefined((ConnectionOutcome)wire.Outcome)
