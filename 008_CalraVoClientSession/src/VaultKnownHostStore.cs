@@ -160,8 +160,9 @@ public sealed class VaultKnownHostStore : IKnownHostStore
         {
             var identity = KnownHostIdentity.For(item.Secret.Host, item.Secret.Port, item.Secret.Algorithm);
             // A read-only pin is marked here so that StoreAsync creates a new entity beside it
-            // rather than updating it. When two pins share an identity, the one with the higher
-            // entity id wins.
+            // rather than updating it. When two pins share an identity, a writable one beats a
+            // read-only one, since it was created to replace it; otherwise the higher entity id wins.
+            if (item.IsReadOnly && pins.TryGetValue(identity, out var kept) && kept.IsWritable) continue;
             pins[identity] = new PinnedHostKey(item.EntityId, item.Secret) { IsWritable = !item.IsReadOnly };
         }
         return pins;
