@@ -352,8 +352,8 @@ public sealed class VaultSession : IAsyncDisposable
 
     /// <summary>
     /// Create a team vault and store its key. The key is generated here and wrapped toward this
-    /// person's own key, so the server is never shown it. When anything fails, the key is wiped
-    /// and the error propagates.
+    /// person's own key, so the server is never shown it. When anything fails before the keyring
+    /// adopts the key, the key is wiped; the error propagates.
     /// </summary>
     public async Task<StoredVault> CreateTeamVaultAsync(
         ITeamApi api, Guid teamId, string name, CancellationToken cancellationToken)
@@ -364,6 +364,7 @@ public sealed class VaultSession : IAsyncDisposable
 
         var vaultId = Guid.CreateVersion7();
         var vaultKey = VaultKeys.Create();
+        var adopted = false;
         var now = clock.GetUtcNow();
 
         try
@@ -376,6 +377,7 @@ public sealed class VaultSession : IAsyncDisposable
             // The key is adopted only after the server created the vault and the local record was
             // written; before that, the catch below wipes it.
             keyring.Adopt(vaultId, vaultKey, summary.KeyGeneration);
+            adopted = true;
 
             // Vaults is reloaded from the store, so it reflects the upsert rather than being
             // patched in memory.
@@ -384,7 +386,8 @@ public sealed class VaultSession : IAsyncDisposable
         }
         catch
         {
-            CryptographicOperations.ZeroMemory(vaultKey);
+            if (!adopted)
+                CryptographicOperations.ZeroMemory(vaultKey);
             throw;
         }
     }
@@ -604,7 +607,7 @@ public sealed class VaultSession : IAsyncDisposable
     /// <summary>
     /// Rotate a vault's key: create the next generation's key here, wrap it toward this person,
     /// sign the grant, and have the server record the rekey. The new key is adopted by the keyring
-    /// once the server accepts it, and wiped if anything fails.
+    /// once the server accepts it, and wiped if anything fails before that.
     /// </summary>
     async Task<VaultSummary> RotateAsync(
         IVaultGrantApi grants, Guid vaultId, uint keyGeneration, CancellationToken cancellationToken)
@@ -612,6 +615,7 @@ public sealed class VaultSession : IAsyncDisposable
         // The next generation is one past the current one; for example, generation 3 rotates to 4.
         var newGeneration = keyGeneration + 1;
         var newKey = VaultKeys.Create();
+        var adopted = false;
         var now = clock.GetUtcNow();
 
         try
@@ -631,14 +635,16 @@ public sealed class VaultSession : IAsyncDisposable
             // The key is adopted only after the server accepted the rekey and the local store was
             // updated, so the keyring never holds a generation the server rejected.
             keyring.Adopt(vaultId, newKey, summary.KeyGeneration);
+            adopted = true;
             Vaults = await Vault.ListAsync(cancellationToken).ConfigureAwait(false);
             return summary;
         }
         catch
         {
-            // On any failure the new key is wiped before rethrowing. The keyring took it only on
-            // success.
-            CryptographicOperations.ZeroMemory(newKey);
+            // On a failure before adoption the new key is wiped before rethrowing. Once the
+            // keyring took it, the keyring owns it.
+            if (!adopted)
+                CryptographicOperations.ZeroMemory(newKey);
             throw;
         }
     }
