@@ -286,7 +286,10 @@ internal sealed class SshNetSftpSession : ISftpSession, IRemoteFileStore
     // itself (timeouts, a dropped pipe, cancellation) propagates untranslated:
     // the caller's reconnection logic has to be able to see it.
     private static bool IsPathFailure(Exception exception) =>
-        exception is Renci.SshNet.Common.SshException or IOException or UnauthorizedAccessException;
+        exception is (Renci.SshNet.Common.SshException
+            and not Renci.SshNet.Common.SshConnectionException
+            and not Renci.SshNet.Common.SshOperationTimeoutException)
+            or IOException or UnauthorizedAccessException;
 
     /// <summary>
     /// The original exception is kept as inner so its details survive the friendlier message.
