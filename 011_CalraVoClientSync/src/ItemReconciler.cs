@@ -86,6 +86,13 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
             return "The queued change could not be decrypted, so it could not be re-offered.";
         }
 
+        // A read-only document was written by a newer version; resealing it would discard unknown
+        // fields.
+        if (document.IsReadOnly)
+        {
+            return $"This {kind.Noun} was written by a newer version of CalraVo, so it could not be re-offered.";
+        }
+
         // Version 1 and no expected version or ancestor turn the queued row into a plain creation,
         // since the item it targeted is no longer assumed to exist on the server.
         await outbox.ReviseAsync(
