@@ -87,12 +87,12 @@ public static class ThreeWayMerge
         // On conflict a remaining remote value wins; if remote removed the key, the local value is
         // kept instead, so a removal never beats an edit.
         var kept = remote.Present ? remote : local;
-        var keptSide = remote.Present ? MergeSide.Local : MergeSide.Remote;
+        var discardedSide = remote.Present ? MergeSide.Local : MergeSide.Remote;
         var discarded = remote.Present ? local : remote;
         conflicts.Add(new MapConflict<TKey, TValue>(
             key,
             kept.Value!,
-            keptSide,
+            discardedSide,
             discarded.Present ? discarded.Value! : default!,
             DiscardedWasRemoval: !discarded.Present));
         return kept;
