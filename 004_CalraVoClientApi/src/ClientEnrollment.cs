@@ -7,7 +7,7 @@ using NSec.Cryptography;
 namespace CalraVo.Client.Api;
 
 /// <summary>
-/// 112_UX_AUTH §3.1-3.2: derives every wrapping key from the human factors and assembles
+/// Derives every wrapping key from the human factors and assembles
 /// the atomic enrollment request. The IdP's <c>id_token</c> is obtained for the key
 /// statement's nonce, and the secret bundle is wrapped only under keys made on this device.
 /// </summary>
@@ -58,7 +58,7 @@ public sealed class ClientEnrollment
         {
             var statement = BuildStatement(me, bundle, now, deviceName);
 
-            // The statement's nonce is the binding challenge (102_WIRE), tying the
+            // The statement's nonce is the binding challenge, tying the
             // id_token to this exact key statement.
             var nonce = KeyStatementCodec.ComputeNonce(ToFields(statement));
             // The nonce is computed from the finished statement, so the id_token can only be

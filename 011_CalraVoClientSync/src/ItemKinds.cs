@@ -6,7 +6,7 @@ using CalraVo.Contracts;
 namespace CalraVo.Client.Sync;
 
 /// <summary>
-/// One safe record's type-specific behaviour, per REQUIREMENTS.md §6.
+/// One safe record's type-specific behaviour.
 ///
 /// A kind owns the parts the generic reconciliation does not know about: the
 /// entity type's wire code, the is-read-only flag its decrypted document carries,
@@ -67,10 +67,10 @@ internal interface IItemKind<TSecret> where TSecret : class, IVaultSecret
     bool IsAudited => true;
 }
 
-/// <summary>The Open step's result: a record's document plus whether THIS vault holds its secret (SYNC_MODEL.md, "Shared-folder sharing"). A value, not an element, so the cipher stays free of the kind.</summary>
+/// <summary>The Open step's result: a record's document plus whether THIS vault holds its secret. A value, not an element, so the cipher stays free of the kind.</summary>
 internal sealed record OpenedItem<TSecret>(TSecret Secret, bool IsReadOnly) where TSecret : class, IVaultSecret;
 
-/// <summary>A three-way merge's result: the adopted record plus any differing shared fields (SYNC_MODEL.md, steps 4-5).</summary>
+/// <summary>A three-way merge's result: the adopted record plus any differing shared fields.</summary>
 internal sealed record MergedItem<TSecret>(
     TSecret Merged,
     IReadOnlyList<HostFieldConflict> Conflicts) where TSecret : class, IVaultSecret;
@@ -142,7 +142,7 @@ internal static class FieldChange
     }
 }
 
-/// <summary>Host entries, REQUIREMENTS.md §6.</summary>
+/// <summary>Host entries.</summary>
 internal sealed class HostKind : IItemKind<HostSecret>
 {
     /// <summary>
@@ -217,7 +217,7 @@ internal sealed class HostKind : IItemKind<HostSecret>
     }
 }
 
-/// <summary>SSH key entries, REQUIREMENTS.md §6.</summary>
+/// <summary>SSH key entries.</summary>
 internal sealed class SshKeyKind : IItemKind<SshKeySecret>
 {
     internal static SshKeyKind Instance { get; } = new();
@@ -273,7 +273,7 @@ internal sealed class SshKeyKind : IItemKind<SshKeySecret>
     }
 }
 
-/// <summary>Credential entries, REQUIREMENTS.md §6.</summary>
+/// <summary>Credential entries.</summary>
 internal sealed class CredentialKind : IItemKind<CredentialSecret>
 {
     internal static CredentialKind Instance { get; } = new();
@@ -323,7 +323,7 @@ internal sealed class CredentialKind : IItemKind<CredentialSecret>
     }
 }
 
-/// <summary>Known-host-key entries, REQUIREMENTS.md §24.</summary>
+/// <summary>Known-host-key entries.</summary>
 internal sealed class KnownHostKeyKind : IItemKind<KnownHostSecret>
 {
     internal static KnownHostKeyKind Instance { get; } = new();

@@ -3,7 +3,7 @@ using CalraVo.Client.Storage;
 
 namespace CalraVo.Client.Sync;
 
-/// <summary>Reads and changes a vault's tags — tag.md.</summary>
+/// <summary>Reads and changes a vault's tags.</summary>
 public sealed class TagRepository
 {
     /// <summary>

@@ -21,7 +21,7 @@ public sealed record ItemListing<TSecret>(
 /// <summary>
 /// Reads and changes items of one kind — queues every change against the
 /// mirrored item's version, so an edit made elsewhere is never overwritten. A
-/// host, the certificate a whole server holds (ssh-certificate.md), or a tag:
+/// host, the certificate a whole server holds, or a tag:
 /// anything whose envelope is bound to the item beside it.
 /// </summary>
 internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVaultSecret
@@ -110,8 +110,7 @@ internal sealed class VaultItemRepository<TSecret> where TSecret : class, IVault
                 Ancestor: null),
             cancellationToken).ConfigureAwait(false);
 
-        // Audit what the user did, when it is done and not when it is signed
-        // (activity-log.md — "Client: what is logged").
+        // Audit what the user did, when it is done and not when it is signed.
         if (IsAudited)
         {
             // Runs only once the change is queued, so a failed queue is never logged.
