@@ -13,13 +13,13 @@ public sealed class IdleVaultEventStream : IVaultEventStream
         // Never completes on its own. Cancellation throws here, so the ping below is never
         // returned.
         await Task.Delay(Timeout.Infinite, cancellationToken).ConfigureAwait(false);
-        return new VaultEvent("ping", null, null, null, null, null);
+        return new VaultEvent(VaultEventKinds.Ping, null, null, null, null, null);
     }
 
     public bool TryRead(out VaultEvent notice)
     {
         // The out value must be assigned; false tells callers to ignore it.
-        notice = new VaultEvent("ping", null, null, null, null, null);
+        notice = new VaultEvent(VaultEventKinds.Ping, null, null, null, null, null);
         return false;
     }
 

@@ -141,7 +141,7 @@ public sealed class OidcClient : IKeyBindingAuthorizer
         // A provider that advertises code challenge methods must offer S256. One that says
         // nothing is assumed to honor it.
         if (metadata.CodeChallengeMethodsSupported.Count > 0
-            && !metadata.CodeChallengeMethodsSupported.Contains("S256", StringComparer.Ordinal))
+            && !metadata.CodeChallengeMethodsSupported.Contains(PkcePair.Method, StringComparer.Ordinal))
         {
             throw new OidcException("The provider does not advertise the S256 code challenge method.");
         }
@@ -233,7 +233,7 @@ public sealed class OidcClient : IKeyBindingAuthorizer
             ["scope"] = string.Join(' ', scopes),
             ["state"] = state,
             ["code_challenge"] = pkce.CodeChallenge,
-            ["code_challenge_method"] = "S256",
+            ["code_challenge_method"] = PkcePair.Method,
         };
         if (extraParameters is not null)
         {
