@@ -226,7 +226,7 @@ public sealed class ServerConnection : IVaultServer, IDisposable
         Api = api;
         // The stream needs the token source, so it is built once that exists. A server that does not advertise the stream
         // gets the idle one.
-        CalraVo.Client.Api.IVaultEventStream events = meta.Features.Contains("events", StringComparer.Ordinal)
+        CalraVo.Client.Api.IVaultEventStream events = meta.Features.Contains(VaultEvents.Feature, StringComparer.Ordinal)
             ? new VaultEventStream(serverUrl, tokens, clock)
             : CalraVo.Client.Api.IdleVaultEventStream.Instance;
         Events = events;
@@ -586,10 +586,10 @@ public sealed class ServerRelay : IServerRelay
     private static string Describe(CalraVoApiException exception) => exception.Code switch
     {
         "relay-unavailable" => NotOffered,
-        "relay-target-rejected" =>
+        ProblemCodes.RelayTargetRejected =>
             "The server refused to relay to this host. Check that the change turning the relay on has synchronised, and "
             + "that the address is one the server is allowed to reach; the server's log records which.",
-        "relay-limit-reached" =>
+        ProblemCodes.RelayLimitReached =>
             "You have as many relay sessions open as the server allows. Close one and try again.",
         _ => "The server would not open the relay: " + exception.Message,
     };

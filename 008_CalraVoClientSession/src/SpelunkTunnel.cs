@@ -38,7 +38,7 @@ public sealed class SpelunkTunnelRoute : IConnectionRoute
         SignIn = signIn;
         // The account is only kept for a sign-in; for a port forward it stays null even when the
         // server named one. When the server names none, root is assumed.
-        User = signIn is null ? null : user ?? "root";
+        User = signIn is null ? null : user ?? SpelunkSignIn.DefaultUser;
     }
 
     public SshLoopbackProxy Proxy => bridge.Proxy;
@@ -76,19 +76,19 @@ public sealed class SpelunkTunnelRoute : IConnectionRoute
     {
         return code switch
         {
-            4502 when reason?.Contains("Unknown stream kind", StringComparison.OrdinalIgnoreCase) == true
+            SpelunkTunnelProtocol.TargetUnreachableCloseCode when reason?.Contains(SpelunkTunnelProtocol.UnknownStreamKind, StringComparison.OrdinalIgnoreCase) == true
                 => signingIn
                     ? "The Spelunk agent on this server is too old to sign you in. Update the agent, then try again."
                     : "The Spelunk agent on this server is too old to open a terminal. Update the agent, then try again.",
-            4502 when signingIn
+            SpelunkTunnelProtocol.TargetUnreachableCloseCode when signingIn
                 => "The Spelunk agent could not sign you in on this server"
                    + (Readable(reason) is { } detail ? " (" + detail + ")" : string.Empty)
                    + ". Signing in through Spelunk needs OpenSSH's server (sshd) installed there.",
-            4502
+            SpelunkTunnelProtocol.TargetUnreachableCloseCode
                 => string.Create(CultureInfo.InvariantCulture, $"The Spelunk agent could not connect to port {port} on the server itself")
                    + (Readable(reason) is { } detail ? " (" + detail + ")" : string.Empty)
                    + ". Check that the SSH server is running and listening on that port.",
-            4503
+            SpelunkTunnelProtocol.AgentDisconnectedCloseCode
                 => "The Spelunk agent on this server disconnected from Spelunk. It may be restarting; try again in a moment.",
             (int)WebSocketCloseStatus.EndpointUnavailable
                 => "Spelunk is restarting. Try again in a moment.",
@@ -212,7 +212,7 @@ public sealed class SpelunkTunnel : ISpelunkTunnel
         // the URL. That is why it must be base64url only: a subprotocol token cannot carry other
         // characters. The fixed "spelunk.tunnel.v1" entry is what DialAsync then insists the
         // server picked.
-        var socket = await connect(SocketUrl(normalized, ticket.Path), ["spelunk.tunnel.v1", "ticket." + ticket.Ticket], cancellationToken).ConfigureAwait(false);
+        var socket = await connect(SocketUrl(normalized, ticket.Path), [SpelunkTunnelProtocol.SubProtocol, SpelunkTunnelProtocol.TicketProtocolPrefix + ticket.Ticket], cancellationToken).ConfigureAwait(false);
         return new SpelunkTunnelRoute(RelayBridge.Start(socket), port, signIn, ticket.User);
     }
 
@@ -320,7 +320,7 @@ public sealed class SpelunkTunnel : ISpelunkTunnel
             || !path.StartsWith("/", StringComparison.Ordinal)
             || path.StartsWith("//", StringComparison.Ordinal)
             || path.Any(character => character is '#' or '?' or '@' or '\\' || char.IsControl(character) || char.IsWhiteSpace(character))
-            || answer.Subprotocol is not null and not "spelunk.tunnel.v1"
+            || answer.Subprotocol is not null and not SpelunkTunnelProtocol.SubProtocol
             // An account the server names for a sign-in has to be one a Unix account can be.
             || (signingIn && answer.User is { } user && !IsAccountName(user)))
         {
@@ -435,7 +435,7 @@ public sealed class SpelunkTunnel : ISpelunkTunnel
         // When the server accepts the handshake but chooses no subprotocol, or a different one,
         // SubProtocol does not match. The connection is then aborted rather than closed
         // gracefully, since nothing has been agreed to speak on it.
-        if (!string.Equals(socket.SubProtocol, "spelunk.tunnel.v1", StringComparison.Ordinal))
+        if (!string.Equals(socket.SubProtocol, SpelunkTunnelProtocol.SubProtocol, StringComparison.Ordinal))
         {
             socket.Abort();
             socket.Dispose();
