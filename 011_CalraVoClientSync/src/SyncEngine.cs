@@ -113,7 +113,7 @@ public sealed partial class SyncEngine
     {
         // A refusal only counts against a cursor that was actually sent. The code is compared
         // ordinally.
-        return !string.IsNullOrEmpty(cursor) && string.Equals(exception.Code, "invalid-cursor", StringComparison.Ordinal);
+        return !string.IsNullOrEmpty(cursor) && string.Equals(exception.Code, ProblemCodes.InvalidCursor, StringComparison.Ordinal);
     }
 
     // Carries the backfill sweep across one pulled page: every synced item the page names is
