@@ -34,7 +34,7 @@ public static class ConnectionLogCipher
             byte[] wrapped = ItemKeys.WrapDataKey(dataKey, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(
                 dataKey, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

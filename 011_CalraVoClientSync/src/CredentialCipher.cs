@@ -49,7 +49,7 @@ public static class CredentialCipher
                 dataKey, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
             // The payload records the key generation it was sealed under; opening reads it back
             // from the payload, not from the caller.
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

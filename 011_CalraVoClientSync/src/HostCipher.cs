@@ -46,8 +46,7 @@ public static class HostCipher
                 dataKey, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(
                 dataKey, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
-            // The last argument is always 1 in every Seal in these files.
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

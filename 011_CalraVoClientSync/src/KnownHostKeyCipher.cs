@@ -45,8 +45,7 @@ public static class KnownHostKeyCipher
                 (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(dataKey, plaintext, Resource, entityId, dataKeyId,
                 keyGeneration, (uint)itemVersion);
-            // The trailing 1 is kept as the code passes it.
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

@@ -112,7 +112,7 @@ internal static class PayloadReseal
                 itemVersion);
             // The data key's memory is wiped below, so the returned payload keeps only the wrapped
             // form.
-            return new EncryptedPayload(envelope, wrappedKey, newDataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrappedKey, newDataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

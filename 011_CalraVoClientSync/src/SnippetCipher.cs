@@ -37,8 +37,7 @@ public static class SnippetCipher
             byte[] wrapped = ItemKeys.WrapDataKey(item, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(
                 item, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
-            // The trailing 1 is fixed for every payload sealed here.
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

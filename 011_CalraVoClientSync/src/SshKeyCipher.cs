@@ -38,7 +38,7 @@ public static class SshKeyCipher
                 item, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
             // The fresh data key and its id are returned together; the data key itself is zeroed
             // below and never leaves this method.
-            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {

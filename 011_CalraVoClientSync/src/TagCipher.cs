@@ -36,7 +36,7 @@ public static class TagCipher
             var envelopeId = Guid.CreateVersion7();
             var wrappedDataKey = ItemKeys.WrapDataKey(dataKey, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             var envelope = ItemKeys.SealPayload(dataKey, plaintext, Resource, entityId, envelopeId, keyGeneration, (uint)itemVersion);
-            return new EncryptedPayload(envelope, wrappedDataKey, envelopeId, keyGeneration, 1);
+            return new EncryptedPayload(envelope, wrappedDataKey, envelopeId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {
