@@ -226,16 +226,14 @@ public sealed class ServerConnection : IVaultServer, IDisposable
         Api = api;
         // The stream needs the token source, so it is built once that exists. A server that does not advertise the stream
         // gets the idle one.
-        CalraVo.Client.Api.IVaultEventStream events = meta.Features.Contains(VaultEvents.Feature, StringComparer.Ordinal)
+        Events = meta.Features.Contains(VaultEvents.Feature, StringComparer.Ordinal)
             ? new VaultEventStream(serverUrl, tokens, clock)
-            : CalraVo.Client.Api.IdleVaultEventStream.Instance;
-        Events = events;
+            : IdleVaultEventStream.Instance;
 
         // A server that does not advertise the relay gets one that refuses with a reason.
-        IServerRelay relay = meta.Features.Contains("relay", StringComparer.Ordinal)
+        Relay = meta.Features.Contains("relay", StringComparer.Ordinal)
             ? new ServerRelay(api)
             : UnavailableServerRelay.Instance;
-        Relay = relay;
     }
 
     /// <summary>The address this connection reaches its server at, as supplied.</summary>
@@ -402,7 +400,7 @@ public sealed class ServerConnection : IVaultServer, IDisposable
 
         disposed = true;
         // Closes the stream's socket if open.
-        ((IDisposable)Events).Dispose();
+        Events.Dispose();
 
         // Order matters: the event stream draws on the token source, so it goes first. The
         // HttpClient that the API and OpenID clients use goes last.
