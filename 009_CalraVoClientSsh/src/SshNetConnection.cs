@@ -39,10 +39,10 @@ internal sealed class SshNetConnection : ISshConnection
         var opening = Task.Run(
             () => client.CreateShellStream(
                 "xterm-256color",
-                (uint) effective.Columns,
-                (uint) effective.Rows,
-                (uint) effective.PixelWidth,
-                (uint) effective.PixelHeight,
+                effective.Columns,
+                effective.Rows,
+                effective.PixelWidth,
+                effective.PixelHeight,
                 bufferSize: 4096),
             CancellationToken.None);
 

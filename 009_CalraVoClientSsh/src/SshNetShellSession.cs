@@ -71,10 +71,10 @@ internal sealed class SshNetShellSession : ISshShellSession
         }
 
         shell.ChangeWindowSize(
-            (uint) size.Columns,
-            (uint) size.Rows,
-            (uint) size.PixelWidth,
-            (uint) size.PixelHeight);
+            size.Columns,
+            size.Rows,
+            size.PixelWidth,
+            size.PixelHeight);
     }
 
     public async ValueTask DisposeAsync()

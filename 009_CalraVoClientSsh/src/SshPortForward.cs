@@ -97,7 +97,7 @@ internal sealed class SshNetPortForward : ISshPortForward
             var message = Explain(spec, exception);
             // Disposal marks this instance done, so any later DisposeAsync from the caller returns
             // at once.
-            await ((IAsyncDisposable)wrapped).DisposeAsync().ConfigureAwait(false);
+            await wrapped.DisposeAsync().ConfigureAwait(false);
             throw new SshPortForwardException(message, exception);
         }
 
