@@ -421,23 +421,23 @@ public sealed partial class SyncEngine
         }
 
         // The queued payload is re-sealed for the version it will now be pushed against.
-        EncryptedPayload? resealedSelect = null;
-        EncryptedPayload? queuedSelect = queued.Payload;
-        if (queuedSelect is not null)
+        EncryptedPayload? resealed = null;
+        EncryptedPayload? queuedPayload = queued.Payload;
+        if (queuedPayload is not null)
         {
             // openAtVersion keeps the version the queued row was first sealed for; sealAtVersion
             // is the one past the version just accepted, which is what the queued push would
             // produce now.
-            resealedSelect = PayloadReseal.TryReseal(
+            resealed = PayloadReseal.TryReseal(
                 keyring,
                 vaultId,
                 queued.EntityType,
                 queued.EntityId,
-                queuedSelect,
+                queuedPayload,
                 openAtVersion: SyncVersions.NextVersion(queued.ExpectedVersion),
                 sealAtVersion: SyncVersions.NextVersion(version));
 
-            if (resealedSelect is null)
+            if (resealed is null)
             {
                 // If re-sealing is refused, the queued row is left exactly as it was rather than
                 // rebased with a payload sealed for the wrong version.
@@ -450,7 +450,7 @@ public sealed partial class SyncEngine
             revising: queued,
             operation: queued.Operation,
             expectedVersion: version,
-            payload: resealedSelect,
+            payload: resealed,
             fields: queued.Fields,
             ancestor: new StoredAncestor(version, accepted.Payload, accepted.Fields),
             cancellationToken).ConfigureAwait(false);
