@@ -28,20 +28,20 @@ public static class SnippetCipher
         ArgumentOutOfRangeException.ThrowIfLessThan(itemVersion, 1);
 
         byte[] plaintext = SnippetSecretCodec.Encode(snippet);
-        byte[] item = ItemKeys.CreateDataKey();
+        byte[] dataKey = ItemKeys.CreateDataKey();
         try
         {
             Guid dataKeyId = Guid.CreateVersion7();
             // A fresh data key per seal means every update re-encrypts under a new key; the
             // generation stamps which vault key wrapped it.
-            byte[] wrapped = ItemKeys.WrapDataKey(item, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
+            byte[] wrapped = ItemKeys.WrapDataKey(dataKey, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(
-                item, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
+                dataKey, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
             return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(item);
+            CryptographicOperations.ZeroMemory(dataKey);
             // Runs on both success and exception, so the encoded snippet never remains in memory
             // after sealing.
             CryptographicOperations.ZeroMemory(plaintext);
@@ -60,9 +60,9 @@ public static class SnippetCipher
             return null;
         }
 
-        byte[]? item = ItemKeys.TryUnwrapDataKey(
+        byte[]? dataKey = ItemKeys.TryUnwrapDataKey(
             vaultKey, payload.WrappedDataKey, Resource, entityId, payload.KeyGeneration, (uint)itemVersion);
-        if (item is null)
+        if (dataKey is null)
         {
             return null;
         }
@@ -72,7 +72,7 @@ public static class SnippetCipher
             // The data key id from the payload is part of the AAD, so a payload whose id was
             // changed fails authentication.
             byte[]? plaintext = ItemKeys.TryOpenPayload(
-                item, payload.Envelope, Resource, entityId, payload.DataKeyId, payload.KeyGeneration,
+                dataKey, payload.Envelope, Resource, entityId, payload.DataKeyId, payload.KeyGeneration,
                 (uint)itemVersion);
             if (plaintext is null)
             {
@@ -92,7 +92,7 @@ public static class SnippetCipher
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(item);
+            CryptographicOperations.ZeroMemory(dataKey);
         }
     }
 }

@@ -27,15 +27,15 @@ public static class SshKeyCipher
         ArgumentOutOfRangeException.ThrowIfLessThan(itemVersion, 1);
 
         byte[] plaintext = SshKeySecretCodec.Encode(key);
-        byte[] item = ItemKeys.CreateDataKey();
+        byte[] dataKey = ItemKeys.CreateDataKey();
         try
         {
             Guid dataKeyId = Guid.CreateVersion7();
             // The wrap binds entity, generation and version, so a wrapped key copied to another
             // item or version fails to unwrap.
-            byte[] wrapped = ItemKeys.WrapDataKey(item, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
+            byte[] wrapped = ItemKeys.WrapDataKey(dataKey, vaultKey, Resource, entityId, keyGeneration, (uint)itemVersion);
             byte[] envelope = ItemKeys.SealPayload(
-                item, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
+                dataKey, plaintext, Resource, entityId, dataKeyId, keyGeneration, (uint)itemVersion);
             // The fresh data key and its id are returned together; the data key itself is zeroed
             // below and never leaves this method.
             return new EncryptedPayload(envelope, wrapped, dataKeyId, keyGeneration, CryptoSpec.CurrentAadVersion);
@@ -44,7 +44,7 @@ public static class SshKeyCipher
         {
             // Zeroed even when wrapping or sealing throws, so neither the data key nor the encoded
             // secret outlives the call.
-            CryptographicOperations.ZeroMemory(item);
+            CryptographicOperations.ZeroMemory(dataKey);
             CryptographicOperations.ZeroMemory(plaintext);
         }
     }
@@ -63,9 +63,9 @@ public static class SshKeyCipher
 
         // The version passed here must match the one used at seal time; a mismatch makes the
         // unwrap fail and the method return null.
-        byte[]? item = ItemKeys.TryUnwrapDataKey(
+        byte[]? dataKey = ItemKeys.TryUnwrapDataKey(
             vaultKey, payload.WrappedDataKey, Resource, entityId, payload.KeyGeneration, (uint)itemVersion);
-        if (item is null)
+        if (dataKey is null)
         {
             return null;
         }
@@ -73,7 +73,7 @@ public static class SshKeyCipher
         try
         {
             byte[]? plaintext = ItemKeys.TryOpenPayload(
-                item, payload.Envelope, Resource, entityId, payload.DataKeyId, payload.KeyGeneration,
+                dataKey, payload.Envelope, Resource, entityId, payload.DataKeyId, payload.KeyGeneration,
                 (uint)itemVersion);
             if (plaintext is null)
             {
@@ -93,7 +93,7 @@ public static class SshKeyCipher
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(item);
+            CryptographicOperations.ZeroMemory(dataKey);
         }
     }
 }
