@@ -34,12 +34,12 @@ public static class ConflictDetails
     {
         // DiscardedSide is written as its enum name string, so readers get text back, never the
         // enum.
-        var by = new List<ConflictDetailEntry>();
-        by.AddRange(conflicts.Select(c =>
+        var entries = new List<ConflictDetailEntry>();
+        entries.AddRange(conflicts.Select(c =>
             new ConflictDetailEntry(c.Field, c.DiscardedSide.ToString(), c.Kept, c.Discarded, c.DiscardedWasRemoval)));
         // The summary-only overload passes no conflicts, so Fields is written as an empty array,
         // not null.
-        return JsonSerializer.SerializeToUtf8Bytes(new ConflictDetail(summary, [.. by]), ConflictJsonContext.Default.ConflictDetail);
+        return JsonSerializer.SerializeToUtf8Bytes(new ConflictDetail(summary, [.. entries]), ConflictJsonContext.Default.ConflictDetail);
     }
 
     /// <summary>
