@@ -589,14 +589,14 @@ public sealed class VaultSession : IAsyncDisposable
     CreateTeamVaultRequest BuildCreateRequest(Guid vaultId, byte[] vaultKey, string name, DateTimeOffset now)
     {
         // A new team vault always starts at generation 1, matching the statement below.
-        var sealed_ = VaultKeys.WrapTo(vaultKey, bundle.EncryptionPublicKey, vaultId, 1);
+        var wrapped = VaultKeys.WrapTo(vaultKey, bundle.EncryptionPublicKey, vaultId, 1);
 
         var signer = DshCrypto.ComputeFingerprint(bundle.EncryptionPublicKey, bundle.SigningPublicKey);
         var statement = GrantStatementCodec.Encode(
             vaultId, 1, GrantPurpose.Member,
-            Profile.UserId, signer, sealed_, Profile.UserId, signer, default, now);
+            Profile.UserId, signer, wrapped, Profile.UserId, signer, default, now);
 
-        return new CreateTeamVaultRequest(vaultId, name, sealed_, GrantStatementCodec.Sign(bundle.SigningKey, statement), now);
+        return new CreateTeamVaultRequest(vaultId, name, wrapped, GrantStatementCodec.Sign(bundle.SigningKey, statement), now);
     }
 
     static StoredVault ToStored(VaultSummary summary) => new(
