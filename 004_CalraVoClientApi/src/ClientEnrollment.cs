@@ -111,7 +111,7 @@ public sealed class ClientEnrollment
         // Fresh 16-byte salts are made for every enrollment, one per factor.
         var passphraseSalt = RandomNumberGenerator.GetBytes(16);
         var recoveryMasterSalt = RandomNumberGenerator.GetBytes(16);
-        var recoveryKey = GenerateRecoveryCode();
+        var recoveryCode = GenerateRecoveryCode();
 
         // Each factor gets its own KDF salt so wrapping keys never repeat.
         byte[] passphraseWrapped;
@@ -124,7 +124,7 @@ public sealed class ClientEnrollment
         // The recovery code is random, so it uses the RandomSecret profile. It is wrapped under
         // the same AAD as the passphrase copy.
         using (var masterKey = MasterKey.Derive(
-                   recoveryKey, recoveryMasterSalt, Argon2Profile.RandomSecret))
+                   recoveryCode, recoveryMasterSalt, Argon2Profile.RandomSecret))
         {
             recoveryWrapped = masterKey.WrapBundle(bundle, rootAad);
         }
@@ -150,7 +150,7 @@ public sealed class ClientEnrollment
 
         var personalVault = BuildPersonalVault(me, bundle, vaultName, now, out var vaultKey);
 
-        material = new SessionMaterial(vaultKey, devicePrivateKey, recoveryKey);
+        material = new SessionMaterial(vaultKey, devicePrivateKey, recoveryCode);
 
         // The signature covers the same field encoding whose nonce went to the identity provider,
         // so the statement and the id_token stay bound to each other.
