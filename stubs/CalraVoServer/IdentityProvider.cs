@@ -42,15 +42,15 @@ internal static class IdentityProvider
             {
                 return Results.BadRequest("redirect_uri must be http on a loopback address.");
             }
-            var state1 = query["state"].ToString();
+            var clientState = query["state"].ToString();
             string? error = query["response_type"] != "code" ? "unsupported_response_type"
                 : query["client_id"] != ClientId ? "unauthorized_client"
-                : query["code_challenge_method"] != "S256" || query["code_challenge"].ToString().Length == 0 || state1.Length == 0 ? "invalid_request"
+                : query["code_challenge_method"] != "S256" || query["code_challenge"].ToString().Length == 0 || clientState.Length == 0 ? "invalid_request"
                 : null;
             var back = redirect + (redirect.Contains('?') ? '&' : '?');
             if (error is not null)
             {
-                return Results.Redirect(back + "error=" + error + "&state=" + Uri.EscapeDataString(state1));
+                return Results.Redirect(back + "error=" + error + "&state=" + Uri.EscapeDataString(clientState));
             }
 
             var email = query["login_hint"].ToString() is { Length: > 0 } hint ? hint : DefaultAccount;
@@ -74,7 +74,7 @@ internal static class IdentityProvider
                     user, ClientId, redirect, query["code_challenge"].ToString(), query["scope"].ToString(),
                     query["nonce"].FirstOrDefault(), DateTimeOffset.UtcNow + CodeLifetime);
             }
-            return Results.Redirect(back + "code=" + code + "&state=" + Uri.EscapeDataString(state1));
+            return Results.Redirect(back + "code=" + code + "&state=" + Uri.EscapeDataString(clientState));
         });
 
         app.MapPost("/connect/token", async (HttpRequest request) =>
