@@ -109,8 +109,8 @@ public sealed class ClientEnrollment
     {
         var rootAad = DshAad.UserSecretBundle(me.UserId, keyGeneration: 1);
         // Fresh 16-byte salts are made for every enrollment, one per factor.
-        var passphraseSalt = RandomNumberGenerator.GetBytes(16);
-        var recoveryMasterSalt = RandomNumberGenerator.GetBytes(16);
+        var passphraseSalt = RandomNumberGenerator.GetBytes(CryptoSpec.SaltSize);
+        var recoveryMasterSalt = RandomNumberGenerator.GetBytes(CryptoSpec.SaltSize);
         var recoveryCode = GenerateRecoveryCode();
 
         // Each factor gets its own KDF salt so wrapping keys never repeat.
