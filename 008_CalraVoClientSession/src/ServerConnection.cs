@@ -465,7 +465,7 @@ public sealed class RelayRoute : IConnectionRoute
             + "one the server can reach — check it from the server's side.",
         4429 =>
             "The server relay has as many sessions open as it allows. Close one and try again.",
-        1001 =>
+        (int)WebSocketCloseStatus.EndpointUnavailable =>
             "The server relay is restarting. Try again in a moment.",
         4408 =>
             "The server relay closed the connection for being idle.",

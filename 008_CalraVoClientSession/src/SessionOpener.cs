@@ -195,7 +195,7 @@ public sealed class SessionOpener
     {
         // A raw X25519 private key is 32 bytes. Any other length is reported as a non-matching
         // device key (null) instead of letting Key.Import fail.
-        if (material.Length != 32)
+        if (material.Length != KeyAgreementAlgorithm.X25519.PrivateKeySize)
         {
             return null;
         }
