@@ -5,7 +5,7 @@ using CalraVo.Client.Ssh;
 
 namespace CalraVo.Client.Shell.ViewModels;
 
-/// <summary>What the commands of VaultViewModel.3.cs forward to, and the editors' steps .4–.6 call.</summary>
+/// <summary>What the commands of VaultViewModel.Commands.cs forward to, and the editors' steps in .Writes.cs, .MovesAndSaves.cs and .Saves.cs call.</summary>
 internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposable
 {
     // ---- Filters and the sidebar ----

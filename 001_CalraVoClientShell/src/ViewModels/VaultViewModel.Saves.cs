@@ -9,7 +9,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 {
 #if HOST_NOTE_VERSION
     // Another version's SaveHostAsync: HostNote and WireVaultCodec exist nowhere, so it stays out of the build;
-    // the host editor saves through SaveHostAsyncInternal (VaultViewModel.5.cs).
+    // the host editor saves through SaveHostAsyncInternal (VaultViewModel.MovesAndSaves.cs).
     private async Task SaveHostAsync(CancellationToken cancellationToken)
     {
         // Validation happens before RunAsync, so an invalid host only sets Status and never starts
