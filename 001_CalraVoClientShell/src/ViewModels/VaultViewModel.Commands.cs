@@ -46,7 +46,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     [RelayCommand] private void OpenKeychainAddSheet() => OpenKeychainAddSheetInternal();
     [RelayCommand] private void CloseKeychainAddSheet() => CloseKeychainAddSheetInternal();
 
-    // Tap → chosen-host sheet (#472).
+    // Tap → chosen-host sheet.
     [RelayCommand] private void ChooseHost(HostRowViewModel row) => ChooseHostInternal(row);
     [RelayCommand]
     private void ToggleHostChoice(HostRowViewModel row) => ToggleHostChoiceInternal(row);
@@ -54,7 +54,7 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
     private void ExtendHostChoice(HostRowViewModel row) => ExtendHostChoiceInternal(row);
     [RelayCommand] private void ClearHostChoice() => ClearHostChoiceInternal();
 
-    // "..." → bulk action sheet (#473).
+    // "..." → bulk action sheet.
     [RelayCommand] private void OpenHostActionSheet() => OpenHostActionSheetInternal();
     [RelayCommand] private void CloseHostActionSheet() => CloseHostActionSheetInternal();
 
@@ -107,16 +107,16 @@ internal sealed partial class VaultViewModel : ObservableObject, IAsyncDisposabl
 
     [RelayCommand] private void NewHost() => NewHostInternal();
     [RelayCommand] private void EditSelectedHost() => EditSelectedHostInternal();
-    // Timeline rows open the scoped editor for their kind (249).
+    // Timeline rows open the scoped editor for their kind.
     [RelayCommand] private void EditSelectedItem() => EditSelectedItemInternal();
     [RelayCommand] private void DeleteSelectedItem() => DeleteSelectedItemInternal();
 
-    // Create-first Groups editor (242)
+    // Create-first Groups editor
     [RelayCommand(AllowConcurrentExecutions = false)]
     private Task SaveGroupAsync(CancellationToken cancellationToken) => SaveGroupAsyncInternal(cancellationToken);
 
     [RelayCommand] private void EditGroup(HostGroupRowViewModel row) => EditGroupInternal(row);
-    // Edit / Move / Delete from the persisted group heading context menu (issue #485).
+    // Edit / Move / Delete from the persisted group heading context menu.
     [RelayCommand] private void OpenGroupSheet(SidebarGroupHeader header) => OpenGroupSheetInternal(header);
     [RelayCommand] private void CloseGroupSheet() => CloseGroupSheetInternal();
     [RelayCommand] private void EditGroupFromHeading(SidebarGroupHeader header) => EditGroupFromHeadingInternal(header);
