@@ -34,9 +34,9 @@ internal sealed partial class SpelunkSignInsViewModel(
         SignIns.Clear();
         foreach (var record in records)
         {
-            var using_ = hosts().Count(host => host.Host.Spelunk is { } route
+            var hostsUsingIt = hosts().Count(host => host.Host.Spelunk is { } route
                 && string.Equals(route.ApiBase, record.ApiBase, StringComparison.OrdinalIgnoreCase));
-            SignIns.Add(new SpelunkSignInRowViewModel(record, using_));
+            SignIns.Add(new SpelunkSignInRowViewModel(record, hostsUsingIt));
         }
     }
 
