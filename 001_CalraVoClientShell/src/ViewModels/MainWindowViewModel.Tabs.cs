@@ -323,8 +323,8 @@ internal sealed partial class MainWindowViewModel
             var account = await signIns.FindAsync(link.ApiBase, token)
                 ?? await SpelunkAccountsFor(session).SignInAsync(link.ApiBase, token);
             var key = SpelunkSignIn.Create();
-            var route = await services.SpelunkTunnel.OpenAsync(link.ApiBase, link.ServerId, account.Token, 22, key, token);
-            return new SshConnectionRequest(link.Hostname, 22, route.User ?? SpelunkSignIn.DefaultUser, key.Credential)
+            var route = await services.SpelunkTunnel.OpenAsync(link.ApiBase, link.ServerId, account.Token, HostSecret.DefaultPort, key, token);
+            return new SshConnectionRequest(link.Hostname, HostSecret.DefaultPort, route.User ?? SpelunkSignIn.DefaultUser, key.Credential)
             {
                 Proxy = route.Proxy,
             };
