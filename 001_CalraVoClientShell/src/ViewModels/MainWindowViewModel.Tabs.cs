@@ -283,8 +283,7 @@ internal sealed partial class MainWindowViewModel
         string title, string address, Guid? hostId, Func<CancellationToken, Task<SshConnectionRequest>> request,
         PortForwardList forwards, CancellationToken cancellationToken)
     {
-        TerminalTabViewModel? tab = null;
-        tab = BeginTab(Guid.NewGuid(), title, address, hostId,
+        var tab = BeginTab(Guid.NewGuid(), title, address, hostId,
             () => _ = OpenTerminalAsync(title, address, hostId, request, forwards, lifetime.Token));
         var attempt = tab.AttemptId;
         var progress = new Progress<SshConnectionPhase>(phase =>
