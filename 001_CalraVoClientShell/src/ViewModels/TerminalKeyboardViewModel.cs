@@ -77,8 +77,8 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
     /// <summary>
     /// Sixteen is the bar's hard cap, which Load, ToggleOnBar and AddCustomKey all respect.
     /// </summary>
-    internal bool CanAddToBar => bar.Count < 16;
-    internal string BarCountText => $"{bar.Count} of 16";
+    internal bool CanAddToBar => bar.Count < TerminalKeyCatalog.MaximumBarKeys;
+    internal string BarCountText => $"{bar.Count} of {TerminalKeyCatalog.MaximumBarKeys}";
 
     internal bool IsKeysTab => SelectedTab == QuickAccessTab.Keys;
     internal bool IsSnippetsTab => SelectedTab == QuickAccessTab.Snippets;
@@ -439,7 +439,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
         {
             // Unknown ids and duplicates are skipped, and the bar stops at 16 even if the file
             // holds more.
-            if (bar.Count < 16
+            if (bar.Count < TerminalKeyCatalog.MaximumBarKeys
                 && KeyFor(id) is not null && !bar.Contains(id))
             {
                 bar.Add(id);
@@ -558,7 +558,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
 
         BarRows.Clear();
         // The bar shows at most two rows of eight. Eleven keys give one row of 8 and one of 3.
-        foreach (TerminalKey[] row in current.Chunk(8))
+        foreach (TerminalKey[] row in current.Chunk(TerminalKeyCatalog.BarRowWidth))
         {
             BarRows.Add(new KeyRowViewModel([.. row.Select(ButtonFor)]));
         }
@@ -594,7 +594,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
             string id = current[index].Id;
             BarEditor.Add(new BarEditorRowViewModel(
                 current[index],
-                index < 8 ? "TOP ROW" : "SECOND ROW",
+                index < TerminalKeyCatalog.BarRowWidth ? "TOP ROW" : "SECOND ROW",
                 index > 0 ? () => MoveOnBar(id, -1) : null,
                 index < current.Count - 1 ? () => MoveOnBar(id, 1) : null,
                 () => ToggleOnBar(id)));
