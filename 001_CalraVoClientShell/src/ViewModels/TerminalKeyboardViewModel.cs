@@ -329,7 +329,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
 
         // A fresh identifier for every key, whatever the label: two keys both called 'gs' must never
         // share a place on the bar.
-        string id = "custom:" + Guid.CreateVersion7().ToString("N");
+        string id = TerminalKeyCatalog.CustomPrefix + Guid.CreateVersion7().ToString("N");
         customKeys.Add(new CustomTerminalKey(id, label, NewKeySequence));
         // The first custom key brings the "custom" group into the order. Deleting the last one
         // takes it out again.
@@ -425,7 +425,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
         {
             // Re-checked on the way IN: the client wrote this file but a pull overwrites it.
             if (key is not null && key.Id is { } id && key.Label is { } label && key.Sequence is { } sequence
-                && id.StartsWith("custom:", StringComparison.Ordinal)
+                && id.StartsWith(TerminalKeyCatalog.CustomPrefix, StringComparison.Ordinal)
                 && TerminalKeyCatalog.FromCustom(id, label, sequence) is not null
                 && customKeys.TrueForAll(existing => !string.Equals(existing.Id, id, StringComparison.Ordinal)))
             {
@@ -460,7 +460,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
         List<string> known = TerminalKeyCatalog.Groups.Select(group => group.Id).ToList();
         if (customKeys.Count > 0)
         {
-            known.Add("custom");
+            known.Add(TerminalKeyCatalog.CustomGroupId);
         }
 
         // Known ids keep their stored order and the rest follow. Stored ["b","x","a","a"] with
@@ -487,7 +487,7 @@ internal sealed partial class TerminalKeyboardViewModel : ObservableObject
 
     private TerminalKeyGroup? GroupFor(string id)
     {
-        if (string.Equals(id, "custom", StringComparison.Ordinal))
+        if (string.Equals(id, TerminalKeyCatalog.CustomGroupId, StringComparison.Ordinal))
         {
             return new TerminalKeyGroup(id, "YOUR KEYS",
                 [.. customKeys.Select(key => KeyFor(key.Id)).OfType<TerminalKey>()]);
