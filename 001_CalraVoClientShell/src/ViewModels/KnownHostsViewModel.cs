@@ -61,8 +61,7 @@ internal sealed class KnownHostRowViewModel
         {
             // The date is read from the timestamp carried in the entity id, so it is when the
             // entry was created. An id that carries no timestamp shows a dash.
-            var approvedAt = Uuid7Timestamp.Of(EntityId);
-            return approvedAt is { } at ? at.ToLocalTime().ToString("d MMM yyyy", CultureInfo.CurrentCulture) : "—";
+            return Uuid7Timestamp.Of(EntityId) is { } at ? at.ToLocalTime().ToString("d MMM yyyy", CultureInfo.CurrentCulture) : "—";
         }
     }
 }

@@ -178,13 +178,12 @@ internal sealed partial class TransfersViewModel : ObservableObject, IAsyncDispo
         Func<T, bool> isDirectory, Func<T, string> name, Func<T, long> size, Func<T, DateTimeOffset> modified)
     {
         var folders = rows.OrderByDescending(isDirectory);
-        var ordered = sort.Column switch
+        return sort.Column switch
         {
             "SIZE" => sort.Ascending ? folders.ThenBy(size) : folders.ThenByDescending(size),
             "MODIFIED" => sort.Ascending ? folders.ThenBy(modified) : folders.ThenByDescending(modified),
             _ => sort.Ascending ? folders.ThenBy(name, StringComparer.OrdinalIgnoreCase) : folders.ThenByDescending(name, StringComparer.OrdinalIgnoreCase),
         };
-        return ordered;
     }
 
     /// <summary>A byte count as the file lists show it.</summary>
