@@ -10,13 +10,13 @@ namespace CalraVo.Client.App.Views
 {
     internal sealed partial class HostDrawer : UserControl
     {
-        private partial class XamlClosure_4
+        private partial class DrawerTemplates
         {
             /// <summary>
             /// Builds one pinned-path row: icon, trimmed path text and an unpin button, inside a
             /// bordered field.
             /// </summary>
-            public static object Build_11(IServiceProvider serviceProvider)
+            public static object BuildPinnedPathRow(IServiceProvider serviceProvider)
             {
                 var icon = new TextBlock
                 {
@@ -93,7 +93,7 @@ namespace CalraVo.Client.App.Views
             /// <summary>
             /// Items panel that stacks rows vertically with a gap between them.
             /// </summary>
-            public static object Build_12(IServiceProvider serviceProvider)
+            public static object BuildRowStack(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Template priority lets a local value or style set on the panel later override
@@ -107,7 +107,7 @@ namespace CalraVo.Client.App.Views
             /// Builds one port-forward row, laid out like the pinned-path row but showing the
             /// item's Notation.
             /// </summary>
-            public static object Build_13(IServiceProvider serviceProvider)
+            public static object BuildForwardRow(IServiceProvider serviceProvider)
             {
                 var icon = new TextBlock
                 {
@@ -174,7 +174,7 @@ namespace CalraVo.Client.App.Views
                 return border;
             }
 
-            public static object Build_14(IServiceProvider serviceProvider)
+            public static object BuildEditorNameText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock
                 {
@@ -185,7 +185,7 @@ namespace CalraVo.Client.App.Views
                 return text;
             }
 
-            public static object Build_15(IServiceProvider serviceProvider)
+            public static object BuildEditorLabelText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, new Binding("Label"));

@@ -11,23 +11,23 @@ internal sealed partial class HostDrawer : global::Avalonia.Controls.UserControl
         InitializeComponent();
         // A host's tags as chips, from the drawer's builder fragments.
         DetailTags.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
-            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_1(null!));
+            () => (global::Avalonia.Controls.Panel)DrawerTemplates.BuildTagChipPanel(null!));
         DetailTags.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<string>(
-            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_2(null!));
+            (_, _) => (global::Avalonia.Controls.Control)DrawerTemplates.BuildTagChip(null!));
         DetailHeader.Content = BuildHostHeader();
         DetailLine.Content = BuildDetailsLine();
         // The editor's tag toggles, pinned folders and forwards.
         EditorTagList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
-            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_7(null!));
+            () => (global::Avalonia.Controls.Panel)DrawerTemplates.BuildTagTogglePanel(null!));
         EditorTagList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
-            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_8(null!));
+            (_, _) => (global::Avalonia.Controls.Control)DrawerTemplates.BuildTagToggle(null!));
         EditorPinList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
-            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_12(null!));
+            () => (global::Avalonia.Controls.Panel)DrawerTemplates.BuildRowStack(null!));
         EditorPinList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<string>(
-            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_11(null!));
+            (_, _) => (global::Avalonia.Controls.Control)DrawerTemplates.BuildPinnedPathRow(null!));
         EditorForwardList.ItemsPanel = new global::Avalonia.Controls.Templates.FuncTemplate<global::Avalonia.Controls.Panel?>(
-            () => (global::Avalonia.Controls.Panel)XamlClosure_4.Build_12(null!));
+            () => (global::Avalonia.Controls.Panel)DrawerTemplates.BuildRowStack(null!));
         EditorForwardList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
-            (_, _) => (global::Avalonia.Controls.Control)XamlClosure_4.Build_13(null!));
+            (_, _) => (global::Avalonia.Controls.Control)DrawerTemplates.BuildForwardRow(null!));
     }
 }

@@ -10,7 +10,7 @@ namespace CalraVo.Client.App.Views
 {
     internal sealed partial class HostDrawer : UserControl
     {
-        private partial class XamlClosure_4
+        private partial class DrawerTemplates
         {
             /// <summary>
             /// Paths are resolved by reflection against the data context at run time, so renaming a
@@ -21,12 +21,12 @@ namespace CalraVo.Client.App.Views
                 return new ReflectionBinding(path);
             }
 
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildTagChipPanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }
 
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildTagChip(IServiceProvider serviceProvider)
             {
                 var chip = new Border();
                 chip.Classes.Add("chip");
@@ -42,7 +42,7 @@ namespace CalraVo.Client.App.Views
                 return chip;
             }
 
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildMonoItemText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Classes.Add("mono");
@@ -54,7 +54,7 @@ namespace CalraVo.Client.App.Views
                 return text;
             }
 
-            public static object Build_4(IServiceProvider serviceProvider)
+            public static object BuildAddressText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Classes.Add("mono");
@@ -65,7 +65,7 @@ namespace CalraVo.Client.App.Views
                 return text;
             }
 
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildNameText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, Bind("Name"));
@@ -73,19 +73,19 @@ namespace CalraVo.Client.App.Views
                 return text;
             }
 
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildDescriptionText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, Bind("Description"));
                 return text;
             }
 
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static object BuildTagTogglePanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }
 
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildTagToggle(IServiceProvider serviceProvider)
             {
                 var button = new Button();
                 button.Classes.Add("chiptoggle");
@@ -114,7 +114,7 @@ namespace CalraVo.Client.App.Views
                 return button;
             }
 
-            public static object Build_9(IServiceProvider serviceProvider)
+            public static object BuildTitleWithSubtitle(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 panel.Orientation = Orientation.Horizontal;
@@ -139,7 +139,7 @@ namespace CalraVo.Client.App.Views
                 return panel;
             }
 
-            public static object Build_10(IServiceProvider serviceProvider)
+            public static object BuildSpacedStack(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Spacing is set at template priority, so a local value on the panel still takes
