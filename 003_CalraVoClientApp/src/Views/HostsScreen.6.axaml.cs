@@ -11,9 +11,9 @@ using Avalonia.Media;
 namespace CalraVo.Client.App.Views;
 internal sealed partial class HostsScreen : UserControl
 {
-    private partial class XamlClosure_5
+    private partial class TileTemplates
     {
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildHostTile(IServiceProvider serviceProvider)
         {
             var tile = new Border();
             tile.Classes.Add("tile");
@@ -192,10 +192,10 @@ internal sealed partial class HostsScreen : UserControl
             chips.Children.Add(tags);
             tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagLabels"));
             tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
-            // Each tags control gets its panel from Build_13, and each tag item gets a control
-            // from Build_14, built with the same service provider.
-            tags.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_13(serviceProvider));
-            tags.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_14(serviceProvider));
+            // Each tags control gets its panel from BuildTagChipPanel, and each tag item gets a
+            // control from BuildTagChip, built with the same service provider.
+            tags.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildTagChipPanel(serviceProvider));
+            tags.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildTagChip(serviceProvider));
 
             var lastUsed = new TextBlock();
             Grid.SetColumn(lastUsed, 1);

@@ -710,7 +710,7 @@ namespace CalraVo.Client.App.Views
         }
 
         /// <summary>A host card of the board (the tile builder), for a section's card list.</summary>
-        internal static Control BuildTile() => (Control)XamlClosure_5.Build_12(new System.ComponentModel.Design.ServiceContainer());
+        internal static Control BuildTile() => (Control)TileTemplates.BuildHostTile(new System.ComponentModel.Design.ServiceContainer());
 
         /// <summary>
         /// Looks a resource key up first through the screen's own lookup, then through the

@@ -14,14 +14,14 @@ namespace CalraVo.Client.App.Views {
     /// </summary>
     internal sealed partial class HostsScreen : global::Avalonia.Controls.UserControl {
         
-        private partial class XamlClosure_5 {
+        private partial class TileTemplates {
             
-            public static object Build_13(global::System.IServiceProvider param) {
+            public static object BuildTagChipPanel(global::System.IServiceProvider param) {
                 var panel = new WrapPanel();
                 return panel;
             }
             
-            public static object Build_14(global::System.IServiceProvider param) {
+            public static object BuildTagChip(global::System.IServiceProvider param) {
                 var text = new TextBlock {
                     FontSize = 11.0,
                     TextTrimming = TextTrimming.CharacterEllipsis,
