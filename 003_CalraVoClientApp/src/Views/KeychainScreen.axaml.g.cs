@@ -2,16 +2,16 @@ namespace CalraVo.Client.App.Views;
 
 internal sealed partial class KeychainScreen : global::Avalonia.Controls.UserControl
 {
-    private partial class XamlClosure_10
+    private partial class VaultRowTemplates
     {
-        public static object Build_1(global::System.IServiceProvider serviceProvider) =>
+        public static object BuildVaultLockedText(global::System.IServiceProvider serviceProvider) =>
             new global::Avalonia.Controls.TextBlock()
             {
                 [!Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("VaultLockedText"),
                 FontSize = 12d,
             };
 
-        public static object Build_2(global::System.IServiceProvider serviceProvider) =>
+        public static object BuildVaultRow(global::System.IServiceProvider serviceProvider) =>
             new global::Avalonia.Controls.Grid()
             {
                 Height = 40,
