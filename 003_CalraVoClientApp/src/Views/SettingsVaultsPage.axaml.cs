@@ -30,16 +30,16 @@ internal sealed partial class SettingsVaultsPage : UserControl
     /// The item builders BuildLayout names: the vaults panel, a vault card, a member row and a
     /// key-holder row.
     /// </summary>
-    private static class XamlClosure_23
+    private static class ListTemplates
     {
-        public static object Build_1(IServiceProvider serviceProvider) => BuildVaultsPanel();
+        public static object VaultsPanel(IServiceProvider serviceProvider) => BuildVaultsPanel();
 
-        public static object Build_2(IServiceProvider serviceProvider) =>
+        public static object VaultCard(IServiceProvider serviceProvider) =>
             ((SettingsVaultsPage)serviceProvider.GetService(typeof(SettingsVaultsPage))!).BuildVaultCard();
 
-        public static object Build_3(IServiceProvider serviceProvider) => RowTemplates.BuildMemberRow();
+        public static object MemberRow(IServiceProvider serviceProvider) => RowTemplates.BuildMemberRow();
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object KeyHolderRow(IServiceProvider serviceProvider)
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Avalonia.Thickness(0, 4) };
             var name = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Name") };

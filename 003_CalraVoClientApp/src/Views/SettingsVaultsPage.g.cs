@@ -317,8 +317,8 @@ namespace CalraVo.Client.App.Views
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Settings.Vaults"),
-                        ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_23.Build_1(serviceProvider)),
-                        ItemTemplate = new FuncDataTemplate(typeof(VaultRowViewModel), (_, _) => (Control)XamlClosure_23.Build_2(serviceProvider)),
+                        ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.VaultsPanel(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate(typeof(VaultRowViewModel), (_, _) => (Control)ListTemplates.VaultCard(serviceProvider)),
                     },
                 },
             };
@@ -589,7 +589,7 @@ namespace CalraVo.Client.App.Views
                         Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
                         BorderThickness = new Thickness(0),
                         MaxHeight = 220,
-                        ItemTemplate = new FuncDataTemplate(typeof(VaultMemberRowViewModel), (_, _) => (Control)XamlClosure_23.Build_3(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate(typeof(VaultMemberRowViewModel), (_, _) => (Control)ListTemplates.MemberRow(serviceProvider)),
                     },
                     pendingDeletionCard,
                     roleSection,
@@ -639,7 +639,7 @@ namespace CalraVo.Client.App.Views
                         Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
                         BorderThickness = new Thickness(0),
                         MaxHeight = 120,
-                        ItemTemplate = new FuncDataTemplate(typeof(VaultGrantRowViewModel), (_, _) => (Control)XamlClosure_23.Build_4(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate(typeof(VaultGrantRowViewModel), (_, _) => (Control)ListTemplates.KeyHolderRow(serviceProvider)),
                     },
                     new TextBlock
                     {
