@@ -12,18 +12,18 @@ namespace CalraVo.Client.App.Views
     {
         // The row builders BuildLayout's templates name: a snippet row, and a vault choice in the
         // editor's and the move panel's lists.
-        private static Control BuildSnippetRow(Shell.ViewModels.SnippetRowViewModel row, INameScope scope) => (Control)XamlClosure_25.Build_1(null!);
+        private static Control BuildSnippetRow(Shell.ViewModels.SnippetRowViewModel row, INameScope scope) => (Control)RowTemplates.BuildSnippetRow(null!);
 
-        private static Control BuildVaultChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)XamlClosure_25.Build_2(null!);
+        private static Control BuildVaultChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)RowTemplates.BuildVaultChoice(null!);
 
-        private static Control BuildMoveTargetChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)XamlClosure_25.Build_3(null!);
+        private static Control BuildMoveTargetChoice(Shell.ViewModels.VaultChoiceViewModel choice, INameScope scope) => (Control)RowTemplates.BuildMoveTargetChoice(null!);
 
-        private class XamlClosure_25
+        private class RowTemplates
         {
             /// <summary>
             /// Builds the full snippet row. Every binding resolves against the row's DataContext.
             /// </summary>
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildSnippetRow(IServiceProvider serviceProvider)
             {
                 var root = new StackPanel
                 {
@@ -105,16 +105,16 @@ namespace CalraVo.Client.App.Views
             }
 
             /// <summary>
-            /// Build_2 and Build_3 are identical rows showing only the name.
+            /// BuildVaultChoice and BuildMoveTargetChoice are identical rows showing only the name.
             /// </summary>
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildVaultChoice(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock { FontSize = 12 };
                 text.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return text;
             }
 
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildMoveTargetChoice(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock { FontSize = 12 };
                 text.Bind(TextBlock.TextProperty, new Binding("Name"));
