@@ -101,8 +101,8 @@ internal sealed class MacSymbols
         {
             // If either framework is missing, an all-zero instance is returned, so Complete is
             // false rather than an exception being thrown.
-            if (!NativeLibrary.TryLoad("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", out var core)
-                || !NativeLibrary.TryLoad("/System/Library/Frameworks/Security.framework/Security", out var sec))
+            if (!NativeLibrary.TryLoad(MacSecurity.CoreFoundation, out var core)
+                || !NativeLibrary.TryLoad(MacSecurity.SecurityFramework, out var sec))
             {
                 return new MacSymbols();
             }
