@@ -368,7 +368,7 @@ internal static class Program
     }
 
     /// <summary>
-    /// Points the spelunk:// URL scheme at this executable. Best-effort: a registry
+    /// Points the calravo:// URL scheme at this executable. Best-effort: a registry
     /// write that fails is left for the next hook.
     /// </summary>
     private static void RegisterUrlScheme()
