@@ -17,7 +17,7 @@ internal sealed partial class HostsScreen : UserControl
         {
             var tile = new Border();
             tile.Classes.Add("tile");
-            // With a null converter, the "chosen" class is present exactly while IsSelected is
+            // With a null converter, the "chosen" class is present exactly while IsChosen is
             // true.
             tile.BindClass("chosen", new Binding("IsChosen"), null);
             tile.MinHeight = 104;
