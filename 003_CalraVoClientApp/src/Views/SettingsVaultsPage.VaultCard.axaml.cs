@@ -105,7 +105,7 @@ internal sealed partial class SettingsVaultsPage : UserControl
         };
         noteText.Classes.Add("mono");
         noteText.Bind(TextBlock.TextProperty, new Binding(nameof(VaultRowViewModel.State)));
-        // Visibility follows HasNoteText rather than checking the text itself, so the row must
+        // Visibility follows HasState rather than checking the text itself, so the row must
         // keep the two in step.
         noteText.Bind(Visual.IsVisibleProperty, new Binding(nameof(VaultRowViewModel.HasState)));
         info.Children.Add(noteText);
