@@ -203,9 +203,9 @@ internal sealed partial class MainWindow : Window
             return true;
         }
 
-        if (viewModel is { IsUnlocked: true, IsTerminalShowing: false, Vault.IsConfirmingDeletion: true } vault)
+        if (viewModel is { IsUnlocked: true, IsTerminalShowing: false, Vault.IsConfirmingDeletion: true })
         {
-            vault.Vault!.CancelDeleteCommand.Execute(null);
+            viewModel.Vault!.CancelDeleteCommand.Execute(null);
             return true;
         }
 
