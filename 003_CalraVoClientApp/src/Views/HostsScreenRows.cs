@@ -25,7 +25,7 @@ internal static class CheckmarkRows
     /// <summary>A row showing the choice's label with a tick while it is checked; pressing it toggles the choice.</summary>
     internal static Control Build(string toggleCommand)
     {
-        var row = new ToggleButton
+        return new ToggleButton
         {
             Classes = { "ghost", "chiptoggle" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -39,7 +39,6 @@ internal static class CheckmarkRows
             },
             [!Button.CommandParameterProperty] = new Binding(),
         };
-        return row;
     }
 }
 
