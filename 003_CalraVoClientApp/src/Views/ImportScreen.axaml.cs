@@ -25,7 +25,7 @@ internal sealed partial class ImportScreen : UserControl
 	void OnTickChanged(object? sender, RoutedEventArgs e)
 	{
 		// Ignores ticks while DataContext is unset or another type.
-		if(DataContext is ImportViewModel view)
-			view.NoteSelectionChanged();
+		if(DataContext is ImportViewModel viewModel)
+			viewModel.NoteSelectionChanged();
 	}
 }
