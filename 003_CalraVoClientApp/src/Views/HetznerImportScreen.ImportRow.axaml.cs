@@ -12,8 +12,8 @@ internal sealed partial class HetznerImportScreen : UserControl
 {
     /// <summary>
     /// Builds one row with no explicit binding source, so every binding resolves against the row's
-    /// inherited DataContext. That item must expose IsSelected, IsSelectable, Name, Address,
-    /// Location, ServerType, IsNew, AlreadyExists, HasWarning and Meaning.
+    /// inherited DataContext. That item must expose IsSelected, CanImport, Name, Address,
+    /// Server.Location, Server.ServerType, IsMeaningNew, IsMeaningExisting, HasWarning and Meaning.
     /// </summary>
     private Control BuildImportRow()
     {
