@@ -5,7 +5,7 @@ namespace CalraVo.Client.App.Views;
 internal sealed partial class SettingsGeneralPage : UserControl
 {
     /// <summary>
-    /// DataContext must be a SettingsViewModel; the bindings are compiled against it.
+    /// DataContext must be a MainWindowViewModel; the bindings are compiled against it.
     /// </summary>
     public SettingsGeneralPage()
     {

@@ -7,7 +7,7 @@ internal sealed partial class SettingsGroupsPage : UserControl
 {
     public SettingsGroupsPage()
     {
-        // Builds the controls from the markup; every action binds through GroupSettings.
+        // Builds the controls from the markup; every action binds through Vault.
         InitializeComponent();
     }
 }

@@ -7,7 +7,7 @@ internal sealed partial class SettingsNav : UserControl
 {
     public SettingsNav()
     {
-        // Loads the layout, whose compiled bindings expect a SettingsViewModel data context.
+        // Loads the layout, whose compiled bindings expect a MainWindowViewModel data context.
         InitializeComponent();
     }
 }

@@ -18,7 +18,7 @@ internal sealed partial class UpdateBanner : UserControl
 {
     public UpdateBanner()
     {
-        // Loads the markup; without it the strip stays empty and its bindings to WindowViewModel
+        // Loads the markup; without it the strip stays empty and its bindings to UpdatesViewModel
         // are never created.
         InitializeComponent();
     }
