@@ -2,7 +2,7 @@ namespace CalraVo.Client.Domain;
 
 /// <summary>One field the two edits of a host touched differently enough that a merge had to pick a side. <see cref="Kept"/>
 /// is what the host carries now; <see cref="Discarded"/> is what the other device had, which the encrypted history keeps
-/// so the loss is reversible (FR-4.3) rather than silent.</summary>
+/// so the loss is reversible rather than silent.</summary>
 public sealed record HostFieldConflict(
 	string Field,
 	MergeSide DiscardedSide,

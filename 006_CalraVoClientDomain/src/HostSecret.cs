@@ -41,7 +41,7 @@ public sealed record HostSecret : IVaultSecret
 	// server allows a limited number of attempts and an agent holds every key loaded.
 	//   - CredentialId -> that credential, **exclusively**. There is no fallback to
 	//     default SSH agent identities, keyring identities, loose key-folder identities,
-	//     or username/password discovery (plan.md Milestone 7). A connection that fails
+	//     or username/password discovery. A connection that fails
 	//     while a credential is bound fails outright, exactly as with a key.
 
 	/// <summary>
@@ -87,7 +87,7 @@ public sealed record HostSecret : IVaultSecret
 
 	/// <summary>
 	/// Free text, kept in the vault because any "why does this host exist" line is a
-	/// tell: which system, which client, which outage (spec/04-privacy-and-transparency.md).
+	/// tell: which system, which client, which outage.
 	/// </summary>
 	public string? Notes { get; init; }
 

@@ -8,7 +8,7 @@ namespace CalraVo.Client.Domain;
 /// <para>
 /// The version has to travel with the value rather than sit beside it in the editor.
 /// The exporter refuses a host decoded from a future schema
-/// (<c>spec/08-delivery-plan.md</c> Milestone 9: "do not offer to export") but it has
+/// (it does not offer to export one) but it has
 /// to be reachable from *outside* the editor too, because the two-hop ssh_config flow
 /// exports from the form's own state and the test suite exports through the cache
 /// directly. Carrying it here makes the refusal a property of the value rather than of

@@ -101,7 +101,7 @@ public sealed class JumpChain : IReadOnlyList<Guid>, IEquatable<JumpChain>
 }
 
 /// <summary>One host key for a destination, pinned the way <c>~/.ssh/known_hosts</c> pins it: a destination plus the
-/// key the user decided to trust for it (FR-6.2).</summary>
+/// key the user decided to trust for it.</summary>
 public sealed record KnownHostSecret : IVaultSecret
 {
 	public required string Host { get; init; }
@@ -153,7 +153,7 @@ public sealed record KnownHostSecret : IVaultSecret
 }
 
 /// <summary>Serializable form of <see cref="KnownHostSecret"/>. The schema version is part of what this blob means, and
-/// a document from a newer schema is read-only rather than guessed at (FR-8.17).</summary>
+/// a document from a newer schema is read-only rather than guessed at.</summary>
 public sealed record KnownHostSecretDocument(KnownHostSecret KnownHost, int SchemaVersion)
 {
 	/// <summary>
