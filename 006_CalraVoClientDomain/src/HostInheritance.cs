@@ -66,7 +66,7 @@ public static class HostInheritance
 
         // The fallbacks carry no group ID, so IsInherited is false and port 22 reads as if the
         // host set it.
-        return new(port ?? new Inherited<int>(22, FromGroupId: null), username ?? new Inherited<string?>(null, FromGroupId: null), binding ?? ResolvedBinding.TypedByTheHost);
+        return new(port ?? new Inherited<int>(HostSecret.DefaultPort, FromGroupId: null), username ?? new Inherited<string?>(null, FromGroupId: null), binding ?? ResolvedBinding.TypedByTheHost);
     }
 
     /// <returns>The chain of groups extending <paramref name="groupId"/>, nearest first; stops at an ancestor that no

@@ -20,5 +20,5 @@ namespace CalraVo.Client.Domain;
 public sealed record HostSecretDocument(HostSecret Host, int SchemaVersion)
 {
 	/// <summary>True when this build's writer refuses the document as-is.</summary>
-	public bool IsReadOnly => SchemaVersion > 11;
+	public bool IsReadOnly => SchemaVersion > HostSecretCodec.CurrentSchemaVersion;
 }

@@ -159,5 +159,5 @@ public sealed record KnownHostSecretDocument(KnownHostSecret KnownHost, int Sche
 	/// <summary>
 	/// Versions 1 and below are writable; anything newer is kept but never edited.
 	/// </summary>
-	public bool IsReadOnly => SchemaVersion > 1;
+	public bool IsReadOnly => SchemaVersion > KnownHostSecretCodec.CurrentSchemaVersion;
 }
