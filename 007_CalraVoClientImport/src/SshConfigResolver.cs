@@ -57,12 +57,12 @@ public static class SshConfigResolver
             ? named.Replace("%h", alias, StringComparison.Ordinal).Replace("%%", "%", StringComparison.Ordinal)
             : alias;
 
-        int port = 22;
+        int port = HostSecret.DefaultPort;
         if (first.TryGetValue("Port", out string? portText)
             && !(int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out port) && port is >= 1 and <= 65535))
         {
             warnings.Add($"Port '{portText}' is not a port number, so 22 is used.");
-            port = 22;
+            port = HostSecret.DefaultPort;
         }
 
         first.TryGetValue("User", out string? user);
