@@ -1,8 +1,7 @@
 namespace CalraVo.Client.Storage;
 
 /// <summary>
-/// Art des aufgetretenen Konflikts. Reine Anzeige-Grundlage (EC-Fallenliste
-/// Punkt 4).
+/// Art des aufgetretenen Konflikts. Reine Anzeige-Grundlage.
 /// </summary>
 public enum ConflictKind
 {
@@ -22,15 +21,15 @@ public enum ConflictKind
     /// <summary>Lokaler offener Editierversuch gegen ein bereits vom Server gelöschtes Objekt.</summary>
     RemoteDeleteResurrected,
 
-    /// <summary>Server-Zustand nicht entschlüsselbar (ADR-0018): kein Klartext-Cache.</summary>
+    /// <summary>Server-Zustand nicht entschlüsselbar: kein Klartext-Cache.</summary>
     Undecryptable,
 
-    /// <summary>Datensatz von einem neueren Schema-Release bearbeitet (ADR-0012).</summary>
+    /// <summary>Datensatz von einem neueren Schema-Release bearbeitet.</summary>
     TooNewToEdit,
 
-    /// <summary>Explizit abgelehnter Server-Write (EC-Fallenliste Punkt 1).</summary>
+    /// <summary>Explizit abgelehnter Server-Write.</summary>
     Rejected,
 
-    /// <summary>Eine offene, durch eine erfolgreiche Kollektion erledigte Löschung traf auf eine neue gleiche Identität (ADR-0009).</summary>
+    /// <summary>Eine offene, durch eine erfolgreiche Kollektion erledigte Löschung traf auf eine neue gleiche Identität.</summary>
     RecreatedAfterCollection,
 }
