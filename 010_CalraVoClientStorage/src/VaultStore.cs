@@ -47,7 +47,7 @@ public sealed class VaultStore
 		// All wraps are read in one query and grouped, rather than one query per vault.
 		IReadOnlyDictionary<Guid, IReadOnlyList<Contracts.VaultKeyWrap>> wraps = await ReadWrapsAsync(context, cancellationToken).ConfigureAwait(false);
 		// A vault with no prior wraps gets an empty list, never null.
-		return [.. rows.Select(row => ToStored(row, wraps.GetValueOrDefault(row.VaultId, []))).ToList()];
+		return [.. rows.Select(row => ToStored(row, wraps.GetValueOrDefault(row.VaultId, [])))];
 	}
 
 	/// <summary>
