@@ -332,11 +332,11 @@ public sealed class OutboxStore
 
     private PendingOperation ToPending(OutboxRow row)
     {
-        var payload = CacheMapping.ToAncestorPayload(row);
+        var ancestorPayload = CacheMapping.ToAncestorPayload(row);
         // An ancestor is rebuilt only when both its payload and its version were stored. Its
         // fields can still be null, either because there were none or because they failed to open.
-        var ancestor = payload is not null && row.AncestorVersion is { } version
-            ? new StoredAncestor(version, payload, Open(row.EntityType, row.EntityId, row.AncestorProtectedFields))
+        var ancestor = ancestorPayload is not null && row.AncestorVersion is { } version
+            ? new StoredAncestor(version, ancestorPayload, Open(row.EntityType, row.EntityId, row.AncestorProtectedFields))
             : null;
         return new PendingOperation(
             row.Sequence,
