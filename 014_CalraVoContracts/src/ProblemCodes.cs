@@ -1,7 +1,7 @@
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// The stable <c>code</c> member of a v1 ProblemDetails problem (problems.md §6). The set grows
+/// The stable <c>code</c> member of a v1 ProblemDetails problem. The set grows
 /// additively; a client must treat unknown codes as the generic problem for their status.
 /// </summary>
 public static class ProblemCodes
@@ -32,7 +32,7 @@ public static class ProblemCodes
     /// <summary>The change-push WebSocket stream is unavailable on this server — the one capability-gated problem. → 501.</summary>
     public const string EventsUnavailable = "events-unavailable";
 
-    // ---- Ssh-Relay-v1 §10 — relay ticket + relay teardown ------------------
+    // ---- relay ticket + relay teardown ------------------------------------
 
     /// <summary>The relay target is a literal IP/loopback/private/link-local/broadcast address (including IPv4-mapped IPv6), the relay is disabled or route-filtered, or the relay isn't provisioned (`relay.missing`). → 403.</summary>
     public const string RelayTargetRejected = "relay-target-rejected";
@@ -41,13 +41,13 @@ public static class ProblemCodes
     /// <summary>The per-device / per-server-host relay cap would be exceeded. → 429 + Retry-After: 30.</summary>
     public const string RelayLimitReached = "relay-limit-reached";
 
-    /// <summary>The client release is below the server's supported floor (version.md §4). → 426.</summary>
+    /// <summary>The client release is below the server's supported floor. → 426.</summary>
     public const string ClientTooOld = "client-too-old";
 
     /// <summary>A push batch exceeds the server's size limit. → 413.</summary>
     public const string PushBatchTooLarge = "push-batch-too-large";
 
-    // ---- team problem codes (teams v1) ------------------------------------
+    // ---- team problem codes ----------------------------------------------
 
     /// <summary>A malformed or unknown team role, or an owner-role acquisition attempt. → 400.</summary>
     public const string InvalidTeam = "invalid-team";

@@ -1,6 +1,6 @@
 namespace CalraVo.Contracts;
 
-// ── Sprint 3.17 sync pull (TEAMS5) ────────────────────────────────────────
+// ── Sync pull ─────────────────────────────────────────────────────────────
 // Wire types for the page-cursor pull. The client sends its last cursor; the
 // server returns the next batch of changes plus the next cursor. Empty Changes
 // means the client is fully caught up.

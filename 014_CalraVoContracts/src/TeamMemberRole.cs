@@ -1,7 +1,7 @@
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// A team member's role (teams v1 §4). Numeric and privilege-ordered — the
+/// A team member's role. Numeric and privilege-ordered — the
 /// server's rank during its invalid-team-grant check; the numbers are
 /// persisted and wire-visible.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// A team membership's lifecycle status (teams v1 §4). Terminal state is
+/// A team membership's lifecycle status. Terminal state is
 /// durable: a departed member re-enters only through a fresh email
 /// invitation — no auto re-adoption.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// The change-push stream constants (sync-v1-contract.md §10). The stream is
+/// The change-push stream constants. The stream is
 /// ADVISORY — a nudge to run the normal pull; a client must reach identical
 /// state by polling alone, and must pull on every (re)connect.
 /// </summary>
@@ -10,14 +10,14 @@ public static class VaultEvents
     /// <summary>
     /// The bare WebSocket upgrade path. Same-origin with the syncUrl API
     /// surface (BrowserApp serves it same-origin with /api), so a browser
-    /// client reuses its target validation — browser-models.md §7.1.
+    /// client reuses its target validation.
     /// </summary>
     public const string Path = "/api/v1/events";
 
     /// <summary>The subprotocol the server requires — an exact match, else 400.</summary>
     public const string SubProtocol = "calravo.events.v1";
 
-    /// <summary>The capability-document feature flag (sync-v1-contract.md §2.3). The stream itself is the graceful-degradation seam: its absence is this small problem JSON on the upgrade request, never a desktop crash or a blind reconnect loop (5 s limit, doubling to 60 s).</summary>
+    /// <summary>The capability-document feature flag. The stream itself is the graceful-degradation seam: its absence is this small problem JSON on the upgrade request, never a desktop crash or a blind reconnect loop (5 s limit, doubling to 60 s).</summary>
     public const string Feature = "events";
 
     /// <summary>

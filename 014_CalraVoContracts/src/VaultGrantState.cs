@@ -1,7 +1,7 @@
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// A vault's share-grant recipient state (lifecycle-v1 §5.2). There is no
+/// A vault's share-grant recipient state. There is no
 /// "recipient revoked at rekey" state: a revoked recipient gets no row at a
 /// rekey — their revocation is carried by the grant-revokes written into the
 /// rekey revision, and they simply lose access.

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// One active grant as described to the vault's owner (lifecycle-v1 §5.2):
+/// One active grant as described to the vault's owner:
 /// the recipient's ACCOUNT ID and display fields (no email elsewhere), the
 /// key generation the recipient is wrapped under, the recipient's state
 /// (pending / active — behind-generation recipients are the ones needing a

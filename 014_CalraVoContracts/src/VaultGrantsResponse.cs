@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace CalraVo.Contracts;
 
 /// <summary>
-/// A vault's active grants (lifecycle-v1 §5.2): the described vault's key
+/// A vault's active grants: the described vault's key
 /// generation and whether a rekey is pending (the server has detected roster
 /// or grant drift since the last rekey / vault creation), plus one
 /// <see cref="VaultGrantSummary"/> per active grant, oldest first. Owner only.
