@@ -95,7 +95,7 @@ public readonly record struct AadDescriptor(
         Guid keyId = default,
         uint keyGeneration = 1,
         uint itemVersion = 0) =>
-        new(purpose, resourceType, resourceId, keyId, keyGeneration, itemVersion, AadVersion: 1, SchemaVersion: 1);
+        new(purpose, resourceType, resourceId, keyId, keyGeneration, itemVersion, AadVersion: CurrentAadVersion, SchemaVersion: CurrentSchemaVersion);
 
     /// <summary>
     /// Writes the canonical 64-byte encoding of the additional authenticated data (AAD) descriptor to the specified
@@ -114,10 +114,10 @@ public readonly record struct AadDescriptor(
         // Checked before slicing, so a short buffer gets an ArgumentException naming the parameter
         // rather than a range error from the slice. A longer buffer is accepted, and only its
         // first 64 bytes are written.
-        if (destination.Length < 64)
+        if (destination.Length < AadEncodedLength)
         {
             throw new ArgumentException(
-                $"Destination must be at least {64} bytes.",
+                $"Destination must be at least {AadEncodedLength} bytes.",
                 nameof(destination));
         }
 
@@ -128,7 +128,7 @@ public readonly record struct AadDescriptor(
             throw new InvalidOperationException("AAD purpose must be specified.");
         }
 
-        Span<byte> buf = destination[..64];
+        Span<byte> buf = destination[..AadEncodedLength];
         // Zeroing is required because the caller's buffer may hold old data. Bytes 50 to 63 are
         // never written below, and without this the encoding and its hash would vary from call to
         // call.
@@ -175,7 +175,7 @@ public readonly record struct AadDescriptor(
     /// bytes in length.</returns>
     public byte[] ToCanonicalEncoding()
     {
-        byte[] output = new byte[64];
+        byte[] output = new byte[AadEncodedLength];
         WriteCanonicalEncoding(output);
         return output;
     }
@@ -194,7 +194,7 @@ public readonly record struct AadDescriptor(
     public void ComputeAad(Span<byte> destination)
     {
         // The canonical bytes stay on the stack and are only hashed, never returned.
-        Span<byte> canonical = stackalloc byte[64];
+        Span<byte> canonical = stackalloc byte[AadEncodedLength];
         WriteCanonicalEncoding(canonical);
 
         // Do not use a thread-static incremental hash context for this reusable value-type wrapper.
@@ -203,7 +203,7 @@ public readonly record struct AadDescriptor(
             // TryHashData returns false here only when the destination is shorter than the 32-byte
             // SHA-256 output. A longer destination gets the hash in its first 32 bytes.
             throw new ArgumentException(
-                $"Destination must be at least {32} bytes.",
+                $"Destination must be at least {DigestSize} bytes.",
                 nameof(destination));
         }
     }
@@ -223,7 +223,7 @@ public readonly record struct AadDescriptor(
     {
         // 32 bytes is exactly the SHA-256 output, so the overload above always fills the whole
         // array.
-        byte[] aad = new byte[32];
+        byte[] aad = new byte[DigestSize];
         ComputeAad(aad);
         return aad;
     }

@@ -29,7 +29,7 @@ public static class DshSignatures
     {
         // Ed25519 public keys are 32 bytes and signatures 64; any other length is rejected as
         // unverifiable rather than thrown.
-        if (signingPublicKey.Length != 32 || signature.Length != 64)
+        if (signingPublicKey.Length != CryptoSpec.PublicKeySize || signature.Length != CryptoSpec.SignatureSize)
         {
             return false;
         }

@@ -156,7 +156,7 @@ public static class GrantStatementCodec
         ReadOnlySpan<byte> canonicalGrant,
         ReadOnlySpan<byte> signature)
     {
-        if (granterSigningPublicKey.Length != 32 || signature.Length != 64)
+        if (granterSigningPublicKey.Length != CryptoSpec.PublicKeySize || signature.Length != CryptoSpec.SignatureSize)
         {
             return false;
         }

@@ -15,7 +15,7 @@ namespace CalraVo.Crypto;
 /// </summary>
 public static class VaultKeys
 {
-    const int VaultKeyLength = 32;
+    const int VaultKeyLength = CryptoSpec.SymmetricKeySize;
 
     /// <summary>A fresh vault key, from the operating system's CSPRNG — never from a library PRNG.</summary>
     public static byte[] Create()
