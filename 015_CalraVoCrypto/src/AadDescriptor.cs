@@ -121,9 +121,9 @@ public readonly record struct AadDescriptor(
                 nameof(destination));
         }
 
-        // Compared as bytes, matching the single byte later written at offset 6. The check runs
-        // before anything is written, so this failure leaves the destination untouched.
-        if ((byte)Purpose == (byte)AadPurpose.Unspecified)
+        // The check runs before anything is written, so this failure leaves the destination
+        // untouched.
+        if (Purpose == AadPurpose.Unspecified)
         {
             throw new InvalidOperationException("AAD purpose must be specified.");
         }

@@ -71,8 +71,7 @@ public static class DshCrypto
         using var importedKey = Key.Import(Aead, key, KeyBlobFormat.RawSymmetricKey);
         // NSec returns null when the tag does not verify, which folds into the same null result as
         // a parse failure.
-        var plaintext = Aead.Decrypt(importedKey, view.Nonce, aad, view.Ciphertext);
-        return plaintext;
+        return Aead.Decrypt(importedKey, view.Nonce, aad, view.Ciphertext);
     }
 
     /// <summary>
