@@ -110,8 +110,8 @@ public sealed record Argon2Profile
     public static int Parallelism => 1;
 
     /// <summary>
-    /// Builds an <see cref="Argon2Profile"/> from previously persisted derivation parameters (ADR-007:
-    /// memory cost stored in KiB, passes, then parallelism). Symmetric with <see cref="MemoryKibibytes"/>,
+    /// Builds an <see cref="Argon2Profile"/> from previously persisted derivation parameters (memory
+    /// cost stored in KiB, passes, then parallelism). Symmetric with <see cref="MemoryKibibytes"/>,
     /// which the key-storage store uses for writing; preferred over matching parameters against the
     /// predefined profiles, which would silently mis-derive the key if a predefined set ever changed.
     /// </summary>
