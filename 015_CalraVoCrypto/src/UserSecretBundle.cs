@@ -154,16 +154,16 @@ public sealed class UserSecretBundle : IDisposable
     {
         Alive();
 
-        Span<byte> ikm = stackalloc byte[EncodedLength];
+        Span<byte> encoded = stackalloc byte[EncodedLength];
 
         try
         {
-            Encode(ikm);
-            return DshCrypto.Seal(keyEncryptionKey, ikm, descriptor);
+            Encode(encoded);
+            return DshCrypto.Seal(keyEncryptionKey, encoded, descriptor);
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(ikm);
+            CryptographicOperations.ZeroMemory(encoded);
         }
     }
 
@@ -177,16 +177,16 @@ public sealed class UserSecretBundle : IDisposable
     {
         Alive();
 
-        Span<byte> ikm = stackalloc byte[EncodedLength];
+        Span<byte> encoded = stackalloc byte[EncodedLength];
 
         try
         {
-            Encode(ikm);
-            return DshCrypto.SealTo(recipientPublicKey, ikm, descriptor);
+            Encode(encoded);
+            return DshCrypto.SealTo(recipientPublicKey, encoded, descriptor);
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(ikm);
+            CryptographicOperations.ZeroMemory(encoded);
         }
     }
 
