@@ -67,15 +67,15 @@ public sealed class PinnedPathList : IReadOnlyList<string>, IEquatable<PinnedPat
     /// <summary>The list as an identity map over exactly the listed paths, by ordinal comparison.</summary>
     public IReadOnlyDictionary<string, string> ToPathMap()
     {
-        var path = new Dictionary<string, string>(paths.Length, StringComparer.Ordinal);
+        var map = new Dictionary<string, string>(paths.Length, StringComparer.Ordinal);
         foreach (var item in paths)
         {
             // Keys are already unique after canonicalisation, so the indexer never overwrites an
             // entry.
-            path[item] = item;
+            map[item] = item;
         }
 
-        return path;
+        return map;
     }
 
     /// <inheritdoc/>
