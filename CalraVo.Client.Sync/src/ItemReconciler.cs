@@ -153,7 +153,8 @@ internal sealed class ItemReconciler<TSecret> : IItemReconciler where TSecret : 
                 ConflictKind.FieldOverridden,
                 ConflictDetails.Encode(
                     $"An item with this id already existed on the server at version {remote.Version}. " +
-                    "The version from this machine was kept; the server's values are recorded here."),
+                    "The version from this machine was kept over the server's, which differed in: " +
+                    string.Join(", ", kind.Changes(remoteSecret, localSecret)) + "."),
                 cancellationToken)
             .ConfigureAwait(false);
         // Counted as a merge even though the local side simply won.

@@ -42,6 +42,26 @@ public sealed class SyncTests(CalraVoServerFixture server)
     }
 
     [Fact]
+    public async Task AnEditWithoutAnAncestorKeepsItsValuesAndNamesTheServersThatDiffered()
+    {
+        (Enrolled account, SyncDevice a, SyncDevice b) = await TwoDevicesAsync();
+        Guid vault = account.PersonalVaultId;
+        using (a)
+        using (b)
+        {
+            Guid id = await a.Hosts.CreateAsync(vault, Host("web"), Ct);
+            await a.Engine.SyncAsync(vault, Ct);
+            await b.Hosts.UpdateAsync(vault, id, Host("web") with { Notes = "local" }, Ct);
+
+            await b.Engine.SyncAsync(vault, Ct);
+
+            Assert.Equal("local", Assert.Single((await b.Hosts.ListAsync(vault, Ct)).Items).Secret.Notes);
+            StoredConflict conflict = Assert.Single(await b.Conflicts.ListAsync(vault, includeAcknowledged: false, Ct));
+            Assert.EndsWith("differed in: Notes.", ConflictDetails.TryRead(conflict.Detail)?.Summary);
+        }
+    }
+
+    [Fact]
     public async Task AfterARekeyTheResealerMovesItemsToTheNewGeneration()
     {
         Enrolled account = await Accounts.EnrollAsync(server.Url, Ct);
